@@ -9,7 +9,7 @@ public static class AcquisitionDiscovery {
 
   public static BrukerExperiment Inspect(string path, int? gi = null, int? di = null, int? pi = null, double? factor = null) {
     string root = Bruker.ExperimentPath(path);
-    var p = Jcamp.Read(Path.Combine(root, "acqus"), stripComments: true);
+    var p = Jcamp.Read(Path.Combine(root, "acqus"), strict: true);
     string pulprog = p.Text("PULPROG");
     string source = "unresolved";
     var warnings = new List<string>();

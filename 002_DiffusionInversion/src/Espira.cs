@@ -1,7 +1,7 @@
 using System; using System.Diagnostics; using System.Linq; using System.Numerics; using MathNet.Numerics.LinearAlgebra; using MathNet.Numerics.LinearAlgebra.Factorization; using MathNet.Numerics.IntegralTransforms;
 namespace DiffusionInversion;
 public static class Espira{
- static readonly MatrixBuilder<Complex> M=Matrix<Complex>.Build;static readonly VectorBuilder<Complex> V=Vector<Complex>.Build;
+ static readonly MatrixBuilder<Complex> M=Matrix<Complex>.Build;static readonly VectorBuilder<Complex> V=MathNet.Numerics.LinearAlgebra.Vector<Complex>.Build;
  /// <summary>
  /// The spectrum is divided by exp(2πi k/n) to give the values that are interpolated. Each step
  /// moves one node into the support, which needs n ≥ 2·rank+2 to leave rows.
