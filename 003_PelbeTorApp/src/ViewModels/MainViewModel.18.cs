@@ -16,7 +16,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.ViewModels;
 
-public sealed partial class MainViewModel : Infrastructure.ObservableObject
+public sealed partial class MainViewModel : ObservableObject
 {
     /// <summary>Every visible mean, range, sigma and count belongs to one explicit resin/ramp scope.</summary>
     private ResultScopeDisplay BuildResultScopeDisplay()
@@ -347,6 +347,7 @@ public sealed partial class MainViewModel : Infrastructure.ObservableObject
                 "Review saved in the project. Not attached to the previous calculation: its originals differ or cannot be verified. Previous results remain unchanged.");
     }
 
+#if MAINVIEWMODEL_18_APPLY_COPY // a second copy of a member that another file declares: kept out of the build (see README)
     /// <summary>Create or refresh a clearly timestamped analytical correction for a reviewed peak/reference.</summary>
     public async Task ApplyScientificReviewAsync(ScientificReviewRecord review, string target, string note,
         CancellationToken ct = default)
@@ -423,4 +424,5 @@ public sealed partial class MainViewModel : Infrastructure.ObservableObject
         OnPropertyChanged(nameof(ScientificReviewApplications));
         MarkRecoveryDirty();
     }
+#endif
 }

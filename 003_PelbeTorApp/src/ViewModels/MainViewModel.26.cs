@@ -6,7 +6,7 @@ using PelbeTor.App.Infrastructure;
 using PelbeTor.App.Services;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi.Model;
-using PelbeTor.LocalAi;
+using ResinDrareDex.LocalAI;
 using WinVector = System.Windows.Vector;
 
 namespace PelbeTor.App.ViewModels;

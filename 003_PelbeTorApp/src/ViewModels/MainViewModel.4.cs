@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Windows;
 using PelbeTor.App.Infrastructure;
 using PelbeTor.Core;
-using PelbeTor.SharedUi;
+using PelbeTor.SharedUI;
 
 namespace PelbeTor.App.ViewModels;
 

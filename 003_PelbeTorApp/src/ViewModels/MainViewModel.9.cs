@@ -101,7 +101,7 @@ public sealed partial class MainViewModel : ObservableObject
         // An injected confirmation delegate takes precedence over the dialog; declining returns
         // with settings untouched.
         if (!(ConfirmScientificConfigurationChange?.Invoke(diff)
-            ?? PelbeTor.SharedUi.ScientificConfigurationDialog.Confirm(null,
+            ?? PelbeTor.SharedUI.ScientificConfigurationDialog.Confirm(null,
                    UiText.Language == "es" ? "Revisar propuesta de espacio D" : "Review D-support proposal", diff,
                    Array.Empty<string>(), UiText.Language, diff))) return;
         // Axis mode, range, support policy and protocol are set together only after confirmation,

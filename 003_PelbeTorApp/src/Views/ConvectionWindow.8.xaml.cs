@@ -146,7 +146,7 @@ public partial class DistributionViewerWindow
             // without a window. A false result aborts before any work starts.
             var confirmComponents = ConfirmComponentProtocolChange;
             if (confirmComponents is null
-                ? !PelbeTor.SharedUi.ScientificConfigurationDialog.Confirm(
+                ? !PelbeTor.SharedUI.ScientificConfigurationDialog.Confirm(
                     this,
                     UiText.Language == "es" ? "Revisar componentes · nueva revisión" : "Review components · new revision",
                     message,

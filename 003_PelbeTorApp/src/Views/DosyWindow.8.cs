@@ -297,7 +297,5 @@ public sealed partial class DosyWindow : Window
 
     internal static string Localize((string Spanish,string English) pair)=>UiText.Language=="es"?pair.Spanish:pair.English;
     private sealed record PeakItem(DosyCrossPeak Peak,string Label){public override string ToString()=>Label;}
-    private sealed partial record MapPublication(long Generation,DosyMapResult Result,string ScientificContext,
-        long AnalysisTask,CancellationToken Ct);
 
 }

@@ -19,6 +19,7 @@ using CoreSeries = System.Collections.Generic.IReadOnlyList<PelbeTor.Core.DataPo
 namespace PelbeTor.App.Views;
 public sealed partial class DosyWindow : Window
 {
+#if DOSYWINDOW_9_ATTENUATION_COPY // a second copy of a member that another file declares: kept out of the build (see README)
     void ShowAttenuation()
     {
         if (Result is null || Result.Attenuation is null) return;
@@ -107,6 +108,7 @@ public sealed partial class DosyWindow : Window
         SetStatus(T("Control de adelgazamiento listo","DOSY attenuation guard ready"));
         WorkflowGuide.AdvanceFrom("ModelAliases");
     }
+#endif
     async Task AutoModelAndFitAsync()
     {
         if (_closing || _busy || Result is null || !_viewValid) return;
