@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.Json;
 using System.Linq;
 using PelbeTor.App.Infrastructure;
-using PelbeTor.App.Managers;
 using PelbeTor.Core;
 using ResinDrareDex.LocalAI;
 

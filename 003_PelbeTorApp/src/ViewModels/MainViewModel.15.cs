@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using PelbeTor.App.Infrastructure;
 using PelbeTor.Core;
-using PelbeTor.DesktopUi.Licensing;
 using Microsoft.Win32;
 
 namespace PelbeTor.App.ViewModels;

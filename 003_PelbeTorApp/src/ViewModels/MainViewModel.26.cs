@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using PelbeTor.App.Infrastructure;
 using PelbeTor.App.Services;
 using PelbeTor.Core;
-using PelbeTor.DesktopUi.Model;
 using ResinDrareDex.LocalAI;
 using WinVector = System.Windows.Vector;
 

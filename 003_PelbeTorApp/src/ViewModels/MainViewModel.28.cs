@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using PelbeTor.App.Infrastructure;
-using PelbeTor.App.Native;
 using PelbeTor.Core;
 using Microsoft.Win32;
 

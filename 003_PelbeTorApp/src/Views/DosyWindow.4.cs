@@ -8,9 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PelbeTor.App.Plotting;
 using PelbeTor.Core;
-using PelbeTor.DesktopUi.Plotting;
 using Microsoft.Win32;
 
 namespace PelbeTor.App.Views;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.IO.Compression;
 using System.Windows.Shapes;
 using PelbeTor.Core;
-using PelbeTor.Core.Infrastructure;
 using Media = System.Windows.Media;
 using UiPath = System.Windows.Shapes.Path;
 
