@@ -36,7 +36,7 @@ public static partial class Processing
             // A linear phase ramp in frequency shifts the time signal left by delay points,
             // including the fractional part.
             for (int k = 0; k < A0; k++) x[k] *= Complex.Exp(Complex.ImaginaryOne * 2 * Math.PI * delay * k / A0);
-            MathNet.Numerics.IntegralTransforms.Fourier.Inverse(x, MathNet.Numerics.IntegralTransforms.FourierOptions.NoScaling);
+            MathNet.Numerics.IntegralTransforms.Fourier.Inverse(x, MathNet.Numerics.IntegralTransforms.FourierOptions.AsymmetricScaling);
             var y = Enumerable.Range(0, A0).Select(j => x[(j + (A0 + 1) / 2) % A0]).ToArray();
             for (int k = 0; k < overlap; k++) y[k] += y[A0 - 1 - k];
             for (int a = 0; a < A0 - skip; a++) output[r, a] = y[a];
