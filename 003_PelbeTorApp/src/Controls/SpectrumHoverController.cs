@@ -2,7 +2,6 @@ using System.Linq;
 using PelbeTor.App.Infrastructure;
 using PelbeTor.App.Views;
 using PelbeTor.Core;
-using PelbeTor.DesktopUi.Controls;
 
 namespace PelbeTor.App.Controls;
 
