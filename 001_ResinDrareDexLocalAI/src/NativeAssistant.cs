@@ -237,7 +237,7 @@ public sealed class NativeAssistant : IAsyncDisposable
                     // Weights load only after ValidateModelAsync has passed for this directory, so
                     // an unverified file is never mapped.
                     _weights = await LLamaWeights.LoadFromFileAsync(Parameters(Path.Combine(directory, _manifest.File), advanced, threadLimit),
-                                               cancellationToken: cancellationToken).ConfigureAwait(false);
+                                               token: cancellationToken).ConfigureAwait(false);
                     _loadedDirectory = directory;
                 }
                 // Context parameters are rebuilt each call, so thread settings follow the current
@@ -322,7 +322,7 @@ public sealed class NativeAssistant : IAsyncDisposable
     {
         ContextSize = 4096,
         GpuLayerCount = 0,
-        UseMemorymap = true,
+        LoadMode = LLamaLoadMode.MemoryMap,
         Threads = Math.Clamp(Environment.ProcessorCount / 2, 1, threadLimit ?? (advanced ? 8 : 4)),
         BatchThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, threadLimit ?? (advanced ? 8 : 4)),
         BatchSize = 512,

@@ -1,0 +1,145 @@
+using System.IO;
+using System.Globalization;
+
+namespace PelbeTor.Core;
+
+/// <summary>
+/// The contract of a saved distribution: integrated amplitude per bin (not a density) on a
+/// documented axis, with bin edges, so moments can be recomputed and the axis transformed
+/// without inventing a Jacobian. Centres and edges are null where the axis is undefined.
+/// </summary>
+public sealed record DistributionMeasure(string Quantity, string Unit, string Weighting, string ResponseBasis, string Spacing,
+    double?[] Centers, double?[] LowerEdges, double?[] UpperEdges, double[] Weights, double MomentRelativeThreshold)
+{
+    /// <summary>
+    /// Builds the contract from bin centres and their integrated weights. Edges sit halfway
+    /// between centres, in log10 or linear units as the grid was spaced; the end bins mirror
+    /// their inner half-width.
+    /// </summary>
+    public static DistributionMeasure FromIntegrated(double[] centers, double[] weights, string quantity, string unit, string weighting,
+        string responseBasis, double momentRelativeThreshold, string spacing)
+    {
+        if (centers.Length != weights.Length || centers.Length < 2) throw new ArgumentException(UiText.L("Centros y pesos deben tener la misma longitud (≥ 2).", "Centres and weights must have the same length (≥ 2)."));
+        if (spacing is not ("log10" or "linear")) throw new ArgumentException(UiText.L("Espaciado desconocido: ", "Unknown spacing: ") + spacing);
+        bool log = spacing == "log10";
+        if (centers.Any(c => !double.IsFinite(c) || (log && c <= 0)) || centers.Zip(centers.Skip(1)).Any(p => p.Second <= p.First))
+            throw new ArgumentException(UiText.L("Los centros deben ser finitos, crecientes y positivos en escala log.", "Centres must be finite, increasing and positive on a log scale."));
+        if (!double.IsFinite(momentRelativeThreshold) || momentRelativeThreshold < 0 || momentRelativeThreshold >= 1) throw new ArgumentException(UiText.L("Umbral relativo de momentos fuera de [0, 1).", "Relative moment threshold outside [0, 1)."));
+        var u = centers.Select(c => log ? Math.Log10(c) : c).ToArray();
+        int n = u.Length;
+        var mid = new double[n + 1];
+        for (int i = 1; i < n; i++) mid[i] = (u[i - 1] + u[i]) / 2;
+        mid[0] = u[0] - (mid[1] - u[0]); mid[n] = u[n - 1] + (u[n - 1] - mid[n - 1]);
+        double Back(double v) => log ? Math.Pow(10, v) : v;
+        return new(quantity, unit, weighting, responseBasis, spacing, centers.Select(c => (double?)c).ToArray(),
+            Enumerable.Range(0, n).Select(i => (double?)Back(mid[i])).ToArray(), Enumerable.Range(0, n).Select(i => (double?)Back(mid[i + 1])).ToArray(),
+            weights.ToArray(), momentRelativeThreshold);
+    }
+
+    /// <summary>Bins that enter the moments: defined centre and weight ≥ threshold × the largest weight.</summary>
+    IEnumerable<(double X, double W)> MomentBins()
+    {
+        double max = Weights.Where(double.IsFinite).DefaultIfEmpty(0).Max();
+        return Centers.Zip(Weights).Where(p => p.First is > 0 && double.IsFinite(p.Second) && p.Second > 0 && p.Second >= MomentRelativeThreshold * max)
+            .Select(p => (p.First!.Value, p.Second));
+    }
+
+    /// <summary>Σw·x/Σw over the moment bins; for a mass axis with number-weighted amplitudes this is Mn.</summary>
+    public double? NumberAverage { get { var b = MomentBins().ToArray(); double s = b.Sum(p => p.W); return s > 0 ? b.Sum(p => p.W * p.X) / s : null; } }
+
+    /// <summary>Σw·x²/Σw·x over the moment bins (Mw for a mass axis).</summary>
+    public double? WeightAverage { get { var b = MomentBins().ToArray(); double s = b.Sum(p => p.W * p.X); return s > 0 ? b.Sum(p => p.W * p.X * p.X) / s : null; } }
+
+    public string Describe(string language)
+    {
+        bool es = language == "es";
+        var c = CultureInfo.GetCultureInfo(es ? "es-ES" : "en-GB");
+        string F(double? v) => v is { } x ? x.ToString("G5", c) : "—";
+        double? n = NumberAverage, w = WeightAverage;
+        string dispersity = n is > 0 && w is { } wv ? (wv / n.Value).ToString("F3", c) : "—";
+        return es
+            ? $"{Quantity} ({Unit}): amplitud integrada por bin ({Weighting}, base {ResponseBasis}, malla {Spacing}); media numérica {F(n)} · media ponderada {F(w)} · Đ {dispersity} · umbral de momentos {MomentRelativeThreshold.ToString("P1", c)}."
+            : $"{Quantity} ({Unit}): integrated amplitude per bin ({Weighting}, basis {ResponseBasis}, {Spacing} grid); number mean {F(n)} · weight mean {F(w)} · Đ {dispersity} · moment threshold {MomentRelativeThreshold.ToString("P1", c)}.";
+    }
+}
+
+/// <summary>Axis changes of a distribution contract.</summary>
+public static class DistributionMeasureAdapters
+{
+    /// <summary>
+    /// Maps centres and edges through a coordinate transform (e.g. D → M). Integrated amplitudes
+    /// are per-bin areas, so they move with their bins unchanged. A decreasing map reverses the
+    /// edges; a non-monotonic one is refused unless allowed. Non-finite images become null.
+    /// </summary>
+    public static DistributionMeasure TransformMapped(DistributionMeasure measure, Func<double[], double[]> transform, string quantity, string unit,
+        CancellationToken ct, bool allowNonMonotonic)
+    {
+        ct.ThrowIfCancellationRequested();
+        double[] Map(double?[] v)
+        {
+            var input = v.Select(x => x ?? double.NaN).ToArray();
+            var output = transform(input);
+            if (output.Length != input.Length) throw new InvalidDataException(UiText.L("La transformación cambió el número de bins.", "The transform changed the number of bins."));
+            return output;
+        }
+        var centers = Map(measure.Centers); ct.ThrowIfCancellationRequested();
+        var lower = Map(measure.LowerEdges); var upper = Map(measure.UpperEdges);
+        var finite = centers.Where(double.IsFinite).ToArray();
+        bool increasing = finite.Zip(finite.Skip(1)).All(p => p.Second > p.First), decreasing = finite.Zip(finite.Skip(1)).All(p => p.Second < p.First);
+        if (!increasing && !decreasing && !allowNonMonotonic)
+            throw new InvalidDataException(UiText.L("La transformación del eje no es monótona.", "The axis transform is not monotonic."));
+        static double? N(double v) => double.IsFinite(v) && v > 0 ? v : null;
+        return measure with
+        {
+            Quantity = quantity, Unit = unit,
+            Centers = centers.Select(N).ToArray(),
+            LowerEdges = (decreasing && !increasing ? upper : lower).Select(N).ToArray(),
+            UpperEdges = (decreasing && !increasing ? lower : upper).Select(N).ToArray(),
+            Spacing = "mapped",
+        };
+    }
+}
+
+/// <summary>The D and (optional) molecular-mass contracts of one saved signal distribution.</summary>
+public sealed record DistributionRecordContract(DistributionMeasure Diffusion, DistributionMeasure? Mass);
+
+/// <summary>One saved signal distribution of a result folder, as the distribution viewer lists it.</summary>
+public sealed class DistributionRecord
+{
+    public required string Folder { get; init; }
+    /// <summary>Column suffix of this signal in the result tables.</summary>
+    public required string Suffix { get; init; }
+    public required int PeakNumber { get; init; }
+    public required ResultBundle Results { get; init; }
+    public string Identity { get; init; } = "";
+    public string Resin { get; init; } = "";
+    public string Ramp { get; init; } = "";
+    public string Signal { get; init; } = "";
+    public string SourceHash { get; init; } = "";
+    public string Calibration { get; init; } = "";
+    public string RunStatus { get; init; } = "";
+    public DistributionRecordContract? Contract { get; init; }
+    public double[] Diffusion { get; init; } = [];
+    public double[] Mass { get; init; } = [];
+    /// <summary>The distribution as saved, before any component selection.</summary>
+    public double[] Original { get; init; } = [];
+
+    /// <summary>This signal's row of the saved summary; null when the summary has no such row.</summary>
+    public IReadOnlyDictionary<string, string>? SourceSummaryRow() => Results.Summary.Rows.ElementAtOrDefault(PeakNumber - 1);
+}
+
+/// <summary>One saved mono-exponential fit of a report entry.</summary>
+public sealed record SavedMonoexponentialEntry(string Resin, string Ramp, string Signal, double? MeasuredD, double? CorrectedD, double? CentralMassDa,
+    double? R2, string Protocol, string Conditions, bool CanAggregate, bool SourceVerified);
+
+/// <summary>The saved mono-exponential fits of some entries and their per-resin summary.</summary>
+public sealed record SavedMonoexponentialView(IReadOnlyList<SavedMonoexponentialEntry> Entries, CsvTable Summary);
+
+public static class SavedMonoexponentialResults
+{
+    /// <summary>Columns of the summary, in display order (3–5: measured D, corrected D, mean M).</summary>
+    public static readonly string[] SummaryColumns =
+        ["Resin", "Ramps", "SavedFits", "MeasuredMonoD", "CorrectedMonoD", "MeanCentralMassDa", "MinimumR2", "MaximumR2", "Unavailable", "Protocol", "Conditions"];
+
+    public static SavedMonoexponentialView Create(IEnumerable<BatchReportEntry> entries) => throw new NotImplementedException();
+}

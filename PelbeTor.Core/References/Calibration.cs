@@ -1,0 +1,256 @@
+using System.IO;
+using System.Text.Json.Serialization;
+
+namespace PelbeTor.Core;
+
+/// <summary>Review record of a probe-library entry: who checked its conditions and what they saw.</summary>
+public sealed class ProbeLibraryConditions
+{
+    public string ReviewEvidence { get; set; } = "";
+    public string Reviewer { get; set; } = "";
+    public DateTimeOffset ReviewedUtc { get; set; }
+    public string ProfileSha256 { get; set; } = "";
+
+    public string Describe() => $"{Reviewer} · {ReviewedUtc:yyyy-MM-dd} · {ReviewEvidence} · SHA256 {ProfileSha256}";
+}
+
+/// <summary>
+/// A user calibration of the gradient encoding for one probe, pulse program, waveform and nucleus
+/// ("reference": diffusion standard; "absolute": calibrated gradient), plus the detection options a
+/// ramp copies when the profile is applied. It mirrors the profile 002's <c>Calibration.Encoding</c> checks.
+/// </summary>
+public sealed class CalibrationProfile
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public string Source { get; set; } = "";
+    public string Reviewer { get; set; } = "";
+    public bool Reviewed { get; set; }
+    public bool ComparisonOnly { get; set; }
+    public DateTimeOffset UpdatedUtc { get; set; }
+    public string ProbeName { get; set; } = "";
+    public string PulseProgram { get; set; } = "";
+    public string GradientShape { get; set; } = "";
+    public string Nucleus { get; set; } = "1H";
+    /// <summary>"reference" (diffusion standard) or "absolute" (calibrated gradient).</summary>
+    public string Method { get; set; } = "reference";
+    /// <summary>Absolute input: "percentage" (GPZ % × G at 100 %), "gradientList" or "bValues" per experiment.</summary>
+    public string AbsoluteInputMode { get; set; } = "percentage";
+    /// <summary>Native coefficient: b = (g%/100)² / Coefficient · 10⁹ s/m².</summary>
+    public double Coefficient { get; set; }
+    public double Gradient100TPerM { get; set; }
+    public double GammaRadPerSecondTesla { get; set; } = 2.6752218708e8;
+    public string TimingModel { get; set; } = "coefficients";
+    public string SequenceFamily { get; set; } = "bipolar";
+    public string Waveform { get; set; } = "smsq10";
+    public ProbeLibraryConditions? ProbeLibrary { get; set; }
+    public string? ExperimentExpression { get; set; }
+
+    // Detection options copied onto the ramp (SampleConfiguration) when the profile is applied.
+    public bool ShowNegativeAreas { get; set; }
+    public double MinimumProbability { get; set; }
+    public string? NoiseCriterion { get; set; }
+    public string? ProcessingFlow { get; set; }
+    public string? OperatingMethod { get; set; }
+    public bool PreciseMethod { get; set; }
+    public bool UseMatchingReferenceOnly { get; set; }
+    public double ReferenceMaximumResidual { get; set; }
+    public double ReferenceMaximumDeviationCount { get; set; }
+    public double ReferenceMinimumScale { get; set; }
+    public double ReferenceMaximumScale { get; set; }
+    public string? ReferenceNotFoundBehavior { get; set; }
+    public bool RequireReferenceAgreement { get; set; }
+    public double ReferenceMaximumInterquartileRange { get; set; }
+    public string? SignalAlgorithm { get; set; }
+    public double MinimumCoverage { get; set; }
+    public bool UseSeriesReference { get; set; }
+    public string? PhaseCorrection { get; set; }
+    public int ZeroFillFTLevel { get; set; }
+    public bool Excision { get; set; }
+    public double ExcisionCoefficient { get; set; }
+    public bool ShowMultiplicities { get; set; }
+    public double MultiplicityChemShift { get; set; }
+    public double MultiplicityJ { get; set; }
+    public bool SEArea { get; set; }
+    public bool SURE { get; set; }
+    public bool OTAS { get; set; }
+    public bool S_OTAS { get; set; }
+    public double RangeOfAnalysisPercentage { get; set; }
+    public string? ReferenceCheckMode { get; set; }
+    public string? ReferenceFactorModel { get; set; }
+    public string? ChemicalComposition { get; set; }
+    public double MaximumSplitRelativeError { get; set; }
+    public bool CalculateConfidenceIntervals { get; set; }
+    public double MinimumTotalProbability { get; set; }
+    public double MinimumNoiseFreeProbability { get; set; }
+    public double MinimumTotalSmallSignalProbability { get; set; }
+    public double MinimumNoiseFreeSmallSignalProbability { get; set; }
+    public double SmallSignalRatio { get; set; }
+    public int MinimumPeakPicksPerSplit { get; set; }
+    public double ChemicalShiftOffsetPPM { get; set; }
+    public int FilterPoints { get; set; }
+    public bool EnableAssignmentMode { get; set; }
+    public bool ProcessSingleConfirmedSplit { get; set; }
+    public double MultipletMaximumJ { get; set; }
+    public bool ExtractPeakSNRsResult { get; set; }
+    public bool ExtractPeakPositionProbabilityResult { get; set; }
+    public bool ExtractCompleteSplitRecallResult { get; set; }
+    public bool ExtractSplitMisassignmentProbabilityResult { get; set; }
+    public bool ExtractSplitRelativeErrorResult { get; set; }
+    public bool ExtractPeakConfidenceIntervalsResult { get; set; }
+    public bool ExtractShortListedSplitsResult { get; set; }
+    public bool ExtractInvalidSplitIssuesResult { get; set; }
+    public bool ExtractPreliminarySplitImpactResult { get; set; }
+    public bool ExtractAssignmentGridResult { get; set; }
+    public bool ExtractMinimumSNRResult { get; set; }
+    public bool ExtractReferenceCenterShiftResult { get; set; }
+    public bool ExtractNoiseNormalizedSplitResult { get; set; }
+    public bool ExtractReferenceFactorsResult { get; set; }
+    public bool ExtractFittingErrorResult { get; set; }
+    public bool ExtractPeakPicksPerSplitResult { get; set; }
+    public bool ExtractSmallSignalColumnsResult { get; set; }
+
+    [JsonIgnore] public bool IsAbsolute => Method == "absolute";
+    /// <summary>Absolute profiles with a value per experiment need the ramp's confirmed GradientInput.</summary>
+    [JsonIgnore] public bool UsesExplicitInputs => IsAbsolute && AbsoluteInputMode is "gradientList" or "bValues";
+    /// <summary>SHA-256 of the whole profile, stored with a ramp so its options can be traced to the profile.</summary>
+    [JsonIgnore] public string SourceHash => ReferenceHashing.Json(this);
+
+    /// <summary>The same identity rules 002 applies before it computes b: a named, sourced profile of one probe, program, waveform and nucleus.</summary>
+    public void Validate()
+    {
+        var missing = new List<string>();
+        foreach (var (name, value) in new[] { ("Id", Id), ("Name", Name), ("Source", Source), ("ProbeName", ProbeName), ("PulseProgram", PulseProgram), ("GradientShape", GradientShape), ("Nucleus", Nucleus) })
+            if (string.IsNullOrWhiteSpace(value)) missing.Add(name);
+        if (missing.Count > 0)
+            throw new InvalidDataException(ReferenceText.Pick("Faltan datos del perfil: ", "Missing profile fields: ") + string.Join(", ", missing));
+        if (Method is not ("reference" or "absolute"))
+            throw new InvalidDataException(ReferenceText.Pick("Método de calibración desconocido.", "Unknown calibration method."));
+        if (IsAbsolute)
+        {
+            if (AbsoluteInputMode is not ("percentage" or "gradientList" or "bValues"))
+                throw new InvalidDataException(ReferenceText.Pick("Modo de entrada absoluto desconocido.", "Unknown absolute input mode."));
+            if (AbsoluteInputMode == "percentage" && !(double.IsFinite(Gradient100TPerM) && Gradient100TPerM > 0))
+                throw new InvalidDataException(ReferenceText.Pick("El gradiente al 100 % debe ser finito y positivo.", "The gradient at 100% must be finite and positive."));
+            // 002 rejects a 1H gamma outside 0.1 % of the rad/s/T value (it catches Hz/T inputs).
+            if (!(double.IsFinite(GammaRadPerSecondTesla) && GammaRadPerSecondTesla > 0) ||
+                Nucleus == "1H" && Math.Abs(GammaRadPerSecondTesla / 2.6752218708e8 - 1) >= 1e-3)
+                throw new InvalidDataException(ReferenceText.Pick("γ debe estar en rad/s/T.", "γ must be in rad/s/T."));
+        }
+        else if (!(double.IsFinite(Coefficient) && Coefficient > 0))
+            throw new InvalidDataException(ReferenceText.Pick("El coeficiente del patrón debe ser finito y positivo.", "The standard's coefficient must be finite and positive."));
+        if (TimingModel is not ("coefficients" or "sequence"))
+            throw new InvalidDataException(ReferenceText.Pick("Modelo temporal desconocido.", "Unknown timing model."));
+    }
+
+    /// <summary>An acquisition may use the profile only with the same pulse program and nucleus (trimmed, case-insensitive, as 002 compares).</summary>
+    public void ValidateAcquisition(NumericExperimentInfo acquisition)
+    {
+        if (!Same(acquisition.PulseProgram, PulseProgram) || !Same(acquisition.ObservedNucleus, Nucleus))
+            throw new InvalidDataException(ReferenceText.Pick(
+                $"El experimento {acquisition.Number} ({acquisition.PulseProgram}, {acquisition.ObservedNucleus}) no corresponde al perfil ({PulseProgram}, {Nucleus}).",
+                $"Experiment {acquisition.Number} ({acquisition.PulseProgram}, {acquisition.ObservedNucleus}) does not match the profile ({PulseProgram}, {Nucleus})."));
+        static bool Same(string a, string b) => a.Trim().Equals(b.Trim(), StringComparison.OrdinalIgnoreCase);
+    }
+}
+
+/// <summary>The built-in probe recipes offered as starting points for a user profile.</summary>
+public static class ProbeCalibrationCatalogue
+{
+    public static IReadOnlyList<CalibrationProfile> Create() => throw new NotImplementedException();
+}
+
+/// <summary>One applied probe-library calibration, with what it replaced, kept in the project history.</summary>
+public sealed class ProbeLibraryRevision
+{
+    public Guid RevisionId { get; set; } = Guid.NewGuid();
+    public DateTimeOffset CreatedUtc { get; set; } = DateTimeOffset.UtcNow;
+    public string AcquisitionFingerprint { get; set; } = "";
+    public string PreviousBuiltInProbe { get; set; } = "";
+    public CalibrationProfile? PreviousCalibration { get; set; }
+    public CalibrationProfile Calibration { get; set; } = new();
+    public string Evidence { get; set; } = "";
+}
+
+/// <summary>The shared probe library of the workstation.</summary>
+public sealed class ProbeLibraryRuntime
+{
+    public static ProbeLibraryRuntime Shared { get; } = new();
+
+    /// <summary>Synchronizes the local probe library with its shared store.</summary>
+    public Task AutoSynchronizeAsync(CancellationToken ct = default) => throw new NotImplementedException();
+}
+
+/// <summary>
+/// The D → molar-mass models: "ps"/"ppg" high-dilution curves, "empirical" concentration model;
+/// "standard" and "infiniteDilution" are legacy models kept for archived projects.
+/// </summary>
+public static class MolecularCalibration
+{
+    static readonly string[] Known = ["ps", "ppg", "empirical", "standard", "infiniteDilution"];
+
+    /// <summary>The recorded model; a project without one is refused rather than given a default curve.</summary>
+    public static string Resolve(AnalysisSettings settings)
+    {
+        var id = settings.MolecularCalibration?.Trim() ?? "";
+        return Known.Contains(id) ? id : throw new InvalidDataException(ReferenceText.Pick(
+            $"Modelo molecular no registrado o desconocido («{id}»). Seleccione PS, PPG o el modelo empírico explícitamente.",
+            $"Molecular model not recorded or unknown ('{id}'). Select PS, PPG or the empirical model explicitly."));
+    }
+
+    public static bool IsLegacy(string model) => model is "standard" or "infiniteDilution";
+
+    public static string Label(string model) => model switch
+    {
+        "ps" => ReferenceText.Pick("PS · alta dilución", "PS · high dilution"),
+        "ppg" => ReferenceText.Pick("PPG · alta dilución", "PPG · high dilution"),
+        "empirical" => ReferenceText.Pick("Concentración · modelo empírico común", "Concentration · shared empirical model"),
+        "standard" => ReferenceText.Pick("Histórico · curva estándar", "Legacy · standard curve"),
+        "infiniteDilution" => ReferenceText.Pick("Histórico · dilución infinita", "Legacy · infinite dilution"),
+        _ => model
+    };
+
+    public static string Equation(AnalysisSettings settings) => throw new NotImplementedException();
+
+    public static string Description(AnalysisSettings settings) => throw new NotImplementedException();
+
+    /// <summary>The current system ties concentration correction to the empirical model and clears it for every other model.</summary>
+    public static void UseCurrentConcentrationSystem(AnalysisSettings settings) =>
+        settings.ApplyConcentrationCorrection = Resolve(settings) == "empirical";
+
+    /// <summary>Pins the molecular recipe of a calculation so later edits cannot change what it used.</summary>
+    public static void Freeze(AnalysisSettings settings) => throw new NotImplementedException();
+
+    public static string ProtocolKey(AnalysisProject project) => throw new NotImplementedException();
+
+    public static void ValidateConcentration(AnalysisSettings settings) => throw new NotImplementedException();
+}
+
+/// <summary>Checks that the acquisitions of a ramp form one molecular domain (one nucleus, program and matrix).</summary>
+public static class MolecularDomain
+{
+    public static void Validate(IReadOnlyList<NumericExperimentInfo> experiments)
+    {
+        if (experiments.Count == 0)
+            throw new InvalidDataException(ReferenceText.Pick("La rampa no tiene adquisiciones.", "The ramp has no acquisitions."));
+        if (experiments.Select(e => e.Number).Distinct().Count() != experiments.Count)
+            throw new InvalidDataException(ReferenceText.Pick("La rampa repite adquisiciones.", "The ramp repeats acquisitions."));
+        // Mixed nuclei, programs or solvents are different measurements; they are refused, not averaged.
+        if (experiments.Select(e => e.ObservedNucleus.Trim().ToUpperInvariant()).Distinct().Count() != 1 ||
+            experiments.Select(e => e.PulseProgram.Trim().ToUpperInvariant()).Distinct().Count() != 1 ||
+            experiments.Select(e => InternalReferenceCatalogue.NormalizeSolvent(e.Solvent)).Distinct().Count() != 1)
+            throw new InvalidDataException(ReferenceText.Pick("La rampa mezcla núcleos, programas o disolventes.", "The ramp mixes nuclei, pulse programs or solvents."));
+    }
+}
+
+public static class MolecularOriginVerification
+{
+    /// <summary>Re-checks that a control's molecular calibration origin still matches its source folder.</summary>
+    public static void Verify(History.CalibrationMolecularOrigin origin) => throw new NotImplementedException();
+}
+
+public static class MzCalibration
+{
+    /// <summary>The nominal Da text for a peak's m/z centre under its m/z source.</summary>
+    public static string ApplyNominalDa(PeakMzSource source, string centerMzText) => throw new NotImplementedException();
+}
