@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.Globalization; usin
 using PelbeTor.DesktopUi;
 namespace PelbeTor.App.Controls;
 /// <summary>2D DOSY/MwOSY map with D/M axis selection, exclusion display and interactive zoom.</summary>
-public sealed class DosyMapPlot : FrameworkElement {
+public sealed partial class DosyMapPlot : FrameworkElement {
     (DosyMapResult? Map,DosyProjectionModel? Model,DosyReferenceRegion[]? References,string? Language,string? Solvent,string? Nucleus) _assignmentScope;
     readonly Dictionary<(int Band,DosyCrossPeak? Peak),DosyBandHypothesis[]> _assignments=[];
     readonly Dictionary<int,DosyLocalReview> _localReviews=[];

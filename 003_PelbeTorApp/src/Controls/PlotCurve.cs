@@ -11,4 +11,5 @@ public sealed record PlotCurve(
     Brush Brush,
     bool Dashed = false,
     bool Points = false,
-    bool PointsOnly = false);
+    bool PointsOnly = false,
+    bool Closed = false);

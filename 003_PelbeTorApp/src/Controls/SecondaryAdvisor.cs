@@ -11,7 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-public sealed class SecondaryAdvisor : IDisposable
+public sealed partial class SecondaryAdvisor : IDisposable
 {
     private static readonly DependencyProperty InstanceProperty = DependencyProperty.RegisterAttached("Instance", typeof(SecondaryAdvisor), typeof(SecondaryAdvisor));
     private readonly Window _window; private readonly Func<SecondaryAdviceSnapshot> _snapshot; private readonly Func<bool> _enabled, _popups, _active; private readonly Func<DateTimeOffset> _now; private readonly Action<Window, Func<SecondaryAdviceSnapshot>> _explain;

@@ -1,4 +1,5 @@
 using System.Windows.Automation;
+using PelbeTor.Core;
 
 namespace PelbeTor.App.Controls;
 

@@ -138,7 +138,7 @@ internal static class ReferencePropagationReuse
 /// Defaults describe a check that has not run: metadata still needs review, status unknown, legacy
 /// point protocol.
 /// </summary>
-public sealed record ReferenceSignalCheck
+public sealed partial record ReferenceSignalCheck
 {
     public string Code { get; init; } = "metadata-requires-review";
     public bool? SignalPresent { get; init; }

@@ -84,15 +84,15 @@ public sealed class SpectrumRegionSession : IDisposable
     var x = _host.SpectrumPpm;
     var y = _host.SpectrumIntensity;
     var snapshot = _host.CreateRegionSnapshot();
-    if (snapshot.Spectrum is null || snapshot.Parameter is null) return null;
+    if (snapshot.Spectrum is null || snapshot.Acquisition is null) return null;
     var sample = _host.CreateScientificHelpContext().Sample;
     // The scan runs off the dispatcher on values captured above, and the host is not read inside
     // the background work.
     var task = _pending = Task.Run(() =>
       new SpectrumRegionEvidence(key, x, y, snapshot.Spectrum,
-        StructuralRegions.Scan(snapshot.Spectrum, snapshot.Parameter, snapshot.Name, laboratory),
+        StructuralRegions.Scan(snapshot.Spectrum, snapshot.Acquisition, snapshot.Identity, laboratory),
         InternalReferenceRecognition.Recognize(sample,
-          new[] { new ReferenceFrame(snapshot.Parameter, snapshot.Spectrum) })));
+          new[] { new ReferenceFrame(snapshot.Acquisition, snapshot.Spectrum) })));
     var result = await task;
     return generation == _generation && result is not null && IsCurrent(result) ? result : null;
   }

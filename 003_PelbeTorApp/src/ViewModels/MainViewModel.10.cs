@@ -263,9 +263,9 @@ public sealed partial class MainViewModel : ObservableObject
             // is always added before any target inside the task.
             var relationError = checkSource
                 ? ReferenceText.Pick("Diagnóstico de relación no disponible.", "Relation diagnostic unavailable.")
-                    + " " + checks[0].Evidence
+                    + " " + checks[0].Diagnostics
                 : ReferenceText.Pick("Diagnóstico de relación no aplicable: la referencia de origen no pareó una relación observada.", "Relation diagnostic not applicable: the source reference did not pair an observed relation.");
-            Status = ReferenceText.Pick("Comprobación de referencias terminada: ", "Reference check complete: ")
+            StatusText = ReferenceText.Pick("Comprobación de referencias terminada: ", "Reference check complete: ")
                      + ReferencePropagationChecks.Count + "/" + expectedChecks
                      + ReferenceText.Pick(" referencias evaluadas en destinos finales. " + relationError, " targets assessed. " + relationError)
                      + " " + reportMessage;
@@ -298,7 +298,7 @@ public sealed partial class MainViewModel : ObservableObject
                 exportReferencePropagationChecks(scan, source);
             }
             _referencePropagationCheckState = "unavailable";
-            Status = busyFailureStatus(ReferenceText.Pick("Comprobación de referencias no disponible", "Reference check unavailable"), exception, "ReferencePropagationCheck");
+            StatusText = busyFailureStatus(ReferenceText.Pick("Comprobación de referencias no disponible", "Reference check unavailable"), exception, "ReferencePropagationCheck");
             NotifyReferencePropagationChecks();
             return false;
         }
@@ -379,7 +379,7 @@ public sealed partial class MainViewModel : ObservableObject
                 _acquiredRampCoverage = new AcquiredRampCoverage(
                     sample, sample.DataRoot, sample.ProcessNumber, sample.ExperimentExpression,
                     selected.Length, compatible.Select(e => e.Number).ToArray(),
-                    compatible.OrderBy(e => Math.Abs(e.GradientPercent!.Value)).ThenBy(e => e.Number).First().Number);
+                    compatible.OrderBy(e => Math.Abs(e.GradientPercent!.Value)).ThenBy(e => e.Number).First().Number, false);
         }
         catch (AmbiguousAcquisitionTrainException)
         {

@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : ObservableObject
                 var answer = MessageBox.Show(RecoveryText("Hay una sesión interrumpida del ", "An interrupted session exists from ") + candidate.Entry.CreatedUtc.ToLocalTime().ToString("g", UiText.Culture) + RecoveryText(".\n\nSí: restaurar la copia de trabajo. No: descartarla. Cancelar: decidir en otra apertura.\nNo se sustituirán datos ni resultados originales.", ".\n\nYes: restore the working copy. No: discard it. Cancel: decide on another launch.\nOriginal data and results will not be replaced."), RecoveryText("Recuperar sesión", "Recover session"), MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                 if (answer == MessageBoxResult.Yes)
                 {
-                    await ApplyRecoveryAsync(candidate.State);
+                    await RestoreScientificSnapshotAsync(candidate.State);
                     restored = true;
                     await RecoveryJournal<ResinWorkingSnapshot>.AcknowledgeAsync(candidate, "resin", JsonDefaults.Options);
                     StatusText = RecoveryText("Sesión recuperada como borrador; guarde una copia nueva", "Session recovered as a draft; save a new copy");

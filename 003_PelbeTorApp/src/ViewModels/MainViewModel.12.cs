@@ -110,7 +110,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (entry is null)
             return;
         // After a restore the working copy matches a journal entry, so it is not dirty.
-        try { await ApplyRecoveryAsync(_recovery.Read(entry.Id), entry.Id); _recoveryDirty = false; NotifyRecovery(); }
+        try { await RestoreScientificSnapshotAsync(_recovery.Read(entry.Id), entry.Id); _recoveryDirty = false; NotifyRecovery(); }
         catch (Exception exception) { ShowError("No se pudo restaurar el historial", exception); }
     }
 
@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // A previous-session state has no entry in this journal, so it is captured after
                 // applying to make it part of this session's history.
-                try { await ApplyRecoveryAsync(previous.State); await CaptureRecoveryAsync("restored-previous-session"); }
+                try { await RestoreScientificSnapshotAsync(previous.State); await CaptureRecoveryAsync("restored-previous-session"); }
                 catch (Exception exception) { ShowError("No se pudo restaurar el historial", exception); }
             }
         }

@@ -113,7 +113,7 @@ namespace PelbeTor.App.ViewModels
             if (IsBusy) return false;
             // The draft is verified before any state changes. Whatever it throws propagates before
             // IsBusy is set.
-            VerifyReferenceFactorTransferDraft(prepared, draft);
+            PreparedProjectChecked(prepared, draft);
             _runCancellation = new CancellationTokenSource();
             var ct = _runCancellation.Token;
             IsBusy = true;
@@ -128,7 +128,7 @@ namespace PelbeTor.App.ViewModels
                 // The draft is verified again after the background work. The project or draft may
                 // have changed while awaiting, and decisions prepared against stale targets must
                 // not be written.
-                VerifyReferenceFactorTransferDraft(prepared, draft);
+                PreparedProjectChecked(prepared, draft);
                 foreach (var d in decisions)
                 {
                     // The indexer throws if a decision names a context that is not among the

@@ -154,6 +154,7 @@ public sealed partial class MainViewModel : ObservableObject
         Guid ownerId = _project.ProjectId;
         AnalysisProject sourceOwner = AnalysisRunner.Clone(_project);
         HashSet<Guid> ids = BatchSamples.Select(r => r.Id).ToHashSet();
+#if MAINVIEWMODEL_15_REFERENCE_REVIEW_COPY
         return await Task.Run(() =>
         {
             ResinReferenceResolutionReview review = new() { Stamp = stamp };
@@ -373,6 +374,11 @@ public sealed partial class MainViewModel : ObservableObject
             }
             return review;
         }, ct);
+#else
+        // The rows are built by BuildResinReferenceResolutionReview (MainViewModel.24.cs) from the
+        // snapshots taken above; the older inline builder above uses a row shape that no longer exists.
+        return await Task.Run(() => BuildResinReferenceResolutionReview(targets, sourceOwner, runs, ownerId, template, ids, stamp, ct), ct);
+#endif
     }
 
     private static string DescribeSampleDiffusion(
@@ -452,7 +458,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (IsBusy) throw new InvalidOperationException(ReferenceText.Pick("Espere a la operación actual.", "Wait for the current operation."));
         BatchSample[] targets = selectedBatch ? [.. BatchSamples.Where(r => r.Enabled)] : _selectedBatchSample is null ? [] : [_selectedBatchSample];
-        Dictionary<string, (SampleConfiguration Config, string DatasetName)> bindings = [];
+        Dictionary<string, (SampleConfiguration Configuration, string Configuration256)> bindings = [];
         List<ResinNoReferenceTarget> choices = [];
         void Add(Guid? id, SampleConfiguration config, string name, string display)
         {
@@ -460,16 +466,7 @@ public sealed partial class MainViewModel : ObservableObject
             int count = config.References.Count(r => r.Enabled);
             string fingerprint = ScientificReliability.Hash(config);
             bindings[key] = (config, ScientificReliability.Hash(new { config.DataRoot, config.ProcessNumber }));
-            choices.Add(new ResinNoReferenceTarget
-            {
-                TargetId = id,
-                TargetName = name,
-                TargetDisplay = display,
-                DatasetName = bindings[key].DatasetName,
-                ProjectConfigurationSha256 = fingerprint,
-                ConfigurationSha256 = fingerprint,
-                EnabledPatternCount = count
-            });
+            choices.Add(new ResinNoReferenceTarget(id, display, fingerprint));
         }
         foreach (BatchSample row in targets) Add(row.Id, row.Configuration, row.Name, row.Display);
         if (targets.Length == 0 && (!selectedBatch || BatchSamples.Count == 0)) Add(null, _project.Sample, _project.SampleName, RampIdentity);
@@ -487,13 +484,13 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Each target must come from this preparation, and its configuration hash must still
             // equal the hash taken at preparation time.
-            if (!prepared.Targets.Contains(row) || !prepared.Bindings.TryGetValue(row.TargetId?.ToString("N") ?? "current", out var binding) || ScientificReliability.Hash(binding.Config) != row.ConfigurationSha256) throw new InvalidOperationException("Changed or unselected no-standard destination.");
-            SampleConfiguration clone = AnalysisRunner.Clone(binding.Config);
-            if (ReferenceEquals(binding.Config, _project.Sample)) clone.References = References.Select(AnalysisRunner.Clone).ToList();
+            if (!prepared.Targets.Contains(row) || !prepared.Bindings.TryGetValue(row.TargetId?.ToString("N") ?? "current", out var binding) || ScientificReliability.Hash(binding.Configuration) != row.ConfigurationSha256) throw new InvalidOperationException("Changed or unselected no-standard destination.");
+            SampleConfiguration clone = AnalysisRunner.Clone(binding.Configuration);
+            if (ReferenceEquals(binding.Configuration, _project.Sample)) clone.References = References.Select(AnalysisRunner.Clone).ToList();
             foreach (ReferenceSelection reference in clone.References) reference.Enabled = false;
             clone.ReferenceFactorTransfer = null;
-            clone.NoInternalReferenceDecision = NoInternalReferenceChoice.Confirm(clone, binding.DatasetName, reason, "ResinDrareDex explicit no-standard choice", acknowledged);
-            clones.Add((binding.Config, clone));
+            clone.NoInternalReferenceDecision = NoInternalReferenceChoice.Confirm(clone, binding.Configuration256, reason, "ResinDrareDex explicit no-standard choice", acknowledged);
+            clones.Add((binding.Configuration, clone));
         }
         // All clones are built and confirmed first. The stamp is checked again so that a failure
         // part-way leaves every live configuration unchanged.

@@ -26,6 +26,11 @@ public sealed partial class MainViewModel : ObservableObject
         var current = _results is not null && _resultProject is not null && _resultRun is not null
             ? new BatchReportEntry(_resultProject, _resultRun, _results) : null;
         var ramp = current is null ? null : ResinSummary.Create(new[] { current }).Rows.SingleOrDefault();
+        // Counts and cells are read from the summary rows: a missing row or cell counts as 0 / missing, never as a value.
+        static int Int(IReadOnlyDictionary<string, string>? row, string column) => int.TryParse(row?.GetValueOrDefault(column), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : 0;
+        static bool Missing(IReadOnlyDictionary<string, string>? row, string column) => row?.GetValueOrDefault(column) is not { } cell || string.IsNullOrWhiteSpace(cell) || cell.Trim() is "—" or "-" or "NaN";
+        int Ext(string column) => global.Rows.Sum(row => Int(row, column));
+        string Mean(string column) => Missing(ramp, column) ? "—" : ramp![column];
         int completed = _reportEntries.Count(e => e.Results is not null && e.Run.Status == "Completado");
         string globalDetail = _reportEntries.Count == 0
             ? L("No hay resultados cargados. Seleccione una ejecución guardada.", "No results are loaded. Select a saved run.")
@@ -279,14 +284,14 @@ public sealed partial class MainViewModel : ObservableObject
     public async Task<ScientificReviewHistorySource> PrepareScientificReviewHistoryAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        var captured = CreateDosySnapshot();
+        var captured = CreateDosySnapshot(false);
         var editor = _project;
         string context = ScientificContextFingerprint;
         long revision = CurrentRecoveryRevision;
         string originalHash = "";
         try
         {
-            var numbers = ExperimentExpression.Parse(captured.Sample.ExperimentExpression);
+            var numbers = PelbeTor.Core.ExperimentExpression.Parse(captured.Sample.ExperimentExpression);
             var manifest = await Task.Run(() => TraceabilityService.Create(captured, numbers), ct);
             if (manifest.Files.Count == 0) throw new InvalidDataException("No original-file manifest is available.");
             originalHash = TraceabilityService.ContentFingerprint(manifest);

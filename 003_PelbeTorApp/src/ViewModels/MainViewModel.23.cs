@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // The planned configuration is re-hashed and compared with the hash taken at
             // preparation, so a target whose settings changed since then is rejected.
-            if (!prepared.Targets.TryGetValue(target.ContextSha256, out var planned) || ScientificReliability.Hash(planned.Configuration) != planned.ContextHash) throw new InvalidOperationException(ReferenceText.Pick("Un destino no es elegible o su configuración cambió. No se sustituye una referencia activa ni otro permiso.", "A destination is ineligible or its settings changed. An enabled reference or another permission is not replaced."));
+            if (!prepared.Targets.TryGetValue(target.ContextSha256, out var planned) || ScientificReliability.Hash(planned.Configuration) != planned.SampleSnapshotSha256) throw new InvalidOperationException(ReferenceText.Pick("Un destino no es elegible o su configuración cambió. No se sustituye una referencia activa ni otro permiso.", "A destination is ineligible or its settings changed. An enabled reference or another permission is not replaced."));
             if (planned.Sample is { } preview)
             {
                 // A batch-row target must still be in the batch and still point at the same

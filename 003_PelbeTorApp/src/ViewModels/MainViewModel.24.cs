@@ -279,15 +279,15 @@ public sealed partial class MainViewModel : ObservableObject
         // is still one candidate, but all N tests must be offered and then
         // explicitly resolved together. Do not let source-id deduplication
         // imply that one archived/LOCALLY reviewed source applies to all N.
-        foreach (var shared in rows.GroupBy(r => r.ObservationSeriesKey))
+        foreach (var shared in rows.GroupBy(r => (r.SampleRoot, r.ProcessNumber)))
         {
             // Rows are grouped by observation series; when any row in the group has sources or
             // needs local review, the other rows in the group get a note naming those rows.
-            var actionable = shared.Where(r => r.SourceCount > 0 || r.LocalNeedsReview).Select(r => r.Label).ToArray();
+            var actionable = shared.Where(r => r.ArchivedSources > 0 || r.HasAdmissibleProposal).Select(r => r.Identity).ToArray();
             if (actionable.Length == 0) continue;
             // Rows that are actionable themselves are left unchanged; the loop is snapshotted with
             // ToArray because rows is replaced in place.
-            foreach (var row in shared.Where(r => r.SourceCount == 0 && !r.LocalNeedsReview).ToArray())
+            foreach (var row in shared.Where(r => r.ArchivedSources == 0 && !r.HasAdmissibleProposal).ToArray())
             {
                 int i = rows.IndexOf(row);
                 // Records are immutable, so the row is replaced by a copy with the extended

@@ -55,7 +55,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Otherwise the in-place calibration change below would also change the retained
             // results.
             var body = AnalysisRunner.Clone(candidate); var draft = AnalysisRunner.Clone(candidate); var resultProject = ReferenceEquals(_resultProject, originalProject) ? AnalysisRunner.Clone(originalProject) : _resultProject;
-            var entries = _reportEntries.Select(e => ReferenceEquals(e.Project, originalProject) ? Clone(e) with { Project = originalProject } : e).ToArray();
+            var entries = _reportEntries.Select(e => ReferenceEquals(e.Project, originalProject) ? AnalysisRunner.Clone(e) with { Project = originalProject } : e).ToArray();
             // This is the last check. From here to the end there is no await, so the editor state
             // changes in one step with no other work between.
             EnsureCalibrationContext();
@@ -94,7 +94,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The restored project has no file path, so a later save cannot overwrite a file with
             // recovered history. A new copy has to be saved.
             _project = project; _project.ProjectFilePath = null; _flowReview = null; _flowRequest = null; _lastFlowAudit = null; _flowSummary = null; _flowContextKey = null; _flowScreen = Array.Empty<FlowConclusion>();
-            _selectedBatchSample = null; BatchSamples.Clear(); foreach (var sample in project.Samples) BatchSamples.Add(sample); _selectedBatchSample = BatchSamples.FirstOrDefault(s => s.Id == saved.BatchSampleId);
+            _selectedBatchSample = null; BatchSamples.Clear(); foreach (var sample in project.Samples) BatchSamples.Add(sample); _selectedBatchSample = BatchSamples.FirstOrDefault(s => s.Id == saved.SelectedBatch);
             var batchSample = _selectedBatchSample; if (batchSample != null) batchSample.Configuration = project.Sample; SelectedExperiment = null; Experiments.Clear(); ClearSpectrum(); SyncCollectionsFromProject(); ClearResultViews(); RetainScientificConfigurationBaseline();
             // Saved indices are clamped to the valid ranges (scope 0–2, page 0–6) in case a
             // snapshot holds an out-of-range value.
@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : ObservableObject
         var source = CreateDosySnapshot(false);
         var expectedProject = _project; var expectedContext = ScientificContextFingerprint; var expectedRevision = CurrentRecoveryRevision;
         review.Validate();
-        if (!ScientificReviewApplications.CanApply(review, expectedContext, target)) throw new System.InvalidOperationException(UiText.L("This review cannot be applied to the current context or destination.", "This review cannot be applied to the current context or destination."));
+        if (!PelbeTor.Core.ScientificReviewApplications.CanApply(review, expectedContext, target)) throw new System.InvalidOperationException(UiText.L("This review cannot be applied to the current context or destination.", "This review cannot be applied to the current context or destination."));
         IsBusy = true;
         try
         {
@@ -138,7 +138,7 @@ public sealed partial class MainViewModel : ObservableObject
                 throw new OperationCanceledException(UiText.L("The scientific context changed during original-file verification; no application was published.", "The scientific context changed during original-file verification; no application was published."), ct);
             // The returned decision is added to the list only on the next line. Append on its own
             // does not publish anything.
-            var decision = ScientificReviewApplications.Append(_project.ScientificReviewApplications, _project.ScientificReviews, review, expectedContext, target, note, fingerprint, ct);
+            var decision = PelbeTor.Core.ScientificReviewApplications.Append(_project.ScientificReviewApplications, _project.ScientificReviews, review, expectedContext, target, note, fingerprint, ct);
             DetachScientificResultSnapshots(); _project.ScientificReviewApplications.Add(decision); _scientificVerifiedProject = _project; _scientificVerifiedContext = expectedContext; _scientificVerifiedOriginalHash = fingerprint; AttachScientificApplicationsToCalculated(); OnPropertyChanged(nameof(ScientificReviewApplications)); MarkRecoveryDirty();
             // The application counts as visible only if it was attached to the calculated results.
             // If not, it exists only in the project's own history.

@@ -64,7 +64,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ReferenceScan? scan = null; string? scanError = null;
                 // Cancellation is rethrown so it reaches the cancelled branch instead of being
                 // recorded as a scan failure.
-                try { scan = await Task.Run(() => scanner.Scan(destination.Config), runCancellation.Token); }
+                try { scan = await Task.Run(() => InternalReferenceRecognition.Scan(destination.Config, profiles, settings.CustomCalibration), runCancellation.Token); }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception error) { scanError = error.Message; }
                 // Checked again after the scan so that no rows are added for a run that was

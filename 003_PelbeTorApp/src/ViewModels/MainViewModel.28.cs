@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject
             // reload sees the new membership.
             if (update?.PersistMembership == true)
             {
-                _ = await ImportSummaryMembershipAsync(update.OriginalDirectories, persist: true);
+                _ = await ImportSummaryMembershipAsync(update.OriginalDirectories, overwrite: true);
                 await SaveProjectIfKnownAsync(CancellationToken.None);
             }
             var selectedDirectory = update?.SelectedDirectory ?? _resultRun?.OutputDirectory;

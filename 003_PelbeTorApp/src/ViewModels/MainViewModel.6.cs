@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<CalibrationProfile> CalibrationProfiles { get; } = new();
     public IReadOnlyList<CalibrationProfile> ProbeRecipes { get; } = ProbeCalibrationCatalogue.Create();
     public string[] GradientUnits { get; } = { "T/m", "G/cm", "G/mm", "mT/m" };
-    Dictionary<string, (string, IReadOnlyDictionary<string, string>)> _reviewedScientificInputs = new();
+    Dictionary<string, (string Name, IReadOnlyDictionary<string, string> Values)> _reviewedScientificInputs = new();
     string _configurationChangeReasonEs = "";
     string _configurationChangeReasonEn = "";
     FlowConclusion[] _flowScreen = Array.Empty<FlowConclusion>();
@@ -387,7 +387,7 @@ public sealed partial class MainViewModel : ObservableObject
         // A localised scientific detail, when present, takes priority over the plain status text
         // and picks the English or Spanish variant.
         get => _scientificStatusDetail is { } detail
-            ? ReferenceText.Pick(detail.En, detail.Es)
+            ? ReferenceText.Pick(detail.Es, detail.En)
             : UiText.T(_statusDetail);
         private set
         {

@@ -305,7 +305,7 @@ public sealed partial class MainViewModel : ObservableObject
                 _displayedBatch=null;
                 _batchReportPath=null; BatchResultsView=null;
                 ClearBatchResultNavigation();
-                _reportEntries = new([new(_resultProject, _resultRun, _results)]);
+                _reportEntries = [new(_resultProject, _resultRun, _results)];
                 OpenBatchReportCommand.RaiseCanExecuteChanged();
                 OnPropertyChanged(nameof(BatchReportPath));
             }

@@ -153,7 +153,7 @@ public sealed partial class MainViewModel : ObservableObject
                 .GroupBy(e => (string.Join(',', PelbeTor.Core.ExperimentExpression.Parse(e.Project.Sample.ExperimentExpression)), e.Project.Sample.ProcessNumber))
                 .Select(g => g.First()).Select(e => new DosyRampSnapshot(
                     $"{e.Run.RunId:N}:{e.Project.Sample.ProcessNumber}",
-                    $"{e.Project.Sample.Name} · exp. {e.Project.Sample.ExperimentExpression} · pdata/{e.Project.Sample.ProcessNumber} · {e.Project.Sample.DataRoot}",
+                    $"{e.Project.SampleName} · exp. {e.Project.Sample.ExperimentExpression} · pdata/{e.Project.Sample.ProcessNumber} · {e.Project.Sample.DataRoot}",
                     e.Project.Sample.DataRoot == template.Sample.DataRoot
                         && e.Project.Sample.ExperimentExpression == template.Sample.ExperimentExpression
                         && e.Project.Sample.ProcessNumber == template.Sample.ProcessNumber,
@@ -282,6 +282,8 @@ public sealed partial class MainViewModel : ObservableObject
         var trace = new TraceabilityService();
         var hash = TraceabilityService.ContentFingerprint(await trace.CreateInputManifestAsync(
             sample.DataRoot, PelbeTor.Core.ExperimentExpression.Parse(sample.ExperimentExpression), sample.ProcessNumber, ct));
+        // The ValidateSource callback: re-reads the acquisition files and refuses once their content no longer matches the hash above.
+        async Task ReverifyAsync(CancellationToken token) { if (TraceabilityService.ContentFingerprint(await trace.CreateInputManifestAsync(sample.DataRoot, PelbeTor.Core.ExperimentExpression.Parse(sample.ExperimentExpression), sample.ProcessNumber, token)) != hash) throw new InvalidDataException("The original spectra changed since this review was opened; reopen it."); }
         var current = await Task.Run(() =>
         {
             var raw = RegionExtractionScientificReview.ToSpectrum(shown);

@@ -99,7 +99,7 @@ public sealed partial class MainViewModel
         Runs.Clear(); foreach (var r in _project.Runs.OrderByDescending(item => item.StartedUtc)) Runs.Add(r);
         SpectrumUpdated?.Invoke(this, EventArgs.Empty);
     }
-    private async Task SaveProjectIfKnownAsync(CancellationToken cancellationToken)
+    private async Task SaveProjectIfKnownAsync(CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(_project.ProjectFilePath)) return;
         // The observable collections are copied back into the project before it is written, so
@@ -221,6 +221,7 @@ public sealed partial class MainViewModel
         diagnostic.Settings.AutomaticSupport=null;
         var expression=PelbeTor.Core.ExperimentExpression.Parse(diagnostic.Sample.ExperimentExpression);
         var trace=new TraceabilityService();
+        string SpectralSourceFingerprint()=>TraceabilityService.ContentFingerprint(trace.CreateInputManifestAsync(diagnostic.Sample.DataRoot,expression,diagnostic.Sample.ProcessNumber,ct).GetAwaiter().GetResult());
         // A fingerprint of the spectral sources is taken before reading. If it differs afterwards,
         // the estimate is rejected rather than mixing two data states.
         string before=SpectralSourceFingerprint();

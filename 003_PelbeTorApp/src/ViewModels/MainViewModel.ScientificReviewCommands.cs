@@ -21,7 +21,7 @@ public sealed partial class MainViewModel
         // ordinal compare means any fingerprint difference, even in case, blocks it.
         if (!string.Equals(historical.AcquisitionFingerprint, ScientificContextFingerprint, StringComparison.Ordinal))
             throw new InvalidOperationException("A historical application's current context is not open; reopen its context before withdrawing it.");
-        var withdrawal = ScientificReviewApplications.Withdraw(
+        var withdrawal = PelbeTor.Core.ScientificReviewApplications.Withdraw(
             _project.ScientificReviewApplications, _project.ScientificReviews, applicationId, note);
         // Saved result and report snapshots that share the live project are cloned first, so the
         // appended withdrawal does not silently rewrite history already shown or reported.
@@ -52,9 +52,9 @@ public sealed partial class MainViewModel
         // Both the result project and its run are needed; with either missing there is no
         // calculated result to update.
         if (_resultProject is not null && _resultRun is not null)
-            _resultProject = ApplyScientificApplications(_resultProject, _resultRun);
+            _resultProject = WithScientificReviewsForRun(_resultProject, _resultRun);
         _reportEntries = _reportEntries
-            .Select(e => e with { Project = ApplyScientificApplications(e.Project, e.Run) })
+            .Select(e => e with { Project = WithScientificReviewsForRun(e.Project, e.Run) })
             .ToArray();
     }
 

@@ -91,7 +91,7 @@ public sealed partial class MainViewModel : ObservableObject
     private int _resultTableIndex;
     private ResultScopeDisplay _resultScopeDisplay;
     private AnalysisProject _scientificVerifiedProject;
-    private (string, string)? _scientificStatusDetail;
+    private (string Es, string En)? _scientificStatusDetail;
     public bool HasAutomaticConvectionAssessment => _results?.AutomaticConvection is not null;
 
     public bool HasManualConvectionEvaluation
@@ -354,7 +354,7 @@ public sealed partial class MainViewModel : ObservableObject
         // SelectedRun setter and start another load.
         _selectedRun = run;
         OnPropertyChanged(nameof(SelectedRun));
-        SetBusy(true); StatusText = UiText.T("Cargando resultado…"); StatusDetail = run.ProjectDirectory;
+        IsBusy = true; StatusText = UiText.T("Cargando resultado…"); StatusDetail = run.ProjectDirectory;
         try
         {
             var loaded = await new RunTraceService().LoadResultAsync(run);
@@ -378,7 +378,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (!ReferenceEquals(_selectedRun, run)) return;
             await AlertAsync(ex.Message);
         }
-        finally { SetBusy(false); }
+        finally { IsBusy = false; }
     }
 
     private void RestoreDisplayedRunSelection()

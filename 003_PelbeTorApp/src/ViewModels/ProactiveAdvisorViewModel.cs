@@ -321,7 +321,7 @@ public sealed partial class ProactiveAdvisorViewModel : ObservableObject, IDispo
                     L("Regla científica · sin esperar al LLM", "Scientific rule · independent of LLM"),
                     ScientificHelpKnowledge.Get(finding.ArticleId).Source
                     + (tipCard == null ? "" : "\n" + ResearchKnowledge.SourceCitation(tipCard, true)),
-                    now, null, tipCard == null ? finding.ArticleId : "DOC_" + tipCard.Id);
+                    now, null, tipCard == null ? finding.ArticleId : "DOC_" + tipCard.Id, false);
                 AddTip(tip);
             }
             // The convection check and the LLM analysis below are skipped while an analysis is
@@ -343,7 +343,7 @@ public sealed partial class ProactiveAdvisorViewModel : ObservableObject, IDispo
                         context.ConvectionSummary + "\n\n" + string.Join("\n\n", docs.Select(d => d.Title + "\n" + d.Text)),
                         L("Diagnóstico calculado y documentación · este aviso no depende del LLM", "Computed diagnosis and documentation · this alert does not depend on the LLM"),
                         "https://doi.org/10.1016/j.jmr.2014.12.006 ; https://doi.org/10.3390/molecules27196399 ; https://doi.org/10.1002/nbm.3505 ; https://doi.org/10.1016/S1090-7807(03)00130-7 ; https://doi.org/10.1002/mrc.70006 ; https://www.lsu.edu/science/chemistry/research/nmr/files/diffusion_man.pdf",
-                        _now(), null, "provenance"));
+                        _now(), null, "provenance", false));
                 }
                 _cadence.Complete(key);
                 Status = L("Beatrix · diagnóstico científico disponible; sin corrección automática", "Beatrix · scientific diagnosis available; no automatic correction");

@@ -27,7 +27,7 @@ public partial class ConvectionWindow
         {
             // Finalizing and applying return to the owner window only after the awaited work and
             // the guide refresh have completed.
-            case "finalize_control":await FinalizeControlAsync();RefreshGuide();ReturnToOwner();break;
+            case "finalize_control":await ApplyFinalCalculation(this,new RoutedEventArgs());RefreshGuide();ReturnToOwner();break;
             case "apply_control":await ApplyControlAsync();_guideApplied=true;RefreshGuide();ReturnToOwner();break;
             case "start_control":GuideControl_Click(this,new RoutedEventArgs());break;
             case "control_result":_guidePhysicalReview=false;_guideControlEditing=false;RefreshGuide();break;

@@ -236,7 +236,7 @@ public partial class ConvectionWindow : Window
     try
     {
       using (WindowActivity.Begin(this, "Cargando y verificando la revisión",
-        "Loading and verifying review", indeterminate: true))
+        "Loading and verifying review"))
       {
         var json = await File.ReadAllTextAsync(path);
         using var saved = JsonDocument.Parse(json);

@@ -15,7 +15,7 @@ public partial class ConvectionWindow : Window
     public sealed record WorkflowIssue(string Id, string Text, string Action);
     public sealed record ModelChoice(FlowModelFit Fit, string Display, bool IsNull = false);
     public sealed record OverviewRow(FlowDiagnosis Diagnosis, string Signal, string Ppm, string Verdict, string Impact);
-    public sealed record RevisionMetric(string Property, double Value);
+    public sealed partial record RevisionMetric(string Property, double Value);
     private async Task ApplyFinalCalculation(object sender, RoutedEventArgs e)
     {
         // Refuses to start while another operation runs or no control result and molecular

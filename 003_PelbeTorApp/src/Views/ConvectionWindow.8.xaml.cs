@@ -160,7 +160,7 @@ public partial class DistributionViewerWindow
         using var cancellation = new CancellationTokenSource();
         // The progress callback reads RevisionStatus.Text, so the status lines written inside the
         // loop are also what the activity shows as progress.
-        using var activity = WindowActivity.Begin(this, "Calculando componentes e informes", "Calculating components and reports", cancellation.Cancel, progress: () => RevisionStatus.Text);
+        using var activity = WindowActivity.Begin(this, "Calculando componentes e informes", "Calculating components and reports", cancellation.Cancel, detail: () => RevisionStatus.Text);
         // Captured before the loop because LoadFoldersAsync reloads records during it. The folder
         // and suffix are passed to the commit so the same signal can be selected again afterwards.
         var selectedRecord = ViewModel.SelectedSignal?.Record;

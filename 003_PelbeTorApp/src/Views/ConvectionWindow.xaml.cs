@@ -116,7 +116,7 @@ public partial class ConvectionWindow : Window
 		// _cancel doubles as the busy flag read by RefreshGuide and the guard above; it is always
 		// disposed and cleared in finally, even on cancellation or failure.
 		_cancel = new CancellationTokenSource();
-		Busy(busy: true);
+		Busy(active: true);
 		try
 		{
 			FlowModelFit model = (((Selector)ModelBox).SelectedItem as ModelChoice)?.Fit;
@@ -133,7 +133,7 @@ public partial class ConvectionWindow : Window
 		{
 			_cancel.Dispose();
 			_cancel = null;
-			Busy(busy: false);
+			Busy(active: false);
 		}
 	}
 
@@ -193,7 +193,7 @@ public partial class ConvectionWindow : Window
 		// The audit only counts as current when its schema matches and its stored request matches
 		// the present input; any failure while building the input is treated as not current rather
 		// than raised.
-		try { current = _audit is not null && _audit.Schema == "resinatonce.flow.v5" && ControlDiffusionService.ContextMatches(CurrentInput(Number(WidthBox), _encoding), _audit.Study.Request); } catch { }
+		try { current = _audit is not null && _audit.Schema == "resinatonce.flow.v6" && ControlDiffusionService.ContextMatches(CurrentInput(Number(WidthBox), _encoding), _audit.Study.Request); } catch { }
 		bool controlAvailable = false;
 		// A control result is offered only if it still fits the present context; a mismatch throws
 		// and leaves controlAvailable false.

@@ -16,6 +16,8 @@ public sealed partial class DosyWindow : Window
 {
     private RampMapJob PlanJob(DosyRampSnapshot plan)
     {
+        // The recipe, core, molecular settings and axis are read once when the job is planned, so later edits in the window do not change a queued job.
+        var options=ReadOptions();var core=DosyService.LocateCore(_vm.Settings.ProjectRoot);var molecular=AnalysisRunner.Clone(_viewSettings);var mode=AxisMode;var concentration=UseConcentration;
         // The default calculation uses the "current" algorithm; the same local functions are also
         // exposed so callers can pick another algorithm or a full options recipe.
         var job=new RampMapJob(plan.Id,plan.Label,plan.Selected,(ct,progress)=>calculateWithAlgorithm("current",ct,progress));
@@ -257,7 +259,7 @@ public sealed partial class DosyWindow : Window
             curve.OverlaySeries=map.Excluded[j]
                 ?new[]{new PlotCurve(b,fit.Prediction.Select(v=>v/scale).ToArray(),System.Windows.Media.Brushes.DarkOrange)}
                 :new[]{new PlotCurve(b,fit.Prediction.Select(v=>v/scale).ToArray(),System.Windows.Media.Brushes.DarkOrange),
-                       new PlotCurve(b,reconstructed,System.Windows.Media.Brushes.MediumPurple,closed:true)};
+                       new PlotCurve(b,reconstructed,System.Windows.Media.Brushes.MediumPurple,Closed:true)};
         }
         choice.SelectionChanged+=(_,_)=>update();
         panel.Children.Add(curve);Grid.SetRow(curve,0);panel.Children.Add(png);Grid.SetRow(png,1);panel.Children.Add(choice);Grid.SetRow(choice,2);

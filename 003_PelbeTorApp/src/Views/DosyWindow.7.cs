@@ -80,7 +80,7 @@ public sealed partial class DosyWindow : Window
                     onExportScientificReference:this._vm.RetainExchangeReference,
                     onScientificHistoryChanged:()=>OpenMapScientificReviews(map),appliedScientificReviewSummary:index=>AppliedMapScientificSummary(map,index),
                     affectProjectInterpretation:false,
-                    getScientificVersions:()=>MapScientificHistory(map).reviews,getScientificApplications:()=>MapScientificHistory(map).applications,
+                    getScientificVersions:()=>MapScientificHistory(map).Reviews,getScientificApplications:()=>MapScientificHistory(map).Applications,
                     publishExperimentalScientificReview:durable?review=>
                         {
                             // Same staleness guard as the accept callback: an experimental review
@@ -169,7 +169,7 @@ public sealed partial class DosyWindow : Window
         var bar=new WrapPanel{Margin=new Thickness(8,8,0,0)};DockPanel.SetDock(bar,Dock.Top);center.Children.Add(bar);
         RegisterName(_fieldReviewNotice.Name,_fieldReviewNotice);_fieldReviewNotice.SetResourceReference(TextBlock.ForegroundProperty,"InkBrush");DockPanel.SetDock(_fieldReviewNotice,Dock.Top);center.Children.Add(_fieldReviewNotice);
         AddButton(bar,_fitProjection,T("Recalcular componentes de la proyección lateral","Recalculate lateral projection components"),FitProjectionAsync,"FitDosyProjection",true);
-        Plot.LocalSignalRequested+=column=>_=OpenLocalSignalAsync(column);
+        Plot.LocalSignalRequested+=column=>OpenLocalSignalAt(column);
         _bandChoice.Name="DosyProjectionBand";RegisterName(_bandChoice.Name,_bandChoice);bar.Children.Add(_bandChoice);
         // Inspection tools stay grouped and demoted. The first row is enough
         // for calculation; secondary affordances are progressively disclosed.

@@ -274,7 +274,7 @@ public sealed partial class DosyWindow
             // still running now holds an older generation, so its result and progress messages are
             // dropped.
             var publication = CaptureMapPublication(_cts.Token);
-            using var activity = WindowActivity.Begin(this, "Descomponiendo proyección DOSY/MwOSY", "Decomposing DOSY/MwOSY projection", () => _cts.Cancel(), message: () => _projectionNote.Text);
+            using var activity = WindowActivity.Begin(this, "Descomponiendo proyección DOSY/MwOSY", "Decomposing DOSY/MwOSY projection", () => _cts.Cancel(), detail: () => _projectionNote.Text);
             // Progress messages from a stale publication are dropped, so a superseded worker
             // cannot overwrite the note.
             var progress = MapPublicationProgress(publication, message => _projectionNote.Text = message);

@@ -29,7 +29,7 @@ public partial class LiveHelpWindow
     private void OpenImpurities_Click(object sender, RoutedEventArgs e)
     {
         // Information may be null; the catalogue then opens with null nucleus and solvent.
-        var local = _host.CreateRegionSnapshot().Information;
+        var local = _host.CreateRegionSnapshot().Acquisition;
         new ImpurityCatalogueWindow(local?.ObservedNucleus, local?.Solvent) { Owner = this }.Show();
     }
 

@@ -33,7 +33,7 @@ public partial class LocalAssistantWindow
                 // is polled from the view model.
                 activity ??= WindowActivity.Begin(this, "Preparando la respuesta de Beatrix",
                     "Preparing Beatrix's answer", () => ViewModel.CancelCommand.Execute(null),
-                    getStatus: () => ViewModel.Status);
+                    detail: () => ViewModel.Status);
             }
             else
             {

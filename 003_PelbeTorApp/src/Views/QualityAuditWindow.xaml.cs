@@ -91,8 +91,7 @@ public partial class QualityAuditWindow : Window
     using var activity = WindowActivity.Begin(
       this,
       "Cargando y verificando auditoría",
-      "Loading and verifying audit",
-      ownsProgress: true);
+      "Loading and verifying audit");
     var audit = await Task.Run(() => QualityAuditService.LoadVerified(path));
     // If the window closed during verification, the result is dropped.
     if (_closed) return;
@@ -113,8 +112,7 @@ public partial class QualityAuditWindow : Window
     using var activity = WindowActivity.Begin(
       this,
       "Revisando resultados disponibles",
-      "Checking available results",
-      ownsProgress: true);
+      "Checking available results");
     try
     {
       var folders = SourceFolders.ToArray();
@@ -435,7 +433,7 @@ public partial class QualityAuditWindow : Window
       "Auditando calidad y confianza",
       "Auditing quality and confidence",
       cancel: () => _cancel?.Cancel(),
-      statusReader: () => StatusText.Text);
+      detail: () => StatusText.Text);
     try
     {
       ErrorText.Visibility = Visibility.Collapsed;

@@ -314,8 +314,7 @@ public partial class ReferenceAssistantWindow : Window
             var sample = AnalysisRunner.Clone(scan.Sample);
             ReferenceAttenuationReviewData review;
             using (PelbeTor.App.Controls.WindowActivity.Begin(this,
-                "Leyendo los puntos originales de esta rampa…", "Reading this ramp's original points…",
-                cancellable: true))
+                "Leyendo los puntos originales de esta rampa…", "Reading this ramp's original points…"))
                 review = await Task.Run(() => ReferencePointReviewPreparation.Inspect(
                     sample, settings, specification));
             var dialog = new ReferencePointReviewWindow(this,
@@ -461,7 +460,7 @@ public partial class ReferenceAssistantWindow : Window
             if (AcceptAsync is null) throw new InvalidOperationException("No destination configured.");
             using (PelbeTor.App.Controls.WindowActivity.Begin(
                 this, "Aplicando referencias y revisando rampas",
-                "Applying standards and reviewing ramps", cancellable: true))
+                "Applying standards and reviewing ramps"))
             {
                 // The window closes only after both the confirmation and the destination callback
                 // succeed. Any exception keeps it open and shows the message in Status.

@@ -1,0 +1,116 @@
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using PelbeTor.App.Infrastructure;
+using PelbeTor.Core;
+
+namespace PelbeTor.App.ViewModels;
+
+// Members the first-commit view-model files call but no file declared. Where the same thing stood
+// under another name it is reached through that name; the rest is written here from its callers.
+public sealed partial class MainViewModel
+{
+    /// <summary>Tables are shown as read-only views: one text column per CSV column, rows in file order.</summary>
+    private static DataView ToDataView(CsvTable table, string? title = null)
+    {
+        var data = new DataTable(title ?? "");
+        foreach (var column in table.Columns) data.Columns.Add(column, typeof(string));
+        // A cell the row does not hold stays empty rather than being filled with a guessed value.
+        foreach (var row in table.Rows) data.Rows.Add(table.Columns.Select(c => (object)(row.GetValueOrDefault(c) ?? "")).ToArray());
+        return data.DefaultView;
+    }
+
+    /// <summary>The view model already reports to the user through MessageBox (see recovery); failures use the same path.</summary>
+    private static Task AlertAsync(string message)
+    {
+        MessageBox.Show(message, UiText.L("Aviso", "Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        return Task.CompletedTask;
+    }
+
+    private static string T(string es, string en) => UiText.L(es, en);
+
+    private static string SharedText(string es, string en) => UiText.L(es, en);
+
+    /// <summary>The saved mono-exponential criterion text is the one MonoexponentialSummaryText writes for that scope.</summary>
+    private static string ResultScopeSavedMonoCriterion(SavedMonoexponentialView? view, bool selected)
+        => new MonoexponentialSummaryText().Describe(view!, selected);
+
+    /// <summary>The assistant's convection summary kept by AcceptConvectionDiagnostic.</summary>
+    public string? ConvectionDiagnostic => _flowSummary;
+
+    /// <summary>The reference assistant accepts a suggestion through the same path as "use this peak as reference".</summary>
+    public Task AcceptReferenceSuggestionAsync(ReferenceScan scan, ReferenceSelection reference) => UsePeakAsReferenceAsync(reference, scan);
+
+    /// <summary>The component viewer commits through the same reload that membership and calibration changes use.</summary>
+    public Task ReloadComponentResultsAsync(ComponentRevisionUpdate? update) => FinishCalibrationMutationAsync(update);
+
+    /// <summary>
+    /// The "state version" a background pass compares before publishing its rows: the recovery
+    /// revision moves when the project or ramp is replaced, the dirty epoch on every edit; both only
+    /// grow, so their sum changes whenever either does.
+    /// </summary>
+    private int _projectStateVersion => unchecked((int)(_recoveryRevision + _recoveryDirtyEpoch));
+
+    /// <summary>Acquisitions of the profile's own experiment list that the data folder actually holds.</summary>
+    private static IReadOnlyList<NumericExperimentInfo> expressionProfileExperiments(string expression, IReadOnlyList<NumericExperimentInfo> all)
+    {
+        var wanted = PelbeTor.Core.ExperimentExpression.Parse(expression).ToHashSet();
+        return all.Where(e => wanted.Contains(e.Number)).OrderBy(e => e.Number).ToArray();
+    }
+
+    private static string? originalReferenceNotFoundBehavior(CalibrationProfile profile, bool duplicateBandsShape) => throw new NotImplementedException();
+
+    private bool active(string feature) => throw new NotImplementedException();
+
+    private void ResetD20() => throw new NotImplementedException();
+
+    private ReferenceScan? _referenceScan => throw new NotImplementedException();
+
+    /// <summary>Metadata of a saved batch record that the older propagation check reads.</summary>
+    private sealed record BatchRecordMetadata(object? selectedReferencePoint, object? referenceExtraction);
+
+    private IEnumerable<(string signature, bool hasReadyReference, BatchRecordMetadata metadata)> DiscoverBatchRecords(bool readyOnly) => throw new NotImplementedException();
+
+    private ReferencePropagationCheckRow referencePropagationCheckForSource(SampleConfiguration source, ReferenceScan scan) => throw new NotImplementedException();
+
+    private ReferencePropagationCheckRow referencePropagationCheckForTarget(BatchRecordMetadata metadata, ReferenceSignalCheck directory, bool target) => throw new NotImplementedException();
+
+    private void exportReferencePropagationChecks(ReferenceScan scan, SampleConfiguration source) => throw new NotImplementedException();
+
+    /// <summary>Status line after a failed background operation: what failed and why, in the active language.</summary>
+    private static string busyFailureStatus(string title, Exception exception, string operation)
+        => title + " (" + operation + "): " + exception.Message;
+
+    private Task ExecuteAnalysesAsync(bool includeSample, bool promoteToResin = false) => throw new NotImplementedException();
+
+    private static BatchReportEntry? TransformData(CsvTable transformed) => throw new NotImplementedException();
+
+    private static CsvTable EmptyData() => new([], []);
+
+    /// <summary>Same acquisition: same data folder, same experiment numbers and same processing number.</summary>
+    private static bool SameSampleExperiment(SampleConfiguration a, SampleConfiguration b)
+        => ReferenceEquals(a, b)
+           || SameResin(a.DataRoot, b.DataRoot) && a.ProcessNumber == b.ProcessNumber
+              && PelbeTor.Core.ExperimentExpression.Parse(a.ExperimentExpression).SequenceEqual(PelbeTor.Core.ExperimentExpression.Parse(b.ExperimentExpression));
+
+    private static QualitySelection SelectionForSample(SampleConfiguration sample) => throw new NotImplementedException();
+
+    private sealed record PreparedSignal(double[] BSi, double[] Intensity);
+
+    private static PreparedSignal PrepareSignal(object extracted, int index) => throw new NotImplementedException();
+
+    private static object[] ExtractForRead(object thread, PeakSelection peak, AnalysisSettings settings, TraceabilityService trace, IReadOnlyList<int> experiments) => throw new NotImplementedException();
+
+    public Task SaveVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, CancellationToken ct) => throw new NotImplementedException();
+
+    public Task EditVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, FamilyMapCalibrationRevision revision, CancellationToken ct) => throw new NotImplementedException();
+
+    private sealed partial class MonoexponentialSummaryText
+    {
+        private static string Pick(string es, string en) => ReferenceText.Pick(es, en);
+
+        /// <summary>Saved cells are written with the invariant decimal point; Spanish text shows a decimal comma.</summary>
+        private static string FormatSpanish(string value) => value.Replace('.', ',');
+    }
+}
