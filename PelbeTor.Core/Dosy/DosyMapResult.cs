@@ -164,8 +164,9 @@ public sealed record DosyViewport(double MinimumPpm, double MaximumPpm, double M
     }
 }
 
-/// <summary>A local maximum of a projection band on the map: spectral column and axis coordinate Q.</summary>
-public sealed record DosyCrossPeak(int Column, double Ppm, double Q, double Amplitude, double BandShare);
+/// <summary>A local maximum of a projection band on the map: spectral column and axis coordinate Q. Trace is the
+/// 1D spectrum's intensity at the column, the rank the window falls back on when no peak sits on a chosen column.</summary>
+public sealed record DosyCrossPeak(int Column, double Ppm, double Q, double Amplitude, double BandShare, double Trace = double.NaN);
 
 /// <summary>A reference-compound window (e.g. TTMS) on the map and the D measured inside it.</summary>
 public sealed record DosyReferenceRegion(string Label, double Ppm, int FirstColumn, int LastColumn, int CenterColumn, double? MeasuredD, bool Reliable)

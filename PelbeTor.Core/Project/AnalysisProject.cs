@@ -59,6 +59,27 @@ public sealed class AnalysisProject
         catch (Exception exception) when (exception is FormatException or ArgumentException or InvalidDataException) { return false; }
     }
 
+    /// <summary>Review points the user or a screen placed on the processed spectrum (attenuation previews among them).</summary>
+    public List<SpectrumMarker> SpectrumMarkers { get; set; } = new();
+    /// <summary>The processed spectra file the display and the reports were computed from.</summary>
+    public string SpectraFilePath { get; set; } = "";
+    /// <summary>The saved project file, under the name the spectrum checks use; null for a project never saved.</summary>
+    [JsonIgnore]
+    public string? FilePath => ProjectFilePath;
+    /// <summary>The edited ramp's experiment numbers, in the order the expression lists them.</summary>
+    [JsonIgnore]
+    public int[] Acquisition => ExperimentExpression.Parse(Sample.ExperimentExpression);
+    /// <summary>Complex processing blocks kept in memory for the open session (2D arrays do not go to JSON).</summary>
+    [JsonIgnore]
+    public List<ProcessingBlock> Blocks { get; set; } = new();
+
+    /// <summary>
+    /// The identity (path and SHA-256) of a spectra file as it now stands on disk; null when the file is
+    /// gone, so a report whose source vanished is never taken as still matching.
+    /// </summary>
+    public DosySpectrumReference? DisplayIdentityOrDisk(string path) =>
+        string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? null : new(path, TraceabilityService.ComputeFileSha256(path));
+
     /// <summary>Access to the original measured files of the edited ramp (never persisted).</summary>
     [JsonIgnore]
     public ProjectDataBroker Broker => new(this);

@@ -13,6 +13,8 @@ public sealed class SampleConfiguration
     /// <summary>Experiment numbers in the user's syntax ("10-24", "10,12,14"), parsed by ExperimentExpression.</summary>
     public string ExperimentExpression { get; set; } = "";
     public int ProcessNumber { get; set; } = 1;
+    /// <summary>False leaves the ramp in the batch but out of quality checks and runs.</summary>
+    public bool Enabled { get; set; } = true;
     public int PreviewExperiment { get; set; }
     public int RampNumber { get; set; }
     public int RampCount { get; set; }
@@ -53,6 +55,8 @@ public sealed class SampleConfiguration
     public bool PreparationRequiresReview { get; set; } = true;
     public DateTimeOffset? PreparationConfirmedUtc { get; set; }
     public Guid? PreparationConfirmationBatchId { get; set; }
+    /// <summary>Acquisition titles of the ramp that name a different preparation; kept so the review shows the disagreement.</summary>
+    public List<string> PreparationConflictingTitles { get; set; } = new();
     /// <summary>"Calculado" once the weighings were used in a finished calculation.</summary>
     public string PreparationState { get; set; } = "";
     /// <summary>Identity of the ramp's preparation (data root, experiments, masses), used to skip the source itself in batch checks.</summary>

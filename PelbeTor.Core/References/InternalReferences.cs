@@ -149,6 +149,11 @@ public sealed class ReferenceScan
     public string Context { get; init; } = "";
     public string Message { get; init; } = "";
     public string EncodingXAxisTitle { get; init; } = "(G / 100)²";
+    /// <summary>The reference point the sample already holds (primary first), if any.</summary>
+    public ReferenceSelection? Selection { get; init; }
+    /// <summary>The single-point decay measured at the sample's own reference (its point, else its declared
+    /// window centre); null when the ramp holds no reference to propagate from.</summary>
+    public ReferenceAttenuationDiagnostic? Signal { get; init; }
 }
 
 /// <summary>
@@ -221,8 +226,11 @@ public static class InternalReferenceRecognition
                         $"Maximum at {ppm.ToString("0.0000", UiText.Culture)} ppm within ±{definition.SearchRadiusPpm.ToString("0.###", UiText.Culture)} ppm of the catalogue; a shift match, not identity.")
                 });
             }
+        var selection = sample.References.Where(r => r.Enabled).OrderByDescending(r => r.IsPrimary).FirstOrDefault();
+        double? sourcePpm = selection?.Ppm ?? sample.ReferenceExtraction?.CenterPpm;
         return new ReferenceScan
         {
+            Selection = selection, Signal = sourcePpm is double at ? Fit(frames, at) : null,
             Sample = sample, Spectrum = first.Spectrum, Frames = frames, Candidates = candidates.ToArray(), Inputs = inputs,
             IsProton = proton, Solvent = solvent, DeclaredSolvent = declared, EncodingXAxisTitle = axisTitle,
             Context = $"{sample.DataRoot} · exp. {sample.ExperimentExpression} · pdata {sample.ProcessNumber} · {first.Acquisition.ObservedNucleus} · {(declared.Length == 0 ? "?" : declared)}",

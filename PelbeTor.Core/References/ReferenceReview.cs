@@ -177,9 +177,10 @@ public sealed class ReferenceReview
     /// <summary>
     /// Checks the review still belongs to this sample and point and has not been edited. With
     /// requireCurrentSpectrum the files it was seen in are re-hashed; with requireReady a review still
-    /// flagged for review is refused.
+    /// flagged for review is refused. A review just captured from the evidence window (captured) is
+    /// checked against the files it was seen in, as it is about to be stored for this ramp.
     /// </summary>
-    public void Validate(SampleConfiguration sample, ReferenceSelection selection, bool requireCurrentSpectrum = false, bool requireReady = false)
+    public void Validate(SampleConfiguration sample, ReferenceSelection selection, bool requireCurrentSpectrum = false, bool requireReady = false, bool captured = false)
     {
         ArgumentNullException.ThrowIfNull(sample); ArgumentNullException.ThrowIfNull(selection);
         if (!Acknowledged || string.IsNullOrWhiteSpace(ConfirmedIdentityAndConditions))
@@ -193,7 +194,7 @@ public sealed class ReferenceReview
             throw new InvalidOperationException(ReferenceText.Pick("La revisión pertenece a otra rampa o procesado.", "The review belongs to another ramp or processing."));
         if (requireReady && RequiresReview)
             throw new InvalidOperationException(ReferenceText.Pick("La referencia requiere revisión explícita.", "The reference requires explicit review."));
-        if (requireCurrentSpectrum) SharedReferenceAttenuation.VerifyInputs(InputHashes);
+        if (requireCurrentSpectrum || captured) SharedReferenceAttenuation.VerifyInputs(InputHashes);
     }
 
     static bool SamePath(string a, string b) =>

@@ -17,25 +17,19 @@ public static class ReferenceReviewScope
 public enum ReferenceMode { Left, Right, TopSpin }
 
 /// <summary>An internal diffusion standard marked on a ramp: the point, its known radius and its review.</summary>
-public sealed class ReferenceSelection : INotifyPropertyChanged
+public sealed class ReferenceSelection : PeakSelection
 {
-    Guid _id = Guid.NewGuid(); string _label = ""; int _spectrumIndex; double _ppm; bool _enabled = true;
     double _radius; bool _primary; ReferenceReview? _review; ReferenceExtractionSpec? _extraction;
 
-    public event PropertyChangedEventHandler? PropertyChanged;
+    // A standard is always a reference signal; the flag lets mixed peak lists tell it apart.
+    public ReferenceSelection() => IsReference = true;
 
-    public Guid Id { get => _id; set => Set(ref _id, value); }
-    public string Label { get => _label; set => Set(ref _label, value ?? ""); }
-    /// <summary>1-based index into the spectrum's original ppm axis.</summary>
-    public int SpectrumIndex { get => _spectrumIndex; set => Set(ref _spectrumIndex, value); }
-    public double Ppm { get => _ppm; set => Set(ref _ppm, value); }
-    public bool Enabled { get => _enabled; set => Set(ref _enabled, value); }
     /// <summary>Hydrodynamic radius (Å) the expected D is computed from by Stokes-Einstein.</summary>
-    public double KnownRadiusAngstrom { get => _radius; set => Set(ref _radius, value); }
-    public bool IsPrimary { get => _primary; set => Set(ref _primary, value); }
-    public ReferenceReview? Review { get => _review; set => Set(ref _review, value); }
+    public double KnownRadiusAngstrom { get => _radius; set => SetProperty(ref _radius, value); }
+    public bool IsPrimary { get => _primary; set => SetProperty(ref _primary, value); }
+    public ReferenceReview? Review { get => _review; set => SetProperty(ref _review, value); }
     /// <summary>Null keeps the historical single-point protocol.</summary>
-    public ReferenceExtractionSpec? Extraction { get => _extraction; set => Set(ref _extraction, value); }
+    public ReferenceExtractionSpec? Extraction { get => _extraction; set => SetProperty(ref _extraction, value); }
 
     /// <summary>The standard this selection stands for: its catalogue entry, else its label.</summary>
     [JsonIgnore]
@@ -55,13 +49,6 @@ public sealed class ReferenceSelection : INotifyPropertyChanged
     public void RefreshPresentation()
     {
         foreach (var name in new[] { nameof(Target), nameof(SpectrumName), nameof(CalibrationWarning) })
-            PropertyChanged?.Invoke(this, new(name));
-    }
-
-    void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
-    {
-        if (EqualityComparer<T>.Default.Equals(field, value)) return;
-        field = value;
-        PropertyChanged?.Invoke(this, new(name));
+            OnPropertyChanged(name);
     }
 }

@@ -49,7 +49,7 @@ public sealed class BrukerSpectrumService
                 GradientPercent = e.Gradient, GradientIndex = e.GradientIndex, PulseProgram = e.PulseProgram,
                 ObservedNucleus = acqus.Text("NUC1").Trim(), Solvent = acqus.Text("SOLVENT").Trim(),
                 ReceiverGain = Finite(acqus.Number("RG")), ScanCount = Finite(acqus.Number("NS")), TemperatureK = e.TemperatureK,
-                DiffusionTimeS = e.DiffusionTimeS, GradientDurationS = e.GradientDurationS, PulseMicroseconds = pulse, Signature = e.Signature,
+                DiffusionTimeS = e.DiffusionTimeS, GradientDurationS = e.GradientDurationS, PulseMicroseconds = pulse ?? double.NaN, Signature = e.Signature,
                 SeriesId = group?.Id ?? "", SeriesAmbiguities = group?.Ambiguities ?? [], Warnings = e.Warnings
             });
         }

@@ -30,8 +30,9 @@ public sealed class NumericExperimentInfo
     public double? TemperatureK { get; init; }
     public double? DiffusionTimeS { get; init; }
     public double? GradientDurationS { get; init; }
-    /// <summary>Length of the gradient pulse parameter itself (e.g. P30), µs, before any bipolar factor.</summary>
-    public double? PulseMicroseconds { get; init; }
+    /// <summary>Length of the gradient pulse parameter itself (e.g. P30), µs, before any bipolar factor; NaN when
+    /// unknown (the preflight treats non-finite as "?", and NaN still groups under Distinct).</summary>
+    public double PulseMicroseconds { get; init; } = double.NaN;
     /// <summary>002's acquisition signature with the gradient level blanked: equal signatures can belong to one ramp.</summary>
     public string Signature { get; init; } = "";
     /// <summary>Id of the physical series 002 grouped this experiment into ("" when it stands alone).</summary>
