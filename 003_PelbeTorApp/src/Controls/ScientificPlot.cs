@@ -200,7 +200,7 @@ public class ScientificPlot : FrameworkElement
         Series(dc, XValues, YValues, new Pen(PrimaryBrush, 1.5), ShowPrimaryPoints, PrimaryBrush, X, Y);
         Series(dc, XValues, SecondaryYValues, new Pen(Brushes.DarkOrange, 1.4), false, null, X, Y);
         foreach (var c in OverlaySeries ?? [])
-            Series(dc, c.X, c.Y, c.PointsOnly ? null : new Pen(c.Brush, 1.4) { DashStyle = c.Dashed ? DashStyles.Dash : DashStyles.Solid }, c.Points || c.PointsOnly, c.Brush, X, Y);
+            Series(dc, c.X, c.Y, c.PointsOnly ? null : new Pen(c.Brush, 1.4) { DashStyle = c.Dashed ? DashStyles.Dash : DashStyles.Solid }, c.Points || c.PointsOnly, c.Brush, X, Y, c.Closed);
         foreach (var c in _curves.Where(c => c.Visible))
         {
             var brush = new SolidColorBrush(c.Color);
@@ -218,13 +218,13 @@ public class ScientificPlot : FrameworkElement
         }
     }
 
-    static void Series(DrawingContext dc, double[] x, double[] y, Pen? line, bool points, Brush? pointBrush, Func<double, double> X, Func<double, double> Y)
+    static void Series(DrawingContext dc, double[] x, double[] y, Pen? line, bool points, Brush? pointBrush, Func<double, double> X, Func<double, double> Y, bool closed = false)
     {
         int n = Math.Min(x.Length, y.Length); if (n == 0) return;
         var pts = Enumerable.Range(0, n).Select(i => new Point(X(x[i]), Y(y[i]))).Where(p => double.IsFinite(p.X) && double.IsFinite(p.Y)).ToArray();
         if (line is not null && pts.Length > 1)
         {
-            var g = new StreamGeometry(); using (var c = g.Open()) { c.BeginFigure(pts[0], false, false); c.PolyLineTo(pts.Skip(1).ToArray(), true, false); }
+            var g = new StreamGeometry(); using (var c = g.Open()) { c.BeginFigure(pts[0], false, closed); c.PolyLineTo(pts.Skip(1).ToArray(), true, false); }
             g.Freeze(); dc.DrawGeometry(null, line, g);
         }
         if (points) foreach (var p in pts) dc.DrawEllipse(pointBrush ?? Brushes.SteelBlue, null, p, 2.6, 2.6);
