@@ -8,5 +8,11 @@ public sealed partial record ReferenceSignalCheck
 {
     public ReferenceSignalCheck() { }
 
-    public ReferenceSignalCheck(ReferenceSignalStatus status, string details, string code) => throw new NotImplementedException();
+    /// <summary>The status becomes the three-way presence: known correct is present, absent is not, unknown and review stay unstated.</summary>
+    public ReferenceSignalCheck(ReferenceSignalStatus status, string details, string code)
+    {
+        SignalPresent = status switch { ReferenceSignalStatus.KnownCorrect => true, ReferenceSignalStatus.Absent => false, _ => null };
+        Details = details;
+        Code = code;
+    }
 }

@@ -72,11 +72,56 @@ public sealed partial class MainViewModel
 
     private IEnumerable<(string signature, bool hasReadyReference, BatchRecordMetadata metadata)> DiscoverBatchRecords(bool readyOnly) => throw new NotImplementedException();
 
-    private ReferencePropagationCheckRow referencePropagationCheckForSource(SampleConfiguration source, ReferenceScan scan) => throw new NotImplementedException();
+    /// <summary>
+    /// The source row judges the point the ramp already holds (the scan's selection, primary first)
+    /// with the same preflight the newer pass uses, so a source passes only after its review validates.
+    /// </summary>
+    private ReferencePropagationCheckRow referencePropagationCheckForSource(SampleConfiguration source, ReferenceScan scan)
+    {
+        var selection = scan.Selection ?? throw new InvalidOperationException(ReferenceText.Pick(
+            "La rampa de origen no conserva un punto de referencia que comprobar.", "The source ramp holds no reference point to check."));
+        return new ReferencePropagationCheckRow
+        {
+            TargetId = SelectedBatchSample?.Id, Identity = RampIdentity, ReferenceLabel = selection.Label,
+            Check = ReferenceSignalPreflight.Assess(scan, selection, PeakSearchRadiusPpm, Settings, true),
+            RequiresPointReview = source.SelectionMappingError.Length > 0,
+            InputHashes = scan.Inputs.ToArray(), SampleSnapshotSha256 = ScientificReliability.Hash(source)
+        };
+    }
 
     private ReferencePropagationCheckRow referencePropagationCheckForTarget(BatchRecordMetadata metadata, ReferenceSignalCheck directory, bool target) => throw new NotImplementedException();
 
-    private void exportReferencePropagationChecks(ReferenceScan scan, SampleConfiguration source) => throw new NotImplementedException();
+    /// <summary>
+    /// Writes the shown rows as a hashed report (check.json and its .sha256.json beside it). The report
+    /// is evidence of the pass, not part of it: a write failure leaves path and hash empty, which the
+    /// caller reports as "not saved", rather than replacing the pass's own outcome.
+    /// </summary>
+    private void exportReferencePropagationChecks(ReferenceScan scan, SampleConfiguration source)
+    {
+        _referencePropagationCheckReportPath = ""; _referencePropagationCheckHash = "";
+        try
+        {
+            var runRoot = Path.Combine(Settings.OutputRoot, "ReferenceChecks",
+                DateTime.UtcNow.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + "_" + Guid.NewGuid().ToString("N"));
+            var reportPath = Path.Combine(runRoot, "check.json");
+            var report = new
+            {
+                schemaVersion = "reference-propagation-check.v1", checkedAt = _referencePropagationCheckedAt,
+                checkCount = ReferencePropagationChecks.Count, expectedCheckCount = _referencePropagationExpectedChecks,
+                application = "ResinDrareDex", localOnly = true, remoteUploadPerformed = false, propagated = false,
+                applicationVersion = typeof(MainViewModel).Assembly.GetName().Version?.ToString(),
+                settingsSha256 = ScientificReliability.Hash(Settings), sourceSha256 = ScientificReliability.Hash(source),
+                sourceInputHashes = scan.Inputs,
+                checks = ReferencePropagationChecks.Select(row => new { row.TargetId, row.Identity, row.ReferenceLabel, row.RequiresPointReview, row.SampleSnapshotSha256, row.InputHashes, row.Check }).ToArray()
+            };
+            // WriteJsonAndHashAsync does not resume on the caller's context, so waiting here cannot deadlock the UI thread.
+            var hash = TraceabilityService.WriteJsonAndHashAsync(reportPath, report).GetAwaiter().GetResult();
+            TraceabilityService.WriteJsonAndHashAsync(Path.Combine(runRoot, "check.sha256.json"), new { file = "check.json", sha256 = hash }).GetAwaiter().GetResult();
+            _referencePropagationCheckReportPath = reportPath; _referencePropagationCheckHash = hash;
+            AddAuditFeed("reference.propagation.preflight", reportPath + "; SHA256=" + hash);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { StatusDetail = error.Message; }
+    }
 
     /// <summary>Status line after a failed background operation: what failed and why, in the active language.</summary>
     private static string busyFailureStatus(string title, Exception exception, string operation)
@@ -94,7 +139,10 @@ public sealed partial class MainViewModel
            || SameResin(a.DataRoot, b.DataRoot) && a.ProcessNumber == b.ProcessNumber
               && PelbeTor.Core.ExperimentExpression.Parse(a.ExperimentExpression).SequenceEqual(PelbeTor.Core.ExperimentExpression.Parse(b.ExperimentExpression));
 
-    private static QualitySelection SelectionForSample(SampleConfiguration sample) => throw new NotImplementedException();
+    /// <summary>The ramp as the quality audit compares it: its acquisition, and its enabled standards (primary first) as the spectrum names them.</summary>
+    private static QualitySelection SelectionForSample(SampleConfiguration sample)
+        => new(sample.DataRoot, sample.ExperimentExpression, sample.ProcessNumber,
+            string.Join("; ", sample.References.Where(r => r.Enabled).OrderByDescending(r => r.IsPrimary).Select(r => r.SpectrumName)));
 
     private sealed record PreparedSignal(double[] BSi, double[] Intensity);
 

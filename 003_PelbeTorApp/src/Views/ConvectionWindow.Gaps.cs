@@ -14,7 +14,17 @@ public partial class ConvectionWindow
     public sealed partial record RevisionMetric
     {
         public string Name => Property;
-        public string Meaning => throw new NotImplementedException();
+        /// <summary>What the row's summary column (ShowRevision's pairs) states, told by its display name in either language.</summary>
+        public string Meaning => Property switch
+        {
+            var p when p.StartsWith("D ", StringComparison.Ordinal) => UiText.L("Difusión observada media de la componente seleccionada.", "Mean observed diffusion of the selected component."),
+            var p when p.StartsWith("Rh", StringComparison.Ordinal) => UiText.L("Radio hidrodinámico medio (Stokes-Einstein a partir de D).", "Mean hydrodynamic radius (Stokes-Einstein from D)."),
+            var p when p.StartsWith("MWav", StringComparison.Ordinal) => UiText.L("Masa molecular media según la calibración molecular.", "Average molecular weight under the molecular calibration."),
+            var p when p.StartsWith("MWpico", StringComparison.Ordinal) || p.StartsWith("MWpeak", StringComparison.Ordinal) => UiText.L("Masa molecular del máximo de la distribución.", "Molecular weight at the distribution maximum."),
+            "Đ" => UiText.L("Dispersidad (PDI) de la distribución de masas.", "Dispersity (PDI) of the mass distribution."),
+            var p when p.StartsWith("σ", StringComparison.Ordinal) => UiText.L("Anchura σ de la distribución de masas según el criterio indicado.", "Width σ of the mass distribution under the stated criterion."),
+            _ => throw new InvalidOperationException("Unknown revision metric: " + Property),
+        };
         public string Standard => throw new NotImplementedException();
     }
 
