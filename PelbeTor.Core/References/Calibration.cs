@@ -157,7 +157,21 @@ public sealed class CalibrationProfile
 /// <summary>The built-in probe recipes offered as starting points for a user profile.</summary>
 public static class ProbeCalibrationCatalogue
 {
-    public static IReadOnlyList<CalibrationProfile> Create() => throw new NotImplementedException();
+    /// <summary>Knowledge/probe-recipes.json: each recipe's figures name the documentation or publication they come from.</summary>
+    public static string CataloguePath => Path.Combine(AppContext.BaseDirectory, "Knowledge", "probe-recipes.json");
+
+    /// <summary>
+    /// The shipped recipes, read afresh so a caller may edit its copy. Nominal figures stay unreviewed:
+    /// the internal reference's fRef corrects what a nominal gradient leaves.
+    /// </summary>
+    public static IReadOnlyList<CalibrationProfile> Create()
+    {
+        if (!File.Exists(CataloguePath))
+            throw new FileNotFoundException(ReferenceText.Pick("Falta el catálogo de sondas integrado.", "The built-in probe catalogue is missing."), CataloguePath);
+        var recipes = System.Text.Json.JsonSerializer.Deserialize<CalibrationProfile[]>(File.ReadAllText(CataloguePath), JsonDefaults.Options) ?? [];
+        foreach (var recipe in recipes) recipe.Validate();
+        return recipes;
+    }
 }
 
 /// <summary>One applied probe-library calibration, with what it replaced, kept in the project history.</summary>
