@@ -323,7 +323,7 @@ public static class InternalReferenceRecognition
     }
 
     /// <summary>Robust noise: 1.4826·MAD of first differences / √2, insensitive to the peaks themselves.</summary>
-    static double Noise(double[] y)
+    internal static double Noise(double[] y)
     {
         if (y.Length < 3) return double.NaN;
         var d = new double[y.Length - 1];

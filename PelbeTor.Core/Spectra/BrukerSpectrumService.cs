@@ -47,7 +47,7 @@ public sealed class BrukerSpectrumService
                 Number = number, Directory = e.Path, ProcessNumber = processNumber,
                 HasProcessedSpectrum = File.Exists(Path.Combine(e.Path, "pdata", processNumber.ToString(CultureInfo.InvariantCulture), "1r")),
                 GradientPercent = e.Gradient, GradientIndex = e.GradientIndex, PulseProgram = e.PulseProgram,
-                ObservedNucleus = acqus.Text("NUC1").Trim(), Solvent = acqus.Text("SOLVENT").Trim(),
+                ObservedNucleus = acqus.Text("NUC1").Trim(), Solvent = acqus.Text("SOLVENT").Trim(), Title = Title(e.Path, processNumber),
                 ReceiverGain = Finite(acqus.Number("RG")), ScanCount = Finite(acqus.Number("NS")), TemperatureK = e.TemperatureK,
                 DiffusionTimeS = e.DiffusionTimeS, GradientDurationS = e.GradientDurationS, PulseMicroseconds = pulse ?? double.NaN, Signature = e.Signature,
                 SeriesId = group?.Id ?? "", SeriesAmbiguities = group?.Ambiguities ?? [], Warnings = e.Warnings
@@ -58,8 +58,17 @@ public sealed class BrukerSpectrumService
 
     static double? Finite(double value) => double.IsFinite(value) ? value : null;
 
+    // The operator's pdata/N/title, else the acqus ##TITLE line (002's reader keeps only ##$ parameters).
+    static string Title(string experiment, int processNumber)
+    {
+        var title = Path.Combine(experiment, "pdata", processNumber.ToString(CultureInfo.InvariantCulture), "title");
+        if (File.Exists(title) && File.ReadAllText(title, System.Text.Encoding.Latin1).Trim() is { Length: > 0 } text) return text;
+        var acqus = File.ReadAllLines(Path.Combine(experiment, "acqus"), System.Text.Encoding.Latin1).FirstOrDefault(l => l.StartsWith("##TITLE=", StringComparison.Ordinal));
+        return acqus is null ? "" : acqus["##TITLE=".Length..].Trim();
+    }
+
     /// <summary>What this reader can supply to map intelligence (spectral composite edges).</summary>
-    public BrukerReaderCapabilities Capabilities() => throw new NotImplementedException();
+    public BrukerReaderCapabilities Capabilities() => new();
 }
 
 /// <summary>Capabilities of the Bruker reader handed to map intelligence; its fields are defined by that consumer.</summary>

@@ -68,5 +68,11 @@ public sealed class GradientInput
     static string Normal(string path) => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
     /// <summary>b from explicit gradient amplitudes (T/m): needs the profile's waveform and sequence timing integral.</summary>
-    static double[] GradientListToB(CalibrationProfile profile, IReadOnlyList<NumericExperimentInfo> acquisitions, double[] gradientsTPerM) => throw new NotImplementedException();
+    static double[] GradientListToB(CalibrationProfile profile, IReadOnlyList<NumericExperimentInfo> acquisitions, double[] gradientsTPerM)
+    {
+        if (gradientsTPerM.Length != acquisitions.Count) throw new InvalidDataException(UiText.L("Debe haber un gradiente por experimento.", "There must be one gradient per experiment."));
+        double gamma = profile.GammaRadPerSecondTesla;
+        // b_i = γ²·G_i²·H_i: each acquisition's own timing integral, through the one helper Resolve uses.
+        return acquisitions.Select((a, i) => gamma * gamma * gradientsTPerM[i] * gradientsTPerM[i] * NativeCalibration.TimingIntegral(profile, a)).ToArray();
+    }
 }
