@@ -164,8 +164,13 @@ public sealed class NativeAnalysisService
         {
             grid = InversionSettings.Axis(settings, coefficient, coefficient * total);
             axis = grid.Select(v => v * coefficient * total).ToArray();
+            // A model without sourced constants leaves the masses out and says so; D and Rh still stand.
             if (!string.IsNullOrWhiteSpace(settings.MolecularCalibration))
-                mass = NativeScience.Map(axis, settings, job.SolventMassMg > 0 ? job.SoluteMassMg / job.SolventMassMg : double.NaN).Values;
+            {
+                if (MolecularCalibration.Model(MolecularCalibration.Resolve(settings)) is null)
+                    calibration["MolecularModelStatus"] = MolecularCalibration.Equation(settings);
+                else mass = NativeScience.Map(axis, settings, job.SolventMassMg > 0 ? job.SoluteMassMg / job.SolventMassMg : double.NaN).Values;
+            }
             string spacing = settings.GridSpacing == "linear" ? "linear" : "log10";
             for (int k = 0; k < job.Peaks.Length; k++)
             {
@@ -282,7 +287,35 @@ public static class NativeScience
     }
 
     /// <summary>D → apparent molecular mass under a molecular calibration (and concentration ratio).</summary>
-    public static (double[] Values, string Equation) Map(double[] diffusion, AnalysisSettings molecular, double concentrationRatio) => throw new NotImplementedException();
+    /// <remarks>
+    /// D (10⁻⁹ m²/s) → M = (D·10⁻⁹/K)^(−1/α) under the model's published law; with the concentration
+    /// correction D is first taken to infinite dilution, D∞ = Dc·exp(k·C^ν). Outside the law's mass domain
+    /// (or for a non-positive D) the mass is NaN. A model without sourced constants is refused.
+    /// </remarks>
+    public static (double[] Values, string Equation) Map(double[] diffusion, AnalysisSettings molecular, double concentrationRatio)
+    {
+        var id = MolecularCalibration.Resolve(molecular);
+        var model = MolecularCalibration.Model(id) ?? throw new InvalidDataException(UiText.L(
+            $"El modelo molecular «{MolecularCalibration.Label(id)}» no está disponible: no hay constantes publicadas en Knowledge/molecular-models.json.",
+            $"Molecular model '{MolecularCalibration.Label(id)}' is unavailable: no published constants in Knowledge/molecular-models.json."));
+        double dilution = 1;
+        if (molecular.ApplyConcentrationCorrection)
+        {
+            MolecularCalibration.ValidateConcentration(molecular);
+            double k = molecular.ConcentrationLaw == "constant" ? molecular.ConcentrationK!.Value
+                : model.FamilyConcentrationK ?? throw new InvalidDataException(UiText.L("El modelo no publica k(M) de familia: use la ley constante con su fuente.",
+                    "The model publishes no family k(M): use the constant law with its source."));
+            if (!(double.IsFinite(concentrationRatio) && concentrationRatio >= 0))
+                throw new InvalidDataException(UiText.L("La corrección de concentración necesita las masas de soluto y disolvente.", "The concentration correction needs the solute and solvent masses."));
+            dilution = Math.Exp(k * Math.Pow(concentrationRatio, molecular.ConcentrationNu));
+        }
+        var values = diffusion.Select(d =>
+        {
+            double m = Math.Pow(d * dilution * 1e-9 / model.K, -1 / model.Alpha);
+            return d > 0 && double.IsFinite(m) && m >= model.MinMassDa && m <= model.MaxMassDa ? m : double.NaN;
+        }).ToArray();
+        return (values, MolecularCalibration.Equation(molecular));
+    }
 }
 
 /// <summary>The instrument's encoding coefficient for an acquisition.</summary>

@@ -224,20 +224,97 @@ public static class MolecularCalibration
         _ => model
     };
 
-    public static string Equation(AnalysisSettings settings) => throw new NotImplementedException();
+    /// <summary>
+    /// The one-line D → M law of the recorded model with its published constants (D in 10⁻⁹ m²/s at the
+    /// model's reference temperature), plus the concentration law when it is applied; a model without
+    /// sourced constants says it is unavailable instead of showing a curve.
+    /// </summary>
+    public static string Equation(AnalysisSettings settings)
+    {
+        var id = Resolve(settings);
+        var model = Model(id);
+        string law = model is null
+            ? ReferenceText.Pick($"D = K·M^(−α): modelo «{Label(id)}» no disponible (sin constantes publicadas en Knowledge/molecular-models.json).",
+                $"D = K·M^(−α): model '{Label(id)}' unavailable (no published constants in Knowledge/molecular-models.json).")
+            : FormattableString.Invariant($"D = {model.K:G6} m²/s · M^(−{model.Alpha:G6}) · {model.MinMassDa:G4}–{model.MaxMassDa:G4} Da · {model.ReferenceTemperatureK:G5} K");
+        if (!settings.ApplyConcentrationCorrection) return law;
+        string k = settings.ConcentrationLaw == "constant" ? (settings.ConcentrationK ?? double.NaN).ToString("G6", System.Globalization.CultureInfo.InvariantCulture)
+            : ReferenceText.Pick("k(M) de la familia", "family k(M)");
+        return law + FormattableString.Invariant($" · Dηc = Dη∞·exp(−k·C^ν), k = {k}, ν = {settings.ConcentrationNu:G6}, C = m(soluto)/m(disolvente) mg/mg");
+    }
 
-    public static string Description(AnalysisSettings settings) => throw new NotImplementedException();
+    public static string Description(AnalysisSettings settings)
+    {
+        var id = Resolve(settings);
+        string use = id switch
+        {
+            "ps" or "ppg" => ReferenceText.Pick("curva de alta dilución de esa familia", "high-dilution curve of that family"),
+            "empirical" => ReferenceText.Pick($"un modelo común desarrollado con PS; ley {settings.ConcentrationLaw}, ν = {settings.ConcentrationNu}, k = {settings.ConcentrationK?.ToString() ?? "k(M)"}, fuente: {settings.ConcentrationParameterSource}",
+                $"one shared model developed with PS; law {settings.ConcentrationLaw}, ν = {settings.ConcentrationNu}, k = {settings.ConcentrationK?.ToString() ?? "k(M)"}, source: {settings.ConcentrationParameterSource}"),
+            _ => ReferenceText.Pick("conservado para proyectos archivados", "kept for archived projects"),
+        };
+        string source = Model(id)?.Source ?? ReferenceText.Pick("no disponible: sin constantes publicadas", "unavailable: no published constants");
+        return $"{Label(id)} · {use} · {source}" + (string.IsNullOrWhiteSpace(settings.MolecularCalibrationOrigin) ? "" : " · " + settings.MolecularCalibrationOrigin);
+    }
+
+    /// <summary>One published D = K·M^(−α) law (K in m²/s) with its mass domain, reference temperature and source.</summary>
+    public sealed record MolecularModel(string Id, double K, double Alpha, double MinMassDa, double MaxMassDa, double ReferenceTemperatureK, string Source, double? FamilyConcentrationK = null);
+
+    sealed record MolecularModelFile(string Note, MolecularModel[] Models);
+
+    /// <summary>Knowledge/molecular-models.json, unless a test points its own flow at its own file.</summary>
+    internal static string ModelsPath => ModelsPathOverride.Value ?? Path.Combine(AppContext.BaseDirectory, "Knowledge", "molecular-models.json");
+    internal static readonly AsyncLocal<string?> ModelsPathOverride = new();
+
+    /// <summary>The shipped law of a model id, or null when no sourced entry exists for it.</summary>
+    public static MolecularModel? Model(string id)
+    {
+        if (!File.Exists(ModelsPath)) throw new FileNotFoundException(ReferenceText.Pick("Falta el archivo de modelos moleculares.", "The molecular model file is missing."), ModelsPath);
+        var file = System.Text.Json.JsonSerializer.Deserialize<MolecularModelFile>(File.ReadAllText(ModelsPath), JsonDefaults.Options);
+        var model = file?.Models?.FirstOrDefault(m => m.Id == id);
+        if (model is not null && !(model.K > 0 && model.Alpha > 0 && model.MinMassDa > 0 && model.MaxMassDa > model.MinMassDa && !string.IsNullOrWhiteSpace(model.Source)))
+            throw new InvalidDataException(ReferenceText.Pick($"La entrada del modelo «{id}» no es válida.", $"The entry of model '{id}' is invalid."));
+        return model;
+    }
 
     /// <summary>The current system ties concentration correction to the empirical model and clears it for every other model.</summary>
     public static void UseCurrentConcentrationSystem(AnalysisSettings settings) =>
         settings.ApplyConcentrationCorrection = Resolve(settings) == "empirical";
 
     /// <summary>Pins the molecular recipe of a calculation so later edits cannot change what it used.</summary>
-    public static void Freeze(AnalysisSettings settings) => throw new NotImplementedException();
+    public static void Freeze(AnalysisSettings settings)
+    {
+        settings.MolecularCalibration = Resolve(settings);
+        if (settings.ApplyConcentrationCorrection) return;
+        // Without the correction its parameters mean nothing; the class defaults keep frozen copies comparable.
+        var defaults = new AnalysisSettings();
+        settings.ConcentrationLaw = defaults.ConcentrationLaw;
+        settings.ConcentrationNu = defaults.ConcentrationNu;
+        settings.ConcentrationK = defaults.ConcentrationK;
+        settings.ConcentrationParameterSource = defaults.ConcentrationParameterSource;
+    }
 
-    public static string ProtocolKey(AnalysisProject project) => throw new NotImplementedException();
+    /// <summary>A readable, stable key of the molecular recipe (e.g. "ps|dilute", "empirical|conc|family|nu=1|k="), equal for frozen and unfrozen copies.</summary>
+    public static string ProtocolKey(AnalysisProject project)
+    {
+        var settings = AnalysisRunner.Clone(project.Settings);
+        Freeze(settings);
+        if (!settings.ApplyConcentrationCorrection) return settings.MolecularCalibration + "|dilute";
+        string R(double? v) => v?.ToString("R", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        return $"{settings.MolecularCalibration}|conc|{settings.ConcentrationLaw}|nu={R(settings.ConcentrationNu)}|k={R(settings.ConcentrationK)}";
+    }
 
-    public static void ValidateConcentration(AnalysisSettings settings) => throw new NotImplementedException();
+    /// <summary>Checks an explicit concentration recipe: exact ν, a known law and, for the constant law, a sourced K.</summary>
+    public static void ValidateConcentration(AnalysisSettings settings)
+    {
+        Resolve(settings);
+        if (settings.ConcentrationLaw is not ("family" or "constant"))
+            throw new InvalidDataException(ReferenceText.Pick("Ley de concentración desconocida.", "Unknown concentration law."));
+        if (!(double.IsFinite(settings.ConcentrationNu) && settings.ConcentrationNu > 0))
+            throw new InvalidDataException(ReferenceText.Pick("ν debe ser finito y positivo: el cálculo exige ν exacto.", "ν must be finite and positive: the calculation requires an exact ν."));
+        if (settings.ConcentrationLaw == "constant" && (settings.ConcentrationK is not { } k || !(double.IsFinite(k) && k > 0) || string.IsNullOrWhiteSpace(settings.ConcentrationParameterSource)))
+            throw new InvalidDataException(ReferenceText.Pick("La ley constante necesita K finito y positivo y su fuente.", "The constant law needs a finite positive K and its source."));
+    }
 }
 
 /// <summary>Checks that the acquisitions of a ramp form one molecular domain (one nucleus, program and matrix).</summary>

@@ -371,8 +371,23 @@ public static class InternalReferenceStatus
         : (language == "en" ? "No internal reference applied: fRef = 1." : "Sin referencia interna aplicada: fRef = 1.");
 
     /// <summary>Whether the saved calibration row of a result shows an applied internal-reference factor for this sample.</summary>
+    /// <remarks>
+    /// Reads the ReferenceFactor/ReferenceFactorSource keys the calculation writes: a finite positive
+    /// factor from a "local" reference the sample still enables, or "transferred" to a sample that still
+    /// holds its transfer; a recorded no-reference decision means none was applied.
+    /// </remarks>
     public static bool Applied(IReadOnlyDictionary<string, string>? calibrationRow, SampleConfiguration? sample)
-        => throw new NotImplementedException();
+    {
+        if (calibrationRow is null || sample is null || sample.NoInternalReferenceDecision is not null) return false;
+        double factor = NativeAnalysisService.Read(calibrationRow, "ReferenceFactor");
+        if (!(double.IsFinite(factor) && factor > 0)) return false;
+        return calibrationRow.GetValueOrDefault("ReferenceFactorSource") switch
+        {
+            "local" => sample.References.Any(r => r.Enabled),
+            "transferred" => sample.ReferenceFactorTransfer is not null,
+            _ => false,
+        };
+    }
 }
 
 /// <summary>The plotted signed series of one candidate window, as the diagnostic panel shows it.</summary>

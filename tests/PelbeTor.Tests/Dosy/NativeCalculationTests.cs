@@ -56,6 +56,7 @@ public class NativeCalculationTests
         }
         Assert.Equal(1, Cell(saved.Calibration, 0, "TotalCorrectionFactor"));
         Assert.Equal("none", saved.Calibration.Rows[0]["ReferenceFactorSource"]);
+        Assert.False(InternalReferenceStatus.Applied(saved.Calibration.Rows[0], project.Sample));
         Assert.False(saved.Calibration.Columns.Contains("ConvectionState"));
         Assert.Equal(12, saved.Attenuations.Rows.Count);
         Assert.Equal(state.Axis.Length, saved.Distributions.Rows.Count);
@@ -80,6 +81,11 @@ public class NativeCalculationTests
         Assert.Equal(NativeScience.ReferenceViscosityPaS, NativeAnalysisService.Read(state.Calibration, "ViscosityPaS"));
         Assert.Equal(0.6 * expectedFactor, NativeAnalysisService.Read(state.Peaks[0], "MeanD"), 0.6 * expectedFactor * 0.05);
         Assert.Single(state.ReferenceExtractions!);
+        // The saved keys show an applied local factor only while the sample still enables a reference.
+        project.Sample.References.Add(new ReferenceSelection { Label = "TTMS", Enabled = true });
+        Assert.True(InternalReferenceStatus.Applied(state.Calibration, project.Sample));
+        project.Sample.References[0].Enabled = false;
+        Assert.False(InternalReferenceStatus.Applied(state.Calibration, project.Sample));
     }
 
     [Fact]
@@ -121,5 +127,56 @@ public class NativeCalculationTests
         job.Settings.ProbeType = "bruker-5mm-z535-stebpgp1s1d";
         var error = Assert.Throws<InvalidDataException>(() => new NativeAnalysisService().Compute(project, job));
         Assert.Contains("δ, Δ", error.Message);
+    }
+}
+
+public class MolecularLawTests
+{
+    // A law written by the test (not shipped): D = 2e-8·M^(−0.5) m²/s on 10³–10⁶ Da, so D = 0.2e-9 ⇔ M = 10⁴.
+    static AnalysisSettings Law(string model = "ps")
+    {
+        var path = Path.Combine(BrukerFixture.TempDir(), "models.json");
+        File.WriteAllText(path, """{"note":"test","models":[{"id":"ps","k":2e-8,"alpha":0.5,"minMassDa":1e3,"maxMassDa":1e6,"referenceTemperatureK":298.15,"source":"test law"}]}""");
+        MolecularCalibration.ModelsPathOverride.Value = path;
+        return new AnalysisSettings { MolecularCalibration = model };
+    }
+
+    [Fact]
+    public void MapGivesTheFileLawsMassAndNaNOutsideItsDomain()
+    {
+        var (values, equation) = NativeScience.Map([0.2, 20, 0.001, -1], Law(), double.NaN);
+        Assert.Equal(1e4, values[0], 1e-6);
+        Assert.All(values.Skip(1), v => Assert.True(double.IsNaN(v)));
+        Assert.Contains("M^(−0.5)", equation);
+        // The concentration law takes D to infinite dilution first: D∞ = Dc·exp(k·C^ν).
+        var corrected = Law();
+        corrected.ApplyConcentrationCorrection = true; corrected.ConcentrationLaw = "constant"; corrected.ConcentrationNu = 1;
+        corrected.ConcentrationK = Math.Log(2) / 0.1; corrected.ConcentrationParameterSource = "test";
+        Assert.Equal(1e4, NativeScience.Map([0.1], corrected, 0.1).Values[0], 1e-6);
+    }
+
+    [Fact]
+    public void AModelWithoutSourcedConstantsIsUnavailable()
+    {
+        var settings = Law("ppg");
+        Assert.Throws<InvalidDataException>(() => NativeScience.Map([1], settings, double.NaN));
+        Assert.Matches("no disponible|unavailable", MolecularCalibration.Equation(settings) + MolecularCalibration.Description(settings));
+    }
+
+    [Fact]
+    public void ProtocolKeyIsTheSameFrozenOrNotAndConcentrationNeedsExactNu()
+    {
+        var project = new AnalysisProject();
+        project.Settings.MolecularCalibration = "ps"; project.Settings.ConcentrationNu = 0.5; project.Settings.ConcentrationK = 3;
+        Assert.Equal("ps|dilute", MolecularCalibration.ProtocolKey(project));
+        MolecularCalibration.Freeze(project.Settings);
+        Assert.Equal((0d, (double?)null), (project.Settings.ConcentrationNu, project.Settings.ConcentrationK));
+        Assert.Equal("ps|dilute", MolecularCalibration.ProtocolKey(project));
+        var settings = new AnalysisSettings { MolecularCalibration = "empirical", ConcentrationLaw = "family", ConcentrationNu = 0 };
+        Assert.Throws<InvalidDataException>(() => MolecularCalibration.ValidateConcentration(settings));
+        settings.ConcentrationNu = 1;
+        MolecularCalibration.ValidateConcentration(settings);
+        settings.ConcentrationLaw = "constant";
+        Assert.Throws<InvalidDataException>(() => MolecularCalibration.ValidateConcentration(settings));
     }
 }
