@@ -446,10 +446,11 @@ public sealed class MatlabAnalysisService
                 process.Kill(entireProcessTree: true);
                 throw new TimeoutException(UiText.L("MATLAB no respondió a tiempo.", "MATLAB did not answer in time."));
             }
-            if (process.ExitCode != 0 || !File.Exists(replyPath))
+            // The engine's own error message, when it wrote one, says more than its exit code.
+            var reply = File.Exists(replyPath) ? JsonNode.Parse(File.ReadAllText(replyPath)) as JsonObject : null;
+            if (reply?["error"] is { } message) throw new InvalidOperationException("MATLAB: " + message);
+            if (process.ExitCode != 0 || reply is null)
                 throw new InvalidOperationException(UiText.L($"MATLAB terminó con código {process.ExitCode}: {error.Result.Trim()}", $"MATLAB exited with code {process.ExitCode}: {error.Result.Trim()}"));
-            var reply = JsonNode.Parse(File.ReadAllText(replyPath)) as JsonObject ?? throw new InvalidDataException(UiText.L("Respuesta de MATLAB no válida.", "Invalid MATLAB reply."));
-            if (reply["error"] is { } message) throw new InvalidOperationException("MATLAB: " + message);
             return reply;
         }
         finally { Directory.Delete(folder, true); }

@@ -67,6 +67,23 @@ public class NativeCalculationTests
     }
 
     [Fact]
+    public void TheMatlabEngineAnswersThroughItsExecutable()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1)], Coefficient, noise: 1e-3);
+        var (project, job) = Ramp(root, null, ("A", 7.0));
+        var repository = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repository.FullName, "stubs", "matlab", "matlab"))) repository = repository.Parent!;
+        job.Settings.InversionEngine = "matlab";
+        job.Settings.MatlabExecutable = Path.Combine(repository.FullName, "stubs", "matlab", "matlab");
+
+        var state = new NativeAnalysisService().Compute(project, job);
+
+        // One grid bin holds the whole decay, so D is that bin's centre: within half a log step of 0.5.
+        double step = Math.Log(job.Settings.MaximumDiffusion / job.Settings.MinimumDiffusion) / (job.Settings.GridSize - 1);
+        Assert.InRange(Math.Log(NativeAnalysisService.Read(state.Peaks[0], "MeanD") / 0.5), -step, step);
+    }
+
+    [Fact]
     public void AnInternalReferenceOfKnownRadiusGivesItsFactorAndCorrectsD()
     {
         double radius = 4, expectedFactor = 1.2, measuredReference = NativeScience.DRadius(radius, 298) / expectedFactor;
