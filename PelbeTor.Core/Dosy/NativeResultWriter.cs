@@ -112,7 +112,8 @@ internal static class NativeResultWriter
         IReadOnlyList<(string Label, double Factor, ReferenceExtractionEvidence Evidence, double ExpectedD)> references)
     {
         Directory.CreateDirectory(directory);
-        WriteTable(directory, ResultFiles.Summary, Table(peaks.Select(p => (IReadOnlyDictionary<string, string>)SummaryRow(p))));
+        // The per-bin weights already fill distribuciones.csv; the summary grid keeps to the signal's figures.
+        WriteTable(directory, ResultFiles.Summary, Table(peaks.Select(p => (IReadOnlyDictionary<string, string>)SummaryRow(p).Where(c => c.Key != "Weights").ToDictionary(StringComparer.Ordinal))));
         WriteTable(directory, ResultFiles.Calibration, Table([state.Calibration]));
         var c = state.Calibration;
         WriteTable(directory, ResultFiles.Temperatures, Table([new Dictionary<string, string>(StringComparer.Ordinal)
