@@ -20,6 +20,8 @@ public sealed class ApplicationPreferences
     /// <summary>"mean" (per-sample mean), "selected" (added ramp figures) or "frozen-average".</summary>
     public string ReportMapSource { get; set; } = "mean";
     public List<CalibrationProfile> CalibrationProfiles { get; set; } = new();
+    /// <summary>Optional behaviours switched on by name (e.g. "referenceDuplicateBandsShape"); none by default.</summary>
+    public List<string> Features { get; set; } = new();
 }
 
 /// <summary>Loads and saves <see cref="ApplicationPreferences"/> as JSON under the user's local application data.</summary>

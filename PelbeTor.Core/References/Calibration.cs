@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace PelbeTor.Core;
@@ -175,10 +176,55 @@ public sealed class ProbeLibraryRevision
 /// <summary>The shared probe library of the workstation.</summary>
 public sealed class ProbeLibraryRuntime
 {
-    public static ProbeLibraryRuntime Shared { get; } = new();
+    public static ProbeLibraryRuntime Shared { get; } = new(new ApplicationPreferencesStore(),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelbeTor", "probe_library.json"));
 
-    /// <summary>Synchronizes the local probe library with its shared store.</summary>
-    public Task AutoSynchronizeAsync(CancellationToken ct = default) => throw new NotImplementedException();
+    readonly ApplicationPreferencesStore _local;
+
+    // The workstation's shared store is a file on this machine (every user's program reads it);
+    // there is no library server.
+    internal ProbeLibraryRuntime(ApplicationPreferencesStore local, string sharedPath)
+    {
+        _local = local;
+        SharedPath = sharedPath;
+    }
+
+    public string SharedPath { get; }
+
+    /// <summary>
+    /// Synchronizes the local probe library with its shared store: a two-way merge by <c>Id</c> in
+    /// which the newer <c>UpdatedUtc</c> wins. Only reviewed library entries are pushed, so a draft
+    /// never reaches other users; each side is rewritten only when it changed.
+    /// </summary>
+    public Task AutoSynchronizeAsync(CancellationToken ct = default) => Task.Run(() =>
+    {
+        var preferences = _local.Load();
+        var shared = File.Exists(SharedPath)
+            ? JsonSerializer.Deserialize<List<CalibrationProfile>>(File.ReadAllText(SharedPath), JsonDefaults.Options)
+              ?? throw new InvalidDataException("Empty probe library: " + SharedPath)
+            : new List<CalibrationProfile>();
+        ct.ThrowIfCancellationRequested();
+        bool pulled = Merge(preferences.CalibrationProfiles, shared);
+        bool pushed = Merge(shared, preferences.CalibrationProfiles.Where(p => p.Reviewed && p.ProbeLibrary is not null));
+        ct.ThrowIfCancellationRequested();
+        if (pushed) AtomicFile.WriteAllText(SharedPath, JsonSerializer.Serialize(shared, JsonDefaults.Options));
+        if (pulled) _local.Save(preferences);
+    }, ct);
+
+    /// <summary>Adds each incoming profile whose Id is new, or replaces an older one; true when the target changed.</summary>
+    static bool Merge(List<CalibrationProfile> target, IEnumerable<CalibrationProfile> incoming)
+    {
+        bool changed = false;
+        foreach (var profile in incoming.ToArray())
+        {
+            int i = target.FindIndex(p => p.Id == profile.Id);
+            if (i < 0) target.Add(profile);
+            else if (profile.UpdatedUtc > target[i].UpdatedUtc) target[i] = profile;
+            else continue;
+            changed = true;
+        }
+        return changed;
+    }
 }
 
 /// <summary>
@@ -245,12 +291,22 @@ public static class MolecularDomain
 
 public static class MolecularOriginVerification
 {
-    /// <summary>Re-checks that a control's molecular calibration origin still matches its source folder.</summary>
-    public static void Verify(History.CalibrationMolecularOrigin origin) => throw new NotImplementedException();
+    /// <summary>
+    /// Re-checks that a control's molecular calibration origin still matches its source folder: the
+    /// saved control must read back intact (its hash and original data), belong to the same source
+    /// root, be named by the origin's keys and still hash to the fingerprint taken when it was used.
+    /// </summary>
+    public static void Verify(History.CalibrationMolecularOrigin origin)
+    {
+        ArgumentNullException.ThrowIfNull(origin);
+        var revision = ControlMolecularService.Evidence(origin.ControlFolder);
+        var fingerprint = ConvectionDataService.Sha256(Path.Combine(origin.ControlFolder, ControlDiffusionService.RevisionFile));
+        if (!ControlDiffusionService.SameRoot(revision.Result.SourceRoot, origin.SourceRoot)
+            || !origin.CandidateKeys.Contains(revision.Result.SourceKey) || !origin.CandidateKeys.Contains(revision.Result.ControlKey)
+            || !string.Equals(fingerprint, origin.SourceFingerprint, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException(ReferenceText.Pick(
+                "El origen de la calibración molecular ya no coincide con su control guardado.",
+                "The molecular calibration origin no longer matches its saved control."));
+    }
 }
 
-public static class MzCalibration
-{
-    /// <summary>The nominal Da text for a peak's m/z centre under its m/z source.</summary>
-    public static string ApplyNominalDa(PeakMzSource source, string centerMzText) => throw new NotImplementedException();
-}

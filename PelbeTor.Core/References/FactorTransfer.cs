@@ -107,10 +107,6 @@ public sealed record ReferenceFactorTransferDecision
     public string SelectionText { get; init; } = "";
     public DateTimeOffset DecidedUtc { get; init; }
     public string DecisionSha256 { get; init; } = "";
-
-    /// <summary>The transfer decision a calculation with these settings would use for the given source.</summary>
-    public static ReferenceFactorTransferDecision? Build(AnalysisSettings settings, ReferenceFactorTransferSource? source)
-        => throw new NotImplementedException();
 }
 
 /// <summary>What the transfer window hands back: one source, the chosen targets and the operator's reason.</summary>
@@ -280,9 +276,23 @@ public static class ReferenceFactorTransfer
         return decision with { DecisionSha256 = ReferenceHashing.Json(decision) };
     }
 
-    /// <summary>Decisions for every chosen target from the window's selection text.</summary>
+    /// <summary>
+    /// Decisions for every chosen target from the window's selection text, which carries the typed
+    /// reason: each target is confirmed on its own (so whatever <see cref="Confirm"/> refuses is
+    /// refused here), then stamped with the selection and hashed again. The target stays as given,
+    /// since the caller finds its configuration by <c>Target.ContextSha256</c>.
+    /// </summary>
     public static ReferenceFactorTransferDecision[] PrepareDecisions(IReadOnlyList<ReferenceFactorTransferContext> targets, ReferenceFactorTransferSource source, string selectionText, CancellationToken ct = default)
-        => throw new NotImplementedException();
+    {
+        ArgumentNullException.ThrowIfNull(targets);
+        if (targets.Count == 0)
+            throw new InvalidOperationException(ReferenceText.Pick("Elija al menos un destino.", "Choose at least one target."));
+        return targets.Select(target =>
+        {
+            var decision = Confirm(source, target, selectionText, "ResinDrareDex explicit editor permission", acknowledged: true, ct) with { SelectionText = selectionText.Trim() };
+            return decision with { DecisionSha256 = ReferenceHashing.Json(decision with { DecisionSha256 = "" }) };
+        }).ToArray();
+    }
 
     public static string Describe(ReferenceFactorTransferDecision decision, string language)
     {
@@ -295,12 +305,6 @@ public static class ReferenceFactorTransfer
             + (en ? "\nReason: " : "\nMotivo: ") + decision.Reason
             + "\nSHA256 " + decision.DecisionSha256;
     }
-}
-
-/// <summary>Builds the transfer context of a configuration with the project's own settings.</summary>
-public sealed class ReferenceFactorTransferService
-{
-    public ReferenceFactorTransferContext BuildContext(SampleConfiguration sample) => throw new NotImplementedException();
 }
 
 /// <summary>The explicit decision to calculate a ramp without an internal standard (fRef = 1).</summary>
@@ -359,11 +363,6 @@ public static class NoInternalReferenceChoice
 
 /// <summary>Where the latest receipt of a reference task stands relative to newer runs.</summary>
 public enum ReferenceTemporalStatus { Latest, NewerSuccessExists, NewerFailureExists, Unknown }
-
-public static class ReferenceWorkQueueService
-{
-    public static ReferenceTemporalStatus ClassifyLatestReceipt(int status, Guid? sampleId, Guid ownerId) => throw new NotImplementedException();
-}
 
 public static class ReferenceResolutionWorkspace
 {

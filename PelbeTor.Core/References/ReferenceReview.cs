@@ -11,9 +11,6 @@ public sealed class ReferenceGradientCorrectionDecision
 {
     public int StateRank { get; set; }
     public string RuleSha256 { get; set; } = "";
-
-    /// <summary>Whether the recorded correction still replays to the same state.</summary>
-    public bool ValidateDecision() => throw new NotImplementedException();
 }
 
 /// <summary>

@@ -59,18 +59,53 @@ public sealed partial class MainViewModel
         return all.Where(e => wanted.Contains(e.Number)).OrderBy(e => e.Number).ToArray();
     }
 
-    private static string? originalReferenceNotFoundBehavior(CalibrationProfile profile, bool duplicateBandsShape) => throw new NotImplementedException();
+    /// <summary>
+    /// The not-found behavior a profile that leaves it empty falls back to: "stop" (fail closed, the
+    /// ramp is not calculated without its reference), or "duplicate-bands-shape" when that feature
+    /// is active (the reference is sought again with the shape of duplicated bands).
+    /// </summary>
+    private static string? originalReferenceNotFoundBehavior(CalibrationProfile profile, bool duplicateBandsShape)
+        => duplicateBandsShape ? "duplicate-bands-shape" : "stop";
 
-    private bool active(string feature) => throw new NotImplementedException();
+    /// <summary>Optional behaviours are switched on by name in the user's preferences; none is on by default.</summary>
+    private bool active(string feature) => _preferences.Features.Contains(feature, StringComparer.Ordinal);
 
-    private void ResetD20() => throw new NotImplementedException();
+    /// <summary>
+    /// A profile's ramps were described again (d20 and gradient bounds rewritten by RampDetector):
+    /// republish the ramp context, mark the recovery state dirty and refresh the notice. d20 itself is kept.
+    /// </summary>
+    private void ResetD20()
+    {
+        NotifyRampContext();
+        MarkRecoveryDirty();
+        RefreshScientificConfigurationNotice();
+    }
 
-    private ReferenceScan? _referenceScan => throw new NotImplementedException();
+    /// <summary>The open ramp recognised afresh from disk (a clone, so the scan never edits the sample).</summary>
+    private ReferenceScan? _referenceScan
+        => InternalReferenceRecognition.Scan(AnalysisRunner.Clone(_project.Sample), DetectionProfiles(), Settings.CustomCalibration);
 
-    /// <summary>Metadata of a saved batch record that the older propagation check reads.</summary>
-    private sealed record BatchRecordMetadata(object? selectedReferencePoint, object? referenceExtraction);
+    /// <summary>The batch row a propagation target comes from, with the reference point or window it holds.</summary>
+    private sealed record BatchRecordMetadata(BatchSample sample, ReferenceSelection? selectedReferencePoint, ReferenceExtractionSpec? referenceExtraction);
 
-    private IEnumerable<(string signature, bool hasReadyReference, BatchRecordMetadata metadata)> DiscoverBatchRecords(bool readyOnly) => throw new NotImplementedException();
+    /// <summary>
+    /// One record per batch row: its preparation signature, whether it holds an enabled reference whose
+    /// review no longer asks for one, and its primary (else first) enabled reference with the extraction
+    /// window it uses. readyOnly keeps the rows already calculated.
+    /// </summary>
+    private IEnumerable<(string signature, bool hasReadyReference, BatchRecordMetadata metadata)> DiscoverBatchRecords(bool readyOnly)
+    {
+        foreach (var sample in BatchSamples.ToArray())
+        {
+            var configuration = sample.Configuration;
+            if (readyOnly && configuration.PreparationState != "Calculado") continue;
+            var enabled = configuration.References.Where(r => r.Enabled).ToArray();
+            var reference = enabled.FirstOrDefault(r => r.IsPrimary) ?? enabled.FirstOrDefault();
+            yield return (configuration.PreparationSignature ?? "",
+                enabled.Any(r => r.Review is { RequiresReview: false }),
+                new BatchRecordMetadata(sample, reference, configuration.ReferenceExtraction ?? reference?.Extraction));
+        }
+    }
 
     /// <summary>
     /// The source row judges the point the ramp already holds (the scan's selection, primary first)
@@ -89,7 +124,39 @@ public sealed partial class MainViewModel
         };
     }
 
-    private ReferencePropagationCheckRow referencePropagationCheckForTarget(BatchRecordMetadata metadata, ReferenceSignalCheck directory, bool target) => throw new NotImplementedException();
+    /// <summary>
+    /// A target row scans the target ramp and judges its reference point (else a point at its extraction
+    /// window's centre) with the same preflight as the source. A scan that fails keeps a visible
+    /// "scan_failed" row built on the resolved directory, with presence unstated, as the older pass does.
+    /// </summary>
+    private ReferencePropagationCheckRow referencePropagationCheckForTarget(BatchRecordMetadata metadata, ReferenceSignalCheck directory, bool target)
+    {
+        var configuration = metadata.sample.Configuration;
+        var extraction = metadata.referenceExtraction;
+        var selection = metadata.selectedReferencePoint ?? new ReferenceSelection
+        {
+            Label = "δ " + extraction!.CenterPpm.ToString("0.0000", CultureInfo.InvariantCulture) + " ppm",
+            Ppm = extraction.CenterPpm, Enabled = true, Extraction = extraction
+        };
+        ReferenceSignalCheck check;
+        ReferenceInputHash[] inputs = [];
+        try
+        {
+            var scan = InternalReferenceRecognition.Scan(AnalysisRunner.Clone(configuration), DetectionProfiles(), Settings.CustomCalibration);
+            check = ReferenceSignalPreflight.Assess(scan, selection, PeakSearchRadiusPpm, Settings, !target);
+            inputs = scan.Inputs.ToArray();
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            check = directory with { Code = "scan_failed", IsSource = !target, SignalPresent = null, Details = error.Message };
+        }
+        return new ReferencePropagationCheckRow
+        {
+            TargetId = metadata.sample.Id, Identity = metadata.sample.Display, ReferenceLabel = selection.Label, Check = check,
+            RequiresPointReview = configuration.SelectionMappingError.Length > 0,
+            InputHashes = inputs, SampleSnapshotSha256 = ScientificReliability.Hash(configuration)
+        };
+    }
 
     /// <summary>
     /// Writes the shown rows as a hashed report (check.json and its .sha256.json beside it). The report

@@ -93,4 +93,22 @@ public class ReferenceFactorTransferTests
         Assert.Equal(64, decision.DecisionSha256.Length);
         Assert.Contains(decision.DecisionSha256, ReferenceFactorTransfer.Describe(decision, "en"));
     }
+
+    [Fact]
+    public void Prepared_decisions_carry_the_typed_reason_one_per_target_and_refuse_what_Confirm_refuses()
+    {
+        var source = ReferenceFactorTransfer.CaptureSource(Context(), Evidence(), Request(1.25), reviewed: true);
+        ReferenceFactorTransferContext[] targets = [Sealed(Context() with { DataRoot = "/data/b" }), Sealed(Context() with { DataRoot = "/data/c" })];
+        const string text = "Same probe and tube series · TTMS 10-13 → b, c";
+        var decisions = ReferenceFactorTransfer.PrepareDecisions(targets, source, text);
+        Assert.Equal(targets, decisions.Select(d => d.Target));
+        Assert.All(decisions, d =>
+        {
+            Assert.Equal(text, d.Reason);
+            Assert.Equal(text, d.SelectionText);
+            Assert.Equal(ReferenceHashing.Json(d with { DecisionSha256 = "" }), d.DecisionSha256);
+        });
+        Assert.Throws<InvalidOperationException>(() => ReferenceFactorTransfer.PrepareDecisions(targets, source, "too short"));
+        Assert.Throws<InvalidOperationException>(() => ReferenceFactorTransfer.PrepareDecisions([targets[0], Sealed(targets[1] with { ActiveLocalReferences = 1 })], source, text));
+    }
 }
