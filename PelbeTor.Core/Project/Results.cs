@@ -30,13 +30,38 @@ public static class ResultFiles
     public const string Job = "job.json";
     public const string InputManifest = "input_manifest.json";
     public const string BatchRuns = "batch_runs.json";
+    /// <summary>In an original result folder: which revision under component_revisions is active.</summary>
+    public const string ActiveComponentRevision = "active_component_revision.json";
 }
+
+/// <summary>
+/// Content of active_component_revision.json, written by the component revision last: the name of the
+/// revision folder under &lt;original&gt;/component_revisions (camelCase: {"revision":"…"}).
+/// </summary>
+public sealed record ActiveComponentRevision(string Revision);
 
 /// <summary>Reads a calculation's output folder back into a <see cref="ResultBundle"/>.</summary>
 public static class ResultLoader
 {
-    /// <summary>The result as saved. The peak summary and the diffusion calibration are required; older results may lack the other tables.</summary>
-    public static ResultBundle Load(string directory) => LoadExact(directory);
+    /// <summary>
+    /// The result as saved, following the active component revision when the folder names one; the
+    /// folder itself otherwise. The peak summary and the diffusion calibration are required; older
+    /// results may lack the other tables.
+    /// </summary>
+    public static ResultBundle Load(string directory)
+    {
+        var marker = string.IsNullOrWhiteSpace(directory) ? "" : Path.Combine(directory, ResultFiles.ActiveComponentRevision);
+        if (!File.Exists(marker)) return LoadExact(directory);
+        var active = JsonSerializer.Deserialize<ActiveComponentRevision>(File.ReadAllText(marker), JsonDefaults.Options);
+        // A marker naming no revision, or one that is gone, is an error: showing the original instead
+        // would silently undo the user's component choices.
+        if (string.IsNullOrWhiteSpace(active?.Revision))
+            throw new InvalidDataException("The active component revision names no revision: " + marker);
+        var revision = Path.Combine(directory, ComponentRevisionService.RevisionsFolder, active.Revision);
+        if (!Directory.Exists(revision))
+            throw new DirectoryNotFoundException("The active component revision is missing: " + revision);
+        return LoadExact(revision);
+    }
 
     /// <summary>Exactly the files of <paramref name="directory"/>, without following any later revision.</summary>
     public static ResultBundle LoadExact(string directory)
