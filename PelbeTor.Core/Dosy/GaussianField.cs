@@ -116,7 +116,8 @@ public sealed class DosyGaussianField
 
     public async Task ExportAsync(DosyMapResult map, string folder, AnalysisSettings molecular, bool concentration, bool corrected, CancellationToken ct = default)
     {
-        await using var stream = File.Create(Path.Combine(folder, "DOSY_gaussian_field.json"));
+        // The name the window's "Open model" dialogs filter on, so an exported field can be reopened.
+        await using var stream = File.Create(Path.Combine(folder, "gaussian_field.json"));
         await JsonSerializer.SerializeAsync(stream, this, JsonDefaults.Options, ct);
     }
 }
@@ -124,8 +125,131 @@ public sealed class DosyGaussianField
 /// <summary>Fits the Gaussian field of a map.</summary>
 public static class DosyFieldFitter
 {
+    /// <summary>
+    /// Greedy fit of separable Gaussians in (ppm, log10 q) to the positive density of the screened
+    /// continuous columns: each pass seeds a component at the largest residual, takes its widths from
+    /// the half-maximum there, confines it to the continuous run holding the seed, and refits every
+    /// amplitude together by NNLS (002). It stops at the target error, the peak floor or the maximum count.
+    /// </summary>
     public static DosyGaussianField Fit(DosyMapResult map, double[] axis, string mode, DosyFieldOptions options, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException();
+    {
+        ArgumentNullException.ThrowIfNull(map); ArgumentNullException.ThrowIfNull(axis); ArgumentNullException.ThrowIfNull(options);
+        options.Validate();
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        int n = map.Ppm.Length, nd = map.MeasuredD.Length;
+        if (axis.Length != nd) throw new ArgumentException(UiText.L("El eje no coincide con la malla D.", "The axis does not match the D grid."));
+        // Only columns the screen sent to the continuous route carry a density worth modelling; a
+        // discrete or noisy column would be broadened into a shape it does not have.
+        bool Continuous(int j) => !map.Excluded[j] && map.Attenuation is { } a && j < a.Columns.Length && a.Columns[j].Route == "continuous";
+        var continuous = Enumerable.Range(0, n).Where(Continuous).ToArray();
+        if (continuous.Length == 0)
+            throw new InvalidOperationException(UiText.L("No hay columnas continuas revisadas; no se ajusta un campo gaussiano.", "No screened continuous column; no Gaussian field is fitted."));
+        int step = (continuous.Length + options.MaximumPpmPoints - 1) / options.MaximumPpmPoints;
+        var columns = continuous.Where((_, k) => k % step == 0).ToArray();
+        var widths = DosyGaussianField.LogWidths(axis);
+        var bins = Enumerable.Range(0, nd).Where(i => double.IsFinite(axis[i]) && axis[i] > 0 && widths[i] > 0).ToArray();
+        if (bins.Length < 2) throw new InvalidOperationException(UiText.L("El eje no tiene dos valores positivos.", "The axis lacks two positive values."));
+        int nc = columns.Length, nb = bins.Length;
+        var ppm = columns.Select(j => map.Ppm[j]).ToArray();
+        var logq = bins.Select(i => Math.Log10(axis[i])).ToArray();
+        var target = new double[nc * nb];
+        for (int c = 0; c < nc; c++)
+            for (int k = 0; k < nb; k++) target[c * nb + k] = Math.Max(0, map.Weights[columns[c] * nd + bins[k]] / widths[bins[k]]);
+        double norm = Math.Sqrt(target.Sum(v => v * v)), initial = target.Max();
+        if (!(norm > 0)) throw new InvalidOperationException(UiText.L("Las columnas continuas no tienen densidad positiva.", "The continuous columns hold no positive density."));
+
+        var residual = (double[])target.Clone();
+        var shapes = new List<DosyGaussianComponent>();
+        var seeds = new HashSet<int>();
+        var amplitudes = Array.Empty<double>();
+        double error = 1;
+        while (shapes.Count < options.MaximumComponents && error > options.TargetRelativeError)
+        {
+            ct.ThrowIfCancellationRequested();
+            int seed = Array.IndexOf(residual, residual.Max());
+            if (!(residual[seed] > 0) || residual[seed] < options.MinimumPeakFraction * initial) break;
+            int sc = seed / nb, sk = seed % nb;
+            // A seed on an earlier seed means the shapes cannot explain what is left; another copy
+            // of the same Gaussian would add nothing.
+            if (!seeds.Add(seed)) break;
+            // The ppm window is the contiguous continuous run around the seed column.
+            int first = columns[sc], last = columns[sc];
+            while (first > 0 && Continuous(first - 1)) first--;
+            while (last < n - 1 && Continuous(last + 1)) last++;
+            double lo = Math.Min(map.Ppm[first], map.Ppm[last]), hi = Math.Max(map.Ppm[first], map.Ppm[last]);
+            var inRun = Enumerable.Range(0, nc).Where(c => columns[c] >= first && columns[c] <= last).ToArray();
+            double[] runPpm = inRun.Select(c => ppm[c]).ToArray(), across = inRun.Select(c => residual[c * nb + sk]).ToArray(), along = Enumerable.Range(0, nb).Select(k => residual[sc * nb + k]).ToArray();
+            int at = Array.IndexOf(inRun, sc);
+            double sigmaPpm = Math.Clamp(HalfWidth(runPpm, across, at, map.WidthPpm[columns[sc]]) / Fwhm, 1e-6, options.MaximumSigmaPpm);
+            double sigmaLog = Math.Clamp(HalfWidth(logq, along, sk, widths[bins[sk]]) / Fwhm, 1e-6, options.MaximumSigmaLog10);
+            shapes.Add(new DosyGaussianComponent(1, Vertex(runPpm, across, at), sigmaPpm, Vertex(logq, along, sk), sigmaLog, lo, hi));
+            amplitudes = Amplitudes(shapes, ppm, logq, target, out var model);
+            for (int v = 0; v < residual.Length; v++) residual[v] = target[v] - model[v];
+            error = Math.Sqrt(residual.Sum(v => v * v)) / norm;
+            progress?.Report(UiText.L($"Campo gaussiano: {shapes.Count} componentes · error {error:P1}", $"Gaussian field: {shapes.Count} components · error {error:P1}"));
+        }
+        // NNLS may set a seeded shape to zero; it explains nothing and is left out.
+        var components = shapes.Select((g, k) => g with { Amplitude = amplitudes[k] }).Where(g => g.Amplitude > 0).ToArray();
+        return new DosyGaussianField
+        {
+            AxisMode = mode, Axis = axis.ToArray(), InputSha256 = DosyGaussianField.Fingerprint(map, axis), Components = components,
+            RelativeError = error, IndependentLayers = map.IndependentLayers, ElapsedSeconds = watch.Elapsed.TotalSeconds,
+        };
+    }
+
+    // FWHM = 2·sqrt(2 ln 2)·σ, so HWHM/σ = sqrt(2 ln 2).
+    static readonly double Fwhm = Math.Sqrt(2 * Math.Log(2));
+
+    /// <summary>
+    /// Half width at half maximum around index s of y(x): the half crossing on each side, interpolated
+    /// in ln y (exact for a Gaussian flank); a side that reaches the end of the data without crossing
+    /// is censored and left out. With no crossing at all, the farthest end plus half a cell.
+    /// </summary>
+    internal static double HalfWidth(double[] x, double[] y, int s, double cell)
+    {
+        double half = y[s] / 2;
+        var sides = new List<double>();
+        foreach (int dir in new[] { -1, 1 })
+        {
+            int i = s;
+            while (i + dir >= 0 && i + dir < x.Length && y[i + dir] > half) i += dir;
+            if (i + dir < 0 || i + dir >= x.Length) continue;
+            double y0 = y[i], y1 = y[i + dir];
+            double t = y1 > 0 ? (Math.Log(y0) - Math.Log(half)) / (Math.Log(y0) - Math.Log(y1)) : (y0 - half) / (y0 - y1);
+            sides.Add(Math.Abs(x[i] + t * (x[i + dir] - x[i]) - x[s]));
+        }
+        if (sides.Count > 0) return Math.Max(sides.Average(), Math.Abs(cell) / 4);
+        return Math.Max(Math.Abs(x[0] - x[s]), Math.Abs(x[^1] - x[s])) + Math.Abs(cell) / 2;
+    }
+
+    /// <summary>
+    /// The centre between grid points: the vertex of the parabola through ln y at s and its two
+    /// neighbours (exact for a Gaussian), kept within half a cell of s; x[s] at an edge or a non-positive neighbour.
+    /// </summary>
+    internal static double Vertex(double[] x, double[] y, int s)
+    {
+        if (s <= 0 || s >= x.Length - 1 || !(y[s - 1] > 0) || !(y[s] > 0) || !(y[s + 1] > 0)) return x[s];
+        double l0 = Math.Log(y[s - 1]), l1 = Math.Log(y[s]), l2 = Math.Log(y[s + 1]), curvature = l0 - 2 * l1 + l2;
+        if (!(curvature < 0)) return x[s];
+        double t = Math.Clamp(.5 * (l0 - l2) / curvature, -.5, .5);
+        return x[s] + t * (t > 0 ? x[s + 1] - x[s] : x[s] - x[s - 1]);
+    }
+
+    /// <summary>
+    /// Non-negative amplitudes of unit-height shapes by 002's NNLS. The cell count can reach
+    /// 600 × 256, so the tall design matrix is first reduced by a thin QR (‖Ax − y‖ = ‖Rx − Qᵀy‖ up
+    /// to a constant); NNLS then solves the small square system.
+    /// </summary>
+    static double[] Amplitudes(List<DosyGaussianComponent> shapes, double[] ppm, double[] logq, double[] target, out double[] model)
+    {
+        int nb = logq.Length;
+        var a = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(target.Length, shapes.Count, (cell, k) => shapes[k].Evaluate(ppm[cell / nb], logq[cell % nb]));
+        var y = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(target.Length, 1, target);
+        var qr = a.QR(MathNet.Numerics.LinearAlgebra.Factorization.QRMethod.Thin);
+        var x = DiffusionInversion.Solvers.Nnls(qr.R, qr.Q.TransposeThisAndMultiply(y));
+        model = (a * x).Column(0).ToArray();
+        return x.Column(0).ToArray();
+    }
 }
 
 /// <summary>Digests that tie a saved field to the point geometry it was fitted on.</summary>

@@ -121,7 +121,8 @@ public sealed class DosyProjectionModel
 
     public async Task ExportAsync(DosyMapResult map, string folder, AnalysisSettings molecular, int selectedBand, DosyCrossPeak? selectedPeak, DosyGaussianField? field, bool corrected, CancellationToken ct = default)
     {
-        await using var stream = File.Create(Path.Combine(folder, "DOSY_projection.json"));
+        // The name the "Projection fit" open dialogs filter on, so an exported fit can be reopened.
+        await using var stream = File.Create(Path.Combine(folder, "projection_bands.json"));
         await JsonSerializer.SerializeAsync(stream, new { map.InputManifestSha256, Corrected = corrected, SelectedBand = selectedBand, SelectedPeak = selectedPeak, FieldSha256 = field?.InputSha256, Model = this }, JsonDefaults.Options, ct);
     }
 
@@ -140,8 +141,162 @@ public sealed class DosyProjectionModel
 /// <summary>Fits the lateral projection of a map into bands.</summary>
 public static class DosyProjectionFitter
 {
+    /// <summary>
+    /// Decomposes the lateral projection of the displayed representation into Gaussian bands in
+    /// log10 q: prominent maxima seed the bands first, then the largest residual; each band's width
+    /// comes from its half maximum and all amplitudes are refitted together by NNLS (002). A requested
+    /// band count is honoured exactly; otherwise bands are added until the target error or the maximum.
+    /// </summary>
     public static DosyProjectionModel Fit(DosyMapResult map, double[] axis, string mode, DosyProjectionOptions options, IProgress<string>? progress, CancellationToken ct, DosyGaussianField? field, string representation)
-        => throw new NotImplementedException();
+    {
+        ArgumentNullException.ThrowIfNull(map); ArgumentNullException.ThrowIfNull(axis); ArgumentNullException.ThrowIfNull(options);
+        options.Validate();
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var display = new DosyFieldDisplay(map, axis, field, representation);
+        int nd = axis.Length, n = map.Ppm.Length;
+        var bins = Enumerable.Range(0, nd).Where(i => double.IsFinite(axis[i]) && axis[i] > 0).ToArray();
+        if (bins.Length < 2) throw new InvalidOperationException(UiText.L("El eje no tiene dos valores positivos.", "The axis lacks two positive values."));
+        int nb = bins.Length;
+        var logq = bins.Select(i => Math.Log10(axis[i])).ToArray();
+        var cells = DosyGaussianField.LogWidths(axis);
+        // Bands are non-negative, so they are fitted to the positive part of the projection.
+        var y = bins.Select(i => Math.Max(0, display.Projection[i])).ToArray();
+        double norm = Math.Sqrt(y.Sum(v => v * v));
+        var peaks = ProminentPeaks(y, options);
+        var bands = new List<(double Mu, double Sigma)>();
+        var seeds = new HashSet<int>();
+        var amplitudes = Array.Empty<double>();
+        var residual = (double[])y.Clone();
+        var model = new double[nb];
+        double error = norm > 0 ? 1 : 0;
+        int limit = options.Components > 0 ? options.Components : options.MaximumComponents, next = 0;
+        while (norm > 0 && bands.Count < limit && (options.Components > 0 || error > options.TargetError))
+        {
+            ct.ThrowIfCancellationRequested();
+            while (next < peaks.Length && !(residual[peaks[next]] > 0)) next++;
+            int s = next < peaks.Length ? peaks[next++] : Array.IndexOf(residual, residual.Max());
+            // Nothing positive left, or a seed on an earlier seed: another band would explain nothing.
+            if (!(residual[s] > 0) || !seeds.Add(s)) break;
+            double sigma = Math.Max(1e-6, DosyFieldFitter.HalfWidth(logq, residual, s, cells[bins[s]]) / Math.Sqrt(2 * Math.Log(2)));
+            bands.Add((DosyFieldFitter.Vertex(logq, residual, s), sigma));
+            var a = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(nb, bands.Count, (i, k) => Shape(logq[i], bands[k]));
+            var x = DiffusionInversion.Solvers.Nnls(a, MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(nb, 1, y));
+            amplitudes = x.Column(0).ToArray();
+            model = (a * x).Column(0).ToArray();
+            for (int i = 0; i < nb; i++) residual[i] = y[i] - model[i];
+            error = Math.Sqrt(residual.Sum(v => v * v)) / norm;
+            progress?.Report(UiText.L($"Proyección: {bands.Count} bandas · error {error:P1}", $"Projection: {bands.Count} bands · error {error:P1}"));
+        }
+        // Bands NNLS set to zero explain nothing; the rest are named in axis order.
+        var kept = bands.Select((b, k) => (b.Mu, b.Sigma, A: amplitudes[k])).Where(b => b.A > 0).OrderBy(b => b.Mu).ToArray();
+        var profiles = kept.Select(b =>
+        {
+            var p = new double[nd];
+            for (int i = 0; i < nb; i++) p[bins[i]] = b.A * Shape(logq[i], (b.Mu, b.Sigma));
+            return p;
+        }).ToArray();
+        double observedArea = display.Projection.Where(v => v > 0).Sum();
+        int lowest = Enumerable.Range(0, map.BValuesSi.Length).MinBy(r => map.BValuesSi[r]);
+        double lo = logq.Min(), hi = logq.Max();
+        var result = kept.Select((b, k) =>
+        {
+            ct.ThrowIfCancellationRequested();
+            var profile = profiles[k];
+            double peak = profile.Max();
+            double first = profile[bins[Array.IndexOf(logq, lo)]], last = profile[bins[Array.IndexOf(logq, hi)]];
+            return new DosyProjectionBand($"B{k + 1}", DiscreteShare(map, display, bins, logq, b) > .5 ? "discrete" : "gaussian", Math.Pow(10, b.Mu), b.Mu, b.Sigma,
+                observedArea > 0 ? profile.Where(v => v > 0).Sum() / observedArea : 0,
+                CrossPeaks(map, display, axis, bins, logq, profiles, k, b, options, lowest),
+                kept.Where((o, l) => l != k).Any(o => Math.Abs(o.Mu - b.Mu) < o.Sigma + b.Sigma),
+                b.Mu - lo < 2 * b.Sigma || hi - b.Mu < 2 * b.Sigma,
+                peak > 0 && Math.Max(first, last) >= .1 * peak, false);
+        }).ToArray();
+        var unassigned = Enumerable.Range(0, nd).Select(i => Math.Max(0, display.Projection[i] - profiles.Sum(p => p[i]))).ToArray();
+        var fitted = new DosyProjectionModel
+        {
+            Options = new DosyProjectionOptions
+            {
+                DecompositionProtocol = DosyProjectionOptions.CurrentProtocol, Components = options.Components, MaximumComponents = options.MaximumComponents,
+                TargetError = options.TargetError, MinimumProminenceFraction = options.MinimumProminenceFraction, MinimumRelativeProminence = options.MinimumRelativeProminence,
+            },
+            AxisMode = mode, Axis = axis.ToArray(), InputSha256 = DosyGaussianField.Fingerprint(map, axis), SourceRepresentation = display.Representation,
+            Bands = result, Profiles = profiles, Observed = display.Projection.ToArray(), Unassigned = unassigned, RelativeError = error,
+            Status = error > options.TargetError ? "review_residuals" : "descriptive", Seconds = watch.Elapsed.TotalSeconds,
+        };
+        fitted.Validate(map, axis, mode, field, representation);
+        return fitted;
+    }
+
+    static double Shape(double logq, (double Mu, double Sigma) band) => Math.Exp(-.5 * Math.Pow((logq - band.Mu) / band.Sigma, 2));
+
+    /// <summary>
+    /// Local maxima of y, strongest prominence first, kept when the prominence (height above the
+    /// higher of the two lowest points before a taller neighbour) reaches both the fraction of the
+    /// global maximum and the fraction of the peak's own height.
+    /// </summary>
+    static int[] ProminentPeaks(double[] y, DosyProjectionOptions options)
+    {
+        double max = y.Length == 0 ? 0 : y.Max();
+        var kept = new List<(int Index, double Prominence)>();
+        for (int i = 0; i < y.Length; i++)
+        {
+            if (!(y[i] > 0) || (i > 0 && y[i - 1] >= y[i]) || (i < y.Length - 1 && y[i + 1] > y[i])) continue;
+            double Base(int dir)
+            {
+                double low = y[i];
+                for (int j = i + dir; j >= 0 && j < y.Length && y[j] <= y[i]; j += dir) low = Math.Min(low, y[j]);
+                return low;
+            }
+            double prominence = y[i] - Math.Max(Base(-1), Base(1));
+            if (prominence >= options.MinimumProminenceFraction * max && prominence >= options.MinimumRelativeProminence * y[i]) kept.Add((i, prominence));
+        }
+        return kept.OrderByDescending(p => p.Prominence).Select(p => p.Index).ToArray();
+    }
+
+    /// <summary>Share of the band-weighted positive density that sits on columns the screen routed as discrete.</summary>
+    static double DiscreteShare(DosyMapResult map, DosyFieldDisplay display, int[] bins, double[] logq, (double Mu, double Sigma, double A) band)
+    {
+        int nd = map.MeasuredD.Length; double discrete = 0, total = 0;
+        for (int j = 0; j < map.Ppm.Length; j++)
+        {
+            if (DosyGaussianField.Excluded(map, j)) continue;
+            for (int k = 0; k < bins.Length; k++)
+            {
+                double v = Math.Max(0, display.Density[j * nd + bins[k]]) * Shape(logq[k], (band.Mu, band.Sigma));
+                total += v; if (map.IsDiscrete(j)) discrete += v;
+            }
+        }
+        return total > 0 ? discrete / total : 0;
+    }
+
+    /// <summary>
+    /// The band's cross-peaks: for each modelled column, the densest bin within μ ± 2σ, kept where
+    /// that density is a local maximum along ppm and reaches the prominence fraction of the band's
+    /// densest column; at most 80, densest first.
+    /// </summary>
+    static DosyCrossPeak[] CrossPeaks(DosyMapResult map, DosyFieldDisplay display, double[] axis, int[] bins, double[] logq, double[][] profiles, int band,
+        (double Mu, double Sigma, double A) b, DosyProjectionOptions options, int lowest)
+    {
+        int n = map.Ppm.Length, nd = axis.Length;
+        var window = Enumerable.Range(0, bins.Length).Where(k => Math.Abs(logq[k] - b.Mu) <= 2 * b.Sigma).Select(k => bins[k]).ToArray();
+        var best = new (int Bin, double Density)[n];
+        for (int j = 0; j < n; j++)
+        {
+            best[j] = (-1, 0);
+            if (DosyGaussianField.Excluded(map, j)) continue;
+            foreach (int i in window) if (display.Density[j * nd + i] > best[j].Density) best[j] = (i, display.Density[j * nd + i]);
+        }
+        double top = best.Max(p => p.Density);
+        return Enumerable.Range(0, n)
+            .Where(j => best[j].Bin >= 0 && best[j].Density >= options.MinimumProminenceFraction * top
+                && (j == 0 || best[j - 1].Density <= best[j].Density) && (j == n - 1 || best[j + 1].Density <= best[j].Density))
+            .OrderByDescending(j => best[j].Density).Take(80)
+            .Select(j =>
+            {
+                int i = best[j].Bin; double sum = profiles.Sum(p => p[i]);
+                return new DosyCrossPeak(j, map.Ppm[j], axis[i], best[j].Density, sum > 0 ? profiles[band][i] / sum : 0, map.Spectra[lowest][j]);
+            }).ToArray();
+    }
 }
 
 /// <summary>Moments of one band on the axis, weighted by its profile.</summary>
