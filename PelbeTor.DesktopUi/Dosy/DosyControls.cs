@@ -107,8 +107,12 @@ public sealed class TrainMfV22Editor : UserControl
         options.MfV22NoiseModel = _noiseModel.Text.Trim();
     }
 
-    /// <summary>The signed-v2.2 algorithm defaults are not defined in this code base yet.</summary>
-    public void RestoreAlgorithmDefaults() => throw new NotImplementedException();
+    /// <summary>
+    /// Shows the defaults of a fresh recipe. No signed-v2.2 parameter set is defined in Core or 002,
+    /// so the defaults are those of <see cref="DosyOptions"/>: no named parameters, σ source "unknown",
+    /// not reviewed, no noise model. Like <see cref="Restore"/>, nothing is written until Apply.
+    /// </summary>
+    public void RestoreAlgorithmDefaults() => Restore(new DosyOptions());
 
     public void RefreshLanguage()
     {

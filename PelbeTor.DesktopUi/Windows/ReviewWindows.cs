@@ -230,7 +230,7 @@ public sealed class ScientificWorkbenchWindow : Window
         };
         pilot.Click += (_, _) =>
         {
-            try { retainExperimental(JointReconstructionPilot(signal, acquisitionFingerprint, originalContentHash)); }
+            try { retainExperimental(JointReconstructionPilot(signal, settings, acquisitionFingerprint, originalContentHash)); }
             catch (Exception exception) { error.Foreground = Brushes.Firebrick; error.Text = exception.Message; }
         };
         exchange.Click += (_, _) =>
@@ -248,8 +248,45 @@ public sealed class ScientificWorkbenchWindow : Window
         };
     }
 
-    /// <summary>The joint reconstruction behind the "joint-reconstruction-pilot" review is not part of this code base yet.</summary>
-    static ScientificReviewRecord JointReconstructionPilot(WorkbenchSignal signal, string acquisitionFingerprint, string originalContentHash) => throw new NotImplementedException();
+    /// <summary>
+    /// Experimental joint reconstruction: every point of the linked spectral region is inverted on one
+    /// shared log-spaced D grid (the settings' limits and size) by 002's NNLS grid fit. The dominant D
+    /// per point and the relative residual are kept as an unaccepted research record bound to the
+    /// originals' hash; nothing is applied to a map or result.
+    /// </summary>
+    static ScientificReviewRecord JointReconstructionPilot(WorkbenchSignal signal, AnalysisSettings settings, string acquisitionFingerprint, string originalContentHash)
+    {
+        var region = signal.SpectralRegion ?? throw new InvalidOperationException(UiText.L(
+            "La señal no tiene región espectral enlazada; la reconstrucción conjunta la necesita.", "The signal has no linked spectral region; the joint reconstruction needs one."));
+        if (originalContentHash is not { Length: 64 })
+            throw new InvalidOperationException(UiText.L("Falta la huella SHA-256 de los originales; vuelva a abrir la señal.", "The originals' SHA-256 is missing; reopen the signal."));
+        double lo = settings.MinimumDiffusion, hi = settings.MaximumDiffusion; int n = settings.GridSize;
+        if (!(lo > 0) || !(hi > lo) || !double.IsFinite(hi) || n < 2)
+            throw new ArgumentException(UiText.L("Rejilla D no válida: 0 < D mín. < D máx. y ≥ 2 puntos.", "Invalid D grid: 0 < D min < D max and ≥ 2 points."));
+        var grid = Enumerable.Range(0, n).Select(k => lo * Math.Pow(hi / lo, k / (n - 1.0)) * 1e-9).ToArray();
+        int rows = region.Spectra.Length, points = region.Ppm.Length;
+        var y = new double[rows, points];
+        for (int a = 0; a < rows; a++) for (int p = 0; p < points; p++) y[a, p] = region.Spectra[a][p];
+        var fit = Solvers.FitGrid(new DiffusionProblem(signal.BSi, y), grid, new GridOptions(Method: "nnls"));
+        var dominant = Enumerable.Range(0, points).Select(p =>
+        {
+            int best = Enumerable.Range(0, n).MaxBy(k => fit.Masses[k, p]);
+            return fit.Masses[best, p] > 0 ? grid[best] * 1e9 : (double?)null;
+        }).ToArray();
+        double data = Math.Sqrt(y.Cast<double>().Sum(v => v * v)), misfit = Math.Sqrt(fit.Residual.Cast<double>().Sum(v => v * v));
+        return new ScientificReviewRecord
+        {
+            Kind = "joint-reconstruction-pilot", SourceScope = "signal", AcquisitionFingerprint = acquisitionFingerprint, OriginalContentHash = originalContentHash,
+            SubjectJson = ReviewLayout.Json(new
+            {
+                signal.Provenance, region.SourceSha256, region.Ppm, Method = "nnls", GridD_1e9_m2_s = grid.Select(d => d * 1e9).ToArray(),
+                DominantD_1e9_m2_s = dominant, RelativeResidual = data > 0 ? misfit / data : 0,
+            }),
+            Rationale = UiText.L("Reconstrucción conjunta experimental (NNLS en rejilla D común para cada punto de la región): no aceptada ni aplicada a mapas o resultados.",
+                "Experimental joint reconstruction (NNLS on one shared D grid for every point of the region): not accepted nor applied to maps or results."),
+            IsAccepted = false,
+        };
+    }
 
     public void ShowSourceNotice(string notice) => _notice.Text = notice ?? "";
 }

@@ -150,9 +150,57 @@ public sealed partial class MainViewModel
 
     private static object[] ExtractForRead(object thread, PeakSelection peak, AnalysisSettings settings, TraceabilityService trace, IReadOnlyList<int> experiments) => throw new NotImplementedException();
 
-    public Task SaveVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>Retains a first family ppm–M revision read from the shown map, under the selected molecular calibration.</summary>
+    public Task SaveVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, CancellationToken ct)
+        => RetainFamilyMapRevisionAsync(FamilyMapRevisionFromMap(map, generation, sourceHash, verifiedSolvent, Settings.MolecularCalibration, null), context, ct);
 
-    public Task EditVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, FamilyMapCalibrationRevision revision, CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>Retains a revision that follows <paramref name="revision"/> in its own family, read again from the shown map.</summary>
+    public Task EditVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, FamilyMapCalibrationRevision revision, CancellationToken ct)
+        => RetainFamilyMapRevisionAsync(FamilyMapRevisionFromMap(map, generation, sourceHash, verifiedSolvent, revision.Family, revision.RevisionId), context, ct);
+
+    /// <summary>
+    /// One point per modelled column: its ppm and the MwOSY mass (corrected D) at the column's largest
+    /// weight. Excluded and reference columns, columns a screened map did not route as continuous, and
+    /// masses outside the calibration give no point. The revision hash is computed last, over the rest.
+    /// </summary>
+    private FamilyMapCalibrationRevision FamilyMapRevisionFromMap(DosyMapResult map, long generation, string? sourceHash, string verifiedSolvent, string family, Guid? previous)
+    {
+        ArgumentNullException.ThrowIfNull(map);
+        string source = FamilyMapCalibration.SourceFingerprint(map);
+        if (sourceHash is not null && !string.Equals(sourceHash, source, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException(UiText.L("El mapa cambió desde que se abrió la calibración; vuelva a abrirla.", "The map changed since the calibration was opened; reopen it."));
+        if (string.IsNullOrWhiteSpace(family))
+            throw new InvalidOperationException(UiText.L("Seleccione primero una calibración molecular.", "Select a molecular calibration first."));
+        string solvent = (string.IsNullOrWhiteSpace(verifiedSolvent) ? map.Calibration.GetValueOrDefault("Solvent", "") : verifiedSolvent).Trim();
+        if (solvent.Length == 0)
+            throw new InvalidOperationException(UiText.L("El mapa no tiene disolvente verificado; no se guarda la calibración.", "The map has no verified solvent; the calibration is not saved."));
+        var mass = map.Axis("MwOSY", false, true);
+        var points = new List<FamilyMapCalibrationPoint>();
+        for (int j = 0; j < map.Ppm.Length; j++)
+        {
+            if (map.Excluded[j] || map.ReferenceRegions.Any(r => r.Contains(j)) || map.Attenuation is { } screen && screen.Columns[j].Route != "continuous") continue;
+            var weights = map.ColumnWeights(j);
+            if (!(weights.Max() > 0)) continue;
+            double m = mass[Array.IndexOf(weights, weights.Max())];
+            if (double.IsFinite(m) && m > 0) points.Add(new(map.Ppm[j], m));
+        }
+        if (points.Count == 0)
+            throw new InvalidOperationException(UiText.L("Ninguna columna modelada del mapa da una masa finita; no hay nada que calibrar.", "No modelled column of the map gives a finite mass; there is nothing to calibrate."));
+        var sample = map.Project.Sample;
+        var revision = new FamilyMapCalibrationRevision
+        {
+            PreviousRevisionId = previous, Family = family, Points = points, SourceMapHash = source, Actor = Environment.UserName,
+            Context = new()
+            {
+                Solvent = solvent, Nucleus = map.Calibration.GetValueOrDefault("ObservedNucleus") is { Length: > 0 } nucleus ? nucleus : "1H",
+                DataRoot = sample.DataRoot, ExperimentExpression = sample.ExperimentExpression, ProcessNumber = sample.ProcessNumber,
+            },
+            // Only the window knows which map generation it showed, so the reason records it for review.
+            Reason = $"DOSY map {map.Folder} · generation {generation}",
+        };
+        revision.RevisionSha256 = revision.ComputeSha256();
+        return revision;
+    }
 
     private sealed partial class MonoexponentialSummaryText
     {
