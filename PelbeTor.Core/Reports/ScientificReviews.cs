@@ -58,10 +58,6 @@ public sealed record ScientificReviewRecord
         if (OriginalContentHash is { } hash && (hash.Length != 64 || !hash.All(Uri.IsHexDigit)))
             throw new InvalidDataException(UiText.L("La huella de los originales no es SHA-256.", "The originals fingerprint is not SHA-256."));
     }
-    public void Validate(WorkbenchSignal? signal, CancellationToken ct, SignalSelection? subject = null) => throw new NotImplementedException();
-
-    /// <summary>Stable channel path of a workbench signal, the key reviews are matched to signals by.</summary>
-    public static string ChannelPath(WorkbenchSignal signal) => throw new NotImplementedException();
 }
 
 /// <summary>A recorded decision to apply (or withdraw) one review to one destination.</summary>
@@ -185,7 +181,45 @@ public sealed record AssignmentEvidenceCard(string Id, string Name, string Sourc
 public static class ScientificEvidenceIntegration
 {
     /// <summary>Evidence cards of accepted reviews in <paramref name="context"/> that cover <paramref name="ppm"/>.</summary>
-    public static AssignmentEvidenceCard[] Select(IEnumerable<ScientificReviewRecord> reviews, string context, double ppm) => throw new NotImplementedException();
+    public static AssignmentEvidenceCard[] Select(IEnumerable<ScientificReviewRecord> reviews, string context, double ppm)
+    {
+        if (!double.IsFinite(ppm)) return [];
+        return reviews
+            .Where(r => r.IsAccepted && r.SourceScope == "signal" && r.AcquisitionFingerprint == context)
+            .Select(r => (Review: r, Subject: Subject(r.SubjectJson)))
+            .Where(x => x.Subject is { } s && Math.Abs(s.Ppm - ppm) <= EvidenceTolerancePpm)
+            .OrderBy(x => Math.Abs(x.Subject!.Value.Ppm - ppm)).ThenBy(x => x.Review.Id, StringComparer.Ordinal)
+            .Select(x => Card(x.Review))
+            .ToArray();
+    }
+
+    /// <summary>The card of one review: its proposed assignment (or its kind when it names none) and its rationale.</summary>
+    internal static AssignmentEvidenceCard Card(ScientificReviewRecord review) =>
+        new(review.Id, Subject(review.SubjectJson) is { Assignment.Length: > 0 } s ? s.Assignment : review.Kind, review.Rationale);
+
+    /// <summary>
+    /// The shift and assignment a signal review names in SubjectJson (camelCase "ppm", "assignment",
+    /// as the review window writes it); null when it names no readable shift, so it is bound to no point.
+    /// </summary>
+    static (double Ppm, string Assignment)? Subject(string json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            if (document.RootElement.ValueKind != JsonValueKind.Object) return null;
+            double? shift = null; string assignment = "";
+            foreach (var property in document.RootElement.EnumerateObject())
+            {
+                if (property.NameEquals("ppm") && property.Value.ValueKind == JsonValueKind.Number) shift = property.Value.GetDouble();
+                else if (property.NameEquals("assignment") && property.Value.ValueKind == JsonValueKind.String) assignment = property.Value.GetString()!;
+            }
+            return shift is { } value && double.IsFinite(value) ? (value, assignment) : null;
+        }
+        catch (JsonException) { return null; }
+    }
+
+    /// <summary>How far (ppm) a reviewed shift may lie from the pointed one and still be shown as its evidence.</summary>
+    const double EvidenceTolerancePpm = 0.05;
 
     /// <summary>Text block listing the cards; reviewed evidence is labelled as such, never as an identification.</summary>
     public static string Describe(IEnumerable<AssignmentEvidenceCard> cards, string language)
@@ -213,5 +247,12 @@ public static class ScientificReliability
 public static class ScientificResultPolicy
 {
     /// <summary>Whether a summary row may carry a molecular mass.</summary>
-    public static bool Eligible(IReadOnlyDictionary<string, string> row) => throw new NotImplementedException();
+    public static bool Eligible(IReadOnlyDictionary<string, string> row)
+    {
+        static bool Positive(IReadOnlyDictionary<string, string> row, string column) =>
+            row.TryGetValue(column, out var text) && double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value)
+            && double.IsFinite(value) && value > 0;
+        // Both moments must exist: an Mw without its dispersity (or the reverse) is an incomplete molecular result.
+        return Positive(row, "WeightAverageMolecularWeightDa") && Positive(row, "PDI");
+    }
 }
