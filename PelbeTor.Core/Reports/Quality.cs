@@ -153,7 +153,8 @@ public static class SavedQualityAudit
         if (!File.Exists(Path.Combine(folder, ResultFiles.Summary)) || !File.Exists(Path.Combine(folder, ResultFiles.Calibration))) return null;
         string snapshot = Path.Combine(folder, ResultFiles.ProjectSnapshot);
         var project = File.Exists(snapshot) ? JsonSerializer.Deserialize<AnalysisProject>(File.ReadAllBytes(snapshot), JsonDefaults.Options) : null;
-        return new SavedResult(Path.GetFullPath(folder), project, ResultLoader.LoadExact(folder));
+        // The values the program shows for this result: its active component revision when it names one.
+        return new SavedResult(Path.GetFullPath(folder), project, ResultLoader.Load(folder));
     }
 
     static QualityScope Scope(SavedResult result, QualitySelection[]? current)

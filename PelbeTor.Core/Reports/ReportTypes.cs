@@ -83,8 +83,10 @@ public sealed class ReportExportService(IMwosyReportFigureProvider provider)
                     (c is "WeightAverageMolecularWeightDa" or "PDI" && !ScientificResultPolicy.Eligible(row)) || row.GetValueOrDefault(c) is not { Length: > 0 } value
                         ? "—" : ResultPresentation.Format(c, value, culture))])]);
             pdf.Paragraph(InternalReferenceStatus.Note(InternalReferenceStatus.Applied(results.Calibration.Rows.FirstOrDefault(), entry.Project.Sample), language));
-            if (index == 0 && options.Source == "frozen-average") await FamilyFiguresAsync(pdf, entries, options, language, root, progress, ct).ConfigureAwait(false);
-            else if (options.Source is not ("none" or "frozen-average")) await EntryFigureAsync(pdf, entry, options, language, progress, ct).ConfigureAwait(false);
+            // The program's "no figure" choice is stored as map mode "none" (with source "mean").
+            bool figures = options.Mode != "none" && options.Source != "none";
+            if (figures && index == 0 && options.Source == "frozen-average") await FamilyFiguresAsync(pdf, entries, options, language, root, progress, ct).ConfigureAwait(false);
+            else if (figures && options.Source != "frozen-average") await EntryFigureAsync(pdf, entry, options, language, progress, ct).ConfigureAwait(false);
             var context = ScientificReviewReporting.ResinContext(entry.Project);
             var reviews = entry.Project.ScientificReviews.Where(r => r.IsAccepted && r.AcquisitionFingerprint == context).Select(ScientificEvidenceIntegration.Card).ToArray();
             if (reviews.Length > 0) pdf.Paragraph(ScientificEvidenceIntegration.Describe(reviews, language));
