@@ -59,18 +59,53 @@ public sealed partial class MainViewModel
         return all.Where(e => wanted.Contains(e.Number)).OrderBy(e => e.Number).ToArray();
     }
 
-    private static string? originalReferenceNotFoundBehavior(CalibrationProfile profile, bool duplicateBandsShape) => throw new NotImplementedException();
+    /// <summary>
+    /// The not-found behavior a profile that leaves it empty falls back to: "stop" (fail closed, the
+    /// ramp is not calculated without its reference), or "duplicate-bands-shape" when that feature
+    /// is active (the reference is sought again with the shape of duplicated bands).
+    /// </summary>
+    private static string? originalReferenceNotFoundBehavior(CalibrationProfile profile, bool duplicateBandsShape)
+        => duplicateBandsShape ? "duplicate-bands-shape" : "stop";
 
-    private bool active(string feature) => throw new NotImplementedException();
+    /// <summary>Optional behaviours are switched on by name in the user's preferences; none is on by default.</summary>
+    private bool active(string feature) => _preferences.Features.Contains(feature, StringComparer.Ordinal);
 
-    private void ResetD20() => throw new NotImplementedException();
+    /// <summary>
+    /// A profile's ramps were described again (d20 and gradient bounds rewritten by RampDetector):
+    /// republish the ramp context, mark the recovery state dirty and refresh the notice. d20 itself is kept.
+    /// </summary>
+    private void ResetD20()
+    {
+        NotifyRampContext();
+        MarkRecoveryDirty();
+        RefreshScientificConfigurationNotice();
+    }
 
-    private ReferenceScan? _referenceScan => throw new NotImplementedException();
+    /// <summary>The open ramp recognised afresh from disk (a clone, so the scan never edits the sample).</summary>
+    private ReferenceScan? _referenceScan
+        => InternalReferenceRecognition.Scan(AnalysisRunner.Clone(_project.Sample), DetectionProfiles(), Settings.CustomCalibration);
 
-    /// <summary>Metadata of a saved batch record that the older propagation check reads.</summary>
-    private sealed record BatchRecordMetadata(object? selectedReferencePoint, object? referenceExtraction);
+    /// <summary>The batch row a propagation target comes from, with the reference point or window it holds.</summary>
+    private sealed record BatchRecordMetadata(BatchSample sample, ReferenceSelection? selectedReferencePoint, ReferenceExtractionSpec? referenceExtraction);
 
-    private IEnumerable<(string signature, bool hasReadyReference, BatchRecordMetadata metadata)> DiscoverBatchRecords(bool readyOnly) => throw new NotImplementedException();
+    /// <summary>
+    /// One record per batch row: its preparation signature, whether it holds an enabled reference whose
+    /// review no longer asks for one, and its primary (else first) enabled reference with the extraction
+    /// window it uses. readyOnly keeps the rows already calculated.
+    /// </summary>
+    private IEnumerable<(string signature, bool hasReadyReference, BatchRecordMetadata metadata)> DiscoverBatchRecords(bool readyOnly)
+    {
+        foreach (var sample in BatchSamples.ToArray())
+        {
+            var configuration = sample.Configuration;
+            if (readyOnly && configuration.PreparationState != "Calculado") continue;
+            var enabled = configuration.References.Where(r => r.Enabled).ToArray();
+            var reference = enabled.FirstOrDefault(r => r.IsPrimary) ?? enabled.FirstOrDefault();
+            yield return (configuration.PreparationSignature ?? "",
+                enabled.Any(r => r.Review is { RequiresReview: false }),
+                new BatchRecordMetadata(sample, reference, configuration.ReferenceExtraction ?? reference?.Extraction));
+        }
+    }
 
     /// <summary>
     /// The source row judges the point the ramp already holds (the scan's selection, primary first)
@@ -89,7 +124,39 @@ public sealed partial class MainViewModel
         };
     }
 
-    private ReferencePropagationCheckRow referencePropagationCheckForTarget(BatchRecordMetadata metadata, ReferenceSignalCheck directory, bool target) => throw new NotImplementedException();
+    /// <summary>
+    /// A target row scans the target ramp and judges its reference point (else a point at its extraction
+    /// window's centre) with the same preflight as the source. A scan that fails keeps a visible
+    /// "scan_failed" row built on the resolved directory, with presence unstated, as the older pass does.
+    /// </summary>
+    private ReferencePropagationCheckRow referencePropagationCheckForTarget(BatchRecordMetadata metadata, ReferenceSignalCheck directory, bool target)
+    {
+        var configuration = metadata.sample.Configuration;
+        var extraction = metadata.referenceExtraction;
+        var selection = metadata.selectedReferencePoint ?? new ReferenceSelection
+        {
+            Label = "δ " + extraction!.CenterPpm.ToString("0.0000", CultureInfo.InvariantCulture) + " ppm",
+            Ppm = extraction.CenterPpm, Enabled = true, Extraction = extraction
+        };
+        ReferenceSignalCheck check;
+        ReferenceInputHash[] inputs = [];
+        try
+        {
+            var scan = InternalReferenceRecognition.Scan(AnalysisRunner.Clone(configuration), DetectionProfiles(), Settings.CustomCalibration);
+            check = ReferenceSignalPreflight.Assess(scan, selection, PeakSearchRadiusPpm, Settings, !target);
+            inputs = scan.Inputs.ToArray();
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            check = directory with { Code = "scan_failed", IsSource = !target, SignalPresent = null, Details = error.Message };
+        }
+        return new ReferencePropagationCheckRow
+        {
+            TargetId = metadata.sample.Id, Identity = metadata.sample.Display, ReferenceLabel = selection.Label, Check = check,
+            RequiresPointReview = configuration.SelectionMappingError.Length > 0,
+            InputHashes = inputs, SampleSnapshotSha256 = ScientificReliability.Hash(configuration)
+        };
+    }
 
     /// <summary>
     /// Writes the shown rows as a hashed report (check.json and its .sha256.json beside it). The report
@@ -150,9 +217,57 @@ public sealed partial class MainViewModel
 
     private static object[] ExtractForRead(object thread, PeakSelection peak, AnalysisSettings settings, TraceabilityService trace, IReadOnlyList<int> experiments) => throw new NotImplementedException();
 
-    public Task SaveVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>Retains a first family ppm–M revision read from the shown map, under the selected molecular calibration.</summary>
+    public Task SaveVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, CancellationToken ct)
+        => RetainFamilyMapRevisionAsync(FamilyMapRevisionFromMap(map, generation, sourceHash, verifiedSolvent, Settings.MolecularCalibration, null), context, ct);
 
-    public Task EditVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, FamilyMapCalibrationRevision revision, CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>Retains a revision that follows <paramref name="revision"/> in its own family, read again from the shown map.</summary>
+    public Task EditVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, FamilyMapCalibrationRevision revision, CancellationToken ct)
+        => RetainFamilyMapRevisionAsync(FamilyMapRevisionFromMap(map, generation, sourceHash, verifiedSolvent, revision.Family, revision.RevisionId), context, ct);
+
+    /// <summary>
+    /// One point per modelled column: its ppm and the MwOSY mass (corrected D) at the column's largest
+    /// weight. Excluded and reference columns, columns a screened map did not route as continuous, and
+    /// masses outside the calibration give no point. The revision hash is computed last, over the rest.
+    /// </summary>
+    private FamilyMapCalibrationRevision FamilyMapRevisionFromMap(DosyMapResult map, long generation, string? sourceHash, string verifiedSolvent, string family, Guid? previous)
+    {
+        ArgumentNullException.ThrowIfNull(map);
+        string source = FamilyMapCalibration.SourceFingerprint(map);
+        if (sourceHash is not null && !string.Equals(sourceHash, source, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException(UiText.L("El mapa cambió desde que se abrió la calibración; vuelva a abrirla.", "The map changed since the calibration was opened; reopen it."));
+        if (string.IsNullOrWhiteSpace(family))
+            throw new InvalidOperationException(UiText.L("Seleccione primero una calibración molecular.", "Select a molecular calibration first."));
+        string solvent = (string.IsNullOrWhiteSpace(verifiedSolvent) ? map.Calibration.GetValueOrDefault("Solvent", "") : verifiedSolvent).Trim();
+        if (solvent.Length == 0)
+            throw new InvalidOperationException(UiText.L("El mapa no tiene disolvente verificado; no se guarda la calibración.", "The map has no verified solvent; the calibration is not saved."));
+        var mass = map.Axis("MwOSY", false, true);
+        var points = new List<FamilyMapCalibrationPoint>();
+        for (int j = 0; j < map.Ppm.Length; j++)
+        {
+            if (map.Excluded[j] || map.ReferenceRegions.Any(r => r.Contains(j)) || map.Attenuation is { } screen && screen.Columns[j].Route != "continuous") continue;
+            var weights = map.ColumnWeights(j);
+            if (!(weights.Max() > 0)) continue;
+            double m = mass[Array.IndexOf(weights, weights.Max())];
+            if (double.IsFinite(m) && m > 0) points.Add(new(map.Ppm[j], m));
+        }
+        if (points.Count == 0)
+            throw new InvalidOperationException(UiText.L("Ninguna columna modelada del mapa da una masa finita; no hay nada que calibrar.", "No modelled column of the map gives a finite mass; there is nothing to calibrate."));
+        var sample = map.Project.Sample;
+        var revision = new FamilyMapCalibrationRevision
+        {
+            PreviousRevisionId = previous, Family = family, Points = points, SourceMapHash = source, Actor = Environment.UserName,
+            Context = new()
+            {
+                Solvent = solvent, Nucleus = map.Calibration.GetValueOrDefault("ObservedNucleus") is { Length: > 0 } nucleus ? nucleus : "1H",
+                DataRoot = sample.DataRoot, ExperimentExpression = sample.ExperimentExpression, ProcessNumber = sample.ProcessNumber,
+            },
+            // Only the window knows which map generation it showed, so the reason records it for review.
+            Reason = $"DOSY map {map.Folder} · generation {generation}",
+        };
+        revision.RevisionSha256 = revision.ComputeSha256();
+        return revision;
+    }
 
     private sealed partial class MonoexponentialSummaryText
     {
