@@ -83,6 +83,27 @@ public static class ResearchKnowledgeRules
         new("polyurethane", "Poliuretano", "Polyurethane"),
     ];
 
-    public static IReadOnlyList<ResearchRecommendation> Evaluate(ScientificHelpContext context, IReadOnlyList<HelpFinding> findings, string language, string familyCode) => throw new NotImplementedException();
-    public static ResearchCard? ContextualCard(ScientificHelpContext context, IReadOnlyList<HelpFinding> findings, string language) => throw new NotImplementedException();
+    /// <summary>
+    /// Research cards that bear on the help findings (a card's keywords name the finding's help
+    /// article), then the cards of the stated resin family. Only cards of the loaded base are
+    /// returned, since the help window opens each by id; each card appears once.
+    /// </summary>
+    public static IReadOnlyList<ResearchRecommendation> Evaluate(ScientificHelpContext context, IReadOnlyList<HelpFinding> findings, string language, string familyCode)
+    {
+        var cards = ResearchKnowledge.Corpus.Cards;
+        var recommendations = new List<ResearchRecommendation>();
+        foreach (var finding in findings)
+            foreach (var card in cards.Where(c => c.Keywords.Contains(finding.ArticleId, StringComparer.Ordinal)))
+                if (recommendations.All(r => r.ArticleId != card.Id))
+                    recommendations.Add(new("research." + finding.Id, card.Id, finding.Title, finding.Severity));
+        if (familyCode != "unknown" && Families.FirstOrDefault(f => f.Code == familyCode) is { } family)
+            foreach (var card in cards.Where(c => c.Keywords.Contains(family.Code, StringComparer.Ordinal)))
+                if (recommendations.All(r => r.ArticleId != card.Id))
+                    recommendations.Add(new("research.family." + family.Code, card.Id, family.Display(language), HelpSeverity.Guidance));
+        return recommendations;
+    }
+
+    /// <summary>The first research card that bears on the first (most severe) finding, or null.</summary>
+    public static ResearchCard? ContextualCard(ScientificHelpContext context, IReadOnlyList<HelpFinding> findings, string language) =>
+        findings.Count == 0 ? null : ResearchKnowledge.Corpus.Cards.FirstOrDefault(c => c.Keywords.Contains(findings[0].ArticleId, StringComparer.Ordinal));
 }
