@@ -81,8 +81,9 @@ public static class ScientificHelpEngine
         }
 
         string warnings = InversionGuidance.Warnings(context.Settings, sample.Peaks.Count(p => p.Enabled), language);
-        foreach (var line in warnings.Split('\n').Where(l => l.StartsWith("• ", StringComparison.Ordinal)))
-            findings.Add(new("inversion-warning", HelpSeverity.Warning, T("Aviso del método de inversión", "Inversion method warning"), line[2..],
+        // One finding per warning line, numbered so each keeps its own id (rule tips are remembered by id).
+        foreach (var (line, n) in warnings.Split('\n').Where(l => l.StartsWith("• ", StringComparison.Ordinal)).Select((l, n) => (l, n)))
+            findings.Add(new("inversion-warning-" + (n + 1), HelpSeverity.Warning, T("Aviso del método de inversión", "Inversion method warning"), line[2..],
                 T("Método: ", "Method: ") + context.Settings.InversionMethod,
                 T("Revise el método y sus parámetros antes de calcular.", "Review the method and its settings before calculating."), "inversion", 3));
 
