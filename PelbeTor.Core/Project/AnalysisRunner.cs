@@ -95,8 +95,27 @@ public static class AnalysisRunner
     }
 
     /// <summary>Recomputes the DOSY/MwOSY map of a reported run with the settings the report is compatible with.</summary>
+    /// <remarks>
+    /// Always the native engine with TRAIn per bin on the run's own D range, grid spacing, termFac and
+    /// support: only the native engine keeps accepted calibrations exact.
+    /// </remarks>
     public static Task<DosyMapResult> CreateCompatibleMapAsync(AnalysisProject project, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException();
+    {
+        var settings = project.Settings;
+        var options = new DosyOptions
+        {
+            Engine = "native",
+            Algorithm = "train-per-bin",
+            MinimumD = settings.MinimumDiffusion,
+            MaximumD = settings.MaximumDiffusion,
+            TermFac = settings.TrainTerminationFactor,
+            TrainGridSpacing = settings.GridSpacing,
+            SupportPolicy = Clone(settings.SupportPolicy),
+            AutomaticSupport = Clone(settings.AutomaticSupport),
+        };
+        options.Validate();
+        return new DosyService().RunAsync(Clone(project), options, DosyService.LocateCore(settings.ProjectRoot), progress, ct);
+    }
 }
 
 /// <summary>Round-trips a ramp configuration through its persisted form, to prove it survives a save before it is used.</summary>

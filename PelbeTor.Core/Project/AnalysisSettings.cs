@@ -100,7 +100,4 @@ public sealed class ReferenceFactorCorrection
     public double Factor { get; set; } = 1;
     /// <summary>SHA-256 of the recorded correction rule (standards, window and fit that produced the factor).</summary>
     public string RuleSha256 { get; set; } = "";
-
-    /// <summary>True when the correction still applies to the sample's current standards.</summary>
-    public bool TryReplay(SampleConfiguration sample, IEnumerable<ReferenceSelection> references) => throw new NotImplementedException();
 }

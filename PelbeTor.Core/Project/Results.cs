@@ -97,8 +97,27 @@ public static class ResultLoader
         };
     }
 
-    /// <summary>Regenerates the control-molecular figures of a result whose calibration came from a control.</summary>
-    public static void EnsureControlImages(AnalysisProject project, string directory) => throw new NotImplementedException();
+    /// <summary>
+    /// Regenerates the control-molecular figures of a result whose calibration came from a control:
+    /// writes control_trend.svg and control_echoes.svg when missing. The control is verified first
+    /// (ControlMolecularService.Evidence throws when its files changed), so no figure is drawn from
+    /// a control that is no longer the one calculated.
+    /// </summary>
+    public static void EnsureControlImages(AnalysisProject project, string directory)
+    {
+        if (project.ControlMolecularOrigin is not { } origin) return;
+        var revision = ControlMolecularService.Evidence(origin.ControlFolder);
+        var language = UiText.Language;
+        var trend = Path.Combine(directory, "control_trend.svg");
+        if (!File.Exists(trend))
+            AtomicFile.WriteAllText(trend, FlowFigures.Svg(FlowFigures.Trend(revision.Control, false, language)));
+        var echoes = Path.Combine(directory, "control_echoes.svg");
+        if (File.Exists(echoes)) return;
+        // The echoes shown are those of the control signal the result was taken from: the diagnosis nearest its ppm.
+        var diagnosis = revision.Control.Diagnoses.MinBy(d => Math.Abs(d.Input.Ppm - revision.Result.ControlPpm))
+            ?? throw new InvalidDataException(UiText.L("El control guardado no tiene diagnósticos: ", "The saved control has no diagnoses: ") + origin.ControlFolder);
+        AtomicFile.WriteAllText(echoes, FlowFigures.Svg(FlowFigures.Echoes(diagnosis, null, false, language)));
+    }
 }
 
 /// <summary>A saved run read back: the project snapshot it ran on, its record and its tables.</summary>
@@ -188,25 +207,194 @@ public static class BatchExport
     public static Task WriteCsvAsync(string path, CsvTable table, CancellationToken ct = default)
         => AtomicFile.WriteAllTextAsync(path, "\uFEFF" + Csv.Format(table), ct);
 
-    /// <summary>Writes the final batch documents (batch report and resin summary report).</summary>
-    public static Task WriteAsync(string directory, IReadOnlyList<BatchReportEntry> entries) => throw new NotImplementedException();
+    /// <summary>
+    /// Writes the final batch documents, each through a temporary file so a failed write never
+    /// leaves half a report: Informe_ResinDrareDex_lote.docx (the batch table, then the peak summary
+    /// of each completed ramp) and Resumen_ResinDrareDex_resinas.docx (the resin summary with its
+    /// grouping note), in the active language.
+    /// </summary>
+    public static Task WriteAsync(string directory, IReadOnlyList<BatchReportEntry> entries) => Task.Run(() =>
+    {
+        var language = UiText.Language;
+        string L(string es, string en) => language == "es" ? es : en;
+        var report = new List<object> { Summary(entries) };
+        foreach (var entry in entries.Where(e => e.Results is not null && e.Run.Status == "Completado"))
+        {
+            report.Add(entry.Project.SampleName + " · exp. " + entry.Project.Sample.ExperimentExpression + " · " + entry.Run.OutputDirectory);
+            report.Add(entry.Results!.Summary);
+        }
+        Write(Path.Combine(directory, "Informe_ResinDrareDex_lote.docx"), L("Informe del lote ResinDrareDex", "ResinDrareDex batch report"), report);
+        Write(Path.Combine(directory, "Resumen_ResinDrareDex_resinas.docx"), L("Resumen por resina ResinDrareDex", "ResinDrareDex resin summary"),
+            [ResinSummaryPresentation.Create(entries, language), ResinSummaryPresentation.GroupingNote(language)]);
+
+        static void Write(string path, string title, IEnumerable<object> blocks)
+        {
+            var temporary = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+            try
+            {
+                WordDocument.Write(temporary, title, blocks);
+                File.Move(temporary, path, overwrite: true);
+            }
+            finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        }
+    });
 }
 
-/// <summary>Resin-level summary of a batch: signals of the same resin grouped, σ criteria kept explicit.</summary>
+/// <summary>
+/// Resin-level summary of a batch: signals of the same resin grouped, σ criteria kept explicit.
+/// It reads these columns of resumen_picos.csv (invariant numbers, booleans 1/true or 0/false):
+/// PeakLabel, ResinSignalRole, IncludedInResinSummary, QualityBlocked, AverageObservedDiffusion_1e9m2s,
+/// AverageHydrodynamicRadiusAngstrom, AverageMolecularWeightDa, WeightAverageMolecularWeightDa, PDI,
+/// SigmaLogFilteredDa (σ with the moment threshold), SigmaLogDa (unfiltered, historical) and
+/// MomentRelativeThreshold (fraction 0–1).
+/// </summary>
 public static class ResinSummary
 {
+    const string Independent = "Señales independientes", Blocked = "Señales bloqueadas por calidad", NoResponse = "Señales sin respuesta molecular";
+    static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
+
     /// <summary>The columns shown on screen, in order (label, D, Rh, Mw, …).</summary>
-    public static IReadOnlyList<string> DisplayColumns => throw new NotImplementedException();
-    public static CsvTable Create(IEnumerable<BatchReportEntry> entries) => throw new NotImplementedException();
-    /// <summary>Whether a peak-summary row is part of its resin's summary (not an independent signal).</summary>
-    public static bool IsIncluded(IReadOnlyDictionary<string, string>? row) => throw new NotImplementedException();
-    public static string SigmaCriterion(IReadOnlyDictionary<string, string> row) => throw new NotImplementedException();
-    public static string SigmaKey(IReadOnlyDictionary<string, string> row) => throw new NotImplementedException();
+    public static IReadOnlyList<string> DisplayColumns { get; } =
+        ["Muestra", "D (10⁻⁹ m²/s)", "Rh (Å)", "Mw (Da)", "MWav (Da)", "Đ", "σ (Da)", "Criterio σ", "Rampas", "Señales"];
+
+    /// <summary>
+    /// One row per resin sample (data folder and processing), molecular protocol and conditions.
+    /// Only completed ramps add signals; a pending ramp still gives its group a row. Each signal is,
+    /// in this order: independent (not included, or a role that cannot contribute), blocked by
+    /// quality, without molecular response (no eligible Mw/Đ) or included. D and Rh average the
+    /// included and no-response signals (their diffusion is measured); Mw, MWav, Đ and σ only the
+    /// included ones. Cells: "—" without values, the value for one, "mean ± sample SD" for more.
+    /// </summary>
+    public static CsvTable Create(IEnumerable<BatchReportEntry> entries)
+    {
+        string[] columns = [.. DisplayColumns, Independent, Blocked, NoResponse, "Protocolo", "Condiciones"];
+        var groups = new List<(string Key, List<BatchReportEntry> Entries)>();
+        foreach (var entry in entries)
+        {
+            var key = CapturedAverageReportBinding.ResinSampleKey(entry.Project) + "|" + MolecularCalibration.ProtocolKey(entry.Project) + "|" + Conditions(entry.Project.Settings);
+            var group = groups.FirstOrDefault(g => g.Key == key);
+            if (group.Entries is null) groups.Add(group = (key, new()));
+            group.Entries.Add(entry);
+        }
+        var rows = new List<IReadOnlyDictionary<string, string>>();
+        foreach (var (_, members) in groups)
+        {
+            var completed = members.Where(e => e.Results is not null && e.Run.Status == "Completado").ToArray();
+            var included = new List<IReadOnlyDictionary<string, string>>();
+            var noResponse = new List<IReadOnlyDictionary<string, string>>();
+            int independent = 0, blocked = 0;
+            foreach (var signal in completed.SelectMany(e => e.Results!.Summary.Rows))
+            {
+                if (!IsIncluded(signal) || !ResinScope.CanContribute(signal.GetValueOrDefault("ResinSignalRole"))) independent++;
+                else if (IsTrue(signal.GetValueOrDefault("QualityBlocked"))) blocked++;
+                else if (!ScientificResultPolicy.Eligible(signal)) noResponse.Add(signal);
+                else included.Add(signal);
+            }
+            var measured = included.Concat(noResponse).ToArray();
+            var criteria = included.Select(SigmaCriterion).Distinct(StringComparer.Ordinal).ToArray();
+            var first = members[0].Project;
+            rows.Add(new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["Muestra"] = Path.GetFileName(Path.TrimEndingDirectorySeparator(first.Sample.DataRoot)),
+                ["D (10⁻⁹ m²/s)"] = Cell(measured.Select(r => NativeAnalysisService.Read(r, "AverageObservedDiffusion_1e9m2s"))),
+                ["Rh (Å)"] = Cell(measured.Select(r => NativeAnalysisService.Read(r, "AverageHydrodynamicRadiusAngstrom"))),
+                ["Mw (Da)"] = Cell(included.Select(r => NativeAnalysisService.Read(r, "WeightAverageMolecularWeightDa"))),
+                ["MWav (Da)"] = Cell(included.Select(r => NativeAnalysisService.Read(r, "AverageMolecularWeightDa"))),
+                ["Đ"] = Cell(included.Select(r => NativeAnalysisService.Read(r, "PDI"))),
+                // σ of different methods or thresholds are different quantities: never pooled.
+                ["σ (Da)"] = criteria.Length == 1 ? Cell(included.Select(r => NativeAnalysisService.Read(r, SigmaKey(r)))) : "—",
+                ["Criterio σ"] = criteria.Length switch { 0 => "Sin resultados", 1 => criteria[0], _ => "Métodos distintos: " + string.Join("; ", criteria) },
+                // Ramps that contributed signals; a pending ramp only gives the group its row.
+                ["Rampas"] = completed.Length.ToString(Invariant),
+                ["Señales"] = included.Count.ToString(Invariant),
+                [Independent] = independent.ToString(Invariant),
+                [Blocked] = blocked.ToString(Invariant),
+                [NoResponse] = noResponse.Count.ToString(Invariant),
+                ["Protocolo"] = MolecularCalibration.ProtocolKey(first),
+                ["Condiciones"] = Conditions(first.Settings),
+            });
+        }
+        return new CsvTable(columns, rows);
+    }
+
+    /// <summary>
+    /// Whether a peak-summary row is part of its resin's summary (not an independent signal). A
+    /// missing or empty IncludedInResinSummary cell means included: older results put every signal in.
+    /// </summary>
+    public static bool IsIncluded(IReadOnlyDictionary<string, string>? row)
+    {
+        if (row is null) return false;
+        var cell = row.GetValueOrDefault("IncludedInResinSummary");
+        return string.IsNullOrWhiteSpace(cell) || IsTrue(cell);
+    }
+
+    /// <summary>
+    /// The σ criterion of a row, in the exact wording the result views parse: "Sin umbral (histórico)"
+    /// for the unfiltered σ, "Umbral no documentado" without a threshold, else "Umbral x %" (es-ES number).
+    /// </summary>
+    public static string SigmaCriterion(IReadOnlyDictionary<string, string> row)
+    {
+        if (SigmaKey(row) == "SigmaLogDa") return "Sin umbral (histórico)";
+        double threshold = NativeAnalysisService.Read(row, "MomentRelativeThreshold");
+        return double.IsFinite(threshold) && threshold >= 0
+            ? "Umbral " + (threshold * 100).ToString("0.####", CultureInfo.GetCultureInfo("es-ES")) + " %"
+            : "Umbral no documentado";
+    }
+
+    /// <summary>
+    /// The σ column of a row: the thresholded SigmaLogFilteredDa when it has a value, the historical
+    /// SigmaLogDa when only that has one; otherwise SigmaLogFilteredDa, which then reads as NaN.
+    /// </summary>
+    public static string SigmaKey(IReadOnlyDictionary<string, string> row)
+        => string.IsNullOrWhiteSpace(row.GetValueOrDefault("SigmaLogFilteredDa")) && !string.IsNullOrWhiteSpace(row.GetValueOrDefault("SigmaLogDa"))
+            ? "SigmaLogDa" : "SigmaLogFilteredDa";
+
+    static bool IsTrue(string? cell) => cell?.Trim().ToLowerInvariant() is "1" or "true";
+
+    /// <summary>Temperature and concentration conditions that make D and M comparable between ramps.</summary>
+    static string Conditions(AnalysisSettings settings)
+        => (settings.CorrectTemperature ? "T→" + settings.ReferenceTemperatureK.ToString("0.##", Invariant) + " K" : "T sin corregir")
+           + " · " + (settings.ApplyConcentrationCorrection ? "concentración " + settings.ConcentrationLaw : "sin corrección de concentración");
+
+    static string Cell(IEnumerable<double> values)
+    {
+        var finite = values.Where(double.IsFinite).ToArray();
+        if (finite.Length == 0) return "—";
+        double mean = finite.Average();
+        if (finite.Length == 1) return mean.ToString("G6", Invariant);
+        double sd = Math.Sqrt(finite.Sum(v => (v - mean) * (v - mean)) / (finite.Length - 1));
+        return mean.ToString("G6", Invariant) + " ± " + sd.ToString("G3", Invariant);
+    }
 }
 
 public static class ResinSummaryPresentation
 {
-    public static CsvTable Create(IEnumerable<BatchReportEntry> entries, string language) => throw new NotImplementedException();
+    static readonly Dictionary<string, string> EnglishHeaders = new(StringComparer.Ordinal)
+    {
+        ["Muestra"] = "Sample", ["Criterio σ"] = "σ criterion", ["Rampas"] = "Ramps", ["Señales"] = "Signals",
+    };
+
+    /// <summary>The resin summary on screen: its display columns, headers and σ criteria in <paramref name="language"/>.</summary>
+    public static CsvTable Create(IEnumerable<BatchReportEntry> entries, string language)
+    {
+        var table = ResinSummary.Create(entries);
+        bool es = language == "es";
+        string Header(string column) => es ? column : EnglishHeaders.GetValueOrDefault(column, column);
+        var rows = table.Rows.Select(row => (IReadOnlyDictionary<string, string>)ResinSummary.DisplayColumns.ToDictionary(Header,
+            c => c == "Criterio σ" && !es ? Criterion(row[c]) : row[c], StringComparer.Ordinal)).ToArray();
+        return new CsvTable(ResinSummary.DisplayColumns.Select(Header).ToArray(), rows);
+    }
+
+    static string Criterion(string criterion) => criterion switch
+    {
+        "Sin resultados" => "No results",
+        "Sin umbral (histórico)" => "Unfiltered (historical)",
+        "Umbral no documentado" => "Threshold not documented",
+        _ when criterion.StartsWith("Métodos distintos: ", StringComparison.Ordinal)
+            => "Different methods: " + string.Join("; ", criterion["Métodos distintos: ".Length..].Split("; ").Select(Criterion)),
+        _ when criterion.StartsWith("Umbral ", StringComparison.Ordinal) => "Threshold " + criterion["Umbral ".Length..].Replace(',', '.'),
+        _ => criterion,
+    };
 
     /// <summary>How the global table groups ramps, stated next to it so nobody reads one group as an average of all.</summary>
     public static string GroupingNote(string language) => language == "es"
@@ -253,8 +441,30 @@ public static class SummaryMembershipService
            && ExperimentExpression.Parse(a.ExperimentExpression).SequenceEqual(ExperimentExpression.Parse(b.ExperimentExpression));
 
     /// <summary>Copies the membership decisions of a saved result onto a matching ramp; returns how many changed.</summary>
+    /// <remarks>
+    /// Peaks match summary rows by label (trimmed, case-insensitive). Without
+    /// <paramref name="overwrite"/> only peaks still at the default (included) may change, so an
+    /// exclusion already made on the target is never undone by an older result.
+    /// </remarks>
     public static int Apply(SampleConfiguration target, SampleConfiguration source, ResultBundle results, string outputDirectory, bool overwrite)
-        => throw new NotImplementedException();
+    {
+        if (!SameRamp(target, source)) return 0;
+        int changed = 0;
+        foreach (var row in results.Summary.Rows)
+        {
+            var label = row.GetValueOrDefault("PeakLabel")?.Trim();
+            if (string.IsNullOrEmpty(label))
+                throw new InvalidDataException(UiText.L("Una fila del resumen de señales no tiene etiqueta: ", "A peak-summary row has no label: ") + outputDirectory);
+            bool included = ResinSummary.IsIncluded(row);
+            foreach (var peak in target.Peaks.Where(p => p.Label.Trim().Equals(label, StringComparison.OrdinalIgnoreCase)))
+            {
+                if (peak.IncludedInResinSummary == included || (!overwrite && !peak.IncludedInResinSummary)) continue;
+                peak.IncludedInResinSummary = included;
+                changed++;
+            }
+        }
+        return changed;
+    }
 }
 
 /// <summary>Finds the ramps under a folder and copies selections between ramps.</summary>

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Text.Json;
 
 namespace PelbeTor.Core;
 
@@ -47,6 +48,20 @@ public static class ResinScope
 /// <summary>Which saved runs may serve as a source of a calibration.</summary>
 public static class RunCompatibility
 {
-    /// <summary>True for a run calculated with the normal SP4 calibration protocol.</summary>
-    public static bool NormalSp4Calibration(RunRecord run) => throw new NotImplementedException();
+    /// <summary>
+    /// True for a run calculated with the normal SP4 calibration protocol. "SP4" is named nowhere
+    /// else, so the rule is the plain one the strict source check (LoadTransferSource) starts from:
+    /// a completed run whose job.json fitted its own factor on a primary internal reference — no
+    /// transferred factor and no no-reference decision. Anything unreadable is not a candidate.
+    /// </summary>
+    public static bool NormalSp4Calibration(RunRecord run)
+    {
+        if (run.Status != "Completado" || string.IsNullOrWhiteSpace(run.OutputDirectory)) return false;
+        try
+        {
+            var job = JsonSerializer.Deserialize<AnalysisJob>(File.ReadAllText(Path.Combine(run.OutputDirectory, ResultFiles.Job)), JsonDefaults.Options);
+            return job is { ReferenceFactorTransfer: null, NoInternalReferenceDecision: null } && job.References.Any(r => r.IsPrimary);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException) { return false; }
+    }
 }
