@@ -133,4 +133,24 @@ public sealed class ResultsTests : IDisposable
         File.WriteAllText(Path.Combine(original, ResultFiles.ActiveComponentRevision), "{\"revision\":\"gone\"}");
         Assert.Throws<DirectoryNotFoundException>(() => ResultLoader.Load(original));
     }
+
+    [Fact]
+    public async Task ControlImagesAreDrawnFromAVerifiedControlOnly()
+    {
+        var data = Path.Combine(_dir, "fid"); File.WriteAllText(data, "control data");
+        FlowAudit Audit(string key, params double[] ppms) => new(FlowAudit.CurrentSchema, DateTimeOffset.UtcNow,
+            new FlowStudy(new FlowInput("/data/control", new AnalysisSettings(), [], 0.05, null), key, [], [ConvectionDataService.Source(data)]),
+            ppms.Select(ppm => new FlowDiagnosis(new FlowSignal("CH " + ppm, ppm, false, [new FlowRamp("exp 10-12", "10-12", 50, [0, 1, 2], [1, 0.5, ppm / 34], null, [1, 0.5, 0.25], 0.01, true, "", true)]),
+                "stable", "diffusion_only", [], null, [], [], null, null)).ToArray(), [], "");
+        var result = new ControlDiffusionResult("CH", "/data/source", 1.3, "source-key", "/data/control", 3.4, "control-key", 0.5, 0.01, ["exp 10-12"], "same preparation", DateTimeOffset.UtcNow);
+        var link = await ControlDiffusionService.SaveAsync(result, Audit("source-key", 1.3), Audit("control-key", 1.3, 3.4), _dir, CancellationToken.None);
+        var project = new AnalysisProject { ControlMolecularOrigin = new CalibrationMolecularOrigin { ControlFolder = link.Folder } };
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "result")).FullName;
+        ResultLoader.EnsureControlImages(project, folder);
+        Assert.StartsWith("<svg", File.ReadAllText(Path.Combine(folder, "control_trend.svg")).TrimStart());
+        // The echoes drawn are those of the control signal nearest the result's control ppm (3.4 → last echo 0.1).
+        Assert.Contains(">0.1<", File.ReadAllText(Path.Combine(folder, "control_echoes.svg")));
+        File.WriteAllText(data, "changed");
+        Assert.Throws<InvalidDataException>(() => ResultLoader.EnsureControlImages(project, folder));
+    }
 }
