@@ -141,5 +141,84 @@ public static class SavedMonoexponentialResults
     public static readonly string[] SummaryColumns =
         ["Resin", "Ramps", "SavedFits", "MeasuredMonoD", "CorrectedMonoD", "MeanCentralMassDa", "MinimumR2", "MaximumR2", "Unavailable", "Protocol", "Conditions"];
 
-    public static SavedMonoexponentialView Create(IEnumerable<BatchReportEntry> entries) => throw new NotImplementedException();
+    /// <summary>
+    /// Refits every saved attenuation (B_s_mm2 against each Signal_ column) with one exponential through 002,
+    /// corrects it by the total factor the result carries and groups the fits by resin, protocol and
+    /// conditions. A fit that fails stays in the list with empty values; only verified sources aggregate.
+    /// </summary>
+    public static SavedMonoexponentialView Create(IEnumerable<BatchReportEntry> entries)
+    {
+        var inv = CultureInfo.InvariantCulture;
+        var list = new List<(SavedMonoexponentialEntry Entry, string Ramp)>();
+        foreach (var entry in entries)
+        {
+            var table = entry.Results?.Attenuations;
+            if (table is null || !table.Columns.Contains("B_s_mm2")) continue;
+            var b = table.GetNumericColumn("B_s_mm2");
+            if (b.Any(v => !double.IsFinite(v) || v < 0))
+                throw new InvalidDataException(UiText.L("La tabla de atenuaciones guardada tiene valores de b no válidos: ", "The saved attenuation table has invalid b values: ") + entry.Run.OutputDirectory);
+            var bSi = b.Select(v => v * 1e6).ToArray();
+            var results = entry.Results!;
+            double factor = results.DistributionContracts?.TotalFactor is { } total && double.IsFinite(total) && total > 0 ? total
+                : results.Calibration.Rows.Count > 0 ? NativeAnalysisService.Read(results.Calibration.Rows[0], "TotalCorrectionFactor") : double.NaN;
+            var sample = entry.Project.Sample;
+            double temperature = results.Calibration.Rows.Count > 0 ? NativeAnalysisService.Read(results.Calibration.Rows[0], "OutputTemperatureK") : double.NaN;
+            string conditions = $"{sample.SoluteMassMg.ToString("R", inv)}/{sample.SolventMassMg.ToString("R", inv)} mg · {(double.IsFinite(temperature) ? temperature.ToString("0.##", inv) : "—")} K";
+            string protocol = MolecularCalibration.ProtocolKey(entry.Project);
+            bool verified = entry.Run.Status == "Completado" && Directory.Exists(entry.Run.OutputDirectory)
+                && (results.DistributionContracts?.SourceVerificationLimitations.Count ?? 0) == 0;
+            foreach (var column in table.Columns.Where(c => c.StartsWith("Signal_", StringComparison.Ordinal)))
+            {
+                var y = table.GetNumericColumn(column);
+                double? measured = null, corrected = null, mass = null, r2 = null;
+                try
+                {
+                    var fit = NativeScience.Fit(bSi, y, true);
+                    if (double.IsFinite(fit.D) && fit.D > 0) { measured = fit.D * 1e9; r2 = fit.R2; }
+                }
+                catch (ArgumentException) { }
+                if (measured is { } d && double.IsFinite(factor) && factor > 0)
+                {
+                    corrected = d * factor;
+                    // Without a molecular calibration there is no mass to give; it stays unavailable, not zero.
+                    if (!string.IsNullOrWhiteSpace(entry.Project.Settings.MolecularCalibration))
+                    {
+                        double ratio = entry.Project.Settings.ApplyConcentrationCorrection && sample.SolventMassMg > 0 ? sample.SoluteMassMg / sample.SolventMassMg : 0;
+                        double m = NativeScience.Map([corrected.Value], entry.Project.Settings, ratio).Values[0];
+                        mass = double.IsFinite(m) && m > 0 ? m : null;
+                    }
+                }
+                list.Add((new(entry.Project.SampleName, sample.ExperimentExpression, column["Signal_".Length..], measured, corrected, mass, r2, protocol, conditions,
+                    verified && measured is > 0 && r2 is not null, verified), sample.ExperimentExpression));
+            }
+        }
+        string MeanSd(IEnumerable<double> values)
+        {
+            var v = values.ToArray();
+            if (v.Length == 0) return "";
+            double mean = v.Average(), sd = v.Length > 1 ? Math.Sqrt(v.Sum(x => (x - mean) * (x - mean)) / (v.Length - 1)) : 0;
+            return mean.ToString("G6", inv) + " ± " + sd.ToString("G3", inv);
+        }
+        var rows = list.GroupBy(e => (e.Entry.Resin, e.Entry.Protocol, e.Entry.Conditions)).Select(g =>
+        {
+            var usable = g.Where(e => e.Entry.CanAggregate).Select(e => e.Entry).ToArray();
+            var masses = usable.Where(e => e.CentralMassDa is not null).Select(e => e.CentralMassDa!.Value).ToArray();
+            var r2 = usable.Select(e => e.R2!.Value).ToArray();
+            return (IReadOnlyDictionary<string, string>)new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["Resin"] = g.Key.Resin,
+                ["Ramps"] = string.Join("; ", g.Select(e => e.Ramp).Distinct(StringComparer.Ordinal)),
+                ["SavedFits"] = usable.Length.ToString(inv),
+                ["MeasuredMonoD"] = MeanSd(usable.Select(e => e.MeasuredD!.Value)),
+                ["CorrectedMonoD"] = MeanSd(usable.Where(e => e.CorrectedD is not null).Select(e => e.CorrectedD!.Value)),
+                ["MeanCentralMassDa"] = masses.Length == 0 ? "" : masses.Average().ToString("G6", inv),
+                ["MinimumR2"] = r2.Length == 0 ? "" : r2.Min().ToString("F4", inv),
+                ["MaximumR2"] = r2.Length == 0 ? "" : r2.Max().ToString("F4", inv),
+                ["Unavailable"] = (g.Count() - usable.Length).ToString(inv),
+                ["Protocol"] = g.Key.Protocol,
+                ["Conditions"] = g.Key.Conditions,
+            };
+        }).ToArray();
+        return new(list.Select(e => e.Entry).ToArray(), new CsvTable(SummaryColumns, rows));
+    }
 }

@@ -58,14 +58,61 @@ public sealed record SampleDiffusionSupportProposal(double SuggestedMinimumMeasu
 /// <summary>Estimates a measured-D support from normalised sample signals.</summary>
 public static class SampleDiffusionLinearDiagnostic
 {
+    /// <summary>
+    /// Two Stejskal–Tanner slopes per max-abs-normalised signal: the fastest D from the first three
+    /// points, the slowest from the last three points still above zero. The proposal spans half a
+    /// decade beyond them on each side, so a distribution around either slope is not cut off.
+    /// </summary>
     public static SampleDiffusionSupportProposal Suggest(double[] bSi, double[][] normalizedSignals, double minimumD, double maximumD, double[] ppm,
-        string? inputSha256 = null, CancellationToken ct = default) => throw new NotImplementedException();
-}
+        string? inputSha256 = null, CancellationToken ct = default)
+    {
+        var (lower, upper, signals, warnings) = Estimate(bSi, normalizedSignals, ppm, ct);
+        bool resolved = warnings.Count == 0;
+        bool range = double.IsFinite(lower) && double.IsFinite(upper) && lower > 0 && upper > lower;
+        var c = CultureInfo.InvariantCulture;
+        if (range && (lower < minimumD || upper > maximumD))
+            warnings.Add(UiText.L($"La propuesta {lower.ToString("G4", c)}–{upper.ToString("G4", c)} sale del intervalo declarado {minimumD.ToString("G4", c)}–{maximumD.ToString("G4", c)}.",
+                $"The proposal {lower.ToString("G4", c)}–{upper.ToString("G4", c)} leaves the declared range {minimumD.ToString("G4", c)}–{maximumD.ToString("G4", c)}."));
+        string hash = inputSha256 ?? ScientificReliability.Hash(new { bSi, signals = signals.Select(s => s.SignedSignal).ToArray(), ppm, minimumD, maximumD });
+        return new(lower, upper, resolved && range, hash, new(signals), [.. warnings]);
+    }
 
-/// <summary>Consistency of a sample's diffusion context with its references.</summary>
-public static class SampleDiffusionDiagnostics
-{
-    public static string ConsistencyMessage(SampleConfiguration sample, ReferenceFactorTransferContext context) => throw new NotImplementedException();
+    /// <summary>The proposed range over the resolved signals, the normalised signals and one warning per unresolved signal.</summary>
+    internal static (double Lower, double Upper, SampleDiffusionSignal[] Signals, List<string> Warnings) Estimate(double[] bSi, double[][] signals, double[] ppm, CancellationToken ct)
+    {
+        if (bSi.Length < 3 || signals.Length == 0 || ppm.Length != signals.Length || signals.Any(s => s is null || s.Length != bSi.Length))
+            throw new ArgumentException(UiText.L("Se necesitan señales con un valor por b (≥ 3) y un desplazamiento por señal.", "Signals need one value per b (≥ 3) and one shift per signal."));
+        var order = Enumerable.Range(0, bSi.Length).OrderBy(i => bSi[i]).ToArray();
+        var warnings = new List<string>();
+        var reviewed = new List<SampleDiffusionSignal>();
+        double slow = double.PositiveInfinity, fast = double.NegativeInfinity;
+        for (int k = 0; k < signals.Length; k++)
+        {
+            ct.ThrowIfCancellationRequested();
+            double scale = signals[k].Max(Math.Abs);
+            var y = signals[k].Select(v => scale > 0 ? v / scale : v).ToArray();
+            reviewed.Add(new(bSi.ToArray(), y, ppm[k]));
+            if (Slopes(bSi, y, order) is { } slopes) { fast = Math.Max(fast, slopes.Fast); slow = Math.Min(slow, slopes.Slow); }
+            else warnings.Add(UiText.L($"Señal a {ppm[k].ToString("F3", CultureInfo.InvariantCulture)} ppm sin pendiente de difusión positiva.",
+                $"Signal at {ppm[k].ToString("F3", CultureInfo.InvariantCulture)} ppm has no positive diffusion slope."));
+        }
+        double root = Math.Sqrt(10);
+        return (double.IsFinite(slow) ? slow / root : double.NaN, double.IsFinite(fast) ? fast * root : double.NaN, [.. reviewed], warnings);
+    }
+
+    /// <summary>Fast and slow D (10⁻⁹ m²/s) of one signal; null when either slope is not a positive decay.</summary>
+    static (double Fast, double Slow)? Slopes(double[] bSi, double[] y, int[] order)
+    {
+        var positive = order.TakeWhile(i => y[i] > 0).ToArray();
+        if (positive.Length < 3) return null;
+        try
+        {
+            double fast = NativeScience.Fit(positive.Take(3).Select(i => bSi[i]).ToArray(), positive.Take(3).Select(i => y[i]).ToArray(), false).D * 1e9;
+            double slow = NativeScience.Fit(positive.TakeLast(3).Select(i => bSi[i]).ToArray(), positive.TakeLast(3).Select(i => y[i]).ToArray(), false).D * 1e9;
+            return fast > 0 && slow > 0 && double.IsFinite(fast) && double.IsFinite(slow) ? (Math.Max(fast, slow), Math.Min(fast, slow)) : null;
+        }
+        catch (ArgumentException) { return null; }
+    }
 }
 
 /// <summary>The first grid of an automatic per-ramp support.</summary>
@@ -84,8 +131,21 @@ public static class AdaptiveDiffusionSupportPlanner
             throw new InvalidOperationException(UiText.L("Retire antes la propuesta fija de una sola rampa.", "Remove the fixed single-ramp proposal first."));
     }
 
+    /// <summary>
+    /// The first grid of a ramp: the linear diagnostic's range over the signals whose slopes resolve, with
+    /// the requested bin count; refused when no signal resolves, since there is nothing to start from.
+    /// </summary>
     public static AdaptiveDiffusionStart StartSignals(double[] bSi, double[][] signals, double[] ppm, double minimumD, double maximumD, int bins,
-        AdaptiveDiffusionSupportOptions? options, string inputSha256, int signalCount, CancellationToken ct, bool singleSignal) => throw new NotImplementedException();
+        AdaptiveDiffusionSupportOptions? options, string inputSha256, int signalCount, CancellationToken ct, bool singleSignal)
+    {
+        if (signalCount != signals.Length || singleSignal != (signals.Length == 1) || bins < 2 || !(minimumD > 0 && maximumD > minimumD))
+            throw new ArgumentException(UiText.L("Señales, bins o intervalo D inconsistentes.", "Inconsistent signals, bins or D range."));
+        var (lower, upper, _, warnings) = SampleDiffusionLinearDiagnostic.Estimate(bSi, signals, ppm, ct);
+        int eligible = signals.Length - warnings.Count;
+        if (eligible == 0 || !(lower > 0 && upper > lower))
+            throw new InvalidOperationException(UiText.L("Ninguna señal tiene una pendiente de difusión resoluble.", "No signal has a resolvable diffusion slope."));
+        return new(lower, upper, bins, eligible, inputSha256);
+    }
 }
 
 /// <summary>One grid stage of an automatic support run.</summary>
@@ -139,11 +199,3 @@ public static class DistributionSupportReviewService
     }
 }
 
-/// <summary>A scientific result that blocks a reference pattern until it is reviewed.</summary>
-public sealed record AnomalousPatternBlock(string Summary);
-
-public static class AnomalousPatternReview
-{
-    public static AnomalousPatternBlock? GetBlockingScientificResult(AnalysisProject template, RunRecord[] runs, string? equation, SampleConfiguration configuration,
-        Func<ReferenceFactorTransferContext?, bool> gradientDomain, Action clearRows, Func<ReferenceSelection, int?> fixedRank) => throw new NotImplementedException();
-}

@@ -44,7 +44,18 @@ public sealed record WorkbenchSignal(double[] BSi, double[] Intensity, double Re
 /// <summary>Forward model of how the map's observations were produced, with the observed column it describes.</summary>
 public sealed record ForwardObservationModel
 {
-    public ForwardObservationModel WithObserved(double[] observed) => throw new NotImplementedException();
+    /// <summary>The model the map was inverted with: I(b) = Σ w_i·exp(−b·D_i), b in s/m², D in 10⁻⁹ m²/s.</summary>
+    public string Kernel { get; init; } = "exp(-b*D)";
+    public double[] BValuesSi { get; init; } = [];
+    public double[] MeasuredD { get; init; } = [];
+    /// <summary>The observed column this model describes; empty for the map-wide model.</summary>
+    public double[] Observed { get; init; } = [];
+
+    public ForwardObservationModel WithObserved(double[] observed)
+    {
+        if (observed.Length != BValuesSi.Length) throw new InvalidDataException(UiText.L("La columna observada no tiene un valor por b.", "The observed column lacks one value per b."));
+        return this with { Observed = observed.ToArray() };
+    }
 }
 
 /// <summary>The subject a review refers to (a peak or reference selection), as serialised in the review.</summary>
