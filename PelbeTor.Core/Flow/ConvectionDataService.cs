@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace PelbeTor.Core;
 
 /// <summary>Reads, diagnoses, saves and verifies convection audits of DOSY attenuation data.</summary>
-public static class ConvectionDataService
+public static partial class ConvectionDataService
 {
     /// <summary>File name of a saved audit; the window's open dialog filters for it.</summary>
     public const string AuditFile = "convection_audit.json";
@@ -27,14 +27,6 @@ public static class ConvectionDataService
         var json = JsonSerializer.Serialize(normalized, KeyOptions);
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json))).ToLowerInvariant();
     }
-
-    /// <summary>Extracts the per-ramp complex attenuation of every enabled peak and standard.</summary>
-    public static FlowStudy Read(FlowInput input, IProgress<string>? progress, CancellationToken cancellationToken)
-        => throw new NotImplementedException();
-
-    /// <summary>Fits the diffusion-only, flow and common-distribution models to every signal of the study.</summary>
-    public static FlowAudit Analyze(FlowStudy study, bool joint, IProgress<string>? progress, CancellationToken cancellationToken)
-        => throw new NotImplementedException();
 
     /// <summary>
     /// Writes the audit into a new time-stamped folder under outputRoot and returns that folder.
