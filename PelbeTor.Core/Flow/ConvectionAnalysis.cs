@@ -44,6 +44,15 @@ public static partial class ConvectionDataService
         return new FlowAudit(FlowAudit.CurrentSchema, DateTimeOffset.UtcNow, study, diagnoses, warnings.ToArray(), summary);
     }
 
+    /// <summary>The echoes of a diagnosed signal as fit points (group = ramp) and the mean acquisition temperature (K).</summary>
+    internal static (FlowPoint[][] Ramps, double TemperatureK) EchoPoints(FlowStudy study, FlowSignal signal)
+    {
+        var discovered = new Dictionary<string, NumericExperimentInfo[]>(StringComparer.OrdinalIgnoreCase);
+        var acquisitions = study.Request.Samples.Select(s => ReadAcquisitions(study.Request, s, discovered)).ToArray();
+        var temperatures = acquisitions.SelectMany(a => a.Acquisitions).Select(a => a.TemperatureK ?? double.NaN).Where(double.IsFinite).ToArray();
+        return (Points(signal, acquisitions, study.Request.Encoding).Select(r => r.Points).ToArray(), temperatures.Length > 0 ? temperatures.Average() : double.NaN);
+    }
+
     /// <summary>Points of each ramp: the reviewed moment when confirmed, else a = √(b/(Δ−δ/3))·Δ.</summary>
     static RampData[] Points(FlowSignal signal, RampAcquisition[] acquisitions, FlowEncodingReview? encoding, double bFactor = 1, double phaseDegrees = 0)
         => signal.Ramps.Select((ramp, r) =>

@@ -46,7 +46,7 @@ internal static class FlowFidFixture
                 var echo = Complex.FromPolarCoordinates(1e6 * Math.Exp(-b * (rampD?[r] ?? d) * 1e-9), a * velocity + 0.3);
                 Experiment(root, first + k, Gradients[k], deltas[r], 1000 + first + k, echo, noise, random);
                 points.Add(new(first + k, b));
-                moments.Add(new(first + k, null, a));
+                moments.Add(new(first + k, Math.Exp(-b * (rampD?[r] ?? d) * 1e-9), a));
             }
             samples.Add(new SampleConfiguration
             {
