@@ -25,7 +25,8 @@ public partial class ConvectionWindow
             var p when p.StartsWith("σ", StringComparison.Ordinal) => UiText.L("Anchura σ de la distribución de masas según el criterio indicado.", "Width σ of the mass distribution under the stated criterion."),
             _ => throw new InvalidOperationException("Unknown revision metric: " + Property),
         };
-        public string Standard => throw new NotImplementedException();
+        /// <summary>The standing of every metric of a flow revision: conditional on the chosen flow model.</summary>
+        public string Standard => UiText.L("Condicional al modelo de flujo, no es un valor validado.", "Conditional on the flow model, not a validated value.");
     }
 
     /// <summary>Shows one guide step: its title, explanation and the primary action (id read by GuidePrimary_Click, label on the button).</summary>

@@ -58,4 +58,31 @@ public class ConvectionTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => ConvectionInversionService.ExportAsync(changed, request, refused, "en", default));
         Assert.Empty(Directory.EnumerateFileSystemEntries(refused));
     }
+
+    [Fact]
+    public void Grid_analysis_recovers_D_and_v()
+    {
+        double[] b = [0.2, 0.6, 1.0, 1.5, 2.0], a = [-2e4, -1e4, 0, 1e4, 2e4];
+        var random = new Random(5);
+        double Echo(int i, int j, bool imaginary) => Math.Exp(-b[i] * 0.8) * (imaginary ? Math.Sin(a[j] * 4e-5) : Math.Cos(a[j] * 4e-5)) + 1e-3 * (random.NextDouble() - 0.5);
+        var input = new FlowGridInput("P1", "made", b, a, b.Select((_, i) => a.Select((_, j) => Echo(i, j, false)).ToArray()).ToArray(),
+            b.Select((_, i) => a.Select((_, j) => Echo(i, j, true)).ToArray()).ToArray(), 1e-3, true);
+        var review = FlowAcquisitionGrid.Analyze(input, default);
+        Assert.Equal(0.8, review.D, 0.01);
+        Assert.Equal(4e-5, review.Velocity, 1e-6);
+        Assert.Empty(review.Limits);
+        Assert.Throws<InvalidDataException>(() => FlowAcquisitionGrid.Analyze(input with { FirstMoment = [1, 1, 1, 1, 1] }, default));
+    }
+
+    [Fact]
+    public async Task Pilot_template_reads_back_as_an_unreviewed_grid_of_both_moment_signs()
+    {
+        var folder = await FlowPilot.Export(TempDir(), default);
+        var grid = System.Text.Json.JsonSerializer.Deserialize<FlowGridInput>(File.ReadAllText(Path.Combine(folder, "pilot_grid_TEMPLATE.json")), FlowAcquisitionGrid.ImportOptions)!;
+        Assert.False(grid.Reviewed);
+        Assert.Contains(grid.FirstMoment, v => v < 0);
+        Assert.Contains(grid.FirstMoment, v => v > 0);
+        Assert.Equal(grid.B.Length, grid.Real.Length);
+        Assert.Contains("not a pulse program", File.ReadAllText(Path.Combine(folder, "README.txt")));
+    }
 }
