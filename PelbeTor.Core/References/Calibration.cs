@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace PelbeTor.Core;
@@ -157,7 +158,21 @@ public sealed class CalibrationProfile
 /// <summary>The built-in probe recipes offered as starting points for a user profile.</summary>
 public static class ProbeCalibrationCatalogue
 {
-    public static IReadOnlyList<CalibrationProfile> Create() => throw new NotImplementedException();
+    /// <summary>Knowledge/probe-recipes.json: each recipe's figures name the documentation or publication they come from.</summary>
+    public static string CataloguePath => Path.Combine(AppContext.BaseDirectory, "Knowledge", "probe-recipes.json");
+
+    /// <summary>
+    /// The shipped recipes, read afresh so a caller may edit its copy. Nominal figures stay unreviewed:
+    /// the internal reference's fRef corrects what a nominal gradient leaves.
+    /// </summary>
+    public static IReadOnlyList<CalibrationProfile> Create()
+    {
+        if (!File.Exists(CataloguePath))
+            throw new FileNotFoundException(ReferenceText.Pick("Falta el catálogo de sondas integrado.", "The built-in probe catalogue is missing."), CataloguePath);
+        var recipes = System.Text.Json.JsonSerializer.Deserialize<CalibrationProfile[]>(File.ReadAllText(CataloguePath), JsonDefaults.Options) ?? [];
+        foreach (var recipe in recipes) recipe.Validate();
+        return recipes;
+    }
 }
 
 /// <summary>One applied probe-library calibration, with what it replaced, kept in the project history.</summary>
@@ -175,10 +190,55 @@ public sealed class ProbeLibraryRevision
 /// <summary>The shared probe library of the workstation.</summary>
 public sealed class ProbeLibraryRuntime
 {
-    public static ProbeLibraryRuntime Shared { get; } = new();
+    public static ProbeLibraryRuntime Shared { get; } = new(new ApplicationPreferencesStore(),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelbeTor", "probe_library.json"));
 
-    /// <summary>Synchronizes the local probe library with its shared store.</summary>
-    public Task AutoSynchronizeAsync(CancellationToken ct = default) => throw new NotImplementedException();
+    readonly ApplicationPreferencesStore _local;
+
+    // The workstation's shared store is a file on this machine (every user's program reads it);
+    // there is no library server.
+    internal ProbeLibraryRuntime(ApplicationPreferencesStore local, string sharedPath)
+    {
+        _local = local;
+        SharedPath = sharedPath;
+    }
+
+    public string SharedPath { get; }
+
+    /// <summary>
+    /// Synchronizes the local probe library with its shared store: a two-way merge by <c>Id</c> in
+    /// which the newer <c>UpdatedUtc</c> wins. Only reviewed library entries are pushed, so a draft
+    /// never reaches other users; each side is rewritten only when it changed.
+    /// </summary>
+    public Task AutoSynchronizeAsync(CancellationToken ct = default) => Task.Run(() =>
+    {
+        var preferences = _local.Load();
+        var shared = File.Exists(SharedPath)
+            ? JsonSerializer.Deserialize<List<CalibrationProfile>>(File.ReadAllText(SharedPath), JsonDefaults.Options)
+              ?? throw new InvalidDataException("Empty probe library: " + SharedPath)
+            : new List<CalibrationProfile>();
+        ct.ThrowIfCancellationRequested();
+        bool pulled = Merge(preferences.CalibrationProfiles, shared);
+        bool pushed = Merge(shared, preferences.CalibrationProfiles.Where(p => p.Reviewed && p.ProbeLibrary is not null));
+        ct.ThrowIfCancellationRequested();
+        if (pushed) AtomicFile.WriteAllText(SharedPath, JsonSerializer.Serialize(shared, JsonDefaults.Options));
+        if (pulled) _local.Save(preferences);
+    }, ct);
+
+    /// <summary>Adds each incoming profile whose Id is new, or replaces an older one; true when the target changed.</summary>
+    static bool Merge(List<CalibrationProfile> target, IEnumerable<CalibrationProfile> incoming)
+    {
+        bool changed = false;
+        foreach (var profile in incoming.ToArray())
+        {
+            int i = target.FindIndex(p => p.Id == profile.Id);
+            if (i < 0) target.Add(profile);
+            else if (profile.UpdatedUtc > target[i].UpdatedUtc) target[i] = profile;
+            else continue;
+            changed = true;
+        }
+        return changed;
+    }
 }
 
 /// <summary>
@@ -210,20 +270,97 @@ public static class MolecularCalibration
         _ => model
     };
 
-    public static string Equation(AnalysisSettings settings) => throw new NotImplementedException();
+    /// <summary>
+    /// The one-line D → M law of the recorded model with its published constants (D in 10⁻⁹ m²/s at the
+    /// model's reference temperature), plus the concentration law when it is applied; a model without
+    /// sourced constants says it is unavailable instead of showing a curve.
+    /// </summary>
+    public static string Equation(AnalysisSettings settings)
+    {
+        var id = Resolve(settings);
+        var model = Model(id);
+        string law = model is null
+            ? ReferenceText.Pick($"D = K·M^(−α): modelo «{Label(id)}» no disponible (sin constantes publicadas en Knowledge/molecular-models.json).",
+                $"D = K·M^(−α): model '{Label(id)}' unavailable (no published constants in Knowledge/molecular-models.json).")
+            : FormattableString.Invariant($"D = {model.K:G6} m²/s · M^(−{model.Alpha:G6}) · {model.MinMassDa:G4}–{model.MaxMassDa:G4} Da · {model.ReferenceTemperatureK:G5} K");
+        if (!settings.ApplyConcentrationCorrection) return law;
+        string k = settings.ConcentrationLaw == "constant" ? (settings.ConcentrationK ?? double.NaN).ToString("G6", System.Globalization.CultureInfo.InvariantCulture)
+            : ReferenceText.Pick("k(M) de la familia", "family k(M)");
+        return law + FormattableString.Invariant($" · Dηc = Dη∞·exp(−k·C^ν), k = {k}, ν = {settings.ConcentrationNu:G6}, C = m(soluto)/m(disolvente) mg/mg");
+    }
 
-    public static string Description(AnalysisSettings settings) => throw new NotImplementedException();
+    public static string Description(AnalysisSettings settings)
+    {
+        var id = Resolve(settings);
+        string use = id switch
+        {
+            "ps" or "ppg" => ReferenceText.Pick("curva de alta dilución de esa familia", "high-dilution curve of that family"),
+            "empirical" => ReferenceText.Pick($"un modelo común desarrollado con PS; ley {settings.ConcentrationLaw}, ν = {settings.ConcentrationNu}, k = {settings.ConcentrationK?.ToString() ?? "k(M)"}, fuente: {settings.ConcentrationParameterSource}",
+                $"one shared model developed with PS; law {settings.ConcentrationLaw}, ν = {settings.ConcentrationNu}, k = {settings.ConcentrationK?.ToString() ?? "k(M)"}, source: {settings.ConcentrationParameterSource}"),
+            _ => ReferenceText.Pick("conservado para proyectos archivados", "kept for archived projects"),
+        };
+        string source = Model(id)?.Source ?? ReferenceText.Pick("no disponible: sin constantes publicadas", "unavailable: no published constants");
+        return $"{Label(id)} · {use} · {source}" + (string.IsNullOrWhiteSpace(settings.MolecularCalibrationOrigin) ? "" : " · " + settings.MolecularCalibrationOrigin);
+    }
+
+    /// <summary>One published D = K·M^(−α) law (K in m²/s) with its mass domain, reference temperature and source.</summary>
+    public sealed record MolecularModel(string Id, double K, double Alpha, double MinMassDa, double MaxMassDa, double ReferenceTemperatureK, string Source, double? FamilyConcentrationK = null);
+
+    sealed record MolecularModelFile(string Note, MolecularModel[] Models);
+
+    /// <summary>Knowledge/molecular-models.json, unless a test points its own flow at its own file.</summary>
+    internal static string ModelsPath => ModelsPathOverride.Value ?? Path.Combine(AppContext.BaseDirectory, "Knowledge", "molecular-models.json");
+    internal static readonly AsyncLocal<string?> ModelsPathOverride = new();
+
+    /// <summary>The shipped law of a model id, or null when no sourced entry exists for it.</summary>
+    public static MolecularModel? Model(string id)
+    {
+        if (!File.Exists(ModelsPath)) throw new FileNotFoundException(ReferenceText.Pick("Falta el archivo de modelos moleculares.", "The molecular model file is missing."), ModelsPath);
+        var file = System.Text.Json.JsonSerializer.Deserialize<MolecularModelFile>(File.ReadAllText(ModelsPath), JsonDefaults.Options);
+        var model = file?.Models?.FirstOrDefault(m => m.Id == id);
+        if (model is not null && !(model.K > 0 && model.Alpha > 0 && model.MinMassDa > 0 && model.MaxMassDa > model.MinMassDa && !string.IsNullOrWhiteSpace(model.Source)))
+            throw new InvalidDataException(ReferenceText.Pick($"La entrada del modelo «{id}» no es válida.", $"The entry of model '{id}' is invalid."));
+        return model;
+    }
 
     /// <summary>The current system ties concentration correction to the empirical model and clears it for every other model.</summary>
     public static void UseCurrentConcentrationSystem(AnalysisSettings settings) =>
         settings.ApplyConcentrationCorrection = Resolve(settings) == "empirical";
 
     /// <summary>Pins the molecular recipe of a calculation so later edits cannot change what it used.</summary>
-    public static void Freeze(AnalysisSettings settings) => throw new NotImplementedException();
+    public static void Freeze(AnalysisSettings settings)
+    {
+        settings.MolecularCalibration = Resolve(settings);
+        if (settings.ApplyConcentrationCorrection) return;
+        // Without the correction its parameters mean nothing; the class defaults keep frozen copies comparable.
+        var defaults = new AnalysisSettings();
+        settings.ConcentrationLaw = defaults.ConcentrationLaw;
+        settings.ConcentrationNu = defaults.ConcentrationNu;
+        settings.ConcentrationK = defaults.ConcentrationK;
+        settings.ConcentrationParameterSource = defaults.ConcentrationParameterSource;
+    }
 
-    public static string ProtocolKey(AnalysisProject project) => throw new NotImplementedException();
+    /// <summary>A readable, stable key of the molecular recipe (e.g. "ps|dilute", "empirical|conc|family|nu=1|k="), equal for frozen and unfrozen copies.</summary>
+    public static string ProtocolKey(AnalysisProject project)
+    {
+        var settings = AnalysisRunner.Clone(project.Settings);
+        Freeze(settings);
+        if (!settings.ApplyConcentrationCorrection) return settings.MolecularCalibration + "|dilute";
+        string R(double? v) => v?.ToString("R", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        return $"{settings.MolecularCalibration}|conc|{settings.ConcentrationLaw}|nu={R(settings.ConcentrationNu)}|k={R(settings.ConcentrationK)}";
+    }
 
-    public static void ValidateConcentration(AnalysisSettings settings) => throw new NotImplementedException();
+    /// <summary>Checks an explicit concentration recipe: exact ν, a known law and, for the constant law, a sourced K.</summary>
+    public static void ValidateConcentration(AnalysisSettings settings)
+    {
+        Resolve(settings);
+        if (settings.ConcentrationLaw is not ("family" or "constant"))
+            throw new InvalidDataException(ReferenceText.Pick("Ley de concentración desconocida.", "Unknown concentration law."));
+        if (!(double.IsFinite(settings.ConcentrationNu) && settings.ConcentrationNu > 0))
+            throw new InvalidDataException(ReferenceText.Pick("ν debe ser finito y positivo: el cálculo exige ν exacto.", "ν must be finite and positive: the calculation requires an exact ν."));
+        if (settings.ConcentrationLaw == "constant" && (settings.ConcentrationK is not { } k || !(double.IsFinite(k) && k > 0) || string.IsNullOrWhiteSpace(settings.ConcentrationParameterSource)))
+            throw new InvalidDataException(ReferenceText.Pick("La ley constante necesita K finito y positivo y su fuente.", "The constant law needs a finite positive K and its source."));
+    }
 }
 
 /// <summary>Checks that the acquisitions of a ramp form one molecular domain (one nucleus, program and matrix).</summary>
@@ -245,12 +382,22 @@ public static class MolecularDomain
 
 public static class MolecularOriginVerification
 {
-    /// <summary>Re-checks that a control's molecular calibration origin still matches its source folder.</summary>
-    public static void Verify(History.CalibrationMolecularOrigin origin) => throw new NotImplementedException();
+    /// <summary>
+    /// Re-checks that a control's molecular calibration origin still matches its source folder: the
+    /// saved control must read back intact (its hash and original data), belong to the same source
+    /// root, be named by the origin's keys and still hash to the fingerprint taken when it was used.
+    /// </summary>
+    public static void Verify(History.CalibrationMolecularOrigin origin)
+    {
+        ArgumentNullException.ThrowIfNull(origin);
+        var revision = ControlMolecularService.Evidence(origin.ControlFolder);
+        var fingerprint = ConvectionDataService.Sha256(Path.Combine(origin.ControlFolder, ControlDiffusionService.RevisionFile));
+        if (!ControlDiffusionService.SameRoot(revision.Result.SourceRoot, origin.SourceRoot)
+            || !origin.CandidateKeys.Contains(revision.Result.SourceKey) || !origin.CandidateKeys.Contains(revision.Result.ControlKey)
+            || !string.Equals(fingerprint, origin.SourceFingerprint, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException(ReferenceText.Pick(
+                "El origen de la calibración molecular ya no coincide con su control guardado.",
+                "The molecular calibration origin no longer matches its saved control."));
+    }
 }
 
-public static class MzCalibration
-{
-    /// <summary>The nominal Da text for a peak's m/z centre under its m/z source.</summary>
-    public static string ApplyNominalDa(PeakMzSource source, string centerMzText) => throw new NotImplementedException();
-}
