@@ -55,15 +55,16 @@ public sealed class QualityAuditService
         string folder = SavedQualityAudit.NewAuditFolder(outputRoot);
         string path = Path.Combine(folder, SavedQualityAudit.AuditFile);
         string request = Path.Combine(folder, "request.json");
-        // The request names the results and where the reply goes; MATLAB writes only quality_audit.json.
+        // The same exchange as the calculation's MATLAB engine (MatlabAnalysisService): a request of one
+        // "kind" and the path MATLAB writes its reply to, here the audit file itself.
         await File.WriteAllBytesAsync(request, JsonSerializer.SerializeToUtf8Bytes(new
         {
-            schema = "quality-audit-request.v1", sourceFolders = folders, output = path, scientificCoreRoot = Path.GetFullPath(scientificCoreRoot)
+            kind = "quality-audit", sourceFolders = folders, scientificCoreRoot = Path.GetFullPath(scientificCoreRoot)
         }, JsonDefaults.Options), ct).ConfigureAwait(false);
         progress?.Report(UiText.L("Ejecutando la auditoría ampliada en MATLAB…", "Running the extended audit in MATLAB…"));
         var start = new ProcessStartInfo(matlabExecutable) { WorkingDirectory = Path.GetFullPath(scientificCoreRoot), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add("-batch");
-        start.ArgumentList.Add("runQualityAudit('" + request.Replace("'", "''") + "')");
+        start.ArgumentList.Add(request);
+        start.ArgumentList.Add(path);
         using var process = Process.Start(start) ?? throw new InvalidOperationException(UiText.L("No se pudo iniciar MATLAB.", "MATLAB could not be started."));
         var output = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
         var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
@@ -74,9 +75,16 @@ public sealed class QualityAuditService
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             throw;
         }
-        string log = await output.ConfigureAwait(false) + await error.ConfigureAwait(false);
+        string log = (await output.ConfigureAwait(false) + await error.ConfigureAwait(false)).Trim();
         if (process.ExitCode != 0)
-            throw new InvalidOperationException(UiText.L($"MATLAB terminó con el código {process.ExitCode}: ", $"MATLAB exited with code {process.ExitCode}: ") + log.Trim());
+        {
+            // MATLAB answers a failed request with {"error": "..."} in the reply file.
+            string? reason = null;
+            try { if (File.Exists(path) && JsonNode.Parse(await File.ReadAllTextAsync(path, ct).ConfigureAwait(false)) is JsonObject { } reply) reason = reply["error"]?.ToString(); }
+            catch (JsonException) { }
+            if (File.Exists(path)) File.Delete(path);
+            throw new InvalidOperationException(UiText.L($"MATLAB terminó con el código {process.ExitCode}: ", $"MATLAB exited with code {process.ExitCode}: ") + (reason ?? log));
+        }
         if (!File.Exists(path)) throw new InvalidDataException(UiText.L("MATLAB no escribió la auditoría.", "MATLAB did not write the audit."));
         // The fingerprint is taken as soon as the reply exists, so any later change to it is refused on loading.
         await File.WriteAllTextAsync(path + ".sha256", Convert.ToHexStringLower(SHA256.HashData(await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false))) + "  " + AuditFile + "\n", ct).ConfigureAwait(false);
