@@ -30,8 +30,8 @@ public sealed class NativeRunState
     public ReferenceExtractionEvidence[]? ReferenceExtractions { get; init; }
     /// <summary>The processed spectra the run read, kept only when asked to analyse signals.</summary>
     public SpectrumData[]? LoadedSpectra { get; init; }
-    /// <summary>The ramp's spectra in acquisition order, as signal reads walk them (the loaded spectra under the name callers use).</summary>
-    [System.Text.Json.Serialization.JsonIgnore] public SpectrumData[]? Thread => LoadedSpectra;
+    /// <summary>What a signal read walks: the loaded spectra together with the b values of this same run (the state itself).</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public NativeRunState Thread => this;
 }
 
 /// <summary>The native C# analysis of a ramp (extraction, reference, calibration and inversion).</summary>

@@ -171,10 +171,10 @@ public sealed partial class MainViewModel : ObservableObject
         return batch.Select(source =>
         {
             // Batch ramps reuse the template's settings and peaks but point at each staged source;
-            // they share the current transformed data, or empty data when there are no results.
+            // they get empty data: the displayed result belongs to another ramp and is not accepted for them.
             var p = AnalysisRunner.Clone(template);
             p.Sample.DataRoot = source.DataRoot; p.Sample.ExperimentExpression = source.ExperimentExpression; p.Sample.ProcessNumber = source.ProcessNumber;
-            return new DosyRampSnapshot($"{source.DataRoot}|{source.ExperimentExpression}|{source.ProcessNumber}", $"{source.Name} · exp. {source.ExperimentExpression} · pdata/{source.ProcessNumber} · {source.DataRoot}", false, p, TransformData(_results?.TransformedData ?? EmptyData()));
+            return new DosyRampSnapshot($"{source.DataRoot}|{source.ExperimentExpression}|{source.ProcessNumber}", $"{source.Name} · exp. {source.ExperimentExpression} · pdata/{source.ProcessNumber} · {source.DataRoot}", false, p, TransformData(EmptyData()));
         }).ToArray();
     }
     public EncodingOption[] EncodingModes => new EncodingOption[]

@@ -127,9 +127,192 @@ public sealed partial class MainViewModel
     private static string busyFailureStatus(string title, Exception exception, string operation)
         => title + " (" + operation + "): " + exception.Message;
 
-    private Task ExecuteAnalysesAsync(bool includeSample, bool promoteToResin = false) => throw new NotImplementedException();
+    /// <summary>
+    /// The run job of "Calcular" (one ramp), "Calcular lote" and "Calcular resina": includeSample takes
+    /// the marked batch rows, promoteToResin only those of the current resin (SelectTargets). Every
+    /// ramp is checked before anything is written; one failing ramp stops the start, because the UI
+    /// promises that no ramp is excluded automatically.
+    /// </summary>
+    private async Task ExecuteAnalysesAsync(bool includeSample, bool promoteToResin = false)
+    {
+        if (IsBusy) return;
+        SyncProjectCollections();
+        if (!CheckReferenceEngineCompatibilityBeforeCalculation(includeSample, promoteToResin) || !ReviewScientificConfigurationBeforeCalculation()) return;
+        var targets = SelectTargets(includeSample, promoteToResin);
+        if (targets.Length == 0)
+        {
+            StatusText = T("No hay rampas marcadas para calcular", "No ramps are selected for calculation");
+            return;
+        }
+        var template = CreateDosySnapshot(false);
+        // Each ramp runs on its own copy of its saved configuration under the editor's settings, the same way the reference review builds it.
+        var projects = targets.Select(target =>
+        {
+            var p = AnalysisRunner.Clone(template);
+            p.Sample = AnalysisRunner.Clone(target.Configuration);
+            p.SampleName = target.Name;
+            p.Name = string.IsNullOrWhiteSpace(target.ProjectName) ? template.Name : target.ProjectName;
+            return p;
+        }).ToArray();
+        var failures = new List<(BatchSample sample, string reason)>();
+        for (int i = 0; i < targets.Length; i++)
+        {
+            try
+            {
+                AnalysisRunner.Validate(projects[i], true);
+                AdaptiveDiffusionSupportPlanner.RequireCompatible(projects[i].Settings);
+                var sample = projects[i].Sample;
+                // A local reference request still open (assignment errors with neither a transfer nor a no-reference decision) is not calculated.
+                if (sample.ReferenceAssignmentErrors.Count > 0 && sample.ReferenceFactorTransfer == null && sample.NoInternalReferenceDecision == null)
+                    throw new InvalidOperationException(ReferenceText.Pick("La solicitud local sigue pendiente; elija una alternativa explícita.",
+                        "The local request is still pending; choose an explicit alternative."));
+                sample.NoInternalReferenceDecision?.Validate(sample, targets[i].Name);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException) { failures.Add((targets[i], ex.Message)); }
+        }
+        SetCalculationReviewFindings(failures);
+        if (failures.Count > 0)
+        {
+            CurrentPageIndex = 3;
+            StatusText = T("Cálculo no iniciado: revise las rampas con avisos", "Calculation not started: review the ramps with findings");
+            StatusDetail = string.Join("\n", failures.Select(f => f.sample.Display + ": " + f.reason));
+            return;
+        }
 
-    private static BatchReportEntry? TransformData(CsvTable transformed) => throw new NotImplementedException();
+        var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+        var projectRoot = Path.Combine(Settings.OutputRoot, SafeName(template.Name));
+        var batchDirectory = includeSample ? Path.Combine(projectRoot, stamp + "_batch") : null;
+        // Entries and targets stay index-paired (MarkUnstartedBatchEntries relies on it); an entry is replaced by its reloaded result when its ramp completes.
+        var entries = new List<BatchReportEntry>();
+        foreach (var p in projects)
+        {
+            var run = new RunRecord { RunId = Guid.NewGuid(), ProjectName = p.Name, SampleName = p.SampleName, Status = "Pendiente", ProjectDirectory = batchDirectory ?? projectRoot };
+            run.OutputDirectory = batchDirectory is not null
+                ? Path.Combine(batchDirectory, $"{SafeName(p.SampleName)}_{run.RunId:N}")
+                : Path.Combine(projectRoot, $"{SafeName(p.SampleName)}_{stamp}_{run.RunId:N}");
+            entries.Add(new BatchReportEntry(p, run, null));
+        }
+        _runCancellation = new CancellationTokenSource();
+        var ct = _runCancellation.Token;
+        IsBusy = true;
+        BatchReportEntry? last = null;
+        int completed = 0, failed = 0;
+        bool cancelled = false;
+        try
+        {
+            var convection = await PrepareAutomaticConvectionAsync(template, targets.ToDictionary(t => t.Id), ct);
+            for (int i = 0; i < targets.Length && !cancelled; i++)
+            {
+                if (ct.IsCancellationRequested) { cancelled = true; break; }
+                var (p, run, _) = entries[i];
+                var target = targets[i];
+                var directory = run.OutputDirectory;
+                StatusText = T($"Calculando rampa {i + 1} de {targets.Length}", $"Calculating ramp {i + 1} of {targets.Length}");
+                StatusDetail = target.Display;
+                target.Status = T("Calculando", "Calculating");
+                try
+                {
+                    Directory.CreateDirectory(directory);
+                    var job = AnalysisRunner.CreateJob(p, run);
+                    var manifest = await _traceability.CreateInputManifestAsync(job.RawDataRoot, job.ExperimentNumbers, job.ProcessNumber, ct);
+                    // Upper case: the archive check (LoadTransferSource) compares these ordinally with Convert.ToHexString of the file.
+                    run.InputManifestSha256 = (await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, ResultFiles.InputManifest), manifest, ct)).ToUpperInvariant();
+                    run.ConfigurationSha256 = (await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, ResultFiles.Job), job, ct)).ToUpperInvariant();
+                    var progress = new Progress<string>(AppendLog);
+                    // Compute writes the result tables and native_results.json into job.OutputDirectory.
+                    await Task.Run(() => new NativeAnalysisService().Compute(p, job, progress, ct), ct);
+                    await AnalysisRunner.VerifyInputUnchangedAsync(job, manifest, ct);
+                    if (convection.TryGetValue(target.Id, out var assessment))
+                        await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, ResultFiles.AutomaticConvection), new AutomaticConvectionRecord(assessment), ct);
+                    // The snapshot is the ramp alone: the batch rows and run history belong to the project file.
+                    var snapshot = AnalysisRunner.Clone(p);
+                    snapshot.Samples = [];
+                    snapshot.Runs = [];
+                    await new ProjectStore().SaveAsync(snapshot, Path.Combine(directory, ResultFiles.ProjectSnapshot), ct);
+                    run.Status = "Completado";
+                    run.CompletedUtc = DateTimeOffset.UtcNow;
+                    await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, ResultFiles.Run), run, ct);
+                    await AuditAsync("Cálculo", p.SampleName + " · exp. " + p.Sample.ExperimentExpression + " → " + directory, run.RunId, directory, ct);
+                    // The result is shown only as read back from its folder, so the screen never shows what was not saved.
+                    var loaded = await new RunTraceService().LoadResultAsync(run, ct);
+                    ValidateResultDisplay(loaded.Project, run, loaded.Results);
+                    entries[i] = last = new BatchReportEntry(loaded.Project, run, loaded.Results);
+                    // The weighings are now used by a finished calculation; the signature lets the reference propagation skip this source.
+                    var configuration = includeSample ? target.Configuration : _project.Sample;
+                    configuration.PreparationState = "Calculado";
+                    configuration.PreparationSignature = ScientificReliability.Hash(new
+                    {
+                        configuration.DataRoot, configuration.ExperimentExpression, configuration.ProcessNumber,
+                        configuration.SoluteMassMg, configuration.SolventMassMg
+                    });
+                    target.Status = "Completado";
+                    target.LastOutputDirectory = directory;
+                    target.RefreshPreparation();
+                    completed++;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    run.Status = target.Status = "Cancelado";
+                    run.Error = "Cancelado durante el cálculo / Cancelled during the calculation.";
+                    cancelled = true;
+                }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    // One ramp's failure is recorded on its row and the batch goes on with the next ramp.
+                    run.Status = target.Status = "Error";
+                    run.Error = ex.Message;
+                    failed++;
+                    AppendLog($"ERROR {target.Display}: {ex}");
+                }
+                if (batchDirectory is not null) await CheckpointBatchExecutionAsync(batchDirectory, entries);
+            }
+            if (cancelled && batchDirectory is not null) MarkUnstartedBatchEntries(entries, targets, true);
+            if (batchDirectory is not null) await CheckpointBatchExecutionAsync(batchDirectory, entries, finalize: true);
+            foreach (var entry in entries.Where(e => e.Results is not null)) Runs.Insert(0, entry.Run);
+            RefreshRuns();
+            if (last is not null)
+            {
+                _resultProject = last.Project;
+                _results = last.Results;
+                _resultRun = _activeRun = last.Run;
+                LoadResultViews();
+                RaiseResultCommandStates();
+                ResultsUpdated?.Invoke(this, EventArgs.Empty);
+                CurrentPageIndex = 4;
+            }
+            MarkRecoveryDirty();
+            StatusText = cancelled
+                ? T($"Cálculo cancelado · {completed} de {targets.Length} rampas completadas", $"Calculation cancelled · {completed} of {targets.Length} ramps completed")
+                : T($"Cálculo terminado · {completed} de {targets.Length} rampas completadas" + (failed > 0 ? $" · {failed} con error" : ""),
+                    $"Calculation finished · {completed} of {targets.Length} ramps completed" + (failed > 0 ? $" · {failed} failed" : ""));
+            StatusDetail = batchDirectory ?? last?.Run.OutputDirectory ?? string.Join("\n", entries.Select(e => e.Run.Error).Where(e => e is not null));
+            await SaveProjectIfKnownAsync();
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // Cancelled before the first ramp started (during the convection check): nothing ran.
+            MarkUnstartedBatchEntries(entries, targets, true);
+            StatusText = T("Cálculo cancelado antes de empezar", "Calculation cancelled before it started");
+        }
+        catch (Exception ex) { ShowError(T("No se pudo completar el cálculo", "The calculation could not be completed"), ex); }
+        finally
+        {
+            IsBusy = false;
+            _runCancellation?.Dispose();
+            _runCancellation = null;
+        }
+    }
+
+    /// <summary>
+    /// The retained result whose transformed-data table this is (by reference: the table is only ever
+    /// handed out from its own bundle), the displayed one first; null for a table no result owns, such as EmptyData().
+    /// </summary>
+    private BatchReportEntry? TransformData(CsvTable transformed)
+    {
+        if (_resultProject is not null && _resultRun is not null && ReferenceEquals(_results?.TransformedData, transformed))
+            return new BatchReportEntry(_resultProject, _resultRun, _results);
+        return _reportEntries.FirstOrDefault(e => ReferenceEquals(e.Results?.TransformedData, transformed));
+    }
 
     private static CsvTable EmptyData() => new([], []);
 
@@ -146,9 +329,27 @@ public sealed partial class MainViewModel
 
     private sealed record PreparedSignal(double[] BSi, double[] Intensity);
 
-    private static PreparedSignal PrepareSignal(object extracted, int index) => throw new NotImplementedException();
+    /// <summary>The b values (s/m²) and intensities of one read signal, after the same consistency check every workbench curve passes.</summary>
+    private static PreparedSignal PrepareSignal(object extracted, int index)
+    {
+        var signal = extracted as WorkbenchSignal ?? throw new InvalidOperationException(T($"La señal {index + 1} no se pudo leer.", $"Signal {index + 1} could not be read."));
+        try { signal.Validate(); }
+        catch (InvalidDataException error) { throw new InvalidOperationException(T($"Señal {index + 1}: ", $"Signal {index + 1}: ") + error.Message, error); }
+        return new(signal.BSi, signal.Intensity);
+    }
 
-    private static object[] ExtractForRead(object thread, PeakSelection peak, AnalysisSettings settings, TraceabilityService trace, IReadOnlyList<int> experiments) => throw new NotImplementedException();
+    /// <summary>
+    /// Reads one selected signal from a prepared native state (its spectra and the b values the run
+    /// itself uses) with the workbench extraction, after checking the state read exactly the ramp's
+    /// acquisitions in order.
+    /// </summary>
+    private static object[] ExtractForRead(object thread, PeakSelection peak, AnalysisSettings settings, TraceabilityService trace, IReadOnlyList<int> experiments)
+    {
+        var state = thread as NativeRunState ?? throw new InvalidOperationException(T("El cálculo preparado no conserva sus espectros.", "The prepared calculation did not retain its spectra."));
+        if (state.LoadedSpectra is not { } spectra || !spectra.Select(s => s.ExperimentNumber).Order().SequenceEqual(experiments.Order()))
+            throw new InvalidOperationException(T("Los espectros leídos no son los experimentos de la rampa.", "The spectra read are not the ramp's experiments."));
+        return [ExtractWorkbenchSignal(state, peak, settings, "", "measured-D preview · " + peak.Label)];
+    }
 
     public Task SaveVerifiedFamilyMapCalibrationAsync(DosyMapResult map, long generation, string? sourceHash, string context, string verifiedSolvent, CancellationToken ct) => throw new NotImplementedException();
 
