@@ -287,6 +287,8 @@ public sealed partial class MainViewModel
                     $"Calculation finished · {completed} of {targets.Length} ramps completed" + (failed > 0 ? $" · {failed} failed" : ""));
             StatusDetail = batchDirectory ?? last?.Run.OutputDirectory ?? string.Join("\n", entries.Select(e => e.Run.Error).Where(e => e is not null));
             await SaveProjectIfKnownAsync();
+            // With nothing completed there is no result page to show the failure on, so it is reported like any other failed job.
+            if (last is null && failed > 0) await AlertAsync(StatusText + "\n" + StatusDetail);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
