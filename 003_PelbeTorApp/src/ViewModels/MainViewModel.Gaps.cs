@@ -305,7 +305,8 @@ public sealed partial class MainViewModel
                     ValidateResultDisplay(loaded.Project, run, loaded.Results);
                     entries[i] = last = new BatchReportEntry(loaded.Project, run, loaded.Results);
                     // The weighings are now used by a finished calculation; the signature lets the reference propagation skip this source.
-                    var configuration = includeSample ? target.Configuration : _project.Sample;
+                    // A target that is no batch row (SelectTargets' clone of the edited ramp) stands for _project.Sample.
+                    var configuration = BatchSamples.Contains(target) ? target.Configuration : _project.Sample;
                     configuration.PreparationState = "Calculado";
                     configuration.PreparationSignature = ScientificReliability.Hash(new
                     {
