@@ -180,8 +180,8 @@ public static class SavedMonoexponentialResults
                 if (measured is { } d && double.IsFinite(factor) && factor > 0)
                 {
                     corrected = d * factor;
-                    // Without a molecular calibration there is no mass to give; it stays unavailable, not zero.
-                    if (!string.IsNullOrWhiteSpace(entry.Project.Settings.MolecularCalibration))
+                    // A model without published constants gives no mass; it stays unavailable, not zero (as in Compute).
+                    if (MolecularCalibration.Model(MolecularCalibration.Resolve(entry.Project.Settings)) is not null)
                     {
                         double ratio = entry.Project.Settings.ApplyConcentrationCorrection && sample.SolventMassMg > 0 ? sample.SoluteMassMg / sample.SolventMassMg : 0;
                         double m = NativeScience.Map([corrected.Value], entry.Project.Settings, ratio).Values[0];

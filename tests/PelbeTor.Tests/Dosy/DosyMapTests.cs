@@ -181,7 +181,7 @@ public class DosyMapTests
             Calibration = new CsvTable(["TotalCorrectionFactor", "OutputTemperatureK"], [new Dictionary<string, string> { ["TotalCorrectionFactor"] = "1.25", ["OutputTemperatureK"] = "298" }]),
         };
         var project = new AnalysisProject { SampleName = "resin" };
-        project.Sample.ExperimentExpression = "1-12";
+        project.Sample.ExperimentExpression = "1-12"; project.Settings.MolecularCalibration = "ps";
         var entry = new BatchReportEntry(project, new RunRecord { Status = "Completado", OutputDirectory = folder }, results);
 
         var view = SavedMonoexponentialResults.Create([entry]);
@@ -190,6 +190,7 @@ public class DosyMapTests
         Assert.Equal(0.8, fit.MeasuredD!.Value, 1e-6);
         Assert.Equal(1.0, fit.CorrectedD!.Value, 1e-6);
         Assert.True(fit.CanAggregate);
+        Assert.Null(fit.CentralMassDa); // no published constants ship for the model yet
         Assert.Equal("1", view.Summary.Rows[0]["SavedFits"]);
 
         var torn = new BatchReportEntry(project, entry.Run, new ResultBundle { Attenuations = new CsvTable(["B_s_mm2", "Signal_Pico1"], [new Dictionary<string, string> { ["B_s_mm2"] = "x", ["Signal_Pico1"] = "1" }]) });
