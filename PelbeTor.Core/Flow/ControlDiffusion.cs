@@ -174,8 +174,55 @@ public static class ControlMolecularService
     }
 
     /// <summary>Runs the full analysis on the control ramps and writes a new batch of final results.</summary>
-    public static Task<ControlMolecularBatch> CalculateAsync(AnalysisProject template, string folder, IProgress<string>? progress, CancellationToken cancellationToken)
-        => throw new NotImplementedException();
+    public static async Task<ControlMolecularBatch> CalculateAsync(AnalysisProject template, string folder, IProgress<string>? progress, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(template);
+        var revision = Evidence(folder);
+        var fingerprint = ConvectionDataService.Sha256(Path.Combine(folder, ControlDiffusionService.RevisionFile));
+        // The keys name the source and the control; the fingerprint is listed among them too, since
+        // the origin check (CalibrationMolecularOrigin.Authenticate) accepts a fingerprint only when
+        // one of the candidate keys equals it.
+        var origin = new History.CalibrationMolecularOrigin
+        {
+            ControlFolder = Path.GetFullPath(folder), SourceRoot = revision.Result.SourceRoot,
+            CandidateKeys = [revision.Result.SourceKey, revision.Result.ControlKey, fingerprint], SourceFingerprint = fingerprint,
+        };
+        var batch = ConvectionDataService.NewFolder(template.Settings.OutputRoot, "control_molecular");
+        var entries = new List<BatchReportEntry>();
+        var samples = revision.Control.Study.Request.Samples;
+        for (int i = 0; i < samples.Length; i++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            progress?.Report(UiText.L($"Rampa de control {i + 1}/{samples.Length} ({samples[i].ExperimentExpression})", $"Control ramp {i + 1}/{samples.Length} ({samples[i].ExperimentExpression})"));
+            // Each control ramp runs as "Run analysis" runs a ramp: validated, frozen into a job,
+            // calculated and written by Compute, then recorded with its manifest, snapshot and run.json.
+            var project = AnalysisRunner.Clone(template);
+            project.Sample = AnalysisRunner.Clone(samples[i]);
+            project.Samples = []; project.Runs = [];
+            project.ControlMolecularOrigin = AnalysisRunner.Clone(origin);
+            AnalysisRunner.Validate(project);
+            var run = new RunRecord
+            {
+                RunId = Guid.NewGuid(), ProjectName = project.Name, SampleName = project.SampleName, ProjectDirectory = batch,
+                OutputDirectory = Path.Combine(batch, $"R{i + 1}_" + string.Concat(samples[i].ExperimentExpression.Select(c => char.IsLetterOrDigit(c) ? c : '_'))),
+            };
+            Directory.CreateDirectory(run.OutputDirectory);
+            var job = AnalysisRunner.CreateJob(project, run);
+            var manifest = await new TraceabilityService().CreateInputManifestAsync(job.RawDataRoot, job.ExperimentNumbers, job.ProcessNumber, cancellationToken).ConfigureAwait(false);
+            // Upper case, as the result readers compare these hashes with Convert.ToHexString.
+            run.InputManifestSha256 = (await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(run.OutputDirectory, ResultFiles.InputManifest), manifest, cancellationToken).ConfigureAwait(false)).ToUpperInvariant();
+            run.ConfigurationSha256 = (await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(run.OutputDirectory, ResultFiles.Job), job, cancellationToken).ConfigureAwait(false)).ToUpperInvariant();
+            await Task.Run(() => new NativeAnalysisService().Compute(project, job, progress, cancellationToken), cancellationToken).ConfigureAwait(false);
+            await AnalysisRunner.VerifyInputUnchangedAsync(job, manifest, cancellationToken).ConfigureAwait(false);
+            await new ProjectStore().SaveAsync(project, Path.Combine(run.OutputDirectory, ResultFiles.ProjectSnapshot), cancellationToken).ConfigureAwait(false);
+            run.Status = "Completado";
+            run.CompletedUtc = DateTimeOffset.UtcNow;
+            await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(run.OutputDirectory, ResultFiles.Run), run, cancellationToken).ConfigureAwait(false);
+            entries.Add(new BatchReportEntry(project, run, ResultLoader.Load(run.OutputDirectory)));
+        }
+        await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(batch, ResultFiles.BatchRuns), entries.Select(e => e.Run).ToArray(), cancellationToken).ConfigureAwait(false);
+        return new ControlMolecularBatch(batch, entries.ToArray());
+    }
 }
 
 /// <summary>The batch written by a control molecular recalculation.</summary>

@@ -134,32 +134,19 @@ public static class ConvectionInversionService
         return new Inversion(weights, total > 0 ? weights.Select((w, j) => w * grid[j]).Sum() / total : double.NaN, fit.Converged);
     }
 
-    /// <summary>The summary row of the revised signal from its whole distribution (no component is selected).</summary>
+    /// <summary>The summary row of the revised signal from its whole distribution (no component is selected), with the moments the result writer uses.</summary>
     static Dictionary<string, string> SummaryRow(string label, double[] grid, double[] weights, double[] mass, double temperatureK, PeakSelection? peak)
     {
-        var inv = CultureInfo.InvariantCulture;
-        string F(double v) => v.ToString("R", inv);
-        double total = weights.Sum(), meanD = weights.Select((w, j) => w * grid[j]).Sum() / total;
-        // Rh from Stokes–Einstein with the viscosity the native analysis uses for its references.
-        double rh = NativeScience.DRadius(1, temperatureK) / meanD;
-        var bins = Enumerable.Range(0, grid.Length).Where(j => double.IsFinite(mass[j]) && mass[j] > 0).OrderBy(j => mass[j]).ToArray();
-        double mn = double.NaN, mw = double.NaN, primary = double.NaN, sigma = double.NaN;
-        if (bins.Length >= 2)
-        {
-            var measure = DistributionMeasure.FromIntegrated(bins.Select(j => mass[j]).ToArray(), bins.Select(j => weights[j]).ToArray(), "M", "Da", "input-response", "signal", 0, "log10");
-            mn = measure.NumberAverage ?? double.NaN; mw = measure.WeightAverage ?? double.NaN;
-            primary = mass[bins.MaxBy(j => weights[j])];
-            double s = bins.Sum(j => weights[j]), mean = bins.Sum(j => weights[j] * Math.Log10(mass[j])) / s;
-            sigma = Math.Sqrt(bins.Sum(j => weights[j] * Math.Pow(Math.Log10(mass[j]) - mean, 2)) / s);
-        }
+        var m = ComponentSeparation.Measure(grid, mass, weights, temperatureK, NativeScience.ReferenceViscosityPaS, NativeResultWriter.MomentRelativeThreshold, "log10");
+        string F(double v) => NativeResultWriter.N(v);
         return new()
         {
             ["PeakLabel"] = label, ["PeakNumber"] = "1", ["SelectedComponentNumber"] = "0", ["ComponentSelectionPolicy"] = "automatic",
             ["ResinSignalRole"] = string.IsNullOrWhiteSpace(peak?.ResinRole) ? "unreviewed" : peak!.ResinRole,
-            ["AverageObservedDiffusion_1e9m2s"] = F(meanD), ["AverageHydrodynamicRadiusAngstrom"] = F(rh),
-            ["AverageMolecularWeightDa"] = F(mn), ["PrimaryMolecularWeightDa"] = F(primary), ["WeightAverageMolecularWeightDa"] = F(mw), ["PDI"] = F(mw / mn),
-            // No moment threshold is applied here, so the filtered and unfiltered widths coincide.
-            ["SigmaLogFilteredDa"] = F(sigma), ["SigmaLogDa"] = F(sigma),
+            ["AverageObservedDiffusion_1e9m2s"] = F(m.AverageD), ["AverageHydrodynamicRadiusAngstrom"] = F(m.RhAngstrom),
+            ["AverageMolecularWeightDa"] = F(m.NumberAverageMassDa), ["PrimaryMolecularWeightDa"] = F(m.PrimaryMassDa), ["WeightAverageMolecularWeightDa"] = F(m.WeightAverageMassDa),
+            ["PDI"] = F(m.Pdi), ["SigmaLogFilteredDa"] = F(m.SigmaLogFiltered), ["SigmaLogDa"] = F(m.SigmaLog),
+            ["MomentRelativeThreshold"] = F(NativeResultWriter.MomentRelativeThreshold),
             ["IncludedInResinSummary"] = peak?.IncludedInResinSummary == false ? "0" : "1",
         };
     }
