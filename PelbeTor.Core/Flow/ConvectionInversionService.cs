@@ -61,7 +61,12 @@ public static class ConvectionInversionService
         string F(double v) => v.ToString("R", inv);
         const string Suffix = "Pico1"; // the suffix the revision view reads (ShowRevision)
         var peak = audit.Study.Request.Samples[0].Peaks.FirstOrDefault(p => p.Enabled && p.Label == request.Signal);
-        double[] mass = string.IsNullOrWhiteSpace(settings.MolecularCalibration) ? grid.Select(_ => double.NaN).ToArray() : NativeScience.Map(grid, settings, 1).Values;
+        // The same mapping the calculation uses, with the ramp's weighed concentration; a model
+        // without sourced constants leaves the masses out, as there.
+        var sample = audit.Study.Request.Samples[0];
+        double[] mass = string.IsNullOrWhiteSpace(settings.MolecularCalibration) || MolecularCalibration.Model(MolecularCalibration.Resolve(settings)) is null
+            ? grid.Select(_ => double.NaN).ToArray()
+            : NativeScience.Map(grid, settings, sample.SolventMassMg > 0 ? sample.SoluteMassMg / sample.SolventMassMg : double.NaN).Values;
         var summary = SummaryRow(request.Signal, grid, full.Weights, mass, temperature, peak);
         await WriteCsv(folder, ResultFiles.Summary, [summary], cancellationToken);
         await WriteCsv(folder, ResultFiles.Calibration, [new()

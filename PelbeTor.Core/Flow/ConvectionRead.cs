@@ -66,11 +66,10 @@ public static partial class ConvectionDataService
                 var s0 = s[smallest];
                 if (s0.Magnitude <= 0) throw new InvalidDataException(UiText.L($"Sin señal en {own:0.####} ppm (rampa {r + 1}).", $"No signal at {own:0.####} ppm (ramp {r + 1})."));
                 var echo = s.Select(v => v / s0).ToArray();
-                var failed = spectra.Select((x, e) => (x, e)).Where(t => !t.x.Noise.Passed).Select(t => $"exp {ramp.Acquisitions[t.e].Number}: {t.x.Noise.Evidence}").ToArray();
+                var review = spectra.Select((x, e) => $"exp {ramp.Acquisitions[e].Number}: {x.Noise.Evidence}").ToArray();
                 ramps[k].Add(new FlowRamp("R" + (r + 1), sample.ExperimentExpression, ramp.DeltaS * 1000, ramp.BScaled,
                     echo.Select(v => v.Real).ToArray(), echo.Select(v => v.Imaginary).ToArray(), echo.Select(v => v.Magnitude).ToArray(),
-                    Median(scaled.Select(v => v / s0.Magnitude)), failed.Length == 0,
-                    failed.Length == 0 ? $"exp {ramp.Acquisitions[0].Number}: {spectra[0].Noise.Evidence}" : string.Join(" | ", failed), moments));
+                    Median(scaled.Select(v => v / s0.Magnitude)), spectra.All(x => x.Noise.Passed), string.Join(" | ", review), moments));
             }
         }
         var signals = wanted.Select((w, k) => new FlowSignal(w.Label, w.Ppm, w.IsReference, ramps[k].ToArray())).ToArray();
