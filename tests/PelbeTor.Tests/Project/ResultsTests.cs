@@ -36,24 +36,25 @@ public sealed class ResultsTests : IDisposable
     {
         var batch = Path.Combine(dir, "batch");
         var runs = new List<RunRecord>();
-        async Task Ramp(string name, string dataRoot, string status, params Dictionary<string, string>[] rows)
+        async Task Ramp(string name, string model, string status, params Dictionary<string, string>[] rows)
         {
             var folder = Path.Combine(batch, name);
             if (rows.Length > 0) MakeResult(folder, rows); else Directory.CreateDirectory(folder);
             var project = new AnalysisProject { Name = "Lote", SampleName = name };
-            project.Sample.DataRoot = dataRoot; project.Sample.ExperimentExpression = "10-12";
+            project.Sample.DataRoot = "/data/ResinA"; project.Sample.ExperimentExpression = "10-12"; project.Settings.MolecularCalibration = model;
             await new ProjectStore().SaveAsync(project, Path.Combine(folder, ResultFiles.ProjectSnapshot));
             runs.Add(new RunRecord { RunId = Guid.NewGuid(), SampleName = name, Status = status, OutputDirectory = folder });
         }
-        await Ramp("r1", "/data/ResinA", "Completado",
+        await Ramp("r1", "ps", "Completado",
             Measured("A", "1", "2", "1000", "1.2", "0.3"),
             Signal("B", ("IncludedInResinSummary", "0"), ("AverageObservedDiffusion_1e9m2s", "9")),
             Signal("S", ("ResinSignalRole", "solvent"), ("AverageObservedDiffusion_1e9m2s", "9")),
             Signal("Q", ("QualityBlocked", "1"), ("AverageObservedDiffusion_1e9m2s", "9")));
-        await Ramp("r2", "/data/ResinA", "Completado",
+        await Ramp("r2", "ps", "Completado",
             Measured("A", "2", "4", "1200", "1.4", "0.5"),
             Signal("E", ("AverageObservedDiffusion_1e9m2s", "3"), ("AverageHydrodynamicRadiusAngstrom", "6")));
-        await Ramp("r3", "/data/ResinB", "Pendiente");
+        // Same resin, another molecular protocol: a group of its own, even while pending.
+        await Ramp("r3", "ppg", "Pendiente");
         await File.WriteAllTextAsync(Path.Combine(batch, ResultFiles.BatchRuns), JsonSerializer.Serialize(runs, JsonDefaults.Options));
         return (await new BatchResultService().LoadAsync(batch, "Lote"))!;
     }
