@@ -64,6 +64,48 @@ static class MadeResult
     }
 }
 
+public class ReportExportTests
+{
+    /// <summary>The text of every page's content, decompressed (the report writes WinAnsi strings).</summary>
+    static string PdfText(string path)
+    {
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+        return string.Concat(document.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => Encoding.Latin1.GetString(p.Contents.CreateSingleContent().Stream.UnfilteredValue)));
+    }
+
+    sealed class NoProvider : IMwosyReportFigureProvider
+    {
+        public Task<MwosyReportPreparation> PrepareAsync(BatchReportEntry entry, string language, IProgress<string>? progress, CancellationToken ct) => throw new InvalidOperationException("not used");
+    }
+
+    [Fact]
+    public async Task ExportWritesAPdfUnderReportExportsWithTheSummaryValuesAndTheSelectedFigure()
+    {
+        var root = MadeResult.Root(); var entry = MadeResult.Create(root);
+        await MwosyReportFigures.SaveAsync(entry, MadeResult.Map(entry), new MwosyReportView(), MadeResult.Images(root), CancellationToken.None, selected: true);
+        var path = await new ReportExportService(new NoProvider()).ExportAsync("Resins report", [entry], ReportScope.SingleRamp, "en", root, options: new ReportMapOptions { Source = "selected" });
+        Assert.StartsWith(Path.Combine(root, "report_exports") + Path.DirectorySeparatorChar, path);
+        Assert.Equal("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 5));
+        var text = PdfText(path);
+        foreach (var value in new[] { "P1", "0.512", "7.85", "1234", "1.42", "P2", "0.9", "Internal reference applied" }) Assert.Contains(value, text);
+        Assert.DoesNotContain("NaN", text);
+        Assert.Contains("/Subtype/Image", Encoding.Latin1.GetString(File.ReadAllBytes(path)));
+    }
+
+    [Fact]
+    public async Task AMissingSelectedFigureBecomesANoteNotASubstitute()
+    {
+        var root = MadeResult.Root(); var entry = MadeResult.Create(root, referenceApplied: false);
+        var path = await new ReportExportService(new NoProvider()).ExportAsync("R", [entry], ReportScope.SingleRamp, "en", root, options: new ReportMapOptions { Source = "selected" });
+        var text = PdfText(path);
+        Assert.Contains("No MwOSY figure was selected", text);
+        Assert.Contains("No internal reference applied", text);
+        Assert.DoesNotContain("/Subtype/Image", Encoding.Latin1.GetString(File.ReadAllBytes(path)));
+        // "No figure" is stored as map mode "none": the figure provider is never asked.
+        await new ReportExportService(new NoProvider()).ExportAsync("R", [entry], ReportScope.SingleRamp, "en", root, options: new ReportMapOptions { Mode = "none", Source = "mean" });
+    }
+}
+
 public class ReportFigureTests
 {
     [Fact]
@@ -145,10 +187,47 @@ public class CapturedAverageTests
 public class SavedQualityAuditTests
 {
     [Fact]
-    public async Task TheExtendedAuditNeedsMatlab()
+    public async Task TheSavedAuditWritesTheWindowKeysWithNullsAndFlagsAnUnappliedReference()
     {
-        var root = MadeResult.Root();
+        var root = MadeResult.Root(); var applied = MadeResult.Create(root); var unapplied = MadeResult.Create(root, referenceApplied: false, name: "Resin B");
+        var s = applied.Project.Sample;
+        var current = new[] { new QualitySelection(s.DataRoot + Path.DirectorySeparatorChar, "1:8", 1, "other") };
+        var scope = SavedQualityAudit.Inspect([applied.Run.OutputDirectory, unapplied.Run.OutputDirectory, root], current);
+        Assert.Equal(2, scope.Length);
+        Assert.Equal((true, false, (bool?)false, (bool?)null), (scope[0].ReferenceApplied, scope[1].ReferenceApplied, scope[0].SelectionMatches, scope[1].SelectionMatches));
+        Assert.Equal(("TTMS · 0.2000 ppm", "native", 298.1), (scope[0].SavedReference, scope[0].Engine, scope[0].TemperatureK));
+
+        var path = await SavedQualityAudit.RunAsync([applied.Run.OutputDirectory, unapplied.Run.OutputDirectory], Path.Combine(root, "out"), current, null, CancellationToken.None);
+        Assert.StartsWith(Path.Combine(root, "out", "quality_audits"), path);
+        var audit = QualityAuditService.LoadVerified(path);
+        Assert.Equal("saved-evidence-v1", audit.GetProperty("auditKind").GetString());
+        var ramps = QualityAuditService.Items(audit.GetProperty("ramps")).ToArray();
+        Assert.Equal((1, true, 1.05), (ramps[0].GetProperty("ramp").GetInt32(), ramps[0].GetProperty("reference").GetProperty("available").GetBoolean(), ramps[0].GetProperty("reference").GetProperty("factor").GetDouble()));
+        Assert.False(ramps[1].GetProperty("savedReferenceEnabled").GetBoolean());
+        var warnings = QualityAuditService.Items(audit.GetProperty("warnings")).ToArray();
+        Assert.Contains(warnings, w => w.GetProperty("ramp").GetInt32() == 2 && w.GetProperty("code").GetString() == "reference-not-applied" && w.GetProperty("messageEn").GetString()!.Length > 0 && w.GetProperty("messageEs").GetString()!.Length > 0);
+        Assert.DoesNotContain(warnings, w => w.GetProperty("ramp").GetInt32() == 1 && w.GetProperty("code").GetString() == "reference-not-applied");
+        var summary = QualityAuditService.Items(audit.GetProperty("summaries")).First();
+        Assert.Equal((1234, JsonValueKind.Null, 2), (summary.GetProperty("MwMean").GetDouble(), summary.GetProperty("MwSD").ValueKind, summary.GetProperty("SignalCount").GetInt32()));
+        var p2 = QualityAuditService.Items(audit.GetProperty("signals")).ElementAt(1);
+        Assert.Equal((JsonValueKind.Null, JsonValueKind.Null, 2, 0.9), (p2.GetProperty("Mw").ValueKind, p2.GetProperty("PDI").ValueKind, p2.GetProperty("Points").GetInt32(), p2.GetProperty("D").GetDouble()));
+        Assert.Equal(0.2, QualityAuditService.Items(audit.GetProperty("signals")).First().GetProperty("BoundaryFraction").GetDouble(), 12);
+    }
+
+    [Fact]
+    public async Task TheExtendedAuditRunsThroughMatlabAndNeedsIt()
+    {
+        var root = MadeResult.Root(); var entry = MadeResult.Create(root);
         await Assert.ThrowsAsync<InvalidOperationException>(() => new QualityAuditService().RunAsync([root], Path.Combine(root, "no-matlab"), root, root, null, CancellationToken.None));
+        // MATLAB itself is the stubs/matlab stand-in, as for the calculation's engine.
+        var repository = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repository.FullName, "stubs", "matlab", "matlab"))) repository = repository.Parent!;
+        var path = await new QualityAuditService().RunAsync([entry.Run.OutputDirectory], Path.Combine(repository.FullName, "stubs", "matlab", "matlab"), root, Path.Combine(root, "out"), null, CancellationToken.None);
+        var audit = QualityAuditService.LoadVerified(path);
+        var p1 = QualityAuditService.Items(audit.GetProperty("sensitivity")).First();
+        Assert.Equal(("P1", 1234.0), (p1.GetProperty("Peak").GetString(), p1.GetProperty("Mw").GetDouble()));
+        Assert.Equal(0.5108, p1.GetProperty("D").GetDouble(), 3);
+        Assert.True(QualityAuditService.Items(audit.GetProperty("ramps")).Single().GetProperty("reference").GetProperty("available").GetBoolean());
     }
 }
 
