@@ -103,10 +103,12 @@ public static partial class ConvectionDataService
         return den > 0 ? num / den : 0;
     }
 
+    // A ramp whose echoes cannot be fitted (no decay, too few positive points) reports NaN rather
+    // than stopping the diagnosis of the other ramps.
     static NativeMonoFit? Mono(double[] b, double[] y)
     {
         try { return NativeScience.Fit(b, y, true); }
-        catch (Exception e) when (e is ArgumentException or InvalidOperationException or NullReferenceException) { return null; }
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return null; }
     }
 
     static FlowDiagnosis Diagnose(FlowStudy study, FlowSignal signal, FlowSignal halfSignal, RampAcquisition[] acquisitions, bool joint, CancellationToken ct)

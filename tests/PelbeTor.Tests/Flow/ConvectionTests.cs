@@ -21,6 +21,14 @@ public class ConvectionTests
     }
 
     [Fact]
+    public void Read_refuses_a_ramp_without_its_own_selection_near_the_signal()
+    {
+        var input = Make(TempDir(), 1.0, 0, [0.05, 0.2]);
+        input.Samples[1].Peaks[0].Ppm = Ppm + 3 * input.HalfWidthPpm;
+        Assert.Throws<InvalidDataException>(() => ConvectionDataService.Read(input, null, default));
+    }
+
+    [Fact]
     public void Read_and_Analyze_support_convection_and_recover_v_of_a_uniform_flow()
     {
         var input = Make(TempDir(), 1.0, 5e-5, [0.05, 0.2], encoding: true);
