@@ -159,7 +159,7 @@ sealed class ReportPdf : IDisposable
 
     /// <summary>
     /// The text in the Latin-1 range the WinAnsi font encodes: the symbols the program's texts use
-    /// beyond it get an ASCII spelling ("Đ" → "D", "10⁻⁹" → "10^-9"), anything else becomes "?".
+    /// beyond it get an ASCII spelling ("Đ" → "PDI", "10⁻⁹" → "10^-9"), anything else becomes "?".
     /// </summary>
     internal static string Text(string text)
     {
@@ -175,7 +175,7 @@ sealed class ReportPdf : IDisposable
             builder.Append(c switch
             {
                 '⁻' or '−' or '–' or '—' => "-",
-                'Đ' => "D", 'σ' => "sigma", 'δ' => "delta", 'Δ' => "Delta", 'α' => "alpha", 'μ' => "µ",
+                'Đ' => "PDI", 'σ' => "sigma", 'δ' => "delta", 'Δ' => "Delta", 'α' => "alpha", 'μ' => "µ",
                 '…' => "...", '•' => "*", '≥' => ">=", '≤' => "<=", '≈' => "~", '‘' or '’' => "'", '“' or '”' => "\"", '→' => "->", '\t' => " ",
                 _ when c == '\n' => "\n",
                 _ when c < ' ' => " ",

@@ -78,7 +78,8 @@ public sealed class ReportExportService(IMwosyReportFigureProvider provider)
                 continue;
             }
             // Masses and dispersity only where the row carries both moments; elsewhere a dash, never a number.
-            pdf.Table([.. columns.Select(c => UiText.TranslateDisplay(ResultPresentation.Label(c), language))],
+            // The other labels are symbols and units; only the signal column has a word to translate.
+            pdf.Table([.. columns.Select(c => c == "PeakLabel" ? T("Señal", "Signal") : UiText.TranslateDisplay(ResultPresentation.Label(c), language))],
                 [.. results.Summary.Rows.Select(row => (IReadOnlyList<string>)[.. columns.Select(c =>
                     (c is "WeightAverageMolecularWeightDa" or "PDI" && !ScientificResultPolicy.Eligible(row)) || row.GetValueOrDefault(c) is not { Length: > 0 } value
                         ? "—" : ResultPresentation.Format(c, value, culture))])]);

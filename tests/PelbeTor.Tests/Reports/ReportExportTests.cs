@@ -18,7 +18,7 @@ static class MadeResult
         var project = new AnalysisProject { Name = "Resins", SampleName = name };
         project.Sample.DataRoot = Path.Combine(root, "data", name); project.Sample.ExperimentExpression = "1-8";
         project.Sample.References.Add(new ReferenceSelection { Label = "TTMS", Ppm = 0.2, Enabled = true, IsPrimary = true, KnownRadiusAngstrom = 4.0 });
-        project.Settings.CorrectTemperature = true;
+        project.Settings.CorrectTemperature = true; project.Settings.MolecularCalibration = "ps";
         var folder = Path.Combine(root, "results", name + "-" + Guid.NewGuid().ToString("N")[..6]); Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, ResultFiles.ProjectSnapshot), JsonSerializer.Serialize(project, JsonDefaults.Options));
         var manifest = new DatasetManifest { RawDataRoot = project.Sample.DataRoot, Experiments = [1, 2, 3, 4, 5, 6, 7, 8], Files = [new() { RelativePath = "1/fid", Size = 4, Sha256 = new string('a', 64) }] };
@@ -52,7 +52,8 @@ static class MadeResult
 
     public static byte[] Png(byte shade)
     {
-        using var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgb24>(4, 3, new SixLabors.ImageSharp.PixelFormats.Rgb24(shade, shade, shade));
+        // With an alpha channel, as the program's WPF renderer writes its figures.
+        using var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(4, 3, new SixLabors.ImageSharp.PixelFormats.Rgba32(shade, shade, shade, 200));
         using var stream = new MemoryStream(); SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, stream); return stream.ToArray();
     }
 
@@ -102,7 +103,8 @@ public class ReportExportTests
         Assert.Contains("No internal reference applied", text);
         Assert.DoesNotContain("/Subtype/Image", Encoding.Latin1.GetString(File.ReadAllBytes(path)));
         // "No figure" is stored as map mode "none": the figure provider is never asked.
-        await new ReportExportService(new NoProvider()).ExportAsync("R", [entry], ReportScope.SingleRamp, "en", root, options: new ReportMapOptions { Mode = "none", Source = "mean" });
+        var summary = await new ReportExportService(new NoProvider()).ExportAsync("R", [entry], ReportScope.ResinSummary, "en", root, options: new ReportMapOptions { Mode = "none", Source = "mean" });
+        Assert.Contains("Each row groups the ramps", PdfText(summary));
     }
 }
 
