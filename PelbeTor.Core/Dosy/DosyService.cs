@@ -306,7 +306,8 @@ public sealed class DosyService
     /// MF family: 002's MCR factorisation into decays and spectra, each decay inverted on the grid (NNLS, or
     /// TRAIn for TRAIn-MF), weights = distributions · spectra. The legacy protocol subtracts each column's minimum
     /// and keeps spectra positive; the signed protocols keep the signed data. signed-v2.2 (or automatic rank)
-    /// chooses the rank that best predicts the held-out (odd) rows.
+    /// chooses the rank that best predicts the held-out (odd) rows. The decays are kept exponential (002's
+    /// forceExponential): free ALS decays rotate into non-monotone curves that no sum of exp(−bD) can follow.
     /// </summary>
     static ColumnFit Mf(DosyOptions o, double[] b, double[,] y, double[] dSi, double sigma, CancellationToken ct)
     {
@@ -324,7 +325,8 @@ public sealed class DosyService
             var sub = new double[use.Length, cols];
             for (int i = 0; i < use.Length; i++) for (int c = 0; c < cols; c++) sub[i, c] = data[use[i], c];
             var bs = use.Select(i => b[i]).ToArray();
-            var mcr = DiffusionInversion.Components.Mcr(new DiffusionInversion.DiffusionProblem(bs, sub, sigma), r, o.MaxIterations, positiveSpectra: legacy);
+            var mcr = DiffusionInversion.Components.Mcr(new DiffusionInversion.DiffusionProblem(bs, sub, sigma), r, o.MaxIterations, positiveSpectra: legacy, forceExponential: true,
+                minimumD: dSi[0], maximumD: dSi[^1]);
             spectra = mcr.Spectra;
             var dist = new double[dSi.Length, r];
             for (int k = 0; k < r; k++)

@@ -42,6 +42,20 @@ public class DosyMapTests
     static int Column(DosyMapResult map, double ppm) => Enumerable.Range(0, map.Ppm.Length).MinBy(j => Math.Abs(map.Ppm[j] - ppm));
 
     [Fact]
+    public async Task SignedV22MfChoosesTheRankOnHeldOutRowsAndPeaksAtTheMadeD()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
+        var options = RampMapAlgorithmSelection.Apply(Options(), "train-mf-signed-v2.2");
+        options.Rank = 3;
+
+        var map = await new DosyService().RunAsync(Project(root), options, null, null, CancellationToken.None);
+
+        Assert.Equal(2, map.SelectedRank);
+        Assert.Equal(0.5, PeakD(map, 7.0), 0.05);
+        Assert.Equal(2.0, PeakD(map, 3.0), 0.2);
+    }
+
+    [Fact]
     public async Task ReprocessWritesANewScreenedRevisionAndLeavesTheOriginal()
     {
         var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
