@@ -157,6 +157,25 @@ public class DosyMapTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => new DosyService().RunAsync(project, Options(), null, null, CancellationToken.None));
     }
 
+    [Fact]
+    public async Task AReportMapKeepsTheRunsFactorsAndManifestAndRefusesChangedOriginals()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1)], Coefficient, noise: 1e-3);
+        var project = Project(root);
+        var runFolder = Path.Combine(root, "run");
+        var manifest = await new TraceabilityService().CreateInputManifestAsync(root, project.Acquisition, 1);
+        var hash = await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(runFolder, DosyService.ManifestFileName), manifest);
+        var calibration = new CsvTable(["ReferenceFactor", "TemperatureFactor"], [new Dictionary<string, string> { ["ReferenceFactor"] = "1.2", ["TemperatureFactor"] = "1.05" }]);
+        var entry = new BatchReportEntry(project, new RunRecord { Status = "Completado", OutputDirectory = runFolder, InputManifestSha256 = hash }, new ResultBundle { Calibration = calibration });
+
+        var map = await new DosyService().RunForAutomaticReportAsync(entry, Options(), null, null, CancellationToken.None);
+
+        Assert.Equal((1.2, 1.05, hash), (map.ReferenceFactor, map.TemperatureFactor, map.InputManifestSha256));
+        Assert.Equal(0.5, PeakD(map, 7.0), 0.05);
+        File.AppendAllText(Path.Combine(root, "2", "acqus"), "\n");
+        await Assert.ThrowsAsync<InvalidDataException>(() => new DosyService().RunForAutomaticReportAsync(entry, Options(), null, null, CancellationToken.None));
+    }
+
     static double[] B => Enumerable.Range(0, 12).Select(i => (0.0025 + i * 0.9 / 11) * 1e9 / Coefficient).ToArray();
 
     [Fact]
