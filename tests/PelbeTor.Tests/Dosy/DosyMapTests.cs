@@ -176,6 +176,21 @@ public class DosyMapTests
         await Assert.ThrowsAsync<InvalidDataException>(() => new DosyService().RunForAutomaticReportAsync(entry, Options(), null, null, CancellationToken.None));
     }
 
+    [Fact]
+    public async Task AutomaticSupportAppliesTheDiagnosticRangeAndKeepsTheRequestedOne()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
+        var options = Options(); options.AutomaticSupport = new();
+
+        var map = await new DosyService().RunAsync(Project(root), options, null, null, CancellationToken.None);
+
+        Assert.Equal((0.05, 20.0, 40), (map.AutomaticSupportReview!.RequestedMinimumD, map.AutomaticSupportReview.RequestedMaximumD, map.AutomaticSupportReview.RequestedBins));
+        Assert.InRange(map.Options.MinimumD, 0.05, 0.5);
+        Assert.InRange(map.Options.MaximumD, 2.0, 20);
+        Assert.Equal(map.Options.MinimumD, map.MeasuredD[0], 1e-9);
+        Assert.Equal(2.0, PeakD(map, 3.0), 0.2);
+    }
+
     static double[] B => Enumerable.Range(0, 12).Select(i => (0.0025 + i * 0.9 / 11) * 1e9 / Coefficient).ToArray();
 
     [Fact]
