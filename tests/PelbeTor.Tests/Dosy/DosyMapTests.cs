@@ -42,6 +42,20 @@ public class DosyMapTests
     static int Column(DosyMapResult map, double ppm) => Enumerable.Range(0, map.Ppm.Length).MinBy(j => Math.Abs(map.Ppm[j] - ppm));
 
     [Fact]
+    public async Task SignedV22MfChoosesTheRankOnHeldOutRowsAndPeaksAtTheMadeD()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
+        var options = RampMapAlgorithmSelection.Apply(Options(), "train-mf-signed-v2.2");
+        options.Rank = 3;
+
+        var map = await new DosyService().RunAsync(Project(root), options, null, null, CancellationToken.None);
+
+        Assert.Equal(2, map.SelectedRank);
+        Assert.Equal(0.5, PeakD(map, 7.0), 0.05);
+        Assert.Equal(2.0, PeakD(map, 3.0), 0.2);
+    }
+
+    [Fact]
     public async Task ReprocessWritesANewScreenedRevisionAndLeavesTheOriginal()
     {
         var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
@@ -141,6 +155,40 @@ public class DosyMapTests
 
         project.Settings.OutputRoot = "";
         await Assert.ThrowsAsync<InvalidOperationException>(() => new DosyService().RunAsync(project, Options(), null, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AReportMapKeepsTheRunsFactorsAndManifestAndRefusesChangedOriginals()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1)], Coefficient, noise: 1e-3);
+        var project = Project(root);
+        var runFolder = Path.Combine(root, "run");
+        var manifest = await new TraceabilityService().CreateInputManifestAsync(root, project.Acquisition, 1);
+        var hash = await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(runFolder, DosyService.ManifestFileName), manifest);
+        var calibration = new CsvTable(["ReferenceFactor", "TemperatureFactor"], [new Dictionary<string, string> { ["ReferenceFactor"] = "1.2", ["TemperatureFactor"] = "1.05" }]);
+        var entry = new BatchReportEntry(project, new RunRecord { Status = "Completado", OutputDirectory = runFolder, InputManifestSha256 = hash }, new ResultBundle { Calibration = calibration });
+
+        var map = await new DosyService().RunForAutomaticReportAsync(entry, Options(), null, null, CancellationToken.None);
+
+        Assert.Equal((1.2, 1.05, hash), (map.ReferenceFactor, map.TemperatureFactor, map.InputManifestSha256));
+        Assert.Equal(0.5, PeakD(map, 7.0), 0.05);
+        File.AppendAllText(Path.Combine(root, "2", "acqus"), "\n");
+        await Assert.ThrowsAsync<InvalidDataException>(() => new DosyService().RunForAutomaticReportAsync(entry, Options(), null, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AutomaticSupportAppliesTheDiagnosticRangeAndKeepsTheRequestedOne()
+    {
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
+        var options = Options(); options.AutomaticSupport = new();
+
+        var map = await new DosyService().RunAsync(Project(root), options, null, null, CancellationToken.None);
+
+        Assert.Equal((0.05, 20.0, 40), (map.AutomaticSupportReview!.RequestedMinimumD, map.AutomaticSupportReview.RequestedMaximumD, map.AutomaticSupportReview.RequestedBins));
+        Assert.InRange(map.Options.MinimumD, 0.05, 0.5);
+        Assert.InRange(map.Options.MaximumD, 2.0, 20);
+        Assert.Equal(map.Options.MinimumD, map.MeasuredD[0], 1e-9);
+        Assert.Equal(2.0, PeakD(map, 3.0), 0.2);
     }
 
     static double[] B => Enumerable.Range(0, 12).Select(i => (0.0025 + i * 0.9 / 11) * 1e9 / Coefficient).ToArray();
