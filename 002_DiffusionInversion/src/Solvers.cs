@@ -37,11 +37,13 @@ public static class Solvers
                     // passive coefficient exactly on zero. The 1e-300 term keeps the ratio finite
                     // when x[j] equals full[j]; since x stays nonnegative and full[j] is not
                     // positive, theta lies in [0,1].
-                    double theta=double.PositiveInfinity; foreach(int j in ids) if(full[j]<=0) theta=Math.Min(theta,x[j]/(x[j]-full[j]+1e-300));
-                    // Moving by theta keeps x feasible. Coefficients that reach the tolerance are
-                    // zeroed and returned to the active set, so the inner loop shrinks the passive
-                    // set until the unconstrained solve is strictly positive.
-                    x+=theta*(full-x); foreach(int j in ids) if(x[j]<=tolerance){x[j]=0;passive[j]=false;}
+                    double theta=double.PositiveInfinity; int block=-1; foreach(int j in ids) if(full[j]<=0){double t=x[j]/(x[j]-full[j]+1e-300); if(t<theta){theta=t;block=j;}}
+                    // Moving by theta keeps x feasible. The blocking coefficient lands on zero and
+                    // leaves the passive set with any other that is no longer positive, so the inner
+                    // loop shrinks the passive set until the unconstrained solve is strictly positive.
+                    // Small positive coefficients stay: the tolerance is a gradient scale, and zeroing
+                    // coefficients under it made the entering column cycle in and out forever.
+                    x+=theta*(full-x); x[block]=0; foreach(int j in ids) if(x[j]<=0){x[j]=0;passive[j]=false;}
                 }
                 g=a.TransposeThisAndMultiply(b-a*x);
             }

@@ -39,6 +39,18 @@ public class DosyMapTests
         Assert.True(ScientificReviewProvenance.TryRunContentHash(new RunRecord { OutputDirectory = map.Folder, InputManifestSha256 = map.InputManifestSha256 }, out _));
     }
 
+    [Fact]
+    public async Task GridNnlsMapEndsAndPeaksAtTheMadeD()
+    {
+        // Forty log bins make neighbouring exponential columns nearly collinear: the active set must
+        // keep small positive coefficients instead of cycling until its budget runs out.
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
+        var map = await new DosyService().RunAsync(Project(root), RampMapAlgorithmSelection.Apply(Options(), "grid:nnls"), null, null, CancellationToken.None);
+
+        Assert.Equal(0.5, PeakD(map, 7.0), 0.5 * 0.1);
+        Assert.Equal(2.0, PeakD(map, 3.0), 2.0 * 0.1);
+    }
+
     static int Column(DosyMapResult map, double ppm) => Enumerable.Range(0, map.Ppm.Length).MinBy(j => Math.Abs(map.Ppm[j] - ppm));
 
     [Fact]
