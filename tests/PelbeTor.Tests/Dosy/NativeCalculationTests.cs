@@ -39,6 +39,11 @@ public class NativeCalculationTests
         var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
         var output = Path.Combine(root, "out");
         var (project, job) = Ramp(root, output, ("A", 7.0), ("B", 3.0));
+        // A law written by the test (none is shipped): D = 2e-8·M^(−0.5) m²/s, so M = (20/D)² Da.
+        var law = Path.Combine(root, "models.json");
+        File.WriteAllText(law, """{"note":"test","models":[{"id":"ps","k":2e-8,"alpha":0.5,"minMassDa":10,"maxMassDa":1e6,"referenceTemperatureK":298,"source":"test law"}]}""");
+        MolecularCalibration.ModelsPathOverride.Value = law;
+        job.Settings.MolecularCalibration = "ps";
 
         var state = new NativeAnalysisService().Compute(project, job);
 
@@ -53,6 +58,7 @@ public class NativeCalculationTests
             // Rh by Stokes-Einstein at the acquisition temperature (TE 298 K, no temperature correction).
             Assert.Equal(NativeScience.DRadius(1, 298) / d, Cell(saved.Summary, i, "AverageHydrodynamicRadiusAngstrom"), 1e-9);
             Assert.Equal((i + 1).ToString(CultureInfo.InvariantCulture), saved.Summary.Rows[i]["PeakNumber"]);
+            Assert.Equal(Math.Pow(20 / expected[i], 2), Cell(saved.Summary, i, "WeightAverageMolecularWeightDa"), Math.Pow(20 / expected[i], 2) * 0.15);
         }
         Assert.Equal(1, Cell(saved.Calibration, 0, "TotalCorrectionFactor"));
         Assert.Equal("none", saved.Calibration.Rows[0]["ReferenceFactorSource"]);
