@@ -203,3 +203,28 @@ public class MolecularLawTests
         Assert.Throws<InvalidDataException>(() => MolecularCalibration.ValidateConcentration(settings));
     }
 }
+
+public class ComponentSeparationTests
+{
+    [Fact]
+    public void EachMaximumOwnsItsBasinAndATailAtAGridEndIsOpen()
+    {
+        double[] d = Enumerable.Range(0, 12).Select(i => Math.Pow(10, -1 + i * 0.2)).ToArray();
+        double[] w = [0, 1, 3, 1, 0.2, 2, 4, 2, 0, 0, 0.5, 1];
+        var mass = d.Select(v => Math.Pow(20 / v, 2)).ToArray();
+
+        var s = ComponentSeparation.Separate(d, mass, w, 298, NativeScience.ReferenceViscosityPaS, 0.01, "log10");
+
+        Assert.Equal("resolved", s.Status);
+        Assert.Equal([(0, 4), (5, 8), (9, 11)], s.Components.Select(c => (c.FirstBin, c.LastBin)));
+        Assert.Equal([false, false, true], s.Components.Select(c => c.IsBoundary));
+        Assert.True(s.Components[1].IsPrincipal);
+        Assert.Equal(1, s.Components.Sum(c => c.SignalFraction), 12);
+        // The open tail is censored: no Gaussian, no moments, not offered for the summary.
+        Assert.Null(s.Components[2].Gaussian);
+        Assert.True(double.IsNaN(s.Components[2].Moments.WeightAverageMassDa) && !s.Components[2].Eligible);
+        var first = s.Components[0];
+        Assert.Equal((0.1 * 0 + 1 * d[1] + 3 * d[2] + 1 * d[3] + 0.2 * d[4]) / 5.2, first.Moments.AverageD, 12);
+        Assert.Equal(first.Moments.WeightAverageMassDa / first.Moments.NumberAverageMassDa, first.Moments.Pdi, 12);
+    }
+}
