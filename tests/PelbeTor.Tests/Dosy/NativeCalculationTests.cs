@@ -39,6 +39,11 @@ public class NativeCalculationTests
         var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
         var output = Path.Combine(root, "out");
         var (project, job) = Ramp(root, output, ("A", 7.0), ("B", 3.0));
+        // A law written by the test (none is shipped): D = 2e-8·M^(−0.5) m²/s, so M = (20/D)² Da.
+        var law = Path.Combine(root, "models.json");
+        File.WriteAllText(law, """{"note":"test","models":[{"id":"ps","k":2e-8,"alpha":0.5,"minMassDa":10,"maxMassDa":1e6,"referenceTemperatureK":298,"source":"test law"}]}""");
+        MolecularCalibration.ModelsPathOverride.Value = law;
+        job.Settings.MolecularCalibration = "ps";
 
         var state = new NativeAnalysisService().Compute(project, job);
 
@@ -53,6 +58,7 @@ public class NativeCalculationTests
             // Rh by Stokes-Einstein at the acquisition temperature (TE 298 K, no temperature correction).
             Assert.Equal(NativeScience.DRadius(1, 298) / d, Cell(saved.Summary, i, "AverageHydrodynamicRadiusAngstrom"), 1e-9);
             Assert.Equal((i + 1).ToString(CultureInfo.InvariantCulture), saved.Summary.Rows[i]["PeakNumber"]);
+            Assert.Equal(Math.Pow(20 / expected[i], 2), Cell(saved.Summary, i, "WeightAverageMolecularWeightDa"), Math.Pow(20 / expected[i], 2) * 0.15);
         }
         Assert.Equal(1, Cell(saved.Calibration, 0, "TotalCorrectionFactor"));
         Assert.Equal("none", saved.Calibration.Rows[0]["ReferenceFactorSource"]);
@@ -195,5 +201,30 @@ public class MolecularLawTests
         MolecularCalibration.ValidateConcentration(settings);
         settings.ConcentrationLaw = "constant";
         Assert.Throws<InvalidDataException>(() => MolecularCalibration.ValidateConcentration(settings));
+    }
+}
+
+public class ComponentSeparationTests
+{
+    [Fact]
+    public void EachMaximumOwnsItsBasinAndATailAtAGridEndIsOpen()
+    {
+        double[] d = Enumerable.Range(0, 12).Select(i => Math.Pow(10, -1 + i * 0.2)).ToArray();
+        double[] w = [0, 1, 3, 1, 0.2, 2, 4, 2, 0, 0, 0.5, 1];
+        var mass = d.Select(v => Math.Pow(20 / v, 2)).ToArray();
+
+        var s = ComponentSeparation.Separate(d, mass, w, 298, NativeScience.ReferenceViscosityPaS, 0.01, "log10");
+
+        Assert.Equal("resolved", s.Status);
+        Assert.Equal([(0, 4), (5, 8), (9, 11)], s.Components.Select(c => (c.FirstBin, c.LastBin)));
+        Assert.Equal([false, false, true], s.Components.Select(c => c.IsBoundary));
+        Assert.True(s.Components[1].IsPrincipal);
+        Assert.Equal(1, s.Components.Sum(c => c.SignalFraction), 12);
+        // The open tail is censored: no Gaussian, no moments, not offered for the summary.
+        Assert.Null(s.Components[2].Gaussian);
+        Assert.True(double.IsNaN(s.Components[2].Moments.WeightAverageMassDa) && !s.Components[2].Eligible);
+        var first = s.Components[0];
+        Assert.Equal((0.1 * 0 + 1 * d[1] + 3 * d[2] + 1 * d[3] + 0.2 * d[4]) / 5.2, first.Moments.AverageD, 12);
+        Assert.Equal(first.Moments.WeightAverageMassDa / first.Moments.NumberAverageMassDa, first.Moments.Pdi, 12);
     }
 }
