@@ -343,7 +343,9 @@ public sealed partial class MainViewModel : ObservableObject
             if (!IsBusy && SetProperty(ref _selectedRun, value) && value is not null)
             {
                 StopFollowingEditedRampResults();
-                _ = LoadRunAsync(value);
+                // A past run is reopened from its own snapshot (molecular-origin check, batch reuse,
+                // selection restored on failure), not only from its result files.
+                _ = OpenHistoricalRunAsync(value);
             }
         }
     }

@@ -89,6 +89,44 @@ public sealed partial class DosyWindow : Window
     private string _mwosyReportPreparationError="";
     private string _mwosyReportCleanupWarning="";
 
+    /// <summary>
+    /// The reference-attenuation and BIN-report popups (DosyWindow.3.xaml.cs) take their brushes
+    /// from these keys of this window's resources; each stands for the ResinTheme brush beside it.
+    /// </summary>
+    private static readonly (string Key, string Theme)[] PopupBrushes =
+    [
+        ("Window", "CanvasBrush"), ("ControlBackground", "FieldBrush"), ("Foreground", "InkBrush"),
+        ("ControlBorder", "LineBrush"), ("Surface", "SurfaceBrush"), ("Divider", "GridBrush")
+    ];
+
+    private void DeclarePopupResources()
+    {
+        // FindResource reads the current theme (the window's own palette once ResinTheme has
+        // themed it, the application's before), and throws rather than leave a popup without ink.
+        foreach (var (key, theme) in PopupBrushes) Resources[key] = (Brush)FindResource(theme);
+        // The button style refers to the theme dynamically, so it follows a later theme switch
+        // by itself.
+        Resources["Button"] = new Style(typeof(Button))
+        {
+            Setters =
+            {
+                new Setter(BackgroundProperty, new DynamicResourceExtension("FieldBrush")),
+                new Setter(ForegroundProperty, new DynamicResourceExtension("InkBrush")),
+                new Setter(BorderBrushProperty, new DynamicResourceExtension("LineBrush"))
+            }
+        };
+    }
+
+    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        // ResinTheme sets this flag before it writes the new palette into the window, so the
+        // brushes are read again once it has finished; a popup opened after a theme switch
+        // then matches the new theme.
+        if (e.Property == ScientificWorkflowTheme.IsDarkProperty)
+            Dispatcher.InvokeAsync(DeclarePopupResources);
+    }
+
     public DosyWindow(MainViewModel vm)
     {
         // These fields are assigned here rather than at declaration, so they must be created
@@ -182,6 +220,7 @@ public sealed partial class DosyWindow : Window
         Title = "ResinDrareDex · DOSY/MwOSY";
         Width = 1390; Height = 920;MinWidth = 940; MinHeight = 680;
         Background = new SolidColorBrush(Color.FromRgb(242, 247, 250));
+        DeclarePopupResources();
         var root = new DockPanel { Margin = new Thickness(18) };
         Content = root;
 

@@ -67,6 +67,18 @@ public partial class MoleculeSelectorWindow : Window
         { RegionFocusPpm = focusPpm, NearRegionOnly = focusPpm.HasValue };
         InitializeComponent();
         DataContext = ViewModel;
+        // UiText.L rather than the local L: it also teaches UiText the pair, so the language pass
+        // that runs on every window can switch these labels when the language changes.
+        SignalRegionsCheck.Content = UiText.L("Sólo regiones con señal", "Only regions with signal");
+        SelectorLabCheck.Content = UiText.L("Regiones de laboratorio", "Laboratory regions");
+        OpenZoneDocumentationButton.Content = BrowseRegionDocumentationButton.Content =
+            UiText.L("Consultar documentación de la zona", "Browse region documentation");
+        BackToCandidatesButton.Content = UiText.L("Volver a las candidatas", "Back to candidates");
+        BroadenMoleculesButton.Content = UiText.L("Ampliar la búsqueda", "Broaden search");
+        OpenMoleculeSourceButton.Content = UiText.L("Abrir fuente", "Open source");
+        LocateMoleculePeakButton.Content = UiText.L("Llevar el cursor al máximo", "Move cursor to maximum");
+        CloseSelectorButton.Content = UiText.L("Cerrar", "Close");
+        AskRegionAiButton.Content = UiText.L("Preguntar a la IA local", "Ask the local AI");
         SecondaryAdvisor.Register(this, BeatrixContext);
         // With no focus, the near-cursor checkbox cannot be turned on, so the filter cannot run
         // without a position to compare against.

@@ -479,9 +479,10 @@ public partial class ReferenceAssistantWindow : Window
     public Func<ReferenceScan, ReferenceSelection, Task>? AcceptAsync { get; set; }
     private void Source_Navigate(object sender, RequestNavigateEventArgs e)
     {
-        // Only https links are opened in the shell. Any other scheme is marked handled and
-        // ignored, so the Hyperlink never navigates itself.
-        if (e.Uri.Scheme == Uri.UriSchemeHttps)
+        // Only https links are opened in the shell. Any other scheme, and a source that is plain
+        // text (a relative Uri, whose Scheme would throw), is marked handled and ignored, so the
+        // Hyperlink never navigates itself.
+        if (e.Uri.IsAbsoluteUri && e.Uri.Scheme == Uri.UriSchemeHttps)
         {
             try { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); }
             catch (Exception ex) { ViewModel.Status = ex.Message; }
