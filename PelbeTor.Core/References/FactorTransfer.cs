@@ -257,12 +257,17 @@ public static class ReferenceFactorTransfer
         return new(blockers.Count == 0, blockers.ToArray(), differences.ToArray());
     }
 
+    /// <summary>The fewest characters a transfer reason must hold.</summary>
+    public const int MinimumReasonLength = 15;
+
+    static InvalidOperationException ReasonRequired() => new(ReferenceText.Pick($"Confirme la transferencia con un motivo explícito (mínimo {MinimumReasonLength} caracteres).", $"Confirm the transfer with an explicit reason (at least {MinimumReasonLength} characters)."));
+
     /// <summary>One explicit permission for one compatible target; reason and acknowledgement are required.</summary>
     public static ReferenceFactorTransferDecision Confirm(ReferenceFactorTransferSource source, ReferenceFactorTransferContext target, string reason, string actor, bool acknowledged, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        if (!acknowledged || (reason ?? "").Trim().Length < 15 || string.IsNullOrWhiteSpace(actor))
-            throw new InvalidOperationException(ReferenceText.Pick("Confirme la transferencia con un motivo explícito (mínimo 15 caracteres).", "Confirm the transfer with an explicit reason (at least 15 characters)."));
+        if (!acknowledged || (reason ?? "").Trim().Length < MinimumReasonLength || string.IsNullOrWhiteSpace(actor))
+            throw ReasonRequired();
         if (source.SourceSha256 != ReferenceHashing.Json(source with { SourceSha256 = "" }))
             throw new InvalidDataException(ReferenceText.Pick("La fuente cambió después de capturarse.", "The source changed after capture."));
         target.Validate();
@@ -274,6 +279,17 @@ public static class ReferenceFactorTransfer
             Source = source, Target = target, Reason = reason!.Trim(), Actor = actor.Trim(), Acknowledged = true, DecidedUtc = DateTimeOffset.UtcNow
         };
         return decision with { DecisionSha256 = ReferenceHashing.Json(decision) };
+    }
+
+    /// <summary>
+    /// The transfer window's selection text: the typed reason, then the source title and the chosen
+    /// target ids. The reason alone must meet <see cref="Confirm"/>'s rule, since the title and ids
+    /// that follow it would make any text long enough.
+    /// </summary>
+    public static string SelectionText(string reason, string sourceTitle, IEnumerable<string> targetIds)
+    {
+        if ((reason ?? "").Trim().Length < MinimumReasonLength) throw ReasonRequired();
+        return reason!.Trim() + " · " + sourceTitle + " → " + string.Join(", ", targetIds);
     }
 
     /// <summary>

@@ -241,8 +241,9 @@ public static class InternalReferenceRecognition
     }
 
     /// <summary>
-    /// Local maxima whose height is at least 8× the robust noise (MAD of first differences), with the
-    /// full width at half height in ppm.
+    /// One maximum per line: local maxima whose height is at least 8× the robust noise (MAD of first
+    /// differences) and that are the highest point down to their own half height, with the full width
+    /// at half height in ppm.
     /// </summary>
     public static IReadOnlyList<ReferencePeak> FindPeaks(SpectrumData spectrum)
     {
@@ -261,6 +262,10 @@ public static class InternalReferenceRecognition
             int l = i, r = i;
             while (l > 0 && y[l] > half) l--;
             while (r < y.Length - 1 && y[r] > half) r++;
+            // Noise on the flank of a strong line makes maxima far above S/N 8, but the line rises over
+            // them before they fall to their own half height; a separate line falls below that half
+            // height before the next one rises, so it keeps its own maximum.
+            if (Enumerable.Range(l, r - l + 1).Any(k => y[k] > y[i])) continue;
             peaks.Add(new ReferencePeak(i, snr, Math.Abs(x[r] - x[l])));
         }
         return peaks;

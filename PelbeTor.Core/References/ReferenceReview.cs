@@ -124,7 +124,8 @@ public sealed class ReferenceReview
             Kind = "Manual",
             CatalogueId = previous?.CatalogueId is { Length: > 0 } id ? id : "manual-reviewed",
             CatalogueIdentity = previous?.CatalogueIdentity is { Length: > 0 } identity ? identity : draft.Label,
-            AlgorithmVersion = ManualAlgorithm, Solvent = previous?.Solvent ?? "",
+            // The solvent this ramp's scan finds, which propagation compares with each destination's.
+            AlgorithmVersion = ManualAlgorithm, Solvent = InternalReferenceRecognition.Scan(sample, null, null).Solvent,
             RadiusEvidence = radiusSource.Trim(), UserNote = conditions.Trim(), ConfirmedIdentityAndConditions = conditions.Trim(),
             Sources = [radiusSource.Trim()], Acknowledged = true, RequiresReview = false,
             InputHashes = SharedReferenceAttenuation.CaptureRawInputs(sample.DataRoot, PelbeTor.Core.ExperimentExpression.Parse(sample.ExperimentExpression), sample.ProcessNumber),
@@ -204,7 +205,8 @@ public static class ReferencePropagation
 {
     /// <summary>
     /// The unique catalogue match within the search radius in the destination scan becomes the new
-    /// point; its own files and decay are recorded. Missing, ambiguous or overlapping matches throw.
+    /// point (for a review typed by hand, the unique resolved maximum there); its own files and decay
+    /// are recorded. Missing, ambiguous or overlapping matches throw.
     /// </summary>
     public static ReferenceSelection Resolve(ReferenceScan scan, ReferenceSelection reference, double radius, string scope, SampleConfiguration source)
     {
@@ -216,7 +218,18 @@ public static class ReferencePropagation
             throw new InvalidOperationException(ReferenceText.Pick("Radio de búsqueda inválido.", "Invalid search radius."));
         if (!scan.IsProton || scan.Solvent != InternalReferenceCatalogue.NormalizeSolvent(review.Solvent))
             throw new InvalidOperationException(ReferenceText.Pick("El destino no tiene el mismo núcleo o disolvente.", "The destination does not share the nucleus or solvent."));
-        var matches = scan.Candidates.Where(c => c.Definition.Id == review.CatalogueId && Math.Abs(c.Ppm - reference.Ppm) <= radius).ToArray();
+        // A review typed by hand names no catalogue entry, so it follows the resolved maximum within the
+        // search radius of its own point, as the destination check does; a catalogue review keeps its id.
+        var matches = review.AlgorithmVersion == ReferenceReview.ManualAlgorithm
+            ? InternalReferenceRecognition.FindPeaks(scan.Spectrum).Select(p => (Peak: p, Ppm: scan.Spectrum.Ppm[p.Index]))
+                .Where(t => Math.Abs(t.Ppm - reference.Ppm) <= radius)
+                .Select(t => new ReferenceCandidate
+                {
+                    SpectrumIndex = t.Peak.Index + 1, Ppm = t.Ppm, SignalToNoise = t.Peak.Snr, WidthPpm = t.Peak.Width, SolventMatches = true,
+                    OverlapsAnalyte = scan.Sample.Peaks.Any(q => q.Enabled && Math.Abs(q.Ppm - t.Ppm) <= Math.Max(0.01, t.Peak.Width / 2d)),
+                    Attenuation = InternalReferenceRecognition.Fit(scan.Frames, t.Ppm)
+                }).ToArray()
+            : scan.Candidates.Where(c => c.Definition.Id == review.CatalogueId && Math.Abs(c.Ppm - reference.Ppm) <= radius).ToArray();
         if (matches.Length == 0)
             throw new InvalidOperationException(ReferenceText.Pick($"No se encontró {reference.Label} en ±{radius.ToString("0.###", UiText.Culture)} ppm.", $"{reference.Label} was not found within ±{radius.ToString("0.###", UiText.Culture)} ppm."));
         if (matches.Length > 1)

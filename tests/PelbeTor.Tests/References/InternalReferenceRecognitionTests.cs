@@ -4,15 +4,16 @@ namespace PelbeTor.Tests.References;
 
 public class InternalReferenceRecognitionTests
 {
-    // One Lorentzian at 0.20 ppm (TTMS) over deterministic noise, decaying as exp(-k·(G/100)²).
-    static ReferenceFrame[] Frames(double k, string solvent = "CDCl3")
+    // Lorentzians (by default one at 0.20 ppm, TTMS) over deterministic noise, decaying as exp(-k·(G/100)²), on -0.5..0.5 ppm.
+    static ReferenceFrame[] Frames(double k, string solvent = "CDCl3", double spacing = 0.0025, params double[] lines)
     {
-        var ppm = Enumerable.Range(0, 400).Select(i => -0.5 + 0.0025 * i).ToArray();
+        lines = lines.Length == 0 ? [0.20] : lines;
+        var ppm = Enumerable.Range(0, (int)Math.Round(1 / spacing)).Select(i => -0.5 + spacing * i).ToArray();
         return Enumerable.Range(1, 8).Select(step =>
         {
             double g = 10 * step;
             double amplitude = 1000 * Math.Exp(-k * Math.Pow(g / 100, 2));
-            var y = ppm.Select((p, i) => amplitude / (1 + Math.Pow((p - 0.20) / 0.004, 2)) + 0.5 * Math.Sin(i * 12.9898 + step)).ToArray();
+            var y = ppm.Select((p, i) => lines.Sum(at => amplitude / (1 + Math.Pow((p - at) / 0.004, 2))) + 0.5 * Math.Sin(i * 12.9898 + step)).ToArray();
             return new ReferenceFrame(
                 new NumericExperimentInfo { Number = 10 + step, GradientPercent = g, ObservedNucleus = "1H", Solvent = solvent, PulseProgram = "ledbpgp2s" },
                 new SpectrumData { ExperimentNumber = 10 + step, Ppm = ppm, Intensity = y });
@@ -58,5 +59,16 @@ public class InternalReferenceRecognitionTests
     {
         var flat = new SpectrumData { Ppm = Enumerable.Range(0, 200).Select(i => i * 0.01).ToArray(), Intensity = Enumerable.Range(0, 200).Select(i => 0.5 * Math.Sin(i * 12.9898)).ToArray() };
         Assert.Empty(InternalReferenceRecognition.FindPeaks(flat));
+    }
+
+    [Fact]
+    public void A_strong_line_is_one_candidate_and_a_separate_line_keeps_its_own()
+    {
+        // At 0.0005 ppm a point, the noise on the flanks of the TTMS (0.20) and TMS (0.00) lines rises and
+        // falls in local maxima far above S/N 8.
+        var scan = InternalReferenceRecognition.Recognize(new SampleConfiguration(), Frames(3, spacing: 0.0005, lines: [0.20, 0.00]));
+        Assert.Equal(0.20, Assert.Single(scan.Candidates, c => c.Definition.Id == "ttms-lab").Ppm, 3);
+        Assert.Equal(0.00, Assert.Single(scan.Candidates, c => c.Definition.Id == "tms").Ppm, 3);
+        Assert.NotNull(ReferenceSuggestions.Create(scan).Primary);
     }
 }

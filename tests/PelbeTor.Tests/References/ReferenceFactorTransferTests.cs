@@ -111,4 +111,11 @@ public class ReferenceFactorTransferTests
         Assert.Throws<InvalidOperationException>(() => ReferenceFactorTransfer.PrepareDecisions(targets, source, "too short"));
         Assert.Throws<InvalidOperationException>(() => ReferenceFactorTransfer.PrepareDecisions([targets[0], Sealed(targets[1] with { ActiveLocalReferences = 1 })], source, text));
     }
+
+    [Fact]
+    public void A_short_typed_reason_is_refused_before_the_selection_text_is_built()
+    {
+        Assert.Throws<InvalidOperationException>(() => ReferenceFactorTransfer.SelectionText("x", "TTMS 10-13 · archived source", ["b", "c"]));
+        Assert.Equal("Same probe and tube series · TTMS → b, c", ReferenceFactorTransfer.SelectionText(" Same probe and tube series ", "TTMS", ["b", "c"]));
+    }
 }

@@ -1,4 +1,5 @@
 using PelbeTor.Core;
+using PelbeTor.Tests.Spectra;
 
 namespace PelbeTor.Tests.References;
 
@@ -105,5 +106,30 @@ public class ReferenceReviewTests
         var ambiguous = Scan("/data/c", Candidate("ttms-lab", 0.21, 8), Candidate("ttms-lab", 0.19, 9));
         Assert.Throws<InvalidOperationException>(() => ReferencePropagation.Resolve(ambiguous, reference, 0.05, "batch", sourceScan.Sample));
         Assert.Throws<InvalidOperationException>(() => ReferencePropagation.Resolve(Scan("/data/d"), reference, 0.05, "batch", sourceScan.Sample));
+    }
+
+    [Fact]
+    public void A_manual_reference_propagates_to_a_second_CDCl3_ramp_and_gives_the_factor_there()
+    {
+        // Made CDCl3 ramps: resin at 1.3 ppm and a standard whose D is what 3.65 Å gives, over 1.2.
+        var profile = new CalibrationProfile { Name = "test", Source = "fixture", ProbeName = "test", PulseProgram = "stebpgp1s1d", GradientShape = "SMSQ10.100", Method = "reference", Coefficient = 0.3 };
+        double standardD = NativeScience.DRadius(3.65, 298) / 1.2;
+        int At(string root, double ppm) { var axis = new BrukerSpectrumService().Load(root, 1, 1).Ppm; return Enumerable.Range(0, axis.Length).MinBy(i => Math.Abs(axis[i] - ppm)) + 1; }
+        SampleConfiguration Ramp(double standardPpm, int seed)
+        {
+            var root = BrukerFixture.DiffusionRamp([(1.3, 0.6, 1), (standardPpm, standardD, 0.5)], 0.3, noise: 1e-4, seed: seed);
+            return new() { DataRoot = root, ExperimentExpression = "1-12", ProcessNumber = 1, Peaks = [new PeakSelection { Label = "resin", Ppm = 1.3, SpectrumIndex = At(root, 1.3), Enabled = true }] };
+        }
+        var source = Ramp(0.20, 1);
+        var target = Ramp(0.21, 2);
+        int index = At(source.DataRoot, 0.20);
+        var reference = new ReferenceSelection { Label = "TTMS", SpectrumIndex = index, Ppm = new BrukerSpectrumService().Load(source.DataRoot, 1, 1).Ppm[index - 1], KnownRadiusAngstrom = 3.65, IsPrimary = true };
+        reference.Review = ReferenceReview.Manual(source, reference, "Laboratory protocol, standard in CDCl3", "CDCl3 at 298 K, inert towards the resin", true);
+
+        var resolved = ReferencePropagation.Resolve(InternalReferenceRecognition.Scan(target, null, profile), reference, 0.05, "batch", source);
+        ReferencePropagation.Apply(target, resolved);
+        var project = new AnalysisProject { Sample = target, Settings = { CustomCalibration = profile } };
+        var state = new NativeAnalysisService().Compute(project, AnalysisRunner.CreateJob(project, new RunRecord { RunId = Guid.NewGuid() }));
+        Assert.Equal(1.2, state.ReferenceFactor, 0.01);
     }
 }
