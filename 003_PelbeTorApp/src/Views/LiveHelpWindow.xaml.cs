@@ -40,6 +40,7 @@ public partial class LiveHelpWindow
             host.Navigate, host.HelpComputeProfile, host.CreateRegionSnapshot);
         InitializeComponent();
         DataContext = ViewModel;
+        StructuralRegionPlot.Title = ViewModel.RegionPlotTitle;
         ViewModel.PropertyChanged += ActivityChanged;
         _refreshTimer = new DispatcherTimer(DispatcherPriority.Background)
         { Interval = TimeSpan.FromMilliseconds(250) };
@@ -80,6 +81,8 @@ public partial class LiveHelpWindow
 
     private void ActivityChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // The plot's title is a plain property, not bindable, so it follows the view model here.
+        if (e.PropertyName == nameof(LiveHelpViewModel.RegionPlotTitle)) StructuralRegionPlot.Title = ViewModel.RegionPlotTitle;
         if (e.PropertyName != nameof(LiveHelpViewModel.RegionBusy)) return;
         if (ViewModel.RegionBusy)
         {
