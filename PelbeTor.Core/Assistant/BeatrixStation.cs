@@ -228,7 +228,9 @@ public static class BeatrixRag
         return documents
             .Select(d => (Document: d, Score: words.Count(w => (d.Title + " " + d.Text).Contains(w, StringComparison.OrdinalIgnoreCase))))
             .Where(x => x.Score > 0).OrderByDescending(x => x.Score).Take(maximum)
-            .Select(x => new BeatrixRagHit(x.Document.Id, x.Document.Title, x.Document.Text, x.Document.Source,
+            // Guidance and help hold the same ids ("convection"): the kind keeps each fragment id unique,
+            // so a cited id names one passage.
+            .Select(x => new BeatrixRagHit(x.Document.Kind + ":" + x.Document.Id, x.Document.Title, x.Document.Text, x.Document.Source,
                 Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(x.Document.Text))),
                 ImpurityReleasePolicy.DocumentaryOnly([x.Document]) ? [ImpurityReleasePolicy.Explanation(language)] : []))
             .ToArray();

@@ -149,7 +149,7 @@ public static class SavedMonoexponentialResults
     public static SavedMonoexponentialView Create(IEnumerable<BatchReportEntry> entries)
     {
         var inv = CultureInfo.InvariantCulture;
-        var list = new List<(SavedMonoexponentialEntry Entry, string Ramp)>();
+        var list = new List<(SavedMonoexponentialEntry Entry, string Ramp, string Key, string Sample)>();
         foreach (var entry in entries)
         {
             var table = entry.Results?.Attenuations;
@@ -189,7 +189,8 @@ public static class SavedMonoexponentialResults
                     }
                 }
                 list.Add((new(entry.Project.SampleName, sample.ExperimentExpression, column["Signal_".Length..], measured, corrected, mass, r2, protocol, conditions,
-                    verified && measured is > 0 && r2 is not null, verified), sample.ExperimentExpression));
+                    verified && measured is > 0 && r2 is not null, verified), sample.ExperimentExpression, CapturedAverageReportBinding.ResinSampleKey(entry.Project),
+                    Path.GetFileName(Path.TrimEndingDirectorySeparator(sample.DataRoot))));
             }
         }
         string MeanSd(IEnumerable<double> values)
@@ -199,14 +200,16 @@ public static class SavedMonoexponentialResults
             double mean = v.Average(), sd = v.Length > 1 ? Math.Sqrt(v.Sum(x => (x - mean) * (x - mean)) / (v.Length - 1)) : 0;
             return mean.ToString("G6", inv) + " ± " + sd.ToString("G3", inv);
         }
-        var rows = list.GroupBy(e => (e.Entry.Resin, e.Entry.Protocol, e.Entry.Conditions)).Select(g =>
+        // One row per resin sample (data folder and processing), as ResinSummary groups the ramps;
+        // the sample name differs per ramp ("X · 1", "X · 2").
+        var rows = list.GroupBy(e => (e.Key, e.Entry.Protocol, e.Entry.Conditions)).Select(g =>
         {
             var usable = g.Where(e => e.Entry.CanAggregate).Select(e => e.Entry).ToArray();
             var masses = usable.Where(e => e.CentralMassDa is not null).Select(e => e.CentralMassDa!.Value).ToArray();
             var r2 = usable.Select(e => e.R2!.Value).ToArray();
             return (IReadOnlyDictionary<string, string>)new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["Resin"] = g.Key.Resin,
+                ["Resin"] = g.First().Sample,
                 ["Ramps"] = string.Join("; ", g.Select(e => e.Ramp).Distinct(StringComparer.Ordinal)),
                 ["SavedFits"] = usable.Length.ToString(inv),
                 ["MeasuredMonoD"] = MeanSd(usable.Select(e => e.MeasuredD!.Value)),

@@ -172,7 +172,10 @@ public sealed class DosyService
             progress?.Report(UiText.L("Revisando atenuaciones…", "Screening attenuations…"));
             report = DosyAttenuationScreen.Analyze(Assemble(inputs, options, grid, new double[n * nd], excluded, null, null, "", "", "", 0, null, null, 0, "", "", null), policy, ct);
         }
-        var columns = Enumerable.Range(0, n).Where(j => !excluded[j] && (report is null || report.Columns[j].Route == "continuous")).ToArray();
+        // 002's PALMA scales each column by its first observation and refuses one that is not
+        // positive (a noise column): such columns are left out and keep no weight, as screened ones.
+        bool palma = options.Engine == "native" && options.Algorithm == "grid-api" && options.ApiGridSettings?.InversionMethod == "palma";
+        var columns = Enumerable.Range(0, n).Where(j => !excluded[j] && (report is null || report.Columns[j].Route == "continuous") && (!palma || inputs.Spectra[0][j] > 0)).ToArray();
         double scale = Enumerable.Range(0, n).Where(j => !excluded[j]).SelectMany(j => inputs.Spectra.Select(r => Math.Abs(r[j]))).DefaultIfEmpty(0).Max();
         if (!(scale > 0)) throw new InvalidDataException(UiText.L("Las columnas del mapa no tienen señal.", "The map's columns have no signal."));
         // Inverting Y/s keeps every solver on the same numbers whatever the spectrometer scale; the weights are multiplied back by s.

@@ -59,8 +59,8 @@ public static class ControlDiffusionService
 
     /// <summary>
     /// The same ramps (experiment expressions) read from the control root, with the reviewed peak
-    /// moved to the control ppm. Encoding moments and independent controls belong to the source
-    /// acquisition and are not carried over.
+    /// moved to the control ppm and its point. Encoding moments and independent controls belong to
+    /// the source acquisition and are not carried over.
     /// </summary>
     public static FlowInput ControlInput(FlowInput request, string root, double sourcePpm, double controlPpm)
     {
@@ -76,6 +76,10 @@ public static class ControlDiffusionService
             var signal = peaks.OrderBy(p => Math.Abs(p.Ppm - sourcePpm)).FirstOrDefault(p => Math.Abs(p.Ppm - sourcePpm) <= request.HalfWidthPpm)
                          ?? throw new InvalidOperationException("The reviewed signal is not among the selected peaks.");
             signal.Ppm = controlPpm;
+            // The molecular recalculation extracts by index, so the index moves too: to the control
+            // spectrum's point nearest the control ppm.
+            var axis = new BrukerSpectrumService().Load(root, ExperimentExpression.Parse(c.ExperimentExpression)[0], c.ProcessNumber).Ppm;
+            signal.SpectrumIndex = Enumerable.Range(0, axis.Length).MinBy(i => Math.Abs(axis[i] - controlPpm)) + 1;
             c.Peaks = peaks;
             return c;
         }).ToArray();

@@ -37,7 +37,8 @@ public sealed class AnalysisSettings
     public double NoiseRadius { get; set; } = 1;
     public double SparsePenalty { get; set; } = 0;
     public double LowRankPenalty { get; set; } = 0;
-    public double EntropyWeight { get; set; } = 0;
+    /// <summary>PALMA's entropy weight, 0 &lt; w ≤ 1 as 002 requires; 002's own default.</summary>
+    public double EntropyWeight { get; set; } = 0.1;
     public int OuterIterations { get; set; } = 10;
     public double ApiSparsity { get; set; } = 0;
     public int MaxIterations { get; set; } = 5000;

@@ -87,7 +87,7 @@ sealed class ReportPdf : IDisposable
         _y += 3;
     }
 
-    /// <summary>A table with its header; columns share the width by their longest cell, and a cell too long for its column is cut with "...".</summary>
+    /// <summary>A table with its header; columns share the width by their longest cell, and a cell too long for its column wraps over lines.</summary>
     public void Table(IReadOnlyList<string> headers, IReadOnlyList<IReadOnlyList<string>> rows)
     {
         if (headers.Count == 0) return;
@@ -95,18 +95,21 @@ sealed class ReportPdf : IDisposable
         var head = headers.Select(Text).ToArray();
         var weights = head.Select((h, c) => Math.Clamp(cells.Select(r => c < r.Length ? r[c].Length : 0).Append(h.Length).Max(), 4, 40)).ToArray();
         double total = weights.Sum();
-        var widths = weights.Select(w => Usable * w / total).ToArray();
+        // Each column is at least as wide as its header's longest word, so a header breaks only between words.
+        var least = head.Select(h => h.Split(' ').Max(w => Measure(w, _tableHead)) + 4).ToArray();
+        double spare = Math.Max(0, Usable - least.Sum());
+        var widths = weights.Select((w, c) => least[c] + spare * w / total).ToArray();
         void Row(string[] values, XFont font)
         {
-            Room(Line);
+            var lines = widths.Select((w, c) => c < values.Length ? Wrap(values[c], font, w - 4).ToArray() : [""]).ToArray();
+            Room(Line * lines.Max(l => l.Length));
             double x = Margin;
             for (int c = 0; c < widths.Length; c++)
             {
-                string value = c < values.Length ? Fit(values[c], font, widths[c] - 4) : "";
-                _page!.DrawString(value, font, XBrushes.Black, x, _y, XStringFormats.TopLeft);
+                for (int k = 0; k < lines[c].Length; k++) _page!.DrawString(lines[c][k], font, XBrushes.Black, x, _y + k * Line, XStringFormats.TopLeft);
                 x += widths[c];
             }
-            _y += Line;
+            _y += Line * lines.Max(l => l.Length);
         }
         Row(head, _tableHead);
         _page!.DrawLine(XPens.Gray, Margin, _y - 1, Width - Margin, _y - 1);
@@ -135,13 +138,6 @@ sealed class ReportPdf : IDisposable
 
     public void Dispose() { _page?.Dispose(); _document.Dispose(); }
 
-    static string Fit(string text, XFont font, double width)
-    {
-        if (Measure(text, font) <= width) return text;
-        while (text.Length > 1 && Measure(text + "...", font) > width) text = text[..^1];
-        return text + "...";
-    }
-
     static readonly XGraphics Measurer = XGraphics.CreateMeasureContext(new XSize(Width, Height), XGraphicsUnit.Point, XPageDirection.Downwards);
     static double Measure(string text, XFont font) { lock (Measurer) return Measurer.MeasureString(text, font).Width; }
 
@@ -153,6 +149,14 @@ sealed class ReportPdf : IDisposable
             string candidate = line.Length == 0 ? word : line + " " + word;
             if (line.Length > 0 && Measure(candidate, font) > width) { yield return line.ToString(); line.Clear().Append(word); }
             else { line.Clear().Append(candidate); }
+            // A word wider than the whole width (a path or run id in a table column) is broken at the
+            // edge, so it neither runs into the next column nor is cut.
+            while (line.Length > 1 && Measure(line.ToString(), font) > width)
+            {
+                int fit = line.Length - 1;
+                while (fit > 1 && Measure(line.ToString(0, fit), font) > width) fit--;
+                yield return line.ToString(0, fit); line.Remove(0, fit);
+            }
         }
         yield return line.ToString();
     }

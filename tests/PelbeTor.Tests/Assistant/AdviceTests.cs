@@ -80,10 +80,10 @@ public sealed class AdviceTests
     public void RagRetrievesOwnTextsWithHashes()
     {
         var hits = BeatrixRag.Search("convection velocity", "en", 6);
-        Assert.Contains(hits, h => h.FragmentId == "convection");
+        Assert.Contains(hits, h => h.FragmentId == ConvectionGuidance.Kind + ":convection");
         Assert.All(hits, h => Assert.Matches("^[0-9A-F]{64}$", h.Sha256));
         Assert.Empty(BeatrixRag.Search("", "en", 6));
-        Assert.Contains("\"fragment_id\":\"convection\"", BeatrixRag.BuildContext(hits, "en"));
+        Assert.Contains($"\"fragment_id\":\"{ConvectionGuidance.Kind}:convection\"", BeatrixRag.BuildContext(hits, "en"));
     }
 
     [Fact]

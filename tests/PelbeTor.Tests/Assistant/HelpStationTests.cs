@@ -164,6 +164,21 @@ public sealed class HelpStationTests
         await Assert.ThrowsAsync<HttpRequestException>(() => absent.AskAsync("q", "runtime_probe=true", CancellationToken.None));
     }
 
+    [Fact]
+    public async Task EachEvidenceIdIsShownWithItsOwnPassage()
+    {
+        // The guidance documents and the help articles both hold a passage about convection.
+        using var server = StandIn.Start("beatrix-text");
+        var hits = BeatrixRag.Search("convection apparent", "en", 6);
+        using var vision = new BeatrixVisionClient(new BeatrixStationSettings { LocalEndpoint = server.Endpoint, TextModel = "beatrix-text" });
+
+        var reply = await vision.AskAsync("convection apparent", BeatrixRag.BuildContext(hits, "en"), CancellationToken.None);
+
+        var shown = hits.Where(h => reply.Text.Contains("[" + h.FragmentId + "]")).ToArray();
+        Assert.NotEmpty(shown);
+        Assert.All(shown, h => Assert.Contains($"[{h.FragmentId}] {h.Title}\n{h.Text}", reply.Text));
+    }
+
     /// <summary>stubs/ollama/beatrix_server.py on a port the system picks (argument 0), read back from its "ready" line.</summary>
     private sealed class StandIn : IDisposable
     {

@@ -51,6 +51,19 @@ public class DosyMapTests
         Assert.Equal(2.0, PeakD(map, 3.0), 2.0 * 0.1);
     }
 
+    [Fact]
+    public async Task GridPalmaMapRunsOnTheDefaultSettingsAndPutsEachPopulationAtItsD()
+    {
+        // The map's noise columns have no positive first observation, which PALMA cannot scale by.
+        var root = BrukerFixture.DiffusionRamp([(7.0, 0.5, 1), (3.0, 2.0, 1)], Coefficient, noise: 1e-3);
+        var map = await new DosyService().RunAsync(Project(root), RampMapAlgorithmSelection.Apply(Options(), "grid:palma"), null, null, CancellationToken.None);
+
+        // The entropy term spreads low tails over the grid, so the population is read at its mode.
+        double ModeD(double ppm) { var w = map.ColumnWeights(Column(map, ppm)); return map.MeasuredD[Array.IndexOf(w, w.Max())]; }
+        Assert.Equal(0.5, ModeD(7.0), 0.5 * 0.1);
+        Assert.Equal(2.0, ModeD(3.0), 2.0 * 0.1);
+    }
+
     static int Column(DosyMapResult map, double ppm) => Enumerable.Range(0, map.Ppm.Length).MinBy(j => Math.Abs(map.Ppm[j] - ppm));
 
     [Fact]
@@ -241,7 +254,7 @@ public class DosyMapTests
             Calibration = new CsvTable(["TotalCorrectionFactor", "OutputTemperatureK"], [new Dictionary<string, string> { ["TotalCorrectionFactor"] = "1.25", ["OutputTemperatureK"] = "298" }]),
         };
         var project = new AnalysisProject { SampleName = "resin" };
-        project.Sample.ExperimentExpression = "1-12"; project.Settings.MolecularCalibration = "ps";
+        project.Sample.DataRoot = folder; project.Sample.ExperimentExpression = "1-12"; project.Settings.MolecularCalibration = "ps";
         var entry = new BatchReportEntry(project, new RunRecord { Status = "Completado", OutputDirectory = folder }, results);
 
         var view = SavedMonoexponentialResults.Create([entry]);

@@ -7,12 +7,12 @@ namespace PelbeTor.Tests.Flow;
 public class ControlAndRevisionTests
 {
     // b = (g/100)²·1e9/0.3 as the fixture makes it.
-    static AnalysisProject Project(string root, string output)
+    static AnalysisProject Project(string root, string output, double ppm = 7.0)
     {
         var project = new AnalysisProject { Name = "p", SampleName = "s" };
         project.Sample.DataRoot = root; project.Sample.ExperimentExpression = "1-12";
         var axis = new BrukerSpectrumService().Load(root, 1, 1).Ppm;
-        project.Sample.Peaks.Add(new PeakSelection { Label = "P1", Ppm = 7.0, SpectrumIndex = Enumerable.Range(0, axis.Length).MinBy(i => Math.Abs(axis[i] - 7.0)) + 1 });
+        project.Sample.Peaks.Add(new PeakSelection { Label = "P1", Ppm = ppm, SpectrumIndex = Enumerable.Range(0, axis.Length).MinBy(i => Math.Abs(axis[i] - ppm)) + 1 });
         project.Settings.CustomCalibration = new CalibrationProfile { Name = "t", Source = "fixture", ProbeName = "t", PulseProgram = "stebpgp1s1d", GradientShape = "SMSQ10.100", Coefficient = 0.3 };
         project.Settings.OutputRoot = output;
         return project;
@@ -40,6 +40,25 @@ public class ControlAndRevisionTests
         PelbeTor.Core.History.CalibrationMolecularOrigin.Authenticate([.. entry.Project.ControlMolecularOrigin!.CandidateKeys, entry.Project.ControlMolecularOrigin.SourceFingerprint]);
         var loaded = await new BatchResultService().LoadAsync(batch.Folder, "p", false);
         Assert.Equal(0.8, D(Assert.Single(loaded!.Entries).Results!), 0.04);
+    }
+
+    [Fact]
+    public async Task CalculateAsync_reads_the_control_at_its_own_line_not_at_the_source_point()
+    {
+        // The source selected 6.5 ppm; in the control the reviewed line sits at 7.0 ppm (D = 0.8)
+        // and 6.5 ppm holds another population (D = 3).
+        var control = BrukerFixture.DiffusionRamp([(7.0, 0.8, 1), (6.5, 3.0, 1)], 0.3, noise: 1e-3);
+        var template = Project(control, BrukerFixture.TempDir(), 6.5);
+        var source = new FlowInput(BrukerFixture.TempDir(), template.Settings, [AnalysisRunner.Clone(template.Sample)], 0.035, null);
+        var request = ControlDiffusionService.ControlInput(source, control, 6.5, 7.0);
+        var study = new FlowStudy(request, ConvectionDataService.Key(request), [], [ConvectionDataService.Source(Path.Combine(control, "1", "acqus"))]);
+        var audit = new FlowAudit(FlowAudit.CurrentSchema, DateTimeOffset.UtcNow, study, [], [], "");
+        var result = new ControlDiffusionResult("P1", source.DataRoot, 6.5, study.ConfigurationKey, control, 7.0, study.ConfigurationKey, 0.8, 0.01, ["R1"], "same preparation, checked region", DateTimeOffset.UtcNow);
+        var link = await ControlDiffusionService.SaveAsync(result, audit, audit, BrukerFixture.TempDir(), default);
+
+        var batch = await ControlMolecularService.CalculateAsync(template, link.Folder, null, default);
+
+        Assert.Equal(0.8, D(Assert.Single(batch.Entries).Results!), 0.04);
     }
 
     [Fact]

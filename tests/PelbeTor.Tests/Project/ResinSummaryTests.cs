@@ -35,6 +35,25 @@ public sealed class ResinSummaryTests : IDisposable
     }
 
     [Fact]
+    public void SavedMonoFitsOfTwoRampsOfOneResinGiveOneSummaryRow()
+    {
+        BatchReportEntry Ramp(int number, string experiments)
+        {
+            var project = new AnalysisProject { Name = "Lote", SampleName = "ResinA · " + number };
+            project.Sample.DataRoot = "/data/ResinA"; project.Sample.ExperimentExpression = experiments; project.Settings.MolecularCalibration = "ps";
+            var rows = new[] { 100.0, 400, 900, 1600 }.Select(b => (IReadOnlyDictionary<string, string>)new Dictionary<string, string>
+                { ["B_s_mm2"] = b.ToString("R", System.Globalization.CultureInfo.InvariantCulture), ["Signal_A"] = Math.Exp(-b * 1e6 * 0.8e-9).ToString("R", System.Globalization.CultureInfo.InvariantCulture) }).ToArray();
+            return new(project, new RunRecord { Status = "Completado", OutputDirectory = _dir }, new ResultBundle { Attenuations = new CsvTable(["B_s_mm2", "Signal_A"], rows) });
+        }
+        BatchReportEntry[] entries = [Ramp(1, "10-12"), Ramp(2, "20-22")];
+
+        var row = Assert.Single(SavedMonoexponentialResults.Create(entries).Summary.Rows);
+
+        Assert.Single(ResinSummary.Create(entries).Rows);
+        Assert.Equal(("10-12; 20-22", "2"), (row["Ramps"], row["SavedFits"]));
+    }
+
+    [Fact]
     public void SigmaCriteriaOfDifferentMethodsAreNamedAndNeverPooled()
     {
         var filtered = Measured("A", "1", "2", "1000", "1.2", "0.3");

@@ -106,6 +106,16 @@ public class ReportExportTests
         var summary = await new ReportExportService(new NoProvider()).ExportAsync("R", [entry], ReportScope.ResinSummary, "en", root, options: new ReportMapOptions { Mode = "none", Source = "mean" });
         Assert.Contains("Each row groups the ramps", PdfText(summary));
     }
+
+    [Fact]
+    public async Task ABatchTableCellTooLongForItsColumnIsWrappedWhole()
+    {
+        var root = MadeResult.Root(); var entry = MadeResult.Create(root);
+        var path = await new ReportExportService(new NoProvider()).ExportAsync("R", [entry], ReportScope.Batch, "en", root, options: new ReportMapOptions { Mode = "none", Source = "mean" });
+        // The drawn strings in order: a wrapped cell's lines follow each other. The data folder is printed only in the table.
+        var drawn = string.Concat(System.Text.RegularExpressions.Regex.Matches(PdfText(path), @"\((.*?)\)\s*Tj").Select(m => m.Groups[1].Value));
+        Assert.Contains(entry.Project.Sample.DataRoot.Replace(" ", ""), drawn.Replace(" ", ""));
+    }
 }
 
 public class ReportFigureTests
