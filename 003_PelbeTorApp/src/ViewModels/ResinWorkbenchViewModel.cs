@@ -85,7 +85,10 @@ public sealed class DistributionRow : ObservableObject
         // Choices, otherwise the automatic entry at index 0.
         get => _selectedChoice ??= Choices.FirstOrDefault(c =>
             c.Number == SavedChoice(Record)) ?? Choices[0];
-        set => SetProperty(ref _selectedChoice, value);
+        // The viewer's component picker lists the selected signal's Choices: when another signal is
+        // selected, WPF clears the picker and writes null back to the row it leaves, which would drop
+        // that row's unsaved choice. A row always holds one of its choices, so null is not taken.
+        set { if (value is not null) SetProperty(ref _selectedChoice, value); }
     }
     private static int SavedChoice(DistributionRecord r)
     {
