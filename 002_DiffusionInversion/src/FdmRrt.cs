@@ -91,7 +91,7 @@ public static class FdmRrt
             // Eigenvalue z = exp(-i*tau*f) gives f = -log(z)/(i*tau), and decay per b step
             // exp(-db*r) gives r = -log(z)/db; principal log limits f to the Nyquist band.
             var frequencies = dx.Map(z => -Complex.Log(z) / (I * tau)); var rates = dyv.Map(z => -Complex.Log(z) / db);
-            var wd = dxm.Transpose() * a; var wf = (dym.Transpose() * a).Map(z => z * z); var v = dxm.Transpose() * k * dym;
+            var wd = dxm.Transpose() * a; var wf = dym.Transpose() * a; var v = dxm.Transpose() * k * dym;
             // Rates with almost no imaginary part get a 1e-10 offset so the log ratio below never
             // lands on its branch cut; under legacy, Math.Sign of an exact zero leaves the part at
             // zero.
@@ -105,7 +105,7 @@ public static class FdmRrt
                 // point is filled; otherwise only points within three widths of the rate centre.
                 double center=rates[j].Real; double nc=(center-diffusion[0])/dk; double radius = diffusionSigma<0?diffusion.Length:3*s/dk, kk=diffusion[p];
                 if(p < Math.Max(Math.Floor(nc - radius),0) || p > Math.Min(Math.Ceiling(nc + radius),diffusion.Length-1)) continue;
-                if(pseudo){ var u=-(1/(kk-dk/2-rates[j])-1/(kk+dk/2-rates[j]))*wf[j]; diff[j,p]=u+u*Math.Exp(-Math.Pow(kk-center,2)/(2*diffusionSigma*diffusionSigma))/(s*Math.Sqrt(2*Math.PI))*wf[j]; }
+                if(pseudo){ var u=-(1/(kk-dk/2-rates[j])-1/(kk+dk/2-rates[j]))*wf[j]; diff[j,p]=u; if(diffusionSigma>=0) diff[j,p]*=Math.Exp(-Math.Pow(kk-center,2)/(2*diffusionSigma*diffusionSigma))/(s*Math.Sqrt(2*Math.PI)); }
                 else { double g=Math.Exp(-db*kk), x=g/Math.Exp(-db*dk/2), y=g*Math.Exp(-db*dk/2); diff[j,p]=(Complex.Log((y-dyv[j])/(x-dyv[j]))-db*dk)*wf[j]; if(diffusionSigma>=0) diff[j,p]*=Math.Exp(-Math.Pow(kk-center,2)/(2*diffusionSigma*diffusionSigma))/(s*Math.Sqrt(2*Math.PI)); }
             }
             diff = v * diff;

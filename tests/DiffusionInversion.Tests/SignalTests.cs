@@ -35,6 +35,11 @@ public class SignalTests
         var r = windows ? FdmRrt.FitWindows(fid, b, dwell, freq, diff, method: "fdm") : FdmRrt.Fit(fid, b, dwell, freq, diff, method: "fdm");
         var (i, j) = Enumerable.Range(0, 110).Select(q => (q / 10, q % 10)).MaxBy(t => r.Display[t.Item1, t.Item2]);
         Assert.Equal((5, 4), (i, j)); // 100 Hz and 1e-9 m2/s on the axes
+        // Like the rrt resolvent, the map is linear in the signal: twice the FID gives twice the map.
+        var doubled = new Complex[64, 8];
+        for (int t = 0; t < 64; t++) for (int k = 0; k < 8; k++) doubled[t, k] = 2 * fid[t, k];
+        var twice = windows ? FdmRrt.FitWindows(doubled, b, dwell, freq, diff, method: "fdm") : FdmRrt.Fit(doubled, b, dwell, freq, diff, method: "fdm");
+        Assert.Equal(2, twice.Display[5, 4] / r.Display[5, 4], 1e-6);
         Assert.Throws<ArgumentException>(() => FdmRrt.Fit(fid, b[..7], dwell, freq, diff));
         Assert.Throws<ArgumentException>(() => FdmRrt.Fit(fid, b, dwell, Lin(-600, 200, 11), diff));
         Assert.Throws<ArgumentException>(() => FdmRrt.FitWindows(fid, b, dwell, freq, diff, windowBasis: 3));
