@@ -85,6 +85,8 @@ public class RegularisedTests
         foreach (var x in t) Assert.True(x.Residual.Cast<double>().Max(Math.Abs) < 1e-3);
         Assert.Throws<ArgumentException>(() => Structured.Fit(A, Y, new StructuredOptions("magic")));
         Assert.Throws<ArgumentException>(() => Structured.Fit(A, Y, new StructuredOptions(Mu: 0)));
+        // PDHGM2's primal step starts from the last iterate, so it reaches the KKT point of 0.5 alpha ||Aw-y||^2 + sum(w).
+        Assert.True(Structured.Fit(A, Y, new StructuredOptions("pdhgm2", Alpha: 1, Sigma: 1, Tau: 1, Tolerance: 1e-10)).Converged);
         Assert.Throws<ArgumentException>(() => Structured.Fit(A, Y, new StructuredOptions("pdhgm2", Sigma: 10, Tau: 1)));
         Assert.Throws<ArgumentException>(() => Structured.TailoredNorm(A, Y, pValues: [3]));
     }
