@@ -51,7 +51,7 @@ public class ResinDataGrid : DataGrid
         {
             // Column names with characters that break a plain binding path
             // get a binding built for the data column instead.
-            case DataGridBoundColumn bound when propertyName.IndexOfAny([',', '[', ']']) >= 0:
+            case DataGridBoundColumn bound when propertyName.IndexOfAny([',', '[', ']', '.', '/', '(', ')']) >= 0:
                 bound.Binding = PelbeTor.DesktopUi.StableGridSorting.DataColumnBinding(propertyName);
                 break;
         }
