@@ -179,7 +179,7 @@ public static class ReferenceSignalPreflight
                 $"Own acquisition: P30 = {p30} µs; minimum b = {Format(check.BMinSPerMm2!.Value, "0.##")} s/mm². Timings and factors are not copied from another sample."));
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException or
-            UnauthorizedAccessException or ArgumentException)
+            InvalidDataException or UnauthorizedAccessException or ArgumentException)
         {
             guardFailed = true;
             check = check with { WindowGuardMessage = exception.Message };
