@@ -51,6 +51,9 @@ public sealed class BilingualExtension : MarkupExtension
 [MarkupExtensionReturnType(typeof(string))]
 public sealed class TextExtension : MarkupExtension
 {
+    public TextExtension() { }
+    public TextExtension(string key) => Key = key;
+    [ConstructorArgument("key")]
     public string Key { get; set; } = "";
     public override object ProvideValue(IServiceProvider serviceProvider) =>
         new Binding($"[{Key}]") { Source = TranslationSource.Instance, Mode = BindingMode.OneWay }.ProvideValue(serviceProvider);
