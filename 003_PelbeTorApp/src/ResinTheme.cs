@@ -226,7 +226,8 @@ internal static class ResinTheme
         if (!dynamic)
         {
             var source = DependencyPropertyHelper.GetValueSource(element, property).BaseValueSource;
-            dynamic = source is BaseValueSource.StyleTrigger or BaseValueSource.ParentTemplateTrigger;
+            dynamic = source is BaseValueSource.StyleTrigger or BaseValueSource.ParentTemplateTrigger
+                || HasPropertyTrigger(element, property);
         }
         // Gradient, image and null brushes never match any colour set, so they are skipped.
         if (dynamic || element.GetValue(property) is not SolidColorBrush current) return;
@@ -256,5 +257,26 @@ internal static class ResinTheme
         // window resources and the Refresh pass.
         if (resourceKey is not null)
             element.SetResourceReference(property, resourceKey);
+    }
+
+    // Inactive style or own-template triggers on the property would be outranked by a local value.
+    private static bool HasPropertyTrigger(FrameworkElement element, DependencyProperty property)
+    {
+        var triggers = new List<TriggerBase>();
+        for (var style = element.Style; style is not null; style = style.BasedOn)
+            triggers.AddRange(style.Triggers);
+        if (element is System.Windows.Controls.Control control && control.Template is not null)
+            triggers.AddRange(control.Template.Triggers);
+        return triggers
+            .SelectMany(trigger => trigger switch
+            {
+                Trigger t => (IEnumerable<SetterBase>)t.Setters,
+                MultiTrigger m => m.Setters,
+                DataTrigger d => d.Setters,
+                MultiDataTrigger md => md.Setters,
+                _ => Array.Empty<SetterBase>()
+            })
+            .OfType<Setter>()
+            .Any(setter => setter.Property == property && setter.TargetName is null);
     }
 }
