@@ -144,7 +144,7 @@ public sealed class DistributionViewerViewModel : ObservableObject
                 if (ShowGaussian && !c) add(r.Results.ComponentDistributions.GetNumericColumn("Gaussian_" + tail), Brushes.DarkGray, true);
             }
             foreach (var component in r.Results.Components.Rows.Where(c => c.GetValueOrDefault("SourcePeakNumber") == r.PeakNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)))
-            { var values = new object?[] { r.Identity, r.Results.Summary.Rows.ElementAtOrDefault(r.PeakNumber - 1)?.GetValueOrDefault("SelectedComponentNumber") == component.GetValueOrDefault("ComponentNumber") ? "✓" : "—", UiText.T(ResinSummary.IsIncluded(r.Results.Summary.Rows[r.PeakNumber - 1]) ? "Resumen de la resina" : "Señal independiente") }.Concat(columns.Select(c => (object?)UiText.T(ResultPresentation.Format(c, component.GetValueOrDefault(c, ""), UiText.Culture)))).ToArray(); table.Rows.Add(values); }
+            { var values = new object?[] { r.Identity, r.Results.Summary.Rows.ElementAtOrDefault(r.PeakNumber - 1)?.GetValueOrDefault("SelectedComponentNumber") == component.GetValueOrDefault("ComponentNumber") ? "✓" : "—", UiText.T(ResinSummary.IsIncluded(r.Results.Summary.Rows.ElementAtOrDefault(r.PeakNumber - 1)) ? "Resumen de la resina" : "Señal independiente") }.Concat(columns.Select(c => (object?)UiText.T(ResultPresentation.Format(c, component.GetValueOrDefault(c, ""), UiText.Culture)))).ToArray(); table.Rows.Add(values); }
         }
         // The first visible original curve is the primary series; everything after it, including
         // its own components, becomes an overlay. With no visible rows the arrays are empty and
