@@ -121,7 +121,7 @@ public sealed class LiveHelpViewModel : ObservableObject
         OpenSourceCommand = new RelayCommand(url => { if (url is string value && ResearchKnowledge.IsKnownSourceUrl(value)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(value) { UseShellExecute = true }); }, url => url is string value && ResearchKnowledge.IsKnownSourceUrl(value));
         // Navigation accepts page indexes 0 to 6 only.
         NavigateCommand = new RelayCommand(page => { if (page is int index && index is >= 0 and <= 6) _navigate(index); });
-        ExportCommand = new RelayCommand(_ => { var dialogue = new SaveFileDialog { FileName = "ResinDrareDex_help_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json", Filter = "Help snapshot (*.json)|*.json", Title = L("Exportar ayuda y evidencias", "Export help and evidence") }; if (dialogue.ShowDialog() == true) ExportSnapshot(dialogue.FileName); });
+        ExportCommand = new RelayCommand(_ => { var dialogue = new SaveFileDialog { FileName = "ResinDrareDex_help_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json", Filter = "Help snapshot (*.json)|*.json", Title = L("Exportar ayuda y evidencias", "Export help and evidence") }; if (dialogue.ShowDialog() == true) { try { ExportSnapshot(dialogue.FileName); } catch (Exception ex) { Status = ex.Message; } } });
         Search();
     }
 
