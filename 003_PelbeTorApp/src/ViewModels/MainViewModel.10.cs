@@ -39,10 +39,10 @@ public sealed partial class MainViewModel : ObservableObject
         if (available.Count == 0) throw new InvalidDataException("This configuration has no acquired spectra.");
         foreach (var ramp in RampDetector.Split(available)) RampDetector.Describe(_project.Sample, ramp);
         _project.Sample.ShowNegativeAreas = profile.ShowNegativeAreas;
-        // This reads PreciseMethod and SignalAlgorithm as the sample holds them before this
-        // profile is applied, because lines 43 and 52 overwrite both later. Moving those
-        // assignments above this line would change which minimum probability is chosen.
-        _project.Sample.MinimumProbability = _project.Sample.PreciseMethod && _project.Sample.SignalAlgorithm == "Point" ? .50 : profile.MinimumProbability;
+        // This reads PreciseMethod and SignalAlgorithm from the profile being applied, so the
+        // order of the later assignments of both does not change which minimum probability is
+        // chosen.
+        _project.Sample.MinimumProbability = profile.PreciseMethod && profile.SignalAlgorithm == "Point" ? .50 : profile.MinimumProbability;
         _project.Sample.NoiseCriterion = profile.NoiseCriterion;
         _project.Sample.ProcessingFlow = profile.ProcessingFlow;
         _project.Sample.OperatingMethod = profile.OperatingMethod;
