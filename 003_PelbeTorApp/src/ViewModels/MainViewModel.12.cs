@@ -223,7 +223,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Without a batch, or for the current resin when the batch is empty, the live reference
         // list is checked.
         if (!batch || (currentResinOnly && BatchSamples.Count == 0)) Check(RampIdentity, References);
-        else foreach (var resin in BatchSamples.Where(r => r.Configuration.References.Any(
+        else foreach (var resin in BatchSamples.Where(r => ReferenceEquals(r, _selectedBatchSample) || ReferenceEquals(r.Configuration, _project.Sample) || r.Configuration.References.Any(
                      rf => rf.Enabled && rf.Extraction is not null)))
             Check(resin.Display, ReferenceEquals(resin, _selectedBatchSample) || ReferenceEquals(resin.Configuration, _project.Sample) ? References : resin.Configuration.References);
         if (affected.Count == 0) return true;
