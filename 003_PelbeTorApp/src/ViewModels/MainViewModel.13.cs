@@ -73,8 +73,12 @@ public sealed partial class MainViewModel : ObservableObject
                 var captured = new List<(ReferenceFactorTransferContext? Target, string Id, string Description, string[] Blockers, double? ThermalFactor, bool ExistingTransfer)>();
                 // Experiment sets are compared after ordering, so "3,1,2" and "1,2,3" count as the
                 // same ramp; any set seen more than once blocks every target that has it.
-                var sameExperiment = targets.Select(t => string.Join(",", PelbeTor.Core.ExperimentExpression.Parse(t.Configuration.ExperimentExpression).Order()))
-                    .GroupBy(e => e).Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet(StringComparer.Ordinal);
+                var sameExperiment = targets.Select(t =>
+                    {
+                        try { return string.Join(",", PelbeTor.Core.ExperimentExpression.Parse(t.Configuration.ExperimentExpression).Order()); }
+                        catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException) { return null; }
+                    })
+                    .OfType<string>().GroupBy(e => e).Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet(StringComparer.Ordinal);
                 var reference = new Dictionary<string, (BatchSample? Sample, SampleConfiguration Configuration, string Signature)>();
                 foreach (var target in targets)
                 {
