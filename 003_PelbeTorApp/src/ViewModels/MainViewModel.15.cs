@@ -66,7 +66,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// still matches. A copy with an equal stamp does not count.
     /// </summary>
     public bool IsReferenceResolutionCurrent(ResinReferenceResolutionReview? review) =>
-        ReferenceEquals(review, _referenceResolution) && review!.Stamp == ResolutionStamp();
+        review is not null && ReferenceEquals(review, _referenceResolution) && review.Stamp == ResolutionStamp();
 
     /// <summary>
     /// The stamp covers the transfer-editor settings plus each batch sample's Id, Enabled and
@@ -194,7 +194,7 @@ public sealed partial class MainViewModel : ObservableObject
                     // Requires at least two acquisitions, each with a positive, finite gradient
                     // percentage. A single acquisition, or any missing value, fails the domain
                     // check.
-                    return values.Length >= 2 && values[0]!.Value > 0 && values.All(v => v is double d && double.IsFinite(d) && d > 0);
+                    return values.Length >= 2 && values[0] is double firstValue && firstValue > 0 && values.All(v => v is double d && double.IsFinite(d) && d > 0);
                 }
                 int? FixedRank(ReferenceSelection r)
                 {
@@ -223,7 +223,9 @@ public sealed partial class MainViewModel : ObservableObject
                 {
                     try
                     {
-                        sampleMessage = DescribeSampleDiffusion(template, sampleContext, null, ct);
+                        AnalysisProject targetSnapshot = AnalysisRunner.Clone(template);
+                        targetSnapshot.Sample = target.Configuration;
+                        sampleMessage = DescribeSampleDiffusion(targetSnapshot, sampleContext, null, ct);
                     }
                     catch (OperationCanceledException)
                     {
