@@ -147,10 +147,10 @@ public sealed partial class MainViewModel : ObservableObject
             .DistinctBy(e => e.Run.RunId).ToArray();
         if (displayed)
         {
-            // One snapshot per parsed experiment list and process number; the flag marks the ramp
+            // One snapshot per data root, parsed experiment list and process number; the flag marks the ramp
             // matching the template's data root, expression and process number.
             var current = entries
-                .GroupBy(e => (string.Join(',', PelbeTor.Core.ExperimentExpression.Parse(e.Project.Sample.ExperimentExpression)), e.Project.Sample.ProcessNumber))
+                .GroupBy(e => (e.Project.Sample.DataRoot, string.Join(',', PelbeTor.Core.ExperimentExpression.Parse(e.Project.Sample.ExperimentExpression)), e.Project.Sample.ProcessNumber))
                 .Select(g => g.First()).Select(e => new DosyRampSnapshot(
                     $"{e.Run.RunId:N}:{e.Project.Sample.ProcessNumber}",
                     $"{e.Project.SampleName} · exp. {e.Project.Sample.ExperimentExpression} · pdata/{e.Project.Sample.ProcessNumber} · {e.Project.Sample.DataRoot}",
