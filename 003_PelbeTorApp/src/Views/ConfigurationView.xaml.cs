@@ -71,7 +71,7 @@ public partial class ConfigurationView : UserControl
         // Removed for an untracked input has no effect.
         if (e.Action == ValidationErrorEventAction.Added)
             _invalidInputs.Add(e.OriginalSource);
-        else
+        else if (e.OriginalSource is not DependencyObject source || !Validation.GetHasError(source))
             _invalidInputs.Remove(e.OriginalSource);
         if (DataContext is MainViewModel viewModel)
             viewModel.HasCalibrationInputErrors = _invalidInputs.Count > 0;
