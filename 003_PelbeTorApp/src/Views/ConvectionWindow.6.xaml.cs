@@ -97,7 +97,7 @@ public partial class ConvectionWindow : Window
 
         // The revision tab gets its own snapshot only when a revision folder is set; otherwise it
         // falls through and the general view uses RevisionNote as its explanation.
-        if (Tabs.SelectedItem == RevisionTab && _revisionFolder != null)
+        if (Tabs.SelectedItem == RevisionTab && !string.IsNullOrEmpty(_revisionFolder))
         {
             var currentLink = false;
             // A failure while rebuilding the current input or its key is swallowed and leaves
