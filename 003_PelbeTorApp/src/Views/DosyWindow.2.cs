@@ -316,7 +316,7 @@ public sealed partial class DosyWindow : Window
             var curves = new List<ScientificPlotCurve>
             {
                 new(T("señal con signo verificada", "verified signed signal"),
-                    source.B, source.SignalAt(resolved.OriginalPointIndex).ToArray(), visible: all.IsChecked == true)
+                    source.B, source.SignalAt(resolved.OriginalPointIndex).ToArray(), visible: true)
             };
             if (all.IsChecked == true)
                 foreach (var (blockName, color) in new[] { (ProjectionRecovery.BlockAbsolute, "#4F8EDC"), (ProjectionRecovery.BlockPositive, "#2F855A"), (ProjectionRecovery.BlockNegative, "#C05621") })
