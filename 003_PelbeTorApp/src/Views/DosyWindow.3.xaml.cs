@@ -144,12 +144,15 @@ public sealed partial class DosyWindow : Window
             throw new OperationCanceledException("The owner or map revision changed; the report attachment was not published.",ct);
     }
 
+    private DosyReferenceRegion? _attenuationChoice;
+
     /// <summary>
     /// Opens a window with the attenuation curve for the reference region that covers the selected
     /// column, along with its fit and the map reconstruction.
     /// </summary>
     private void ShowAttenuation()
     {
+        var chosen=_attenuationChoice;_attenuationChoice=null;
         if(Result==null||_selectedColumn is not int column)return;
         // The curve is only meaningful on the flat absorption scale.
         if(Result.AttenuationScale != AttenuationScale.Flat)
@@ -170,11 +173,11 @@ public sealed partial class DosyWindow : Window
                  +"The BIN repeats that same peak from low to high field."),"DOSY",MessageBoxButton.OK,MessageBoxImage.Information);
             return;
         }
-        DosyReferenceRegion? r=null;
+        DosyReferenceRegion? r=chosen!=null&&regions.Contains(chosen)?chosen:null;
         // When several regions overlap this column, a menu asks which one to use. Picking one
-        // moves the selection to its center column and re-enters this method; if that center still
-        // lies in several regions, the menu opens again.
-        if(regions.Length>1)
+        // moves the selection to its center column and re-enters this method with that region
+        // already chosen.
+        if(regions.Length>1&&r==null)
         {
             var menu=new ContextMenu();
             menu.Items.Add(new MenuItem{Header=T("Seleccione la referencia de atenuación",
@@ -186,6 +189,7 @@ public sealed partial class DosyWindow : Window
                 item.Click+=(_,_)=>
                 {
                     _selectedColumn=candidate.CenterColumn;
+                    _attenuationChoice=candidate;
                     ShowAttenuation();
                 };
                 menu.Items.Add(item);
@@ -194,7 +198,7 @@ public sealed partial class DosyWindow : Window
             menu.IsOpen=true;
             return;
         }
-        r=regions[0];
+        r??=regions[0];
         // The map is captured once so the window keeps showing this map even if Result changes
         // later.
         var map=Result;
