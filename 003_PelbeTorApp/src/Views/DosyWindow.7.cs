@@ -206,8 +206,9 @@ public sealed partial class DosyWindow : Window
             // band list to inspect.
             if(_busy||Result is null||Plot.Mode=="DOSY"||_bandPeaks.SelectedIndex<0||_bandPeaks.SelectedIndex>=Plot.ProjectionModel.PeakCount)return;
             var map=Result;double ppm=Plot.ProjectionModel.AxisValues[_bandPeaks.SelectedIndex];
-            // The nearest sample peak by ppm is chosen. First throws if the sample has no peaks.
-            var match=map.Project.Sample.Peaks.Select((p,j)=>(j,d:Math.Abs(p.Ppm-ppm))).OrderBy(x=>x.d).First().j;
+            // The nearest sample peak by ppm is chosen and mapped to its nearest map column; with no peaks there is no column.
+            var nearest=map.Project.Sample.Peaks.OrderBy(p=>Math.Abs(p.Ppm-ppm)).FirstOrDefault();
+            int? match=nearest is null?null:Enumerable.Range(0,map.Ppm.Length).MinBy(j=>Math.Abs(map.Ppm[j]-nearest.Ppm));
             // If no DOSY peak sits on that column, the peak at the same rank by descending trace
             // is used, with the index clamped into range.
             var peak=Plot.DosyPeaks.FirstOrDefault(p=>p.Column==match)??Plot.DosyPeaks.OrderByDescending(p=>p.Trace).ElementAtOrDefault(Math.Clamp(_bandPeaks.SelectedIndex,0,Math.Max(0,Plot.DosyPeaks.Length-1)));
