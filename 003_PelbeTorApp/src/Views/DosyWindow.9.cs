@@ -99,7 +99,7 @@ public sealed partial class DosyWindow : Window
             var f=new CultureInfo("en-US");
             StringBuilder sb=new("b_si_m2_s,normalized_original_curve\n");
             int n=Math.Min(curve.XValues.Count,curve.YValues.Count);
-            for(int i=0;i<n;i++)sb.AppendLine(f,$"{curve.XValues[i]},{curve.YValues[i]}");
+            for(int i=0;i<n;i++)sb.AppendLine(f,$"{curve.XValues[i]*1e9},{curve.YValues[i]}");
             // The CSV goes next to the PNG under the same base name and overwrites any existing
             // file without asking.
             File.WriteAllText(Path.ChangeExtension(dlg.FileName,".csv"),sb.ToString());
