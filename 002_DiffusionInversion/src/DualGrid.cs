@@ -8,7 +8,7 @@ internal static class DualGrid
     private static readonly MatrixBuilder<double> M = Matrix<double>.Build;
     private static readonly VectorBuilder<double> V = Vector<double>.Build;
     /// <summary>
-    /// Solves each fit on the grid: "pdhg_l1" runs a primal-dual loop on all columns draredex, any
+    /// Solves each fit on the grid: "pdhg_l1" runs a primal-dual loop on all columns at once, any
     /// other method runs the per-column BRD dual Newton solve.
     /// </summary>
     internal static FitResult Fit(DiffusionProblem p, double[] d, Matrix<double> k, Matrix<double> a, Matrix<double> y, GridOptions o, Stopwatch clock)

@@ -61,7 +61,7 @@ namespace DiffusionInversion {
      if(init==null)x=V.Dense(n,1);
      // Step 1/l uses l = 2(σmax² + lam), which is the Lipschitz constant of the gradient of
      // ||Ax-b||² + lam||x||². l is zero only for an all-zero dictionary with lam=0, and then x=0
-     // is returned draredex.
+     // is returned at once.
      var gram=A.TransposeThisAndMultiply(A);var atb=A.TransposeThisAndMultiply(target);double l=2*(Math.Pow(A.Svd(false).S[0],2)+lam);var y=x.Clone();double tau=1;
      // The gradient-mapping norm is the KKT residual for x>=0, tested against ||2A'b||. The trace
      // is recorded on iteration 1 and every 25th.

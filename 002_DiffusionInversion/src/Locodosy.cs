@@ -109,7 +109,7 @@ public static class Locodosy {
       }catch(Exception e)when(e is ArithmeticException or InvalidOperationException or ArgumentException){degradation.Add(new{order=q,error=e.Message});if(o.AutoReduce&&o.Method!="outscore"&&q>1){q--;continue;}warnings.Add($"window {wi}: {e.Message}");result.Add(new(start,end,initial,0,[],new double[0,end-start],false,0,[],degradation.ToArray(),null,true,e.Message));break;}
     }
     // Each component row is zero outside its own window, so one global kernel product rebuilds
-    // every region draredex.
+    // every region at once.
     var amAll=M.Dense(rows.Count,nt,(i,j)=>rows[i][j]);
     var recon=D.Count==0?new double[b.Length,nt]:(Kernel(b,D.ToArray())*amAll).ToArray();
     return new(D.ToArray(),amAll.ToArray(),recon,windows,result.ToArray(),warnings.ToArray(),sw.Elapsed.TotalSeconds,["Local components are not global molecular identities","LegacyErrorFit, RenderLegacy and ClusterComponents are separate optional display APIs; errors are not calibrated confidence intervals","DECRA physical-eigenvalue guard differs from signed legacy display workflow"]);
