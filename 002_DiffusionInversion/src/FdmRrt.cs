@@ -6,7 +6,7 @@ public static class FdmRrt
 {
     private static readonly MatrixBuilder<Complex> M = Matrix<Complex>.Build;
     private static readonly Complex I = Complex.ImaginaryOne;
-    internal static bool op(Complex z) => double.IsFinite(z.Real) && double.IsFinite(z.Imaginary);
+    internal static bool IsFinite(Complex z) => double.IsFinite(z.Real) && double.IsFinite(z.Imaginary);
 
     private static Matrix<Complex> InvReg(Matrix<Complex> a, double lambda)
     {
@@ -46,7 +46,7 @@ public static class FdmRrt
         // Even sizes of at least 4 keep npos and m at 1 or more in the pencil; a method of fdm
         // with pseudo needs a positive diffusionSigma, because the Gaussian factor divides by its
         // square.
-        if (n1 < 4 || d < 4 || n1 % 2 != 0 || d % 2 != 0 || d != b.Length || !fid.Cast<Complex>().All(op) || !double.IsFinite(dwell) || dwell <= 0 || !Uniform(b) || !Uniform(frequency) || !Uniform(diffusion) || b[0] < 0 || diffusion[0] < 0 || !double.IsFinite(regularization) || regularization <= 0 || new[] { "fdm", "rrt" }.Contains(method) == false || !double.IsFinite(diffusionSigma) || (pseudo && method == "fdm" && diffusionSigma <= 0)) throw new ArgumentException("Invalid FDM/RRT axes/FID/options");
+        if (n1 < 4 || d < 4 || n1 % 2 != 0 || d % 2 != 0 || d != b.Length || !fid.Cast<Complex>().All(IsFinite) || !double.IsFinite(dwell) || dwell <= 0 || !Uniform(b) || !Uniform(frequency) || !Uniform(diffusion) || b[0] < 0 || diffusion[0] < 0 || !double.IsFinite(regularization) || regularization <= 0 || new[] { "fdm", "rrt" }.Contains(method) == false || !double.IsFinite(diffusionSigma) || (pseudo && method == "fdm" && diffusionSigma <= 0)) throw new ArgumentException("Invalid FDM/RRT axes/FID/options");
         if (new[] { "legacy", "portable" }.Contains(eigenPolicy) == false || (method == "fdm" && diffusionSigma == 0)) throw new ArgumentException("Invalid eigen policy/display width");
         basis ??= Enumerable.Range(0, Math.Min(8, npos)).Select(i => frequency[0] + (frequency[^1] - frequency[0]) * i / (Math.Min(8, npos) - 1)).ToArray();
         // Basis and output frequencies must lie strictly inside ±0.5/dwell; duplicate basis
@@ -114,7 +114,7 @@ public static class FdmRrt
             for(int q=0;q<frequency.Length;q++){ double f=frequency[q]; var row=M.Dense(1,rank); for(int j=0;j<rank;j++){ if(pseudo) row[0,j]=I*(1/(f-df/2-frequencies[j])-1/(f+df/2-frequencies[j]))*wd[j]; else {var g=Complex.Exp(-I*tau*f); var x=g/Complex.Exp(-I*tau*df/2); var y=g*Complex.Exp(-I*tau*df/2); row[0,j]=I*Complex.Log(y*(x-dx[j])/(x*(y-dx[j])))*wd[j];} } spectrum.SetRow(q,(row*diff).Row(0)); }
         }
         // A nonfinite map is thrown rather than zeroed, so callers never receive patched values.
-        if (spectrum.Enumerate().Any(z => !op(z))) throw new ArithmeticException("Undefined map; no NaN replacement");
+        if (spectrum.Enumerate().Any(z => !IsFinite(z))) throw new ArithmeticException("Undefined map; no NaN replacement");
         var mags = new double[frequency.Length, diffusion.Length]; for(int i=0;i<frequency.Length;i++) for(int j=0;j<diffusion.Length;j++) mags[i,j]=spectrum[i,j].Magnitude;
         return new FdmRrtResult(method, spectrum.ToArray(), mags, h.Select(x => x.ToArray()).ToArray(), a.ToArray(), scale, sw.Elapsed.TotalSeconds, method == "fdm" ? $"{eigenPolicy} complex map; C# regularized solve/eig instead of QZ; legacy display fails cross-language agreement; not masses" : "complex map; not masses");
     }

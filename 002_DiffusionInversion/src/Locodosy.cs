@@ -26,11 +26,11 @@ public static class Locodosy {
     if(budget<n+1)throw new ArgumentException("Insufficient simplex budget");
     // Calls over the budget return +inf without calling fun, and nonfinite results become 1e100,
     // so the simplex ordering always sees comparable numbers.
-    double amt(double[] v){if(calls>=budget)return double.PositiveInfinity;calls++;double r=fun(v);return double.IsFinite(r)?r:1e100;}
-    x[0]=(double[])initial.Clone();f[0]=amt(x[0]);
+    double Evaluate(double[] v){if(calls>=budget)return double.PositiveInfinity;calls++;double r=fun(v);return double.IsFinite(r)?r:1e100;}
+    x[0]=(double[])initial.Clone();f[0]=Evaluate(x[0]);
     // Initial simplex moves each coordinate by 5%, or to 0.00025 when it is zero, since a relative
     // step would leave a zero coordinate unchanged.
-    for(int i=0;i<n;i++){x[i+1]=(double[])initial.Clone();x[i+1][i]=initial[i]==0?.00025:1.05*initial[i];f[i+1]=amt(x[i+1]);}
+    for(int i=0;i<n;i++){x[i+1]=(double[])initial.Clone();x[i+1][i]=initial[i]==0?.00025:1.05*initial[i];f[i+1]=Evaluate(x[i+1]);}
     bool converged=false;
     for(int iter=0;iter<maxIterations&&calls<budget;iter++){
       // Ties are broken by index so the vertex ordering stays deterministic between runs.
@@ -38,13 +38,13 @@ public static class Locodosy {
       if(x.Skip(1).Max(v=>v.Zip(x[0]).Max(t=>Math.Abs(t.First-t.Second)))<=xtol&&f.Max()-f.Min()<=ftol){converged=true;break;}
       var center=Enumerable.Range(0,n).Select(j=>x.Take(n).Average(v=>v[j])).ToArray();
       double[] reflect(double scale)=>center.Zip(x[n]).Select(p=>p.First+scale*(p.First-p.Second)).ToArray();
-      var xr=reflect(1);var fr=amt(xr);
-      if(fr<f[0]){var xe=reflect(2);var fe=amt(xe);x[n]=fe<fr?xe:xr;f[n]=Math.Min(fe,fr);}
+      var xr=reflect(1);var fr=Evaluate(xr);
+      if(fr<f[0]){var xe=reflect(2);var fe=Evaluate(xe);x[n]=fe<fr?xe:xr;f[n]=Math.Min(fe,fr);}
       else if(fr<f[n-1]){x[n]=xr;f[n]=fr;}
-      else{bool useExternal=fr<f[n];var xc=reflect(useExternal?.5:-.5);var fc=amt(xc);
+      else{bool useExternal=fr<f[n];var xc=reflect(useExternal?.5:-.5);var fc=Evaluate(xc);
         // If the contraction fails, every vertex but the best shrinks halfway toward it, which
         // costs n evaluations.
-        if(useExternal?fc<=fr:fc<f[n]){x[n]=xc;f[n]=fc;}else for(int i=1;i<=n;i++){x[i]=x[i].Zip(x[0]).Select(p=>(p.First+p.Second)/2).ToArray();f[i]=amt(x[i]);}}
+        if(useExternal?fc<=fr:fc<f[n]){x[n]=xc;f[n]=fc;}else for(int i=1;i<=n;i++){x[i]=x[i].Zip(x[0]).Select(p=>(p.First+p.Second)/2).ToArray();f[i]=Evaluate(x[i]);}}
     }
     int best=Array.IndexOf(f,f.Min());return (x[best],f[best],converged,calls);
   }

@@ -152,13 +152,13 @@ public static class Solvers
             // Proximal map. Row-wise group soft-thresholding on the nonnegative part for
             // group_sparse, elementwise shifted nonnegative soft-thresholding otherwise. The
             // threshold is penalty/L, matching the 1/L step.
-            var grad=(Matrix<double> v)=>{var x=Positive(v);if(cfg.Method=="group_sparse")for(int i=0;i<n;i++){var row=x.Row(i);double s=Math.Max(0,1-penalty/lip/Math.Max(row.L2Norm(),1e-300));x.SetRow(i,row*s);}else x=x.Map(e=>Math.Max(0,e-penalty/lip));return x;};
+            var prox=(Matrix<double> v)=>{var x=Positive(v);if(cfg.Method=="group_sparse")for(int i=0;i<n;i++){var row=x.Row(i);double s=Math.Max(0,1-penalty/lip/Math.Max(row.L2Norm(),1e-300));x.SetRow(i,row*s);}else x=x.Map(e=>Math.Max(0,e-penalty/lip));return x;};
             // The FISTA momentum sequence t_{k+1} = (1 + sqrt(1 + 4t_k^2)) / 2 extrapolates from
             // the previous iterate c.
-            for(iterations=1;iterations<=cfg.MaxIterations;iterations++){var next=grad(z-(ata*z-aty)/lip);double tn=(1+Math.Sqrt(1+4*t*t))/2;z=next+((t-1)/tn)*(next-c);c=next;t=tn;
+            for(iterations=1;iterations<=cfg.MaxIterations;iterations++){var next=prox(z-(ata*z-aty)/lip);double tn=(1+Math.Sqrt(1+4*t*t))/2;z=next+((t-1)/tn)*(next-c);c=next;t=tn;
                 // Gradient mapping norm, scaled by L. It is zero only at a fixed point of the
                 // proximal step.
-                residual=lip*(grad(c-(ata*c-aty)/lip)-c).FrobeniusNorm();if(residual<=cfg.Tolerance*Math.Max(1,aty.FrobeniusNorm())){converged=true;break;}}
+                residual=lip*(prox(c-(ata*c-aty)/lip)-c).FrobeniusNorm();if(residual<=cfg.Tolerance*Math.Max(1,aty.FrobeniusNorm())){converged=true;break;}}
             double reported=cfg.Method=="group_sparse"?Enumerable.Range(0,n).Sum(i=>c.Row(i).L2Norm()):c.Enumerate().Sum();
             return Result(p,cfg.Method,d,c,k,scale*.5*SumSquares(a*c-y)+ridge*.5*SumSquares(q*c)+penalty*reported,converged,Math.Min(iterations,cfg.MaxIterations),watch,new(){["proximal_gradient_norm"]=residual});
         }
@@ -312,15 +312,15 @@ public static class Solvers
                 if((b-oldB).L2Norm()<cfg.Tolerance*Math.Max(1,b.L2Norm()) && (a*b-obs).L2Norm()<=radius+cfg.Tolerance && b.Minimum()>=-cfg.Tolerance){curveOk=true;break;}
             }
             var proxA=t.Map(v=>EntropyProx(v,cfg.EntropyWeight));var reference=a*proxA;
-            double finalDiff=(reference-obs).L2Norm(),finalLuu=(proxA-b).L2Norm();
+            double finalDiff=(reference-obs).L2Norm(),finalSplitGap=(proxA-b).L2Norm();
             // The curve counts as converged only if the reported entropy prox point satisfies the
             // radius and agrees with the split variable b.
-            curveOk=curveOk&&finalDiff<=radius+cfg.Tolerance&&finalLuu<=cfg.Tolerance*Math.Max(1,b.L2Norm());
+            curveOk=curveOk&&finalDiff<=radius+cfg.Tolerance&&finalSplitGap<=cfg.Tolerance*Math.Max(1,b.L2Norm());
             iterations+=Math.Min(curveIt,cfg.MaxIterations);converged&=curveOk;
             // Return the entropy proximal point of the final split variable.
             c.SetColumn(col,proxA*scale);
             objective+=(1-cfg.EntropyWeight)*proxA.L1Norm()+cfg.EntropyWeight*proxA.Where(v=>v>0).Sum(v=>v*Math.Log(v));
-            columns.Add(new { column=col,ok=curveOk,data_residual=finalDiff,radius,b_minus_proxA=finalLuu,minimum=b.Minimum() });
+            columns.Add(new { column=col,ok=curveOk,data_residual=finalDiff,radius,b_minus_proxA=finalSplitGap,minimum=b.Minimum() });
         }
         return Result(p,"palma",d,c,k,objective,converged,iterations,clock,new(){["implementation"]="PPXA+; entropy/L1 under per-curve discrepancy",["output_variant"]="pelbetor-palma-shadow-primal-v1",["modified_from_upstream"]=true,["columns"]=columns});
     }

@@ -129,33 +129,33 @@ public static class Upen
             // MaxInnerUpdate diagnostic.
             U = a.TransposeThisAndMultiply(residual) + lap.TransposeThisAndMultiply(wPrevious.PointwiseMultiply(roughness));
             double objective = .5 * residual.DotProduct(residual) + .5 * wPrevious.DotProduct(roughness.PointwiseMultiply(roughness));
-            // Relative change of the solution, despite the name; the floor avoids dividing by zero
-            // when C is all zero.
-            double weightChange = (C - prevC).L2Norm() / Math.Max(C.L2Norm(), double.Epsilon);
+            // Relative change of the solution (reported as WeightChange); the floor avoids dividing
+            // by zero when C is all zero.
+            double solutionChange = (C - prevC).L2Norm() / Math.Max(C.L2Norm(), double.Epsilon);
             // The next weights use the current residual variance, while compliance stays fixed at
             // its initial value.
             w = Weights(C, residual.DotProduct(residual) / y.Count);
-            history.Add(new { Iteration = iter, Objective = objective, Residual = residual.L2Norm(), WeightChange = weightChange,
+            history.Add(new { Iteration = iter, Objective = objective, Residual = residual.L2Norm(), WeightChange = solutionChange,
                 MaxInnerUpdate = (C - (C - U).Map(v => Math.Max(0, v), Zeros.Include)).InfinityNorm(), MinWeight = wPrevious.Minimum(), MaxWeight = wPrevious.Maximum() });
-            if (weightChange <= o.Tolerance) { status = "outer_iterate_stable"; break; }
+            if (solutionChange <= o.Tolerance) { status = "outer_iterate_stable"; break; }
             }
         }
-        var Csurface = Grid(C); var smooth = kc * Csurface * kr.Transpose();
-        return new(Csurface.ToArray(), smooth.ToArray(), (smooth - s).ToArray(), Grid(w).ToArray(), Grid(wPrevious).ToArray(), variance, compliance, initialResiduals.ToArray(), history.ToArray(),
+        var surface = Grid(C); var smooth = kc * surface * kr.Transpose();
+        return new(surface.ToArray(), smooth.ToArray(), (smooth - s).ToArray(), Grid(w).ToArray(), Grid(wPrevious).ToArray(), variance, compliance, initialResiduals.ToArray(), history.ToArray(),
             status, status == "outer_iterate_stable", history.Count, sw.Elapsed.TotalSeconds);
 
         // Largest value in each 3x3 neighbourhood, clipped at the grid edge; values below zero
         // give 0.
-        Vector<double> Range(Vector<double> q)
+        Vector<double> MaxAdjacent(Vector<double> q)
             => V.Dense(n, idx => { int ix = idx % nx, iy = idx / nx; double m = 0;
                 for (int jx = Math.Max(0, ix - 1); jx <= Math.Min(nx - 1, ix + 1); jx++) for (int jy = Math.Max(0, iy - 1); jy <= Math.Min(ny - 1, iy + 1); jy++) m = Math.Max(m, q[jx + jy * nx]);
                 return m; });
 
         Vector<double> Weights(Vector<double> v, double varNow)
         {
-            var curvature = Range((lap * v).Map(Math.Abs, Zeros.Include));
+            var curvature = MaxAdjacent((lap * v).Map(Math.Abs, Zeros.Include));
             var dx = gx * v; var dy = gy * v;
-            var slope = Range(V.Dense(n, i => Math.Sqrt(dx[i] * dx[i] + dy[i] * dy[i])));
+            var slope = MaxAdjacent(V.Dense(n, i => Math.Sqrt(dx[i] * dx[i] + dy[i] * dy[i])));
             // Large local slope or curvature shrinks the weight, so edges and peaks are smoothed
             // less than flat areas.
             return V.Dense(n, i => varNow / (compliance + o.BetaP * slope[i] * slope[i] + o.BetaC * curvature[i] * curvature[i]));
