@@ -244,10 +244,9 @@ public sealed class NativeAssistant : IAsyncDisposable
                 // advanced and threadLimit values even when weights from an earlier call are
                 // reused.
                 var modelParameters = Parameters(Path.Combine(directory, _manifest!.File), advanced, threadLimit);
-                var packedInput = input;
                 PackedAssistantInput packed = AssistantEvidencePacking.Pack(
                     input, p => _weights.Tokenize(p, false, true, Encoding.UTF8).Length, 3800);
-                packedInput = packed.Input;
+                var packedInput = packed.Input;
                 string prompt = LocalAssistantContract.Prompt(packedInput);
                 LLamaToken[] promptTokens = _weights.Tokenize(prompt, false, true, Encoding.UTF8);
                 // Full serial greedy decoding is deterministic, but its sampling
