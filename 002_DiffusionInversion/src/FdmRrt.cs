@@ -54,7 +54,7 @@ public static class FdmRrt
         if (basis.Length < 1 || basis.Any(x => !double.IsFinite(x)) || basis.Distinct().Count() != basis.Length || basis.Concat(frequency).Any(x => Math.Abs(x) >= .5 / dwell)) throw new ArgumentException("Invalid Fourier basis/Nyquist limit");
         int rank = basis.Length; double tau = 2 * Math.PI * dwell, db = b[1] - b[0], df = frequency[1] - frequency[0], dk = diffusion[1] - diffusion[0];
         var (h, a) = Pencils(fid, basis, dwell); var k = h[0]; var mm = h[1]; var n = h[2];
-        double scale = matrixScale ?? k.Diagonal().Select(z => (double)z.Magnitude).Average();
+        double scale = matrixScale ?? k.Diagonal().Select(z => z.Magnitude).Average();
         if (!double.IsFinite(scale) || scale <= 0) throw new ArgumentException("Invalid Fourier overlap scale");
         var diff = M.Dense(rank, diffusion.Length); var spectrum = M.Dense(frequency.Length, diffusion.Length);
         if (method == "rrt")
@@ -127,7 +127,7 @@ public static class FdmRrt
         // Windows are spaced half a width apart; each adds windowBasis/2 new basis functions,
         // hence windowBasis*(windows+1)/2 in total, with windowBasis even so the halves are whole.
         bool single = width > 2*(last-first); int windows = single ? 1 : (int)Math.Ceiling(2*(last-first)/width + 1); int all = single?windowBasis:windowBasis*(windows+1)/2; double origin = single?(first+last-width)/2:first-width/2;
-        var basis = Enumerable.Range(1,all).Select(i=>origin+i*delta).ToArray(); var (subs,data)=Pencils(fid,basis,dwell); double scale=subs[0].Diagonal().Select(z=>(double)z.Magnitude).Average(); var sum=M.Dense(frequency.Length,diffusion.Length);
+        var basis = Enumerable.Range(1,all).Select(i=>origin+i*delta).ToArray(); var (subs,data)=Pencils(fid,basis,dwell); double scale=subs[0].Diagonal().Select(z=>z.Magnitude).Average(); var sum=M.Dense(frequency.Length,diffusion.Length);
         // Raised-cosine weights over windows offset by half a width add up to 1 where two overlap;
         // the shared scale keeps every window's regularization equal.
         for(int i=0;i<windows;i++){ var part=basis.Skip(i*windowBasis/2).Take(windowBasis).ToArray(); var r=Fit(fid,b,dwell,frequency,diffusion,part,method,regularization,pseudo,diffusionSigma,eigenPolicy,scale); double a=first+.5*(i-1)*width,c=a+width; for(int f=0;f<frequency.Length;f++){ double g=single?1:(frequency[f]>=a&&frequency[f]<c?.5+.5*Math.Cos((frequency[f]-a)*2*Math.PI/width+Math.PI):0); for(int p=0;p<diffusion.Length;p++) sum[f,p]+=g*r.ComplexMap[f,p]; } }
