@@ -364,7 +364,7 @@ public static class NoInternalReferenceChoice
     /// <summary>Seals the choice for this ramp; refused while an enabled reference or a transfer remains.</summary>
     public static NoInternalReferenceResult Confirm(SampleConfiguration sample, string datasetName, string reason, string actor, bool acknowledged)
     {
-        if (!acknowledged || (reason ?? "").Trim().Length < 15 || string.IsNullOrWhiteSpace(actor))
+        if (!acknowledged || (reason ?? "").Trim().Length < ReferenceFactorTransfer.MinimumReasonLength || string.IsNullOrWhiteSpace(actor))
             throw new InvalidOperationException(ReferenceText.Pick("Confirme el modo sin patrón con un motivo explícito (mínimo 15 caracteres).", "Confirm no-standard mode with an explicit reason (at least 15 characters)."));
         if (sample.References.Any(r => r.Enabled) || sample.ReferenceFactorTransfer is not null)
             throw new InvalidOperationException(ReferenceText.Pick("Desactive las referencias y retire el permiso transferido antes de elegir el modo sin patrón.", "Disable references and remove the transfer permission before choosing no-standard mode."));
