@@ -2,7 +2,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.Controls;
 
-// Members DosyWindow calls on the plot; no file declared them.
+// Members DosyWindow calls on the plot.
 public sealed partial class DosyMapPlot
 {
     /// <summary>Every cross peak of the side projection, band by band (the same set ProjectionModel.PeakCount counts).</summary>

@@ -2,7 +2,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.ViewModels;
 
-// The LLM step of the proactive advisor, which TickAsync starts without awaiting; no file declared it.
+// The LLM step of the proactive advisor, which TickAsync starts without awaiting.
 public sealed partial class ProactiveAdvisorViewModel
 {
     /// <summary>

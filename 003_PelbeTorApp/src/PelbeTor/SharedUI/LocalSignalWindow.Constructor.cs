@@ -7,7 +7,7 @@ using PelbeTor.DesktopUi;
 
 namespace PelbeTor.SharedUI;
 
-// The full constructor that the short one and DosyWindow.OpenLocalSignal call; no file declared it.
+// The full constructor that the short one and DosyWindow.OpenLocalSignal call.
 public sealed partial class LocalSignalWindow
 {
     /// <param name="compoundReference">Response basis of the molecular measure; null keeps the analysis' own contract.</param>
@@ -17,7 +17,7 @@ public sealed partial class LocalSignalWindow
     /// <remarks>
     /// acceptedMask and the scientific-review callbacks (accept, protocol verification, export, history,
     /// project interpretation, experimental publication) are taken as the callers give them; this
-    /// window's first-commit part has no review surface that uses them, so they are not kept.
+    /// window has no review surface that uses them, so they are not kept.
     /// </remarks>
     public LocalSignalWindow(Window owner, DosyMapResult map, int column, LocalSignalAnalysis analysis, double[]? massAxis, double? viscosity,
         double? temperature = null, bool[]? references = null, string? compoundReference = null, bool[]? acceptedMask = null,
