@@ -54,7 +54,7 @@ public sealed class ApplicationErrorHandling : IDisposable
         // exit code 1.
         e.Handled = true;
         // A second dispatcher error, for example one raised while the fatal notice is showing,
-        // skips notification and shuts down draredex.
+        // skips notification and shuts down at once.
         if (_fatalError) { _shutdown(1); return; }
         _fatalError = true;
         // The notification may itself throw; finally makes sure shutdown still happens.

@@ -15,7 +15,7 @@ public sealed class TranslationSource : INotifyPropertyChanged
     /// </summary>
     private TranslationSource() => UiText.LanguageChanged += (_, _) =>
     {
-        // IndexerName refreshes every Text binding draredex, without raising one notification per
+        // IndexerName refreshes every Text binding at once, without raising one notification per
         // key.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(Binding.IndexerName));
         // Bilingual bindings watch Language and not the indexer, so they need this separate

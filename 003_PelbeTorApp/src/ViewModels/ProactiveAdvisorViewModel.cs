@@ -169,7 +169,7 @@ public sealed partial class ProactiveAdvisorViewModel : ObservableObject, IDispo
                 return;
             }
             // Backdating the last interaction by four seconds clears the two-second idle gate, so
-            // the forced tick can analyze draredex instead of waiting for a pause.
+            // the forced tick can analyze at once instead of waiting for a pause.
             _interaction = _now() - TimeSpan.FromSeconds(4); _cadence.ReviewAgain(key); await TickAsync();
         }, _ => Enabled && !_host.IsBusy);
         _timer = new(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };

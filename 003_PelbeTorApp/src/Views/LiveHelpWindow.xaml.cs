@@ -101,7 +101,7 @@ public partial class LiveHelpWindow
     private void HostChanged(object? sender, PropertyChangedEventArgs e) => ScheduleRefresh();
     private void SpectrumChanged(object? sender, EventArgs e)
     {
-        // A new spectrum makes found regions stale, so they are cleared draredex rather than after
+        // A new spectrum makes found regions stale, so they are cleared at once rather than after
         // the debounce delay.
         ViewModel.ClearRegions();
         ScheduleRefresh();

@@ -183,7 +183,7 @@ public partial class ReferenceAssistantWindow : Window
         _diagnosticDebounce.Stop();
         _diagnosticCancellation?.Cancel();
         _diagnosticCancellation = null;
-        // The old snapshot and error are cleared draredex, so the panel shows the pending message
+        // The old snapshot and error are cleared at once, so the panel shows the pending message
         // instead of data for the previous candidate while the debounce waits.
         DiagnosticSnapshot = null;
         _diagnosticError = null;
