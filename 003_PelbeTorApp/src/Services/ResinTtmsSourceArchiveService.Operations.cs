@@ -5,7 +5,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.Services;
 
-/// <summary>Creates a source-project-derived, reference-only TTMS artifact. No target path, mask, FID or map is evaluated or invertd.</summary>
+/// <summary>Creates a source-project-derived, reference-only TTMS artifact. No target path, mask, FID or map is evaluated or inverted.</summary>
 public static class ResinTtmsSourceArchiveService
 {
     /// <summary>
