@@ -38,7 +38,7 @@ public sealed record CalculationReviewItem(Guid? TargetId,
             "Too few admissible attenuation levels are available to assign this reference automatically. At least four distinct levels are required, with at least 2% of the initial signal and with S/N ≥ 8. Review the signal in this ramp; acceptance is not forced and another calibration is not copied.");
 }
 
-/// <summary>Immutable safe reference row exposed by the desktop P9 inspector.</summary>
+/// <summary>Immutable safe reference row exposed by the desktop inspector.</summary>
 /// <param name="TargetId">Measurement whose explicit state the row denotes.</param>
 /// <param name="Identity">Educational identification; sealed operational rows remain content-blind.</param>
 /// <param name="State">Canonical non-diffusing semantic state code.</param>
