@@ -64,9 +64,9 @@ public static class ResinTtmsSourceArchiveService
         // Never archive a downstream record or an unrequired analyte. The source
         // calibration must contain exactly the requested reference and no
         // mass/axis/observation result computed from it.
-        bool recordIsPure = result.Peaks.Length != 0 || result.Axis.Length != 0 || result.Mass.Length != 0 || result.Observed.Length != 0 || result.Job.Peaks.Length != 0
+        bool recordIsInadmissible = result.Peaks.Length != 0 || result.Axis.Length != 0 || result.Mass.Length != 0 || result.Observed.Length != 0 || result.Job.Peaks.Length != 0
             || result.ReferenceFactor < 0.5D || result.ReferenceFactor > 2D;
-        if (recordIsPure || !double.IsFinite(result.ReferenceFactor) || !double.IsFinite(result.ReferenceCI) || result.ReferenceCI < 0)
+        if (recordIsInadmissible || !double.IsFinite(result.ReferenceFactor) || !double.IsFinite(result.ReferenceCI) || result.ReferenceCI < 0)
             throw new InvalidDataException("Only an admissible finite TTMS-only calibration may be archived; no inversion/map output is permitted.");
         // The snapshot hash is taken before PreparationSha256 is set, and PreparationHash excludes
         // that field, so the record can hash itself.
