@@ -158,7 +158,7 @@ public static class ResinTtmsSourceArchiveService
         {
             Label="TTMS", RadiusAngstrom=frozen.Reference.KnownRadiusAngstrom,
             ExpectedD=NativeScience.DRadius(frozen.Reference.KnownRadiusAngstrom,frozen.Context.MeanTemperatureK),
-            ReferenceFactor=frozen.Calibration.ReferenceFactor, ReferenceCI95=frozen.Calibration.ReferenceCI, ViscosityPaS=0.000584794653074285,
+            ReferenceFactor=frozen.Calibration.ReferenceFactor, ReferenceCI95=frozen.Calibration.ReferenceCI, ViscosityPaS=NativeScience.ReferenceViscosityPaS,
             IdentityEvidence=frozen.Reference.Review.ConfirmedIdentityAndConditions+" · "+frozen.Reference.Review.RadiusEvidence,
             SourceRevisionId=new Guid(Convert.FromHexString(artifact.Sha256[..32])),
             SourceRevisionKind="artifact-derived", SourceArtifact=artifact, Actor=archive.Actor
