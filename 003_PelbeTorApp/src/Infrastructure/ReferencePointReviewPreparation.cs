@@ -17,9 +17,9 @@ public static class ReferencePointReviewPreparation
         MolecularDomain.Validate(experiments);
         var raws = new List<SpectrumData>();
         foreach (var experiment in experiments) { cancellationToken.ThrowIfCancellationRequested(); raws.Add(service.Load(sample.DataRoot, experiment.Number, sample.ProcessNumber)); }
-        double[] uncertainties;
+        double[] bValues;
         if (settings.CustomCalibration is { UsesExplicitInputs: true } cal)
-            uncertainties = (sample.GradientInput ?? throw new InvalidDataException("Confirm this ramp's effective encoding before reviewing reference points."))
+            bValues = (sample.GradientInput ?? throw new InvalidDataException("Confirm this ramp's effective encoding before reviewing reference points."))
                 .ValidateAndGetB(cal, sample, experiments);
         else
         {
@@ -30,12 +30,12 @@ public static class ReferencePointReviewPreparation
                 throw new InvalidDataException("The instrumental diffusion coefficient varies within this ramp.");
             // Worked example: a gradient of 50% with a coefficient of 2 gives 0.25 / 2 * 1e9 =
             // 1.25e8.
-            uncertainties = experiments.Select(a => Math.Pow((a.GradientPercent ?? throw new InvalidDataException("Measured gradient is missing.")) / 100.0, 2) / coefficient * 1e9).ToArray();
+            bValues = experiments.Select(a => Math.Pow((a.GradientPercent ?? throw new InvalidDataException("Measured gradient is missing.")) / 100.0, 2) / coefficient * 1e9).ToArray();
         }
         // Checked both before and after inspection, so the data cannot change either while loading
         // or while inspecting.
         SharedReferenceAttenuation.VerifyInputs(raw, cancellationToken);
-        ReferenceAttenuationReviewData data = SharedReferenceAttenuation.Inspect(specification, raws, uncertainties, raw, cancellationToken);
+        ReferenceAttenuationReviewData data = SharedReferenceAttenuation.Inspect(specification, raws, bValues, raw, cancellationToken);
         SharedReferenceAttenuation.VerifyInputs(raw, cancellationToken);
         return data;
     }
