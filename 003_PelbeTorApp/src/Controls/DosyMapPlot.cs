@@ -243,8 +243,8 @@ public sealed partial class DosyMapPlot : FrameworkElement {
         if(plot.Contains(point)) {
             var label=ProjectionLabels.FirstOrDefault(x=>x.Bounds.Contains(point));if(label is not null)return (label.Band,null);
             var best=(Band:-1,Error:double.PositiveInfinity);var curveAxis=ProjectionCurveAxis();
-            for(int band=0;band<model.Bands.Length;band++)foreach(var ppm in curveAxis)
-            { double density=BandDensity(band,ppm);if(ProjectionVisual.CurveWidth*density/_sideMaximum<.35)continue;var p=ProjectionVisual.Point(density,_sideMaximum,ProjectionY(ppm));double d=(p-point).Length;if(d<best.Error)best=(band,d);}
+            for(int band=0;band<model.Bands.Length;band++)foreach(var q in curveAxis)
+            { double density=BandDensity(band,q);if(ProjectionVisual.CurveWidth*density/_sideMaximum<.35)continue;var p=ProjectionVisual.Point(density,_sideMaximum,ProjectionY(q));double d=(p-point).Length;if(d<best.Error)best=(band,d);}
             // If the unassigned curve is closer to the pointer than any band curve, no band is
             // reported.
             if(model.Unassigned.Length==AxisValues.Length)for(int i=0;i<AxisValues.Length;i++)if(double.IsFinite(AxisValues[i])&&AxisValues[i]>0&&!(ProjectionVisual.CurveWidth*model.Unassigned[i]/_sideMaximum<.35))
