@@ -137,11 +137,11 @@ public sealed class DistributionViewerViewModel : ObservableObject
                 // last "_C", so a suffix that itself contains "_C" still resolves. The flag is
                 // true when that component of this peak is marked as a boundary component by "1"
                 // or "true".
-                var tail = prefix[9..]; var number = tail[(tail.LastIndexOf("_C", StringComparison.Ordinal) + 2)..]; var c = r.Results.Components.Rows.Any(c => c.GetValueOrDefault("SourcePeakNumber") == r.PeakNumber.ToString() && c.GetValueOrDefault("ComponentNumber") == number && c.GetValueOrDefault("IsBoundaryComponent") is "1" or "true");
-                if (ShowComponents) add(r.Results.ComponentDistributions.GetNumericColumn(prefix), c ? Brushes.DarkOrange : row.Color, true);
+                var tail = prefix[9..]; var number = tail[(tail.LastIndexOf("_C", StringComparison.Ordinal) + 2)..]; var isBoundary = r.Results.Components.Rows.Any(c => c.GetValueOrDefault("SourcePeakNumber") == r.PeakNumber.ToString() && c.GetValueOrDefault("ComponentNumber") == number && c.GetValueOrDefault("IsBoundaryComponent") is "1" or "true");
+                if (ShowComponents) add(r.Results.ComponentDistributions.GetNumericColumn(prefix), isBoundary ? Brushes.DarkOrange : row.Color, true);
                 // Boundary components are drawn only in dark orange and get no Gaussian overlay,
                 // since they have no usable fit.
-                if (ShowGaussian && !c) add(r.Results.ComponentDistributions.GetNumericColumn("Gaussian_" + tail), Brushes.DarkGray, true);
+                if (ShowGaussian && !isBoundary) add(r.Results.ComponentDistributions.GetNumericColumn("Gaussian_" + tail), Brushes.DarkGray, true);
             }
             foreach (var component in r.Results.Components.Rows.Where(c => c.GetValueOrDefault("SourcePeakNumber") == r.PeakNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)))
             { var values = new object?[] { r.Identity, r.Results.Summary.Rows.ElementAtOrDefault(r.PeakNumber - 1)?.GetValueOrDefault("SelectedComponentNumber") == component.GetValueOrDefault("ComponentNumber") ? "✓" : "—", UiText.T(ResinSummary.IsIncluded(r.Results.Summary.Rows.ElementAtOrDefault(r.PeakNumber - 1)) ? "Resumen de la resina" : "Señal independiente") }.Concat(columns.Select(c => (object?)UiText.T(ResultPresentation.Format(c, component.GetValueOrDefault(c, ""), UiText.Culture)))).ToArray(); table.Rows.Add(values); }
