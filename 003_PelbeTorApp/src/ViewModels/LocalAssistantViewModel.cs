@@ -217,13 +217,13 @@ public sealed class LocalAssistantViewModel : ObservableObject, IAsyncDisposable
             }
             else if (ConvectionGuidance.IsQuestion(Question) && !_model.IsInstalled)
             {
-                var h0 = _host.CreateScientificHelpContext();
-                if (h0.ConvectionSummary is { } convection) Evidence.Add(new("FLOW_COMPUTED", L("Diagnóstico calculado · no generado por IA", "Computed diagnosis · not AI generated"), convection, "resinatonce.flow.v6"));
+                var helpContext = _host.CreateScientificHelpContext();
+                if (helpContext.ConvectionSummary is { } convection) Evidence.Add(new("FLOW_COMPUTED", L("Diagnóstico calculado · no generado por IA", "Computed diagnosis · not AI generated"), convection, "resinatonce.flow.v6"));
                 // The FLOW_safety document is always appended, and DistinctBy keeps it once if
                 // retrieval already found it.
                 foreach (var d in ConvectionGuidance.Retrieve(Question, UiText.Language).Concat(ConvectionGuidance.Documents(UiText.Language).Where(d => d.Id == "FLOW_safety")).DistinctBy(d => d.Id))
                     Evidence.Add(new(d.Id, d.Title, d.Text, d.Source));
-                var convectionAnswer = SecondaryQuestions.Answer(new SecondaryAdviceSnapshot("convection", h0.Identity, h0.ConvectionSummary ?? L("Consulte las fuentes y las condiciones antes de interpretar el diagnóstico.", "Review sources and conditions before interpreting the diagnosis."), "", ConvectionGuidance.Documents(UiText.Language), false, true), Question, UiText.Language);
+                var convectionAnswer = SecondaryQuestions.Answer(new SecondaryAdviceSnapshot("convection", helpContext.Identity, helpContext.ConvectionSummary ?? L("Consulte las fuentes y las condiciones antes de interpretar el diagnóstico.", "Review sources and conditions before interpreting the diagnosis."), "", ConvectionGuidance.Documents(UiText.Language), false, true), Question, UiText.Language);
                 AnswerText = convectionAnswer.Text;
                 Status = L("Beatrix · diagnóstico calculado, reglas y bibliografía. Modelo local no instalado; esta respuesta no usa inferencia ni autoriza correcciones.", "Beatrix · computed diagnosis, rules and literature. Local model is not installed; this response uses no inference and authorizes no corrections.");
                 Provenance = "beatrix.convection.v12 · SHA-256 " + ConvectionGuidance.Sha256;
@@ -231,13 +231,13 @@ public sealed class LocalAssistantViewModel : ObservableObject, IAsyncDisposable
             }
             else
             {
-                var h = _host.CreateScientificHelpContext();
+                var helpContext = _host.CreateScientificHelpContext();
                 // Method questions about inversion skip the region fetch unless they also ask for
                 // an assignment; region is then null and every later use of region has to tolerate
                 // that.
                 var region = InversionGuidance.IsMethodQuestion(Question) && !LocalAssistantContract.RequestsAssignment(Question) ? null : await _session.GetAsync();
                 token.ThrowIfCancellationRequested();
-                AssistantInput input = LocalAssistantContract.Build(Question, UiText.Language, h, region?.Scan, FocusPpm, region?.References);
+                AssistantInput input = LocalAssistantContract.Build(Question, UiText.Language, helpContext, region?.Scan, FocusPpm, region?.References);
                 // Cambio invisible de contexto: no se envía al LLM, no se muestra y no puede quedar obsoleta.
                 if (stamp != Stamp() || (region is not null && !_session.IsCurrent(region))) throw new OperationCanceledException("Changed context", token);
                 // Candidates are taken from the built input, not from the model, so the list is
@@ -300,7 +300,7 @@ public sealed class LocalAssistantViewModel : ObservableObject, IAsyncDisposable
                 // the context and token are still unchanged, so a stale trace path is not attached
                 // to a newer view. Only IOException is caught here; other write errors reach the
                 // outer catch and clear the answer.
-                try { Directory.CreateDirectory(_traceDirectory); var path = Path.Combine(_traceDirectory, DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff") + "-" + Guid.NewGuid().ToString("N") + ".json"); await File.WriteAllTextAsync(path, JsonSerializer.Serialize(new { schema = "resinatonce.local-assistant.v1", utc = DateTime.UtcNow, context = h.Identity, answer, impurity_only = impurityOnly, fallback = modelFailure, selection, advice_schema = "resinatonce.spectral-advice.v1", candidates = input.Candidates.Select(c => c.Id), candidate_ids = answer?.Selection.CandidateIds, focus_ppm = FocusPpm, peak_picking_changed = false, integration_changed = false, inversion_corpus_sha256 = InversionGuidance.Sha256, reference_corpus_sha256 = ReferenceGuidance.Sha256, flow_corpus = region?.Scan.CorpusSha256, flow_spectrum = region?.Scan.SpectrumSha256 }, new JsonSerializerOptions(LocalAssistantContract.JsonOptions) { WriteIndented = true })); if (stamp == Stamp() && !token.IsCancellationRequested) Provenance += "\n" + L("Traza: ", "Trace: ") + path; }
+                try { Directory.CreateDirectory(_traceDirectory); var path = Path.Combine(_traceDirectory, DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff") + "-" + Guid.NewGuid().ToString("N") + ".json"); await File.WriteAllTextAsync(path, JsonSerializer.Serialize(new { schema = "resinatonce.local-assistant.v1", utc = DateTime.UtcNow, context = helpContext.Identity, answer, impurity_only = impurityOnly, fallback = modelFailure, selection, advice_schema = "resinatonce.spectral-advice.v1", candidates = input.Candidates.Select(c => c.Id), candidate_ids = answer?.Selection.CandidateIds, focus_ppm = FocusPpm, peak_picking_changed = false, integration_changed = false, inversion_corpus_sha256 = InversionGuidance.Sha256, reference_corpus_sha256 = ReferenceGuidance.Sha256, flow_corpus = region?.Scan.CorpusSha256, flow_spectrum = region?.Scan.SpectrumSha256 }, new JsonSerializerOptions(LocalAssistantContract.JsonOptions) { WriteIndented = true })); if (stamp == Stamp() && !token.IsCancellationRequested) Provenance += "\n" + L("Traza: ", "Trace: ") + path; }
                 catch (IOException ex) { Status += "\n" + L("No se pudo guardar la traza: ", "Trace could not be saved: ") + ex.Message; }
             }
         }
