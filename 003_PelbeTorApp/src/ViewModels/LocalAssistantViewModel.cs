@@ -262,7 +262,7 @@ public sealed class LocalAssistantViewModel : ObservableObject, IAsyncDisposable
                 // Without a model answer the fallback keeps the first three documents and the
                 // first three candidates; with no inputs at all it reports insufficient_evidence.
                 // For example 5 documents and 0 candidates give 3 document ids and status review.
-                var selected = answer?.Selection ?? new(input.Evidence.Take(3).Select(d => d.Id).ToArray(), input.Candidates.Take(3).Select(c => c.Id).ToArray(), input.Evidence.Count + input.Candidates.Count > 0 ? "review" : "insufficient_evidence");
+                var selected = answer?.Selection ?? new(input.Evidence.Take(LocalAssistantContract.MaximumIds).Select(d => d.Id).ToArray(), input.Candidates.Take(LocalAssistantContract.MaximumIds).Select(c => c.Id).ToArray(), input.Evidence.Count + input.Candidates.Count > 0 ? "review" : "insufficient_evidence");
                 if (answer is null) ModelState("documentary");
                 // Both model and fallback selections pass through the same serialise-and-validate
                 // step so the later code handles a single shape.
