@@ -91,11 +91,11 @@ public partial class ReferenceAssistantWindow : Window
         CandidatesGrid.Columns[4].Header = T("Revisión", "Review");
         // The header style is rebuilt on the theme's default header style but with a null
         // ContentTemplate, so the plain string headers set below display as text.
-        var grid = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader),
+        var headerStyle = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader),
             (Style)FindResource(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader)));
-        grid.Setters.Add(new Setter(System.Windows.Controls.ContentControl.ContentTemplateProperty, null));
-        CandidatesGrid.ColumnHeaderStyle = grid;
-        CatalogueGrid.ColumnHeaderStyle = grid;
+        headerStyle.Setters.Add(new Setter(System.Windows.Controls.ContentControl.ContentTemplateProperty, null));
+        CandidatesGrid.ColumnHeaderStyle = headerStyle;
+        CatalogueGrid.ColumnHeaderStyle = headerStyle;
         CatalogueGrid.Columns[0].Header = T("Referencia", "Reference");
         CatalogueGrid.Columns[1].Header = T("Medio documentado", "Documented medium");
         CatalogueGrid.Columns[4].Header = T("Origen del valor", "Value provenance");
