@@ -506,11 +506,11 @@ public partial class ReferenceAssistantWindow : Window
                 "The selection permits requesting use, but a match does not prove identity. Confirm source, matrix, radius and scope.")
             : ReferenceText.Pick("Referencia todavía no aplicable. Revise la candidata, radio, identidad y confirmación; TTMS no es obligatorio.",
                 "Standard not yet applicable. Review candidate, radius, identity and confirmation; TTMS is not mandatory.");
-        string slide = (ViewModel.TabIndex == 0
+        string selectedData = (ViewModel.TabIndex == 0
             ? ViewModel.Details + "\n" + ViewModel.ScopeHint + "\n" + ViewModel.Status
               + "\n" + ViewModel.Radius + "\n" + ViewModel.Acknowledged + "\nPrimary: " + ViewModel.UseAsPrimary
             : ViewModel.CatalogueDetails) + "\nTab: " + ViewModel.TabIndex;
-        return new SecondaryAdviceSnapshot("references", view, situation, slide,
+        return new SecondaryAdviceSnapshot("references", view, situation, selectedData,
             SecondaryAdviceSnapshot.Articles(UiText.Language, "identity", "limited", "normalization"),
             PelbeTor.App.Controls.WindowActivity.IsBusy(this), false);
     }
