@@ -270,8 +270,8 @@ public sealed partial class LocalSignalWindow : Window
             var ink=(Brush)GetValue(InkProperty);
             dc.DrawRectangle(TryFindResource("CanvasBrush") as Brush ?? SystemColors.WindowBrush, null, new Rect(0,0,ActualWidth,ActualHeight));
             var blue = (Brush)GetValue(BlueProperty); var orange = (Brush)GetValue(OrangeProperty);
-            void use(string s, double xx, double yy) => dc.DrawText(new FormattedText(UiText.TranslateDisplay(s),UiText.Culture,FlowDirection.LeftToRight,new Typeface("Segoe UI"),11,ink,VisualTreeHelper.GetDpi(this).PixelsPerDip),new Point(xx,yy));
-            use(title,12,10); if (x.Length < 2) return;
+            void drawText(string s, double xx, double yy) => dc.DrawText(new FormattedText(UiText.TranslateDisplay(s),UiText.Culture,FlowDirection.LeftToRight,new Typeface("Segoe UI"),11,ink,VisualTreeHelper.GetDpi(this).PixelsPerDip),new Point(xx,yy));
+            drawText(title,12,10); if (x.Length < 2) return;
             // The log axis assumes positive x values. Zero or negative values would produce
             // non-finite positions.
             double[] xx = x.Select(v => log ? Math.Log10(v) : v).ToArray();
@@ -300,10 +300,10 @@ public sealed partial class LocalSignalWindow : Window
             // Individual markers are drawn only on the linear axis, where the first series holds
             // the measured points.
             if(!log) for(int i=0;i<x.Length;i++) dc.DrawEllipse(blue,null,new Point(area.Left+(xx[i]-low)/(high-low)*area.Width,area.Bottom-(a[i]-min)/(max-min)*area.Height),2.2,2.2);
-            use(log?"Continua: TRAIn local · discontinua: mapa":"Puntos: medida · discontinua: TRAIn",12,26);
-            use(x.Min().ToString("G3"),area.Left,area.Bottom+4); use(x.Max().ToString("G3"),area.Right-34,area.Bottom+4);
-            use(xlabel,area.Left+35,area.Bottom+22);
-            use(max.ToString("G3"),2,area.Top);
+            drawText(log?"Continua: TRAIn local · discontinua: mapa":"Puntos: medida · discontinua: TRAIn",12,26);
+            drawText(x.Min().ToString("G3"),area.Left,area.Bottom+4); drawText(x.Max().ToString("G3"),area.Right-34,area.Bottom+4);
+            drawText(xlabel,area.Left+35,area.Bottom+22);
+            drawText(max.ToString("G3"),2,area.Top);
         }
     }
 }
