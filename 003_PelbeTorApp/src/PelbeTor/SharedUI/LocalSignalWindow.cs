@@ -216,7 +216,7 @@ public sealed partial class LocalSignalWindow : Window
                 temperatureK=temperature,
                 viscosity=viscosity,
                 referenceRegion=referenceColumns[Result.Column],
-                evaluationBoundaries=(double[]?)(referenceColumns[Result.Column]?null:massAxis),
+                evaluationBoundaries=referenceColumns[Result.Column]?null:massAxis,
                 acquisitionFingerprint=acquisitionFingerprint,
                 originalFileContentHash=originalContentHash,
                 scientificReviewHistory=reviews,
