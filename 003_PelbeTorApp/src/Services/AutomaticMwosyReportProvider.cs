@@ -64,13 +64,12 @@ public sealed class AutomaticMwosyReportProvider : IMwosyReportFigureProvider, I
     public static async Task<RampMapSource> CaptureReportSourceAsync(BatchReportEntry entry, DosyMapResult map, ReportMapOptions options, CancellationToken ct)
     {
         MwosyReportFigures.ValidateBinding(entry, map);
-        var result = map;
         var settings = AnalysisRunner.Clone(entry.Project.Settings);
         var mode = options.Mode == "DOSY" ? "DOSY" : MolecularCalibration.Resolve(settings);
         // In MwOSY mode a concentration correction is accepted only for the empirical calibration.
         if (options.Mode == "MwOSY" && settings.ApplyConcentrationCorrection && mode != "empirical") throw new InvalidDataException("A report cannot migrate a historical molecular concentration calibration / El informe no puede migrar una calibración molecular histórica de concentración.");
         var empirical = mode == "empirical";
-        var distribution = result.DescribeDistribution(mode, empirical, true, settings, ct);
+        var distribution = map.DescribeDistribution(mode, empirical, true, settings, ct);
         var numbers = ExperimentExpression.Parse(entry.Project.Sample.ExperimentExpression).ToHashSet();
         var experiments = await Task.Run(() => new BrukerSpectrumService().Discover(entry.Project.Sample.DataRoot, entry.Project.Sample.ProcessNumber)
             .Where(a => numbers.Contains(a.Number)).OrderBy(a => a.Number).ToArray(), ct).ConfigureAwait(false);
@@ -96,12 +95,12 @@ public sealed class AutomaticMwosyReportProvider : IMwosyReportFigureProvider, I
             // A saved value that is absent or blank is not compared, so maps saved without this
             // metadata still pass; solvent names are compared after catalogue normalization, the
             // other keys trimmed and case-insensitively.
-            if (result.Calibration.TryGetValue(required.Key, out var saved) && !string.IsNullOrWhiteSpace(saved) &&
+            if (map.Calibration.TryGetValue(required.Key, out var saved) && !string.IsNullOrWhiteSpace(saved) &&
                 !(required.Key == "Solvent" ? InternalReferenceCatalogue.NormalizeSolvent(saved) == InternalReferenceCatalogue.NormalizeSolvent(required.Value)
                     : string.Equals(saved.Trim(), required.Value.Trim(), StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidDataException($"Saved map metadata differ from the acquisition / Los metadatos del mapa difieren de la adquisición: {required.Key}");
         }
-        var samplePrep = result.Project.Sample;
+        var samplePrep = map.Project.Sample;
         // The ratio is applied only in empirical mode, e.g. 20 mg solute over 800 mg solvent gives
         // 0.025; a zero solvent mass gives infinity or NaN under double division.
         double? matrixRatio = empirical ? samplePrep.SoluteMassMg / samplePrep.SolventMassMg : null;
@@ -109,7 +108,7 @@ public sealed class AutomaticMwosyReportProvider : IMwosyReportFigureProvider, I
         // settings; molecular settings are left out for DOSY so they do not split DOSY families.
         var key = MwosyReportFigures.Hash(new
         {
-            SampleKey = SampleGroupKey(entry), Mode = mode, result.OutputTemperatureK,
+            SampleKey = SampleGroupKey(entry), Mode = mode, map.OutputTemperatureK,
             first.ReceiverGain, first.ScanCount, first.PulseProgram, first.Solvent, first.ObservedNucleus,
             Molecular = mode == "DOSY" ? null : new { settings.MolecularCalibration, settings.ApplyConcentrationCorrection,
                 settings.ConcentrationLaw, settings.ConcentrationK, settings.ConcentrationNu, settings.ConcentrationParameterSource }
@@ -118,13 +117,13 @@ public sealed class AutomaticMwosyReportProvider : IMwosyReportFigureProvider, I
         {
             Id = entry.Run.RunId.ToString("N"),
             Label = entry.Project.SampleName + " · exp. " + entry.Project.Sample.ExperimentExpression,
-            Map = result,
+            Map = map,
             Axis = distribution.Centers.Select(v => v ?? double.NaN).ToArray(),
             AxisLowerEdges = distribution.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
             AxisUpperEdges = distribution.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
             AxisMode = mode,
             AxisSupportPolicy = mode == "DOSY" ? "complete" : "declared-molecular-domain",
-            CompatibilityKey = key, SourceFingerprint = FamilyMapCalibration.SourceFingerprint(result),
+            CompatibilityKey = key, SourceFingerprint = FamilyMapCalibration.SourceFingerprint(map),
             AxisRecipe = new Dictionary<string, string>
             {
                 ["mode"] = mode, ["corrected"] = "true", ["concentration"] = empirical ? "true" : "false",
