@@ -91,11 +91,11 @@ public partial class ReferenceAssistantWindow : Window
         CandidatesGrid.Columns[4].Header = T("Revisión", "Review");
         // The header style is rebuilt on the theme's default header style but with a null
         // ContentTemplate, so the plain string headers set below display as text.
-        var grid = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader),
+        var headerStyle = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader),
             (Style)FindResource(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader)));
-        grid.Setters.Add(new Setter(System.Windows.Controls.ContentControl.ContentTemplateProperty, null));
-        CandidatesGrid.ColumnHeaderStyle = grid;
-        CatalogueGrid.ColumnHeaderStyle = grid;
+        headerStyle.Setters.Add(new Setter(System.Windows.Controls.ContentControl.ContentTemplateProperty, null));
+        CandidatesGrid.ColumnHeaderStyle = headerStyle;
+        CatalogueGrid.ColumnHeaderStyle = headerStyle;
         CatalogueGrid.Columns[0].Header = T("Referencia", "Reference");
         CatalogueGrid.Columns[1].Header = T("Medio documentado", "Documented medium");
         CatalogueGrid.Columns[4].Header = T("Origen del valor", "Value provenance");
@@ -183,7 +183,7 @@ public partial class ReferenceAssistantWindow : Window
         _diagnosticDebounce.Stop();
         _diagnosticCancellation?.Cancel();
         _diagnosticCancellation = null;
-        // The old snapshot and error are cleared draredex, so the panel shows the pending message
+        // The old snapshot and error are cleared at once, so the panel shows the pending message
         // instead of data for the previous candidate while the debounce waits.
         DiagnosticSnapshot = null;
         _diagnosticError = null;
@@ -506,11 +506,11 @@ public partial class ReferenceAssistantWindow : Window
                 "The selection permits requesting use, but a match does not prove identity. Confirm source, matrix, radius and scope.")
             : ReferenceText.Pick("Referencia todavía no aplicable. Revise la candidata, radio, identidad y confirmación; TTMS no es obligatorio.",
                 "Standard not yet applicable. Review candidate, radius, identity and confirmation; TTMS is not mandatory.");
-        string slide = (ViewModel.TabIndex == 0
+        string selectedData = (ViewModel.TabIndex == 0
             ? ViewModel.Details + "\n" + ViewModel.ScopeHint + "\n" + ViewModel.Status
               + "\n" + ViewModel.Radius + "\n" + ViewModel.Acknowledged + "\nPrimary: " + ViewModel.UseAsPrimary
             : ViewModel.CatalogueDetails) + "\nTab: " + ViewModel.TabIndex;
-        return new SecondaryAdviceSnapshot("references", view, situation, slide,
+        return new SecondaryAdviceSnapshot("references", view, situation, selectedData,
             SecondaryAdviceSnapshot.Articles(UiText.Language, "identity", "limited", "normalization"),
             PelbeTor.App.Controls.WindowActivity.IsBusy(this), false);
     }

@@ -5,7 +5,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.Services;
 
-/// <summary>Creates a source-project-derived, reference-only TTMS artifact. No target path, mask, FID or map is evaluated or invertd.</summary>
+/// <summary>Creates a source-project-derived, reference-only TTMS artifact. No target path, mask, FID or map is evaluated or inverted.</summary>
 public static class ResinTtmsSourceArchiveService
 {
     /// <summary>
@@ -64,9 +64,9 @@ public static class ResinTtmsSourceArchiveService
         // Never archive a downstream record or an unrequired analyte. The source
         // calibration must contain exactly the requested reference and no
         // mass/axis/observation result computed from it.
-        bool recordIsPure = result.Peaks.Length != 0 || result.Axis.Length != 0 || result.Mass.Length != 0 || result.Observed.Length != 0 || result.Job.Peaks.Length != 0
+        bool recordIsInadmissible = result.Peaks.Length != 0 || result.Axis.Length != 0 || result.Mass.Length != 0 || result.Observed.Length != 0 || result.Job.Peaks.Length != 0
             || result.ReferenceFactor < 0.5D || result.ReferenceFactor > 2D;
-        if (recordIsPure || !double.IsFinite(result.ReferenceFactor) || !double.IsFinite(result.ReferenceCI) || result.ReferenceCI < 0)
+        if (recordIsInadmissible || !double.IsFinite(result.ReferenceFactor) || !double.IsFinite(result.ReferenceCI) || result.ReferenceCI < 0)
             throw new InvalidDataException("Only an admissible finite TTMS-only calibration may be archived; no inversion/map output is permitted.");
         // The snapshot hash is taken before PreparationSha256 is set, and PreparationHash excludes
         // that field, so the record can hash itself.
@@ -158,7 +158,7 @@ public static class ResinTtmsSourceArchiveService
         {
             Label="TTMS", RadiusAngstrom=frozen.Reference.KnownRadiusAngstrom,
             ExpectedD=NativeScience.DRadius(frozen.Reference.KnownRadiusAngstrom,frozen.Context.MeanTemperatureK),
-            ReferenceFactor=frozen.Calibration.ReferenceFactor, ReferenceCI95=frozen.Calibration.ReferenceCI, ViscosityPaS=0.000584794653074285,
+            ReferenceFactor=frozen.Calibration.ReferenceFactor, ReferenceCI95=frozen.Calibration.ReferenceCI, ViscosityPaS=NativeScience.ReferenceViscosityPaS,
             IdentityEvidence=frozen.Reference.Review.ConfirmedIdentityAndConditions+" · "+frozen.Reference.Review.RadiusEvidence,
             SourceRevisionId=new Guid(Convert.FromHexString(artifact.Sha256[..32])),
             SourceRevisionKind="artifact-derived", SourceArtifact=artifact, Actor=archive.Actor
