@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : ObservableObject
         Guid ownerId = _project.ProjectId;
         AnalysisProject sourceOwner = AnalysisRunner.Clone(_project);
         HashSet<Guid> ids = BatchSamples.Select(r => r.Id).ToHashSet();
-#if MAINVIEWMODEL_15_REFERENCE_REVIEW_COPY
+#if MAINVIEWMODEL_REFERENCE_RESOLUTION_REVIEW_COPY
         return await Task.Run(() =>
         {
             ResinReferenceResolutionReview review = new() { Stamp = stamp };
@@ -377,8 +377,8 @@ public sealed partial class MainViewModel : ObservableObject
             return review;
         }, ct);
 #else
-        // The rows are built by BuildResinReferenceResolutionReview (MainViewModel.24.cs) from the
-        // snapshots taken above; the older inline builder above uses a row shape that no longer exists.
+        // The rows are built by BuildResinReferenceResolutionReview (MainViewModel.ReferenceResolutionBuilder.cs)
+        // from the snapshots taken above; the older inline builder above uses a row shape that no longer exists.
         return await Task.Run(() => BuildResinReferenceResolutionReview(targets, sourceOwner, runs, ownerId, template, ids, stamp, ct), ct);
 #endif
     }

@@ -352,7 +352,7 @@ public sealed partial class MainViewModel : ObservableObject
                 "Review saved in the project. Not attached to the previous calculation: its originals differ or cannot be verified. Previous results remain unchanged.");
     }
 
-#if MAINVIEWMODEL_18_APPLY_COPY // a second copy of a member that another file declares: kept out of the build (see README)
+#if MAINVIEWMODEL_SCIENTIFIC_REVIEWS_APPLY_COPY // a second copy of a member that another file declares: kept out of the build (see README)
     /// <summary>Create or refresh a clearly timestamped analytical correction for a reviewed peak/reference.</summary>
     public async Task ApplyScientificReviewAsync(ScientificReviewRecord review, string target, string note,
         CancellationToken ct = default)
