@@ -7,8 +7,6 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.ViewModels;
 
-// Members the first-commit view-model files call but no file declared. Where the same thing stood
-// under another name it is reached through that name; the rest is written here from its callers.
 public sealed partial class MainViewModel
 {
     /// <summary>Tables are shown as read-only views: one text column per CSV column, rows in file order.</summary>

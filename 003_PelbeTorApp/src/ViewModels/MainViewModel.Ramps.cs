@@ -16,8 +16,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Requests every acquisition discovery implicit in the current configuration.</summary>
     public NumericExperimentInfo[] ProbeLibraryAcquisitions()
     {
-        // A missing data folder yields an empty array here. The calibration path at line 33 throws
-        // instead.
+        // A missing data folder yields an empty array here. The calibration path
+        // (ApplyProbeLibraryAsync) throws instead.
         if (!Directory.Exists(DataRoot)) return Array.Empty<NumericExperimentInfo>();
         var wanted = PelbeTor.Core.ExperimentExpression.Parse(ExperimentExpression);
         var all = _spectrumService.Discover(DataRoot, ProcessNumber);
@@ -208,7 +208,7 @@ public sealed partial class MainViewModel : ObservableObject
             NotifyReferencePropagationChecks();
             return false;
         }
-        // The version and the project are captured before the await and compared at line 217 to
+        // The version and the project are captured before the await and compared after it to
         // detect edits made during the pass.
         int projectVersion = _projectStateVersion;
         _referencePropagationCheckProject = projectForChecks;
@@ -276,8 +276,8 @@ public sealed partial class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // Cancellation is thrown before line 223, so the rows here are still those of an
-            // earlier completed pass. They are re-exported only if the project version has not
+            // Cancellation is thrown before the rows are replaced, so the rows here are still those
+            // of an earlier completed pass. They are re-exported only if the project version has not
             // changed since this pass started.
             if (ReferencePropagationChecks.Count > 0 && projectVersion == _projectStateVersion)
             {
@@ -356,7 +356,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ? "La detección automática del bloque es ambigua; revise el rango explícito. No se elimina un fragmento por el orden de los gradientes."
                 : "Automatic block detection is ambiguous; review the explicit range. Gradient order does not justify removing an interior fragment.";
             if (value.FullNumbers.Length <= value.SelectedCount) return "";
-            // The index is non-empty here, because line 315 has already returned unless
+            // The index is non-empty here, because the check above has already returned unless
             // FullNumbers.Length exceeds SelectedCount, which is at least 0.
             var range = $"{value.FullNumbers[0]}:{value.FullNumbers[^1]}";
             return es
