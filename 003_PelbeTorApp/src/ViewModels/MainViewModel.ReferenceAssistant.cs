@@ -67,8 +67,8 @@ public sealed partial class MainViewModel : ObservableObject
         };
         // Nothing has been mutated up to here. The propagation check runs on a clone that holds
         // only this reference, and a false result leaves the project exactly as it was.
-        bool transferNeeded = await EvaluateReferencePropagationAsync(candidateCurrent, CancellationToken.None);
-        if (!transferNeeded) return;
+        bool propagationChecked = await EvaluateReferencePropagationAsync(candidateCurrent, CancellationToken.None);
+        if (!propagationChecked) return;
         // Primary status comes from the explicit request if one is given. Otherwise the replaced
         // reference's status is inherited. Failing both, this becomes primary only when no enabled
         // reference already is.

@@ -59,10 +59,10 @@ public sealed partial class MainViewModel
         var context=CreateScientificHelpContext();
         // Busy or no matching spectrum returns no snapshot, but the identity is still returned.
         if(context.Busy||!context.HasSpectrum||_spectrum is null)return(null,null,context.Identity);
-        var nuclei=PelbeTor.Core.ExperimentExpression.Parse(context.Sample.ExperimentExpression);
+        var experimentNumbers=PelbeTor.Core.ExperimentExpression.Parse(context.Sample.ExperimentExpression);
         // The acquisition must match the spectrum's experiment number and also be listed in the
         // parsed experiment expression.
-        var acquisition=context.Acquisitions.FirstOrDefault(a=>a.Number==_spectrum.ExperimentNumber&&nuclei.Contains(a.Number));
+        var acquisition=context.Acquisitions.FirstOrDefault(a=>a.Number==_spectrum.ExperimentNumber&&experimentNumbers.Contains(a.Number));
         if(acquisition is null)return(null,null,context.Identity);
         // For example, ProcessNumber 1 gives "<acquisition>/pdata/1/1r". Full paths are compared
         // case-insensitively.

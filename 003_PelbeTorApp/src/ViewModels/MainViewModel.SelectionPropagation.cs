@@ -184,10 +184,10 @@ public sealed partial class MainViewModel : ObservableObject
         // ramps receive it.
         var targets = SelectionTargets().Where(s => !ReferenceEquals(s.Configuration, _project.Sample)).ToArray();
         var assisted = source.References.Where(r => r.Enabled && r.Review is not null).ToArray();
-        // Despite its name, this is true when enabled references exist and the propagation check
-        // declines, in which case nothing is copied to any ramp.
-        var propagationRequested = source.References.Any(r => r.Enabled) && !await EvaluateReferencePropagationAsync(source);
-        if (propagationRequested) return;
+        // True when enabled references exist and the propagation check declines, in which case
+        // nothing is copied to any ramp.
+        var propagationDeclined = source.References.Any(r => r.Enabled) && !await EvaluateReferencePropagationAsync(source);
+        if (propagationDeclined) return;
         foreach (var reference in assisted) reference.Review!.Validate(source, reference, true);
         var manualSource = AnalysisRunner.Clone(source);
         // Assisted references are removed from the manual copy because they are resolved per ramp

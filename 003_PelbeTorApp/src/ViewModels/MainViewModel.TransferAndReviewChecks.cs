@@ -18,7 +18,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (names.Length > 0) affected.Add(identity + ": " + string.Join(", ", names));
     }
 
-    private bool AnotherSave(BatchSample r, bool currentResinOnly)
+    private bool IsRunTarget(BatchSample r, bool currentResinOnly)
     {
         return r.Enabled && (!currentResinOnly || SameResin(r.DataRoot, DataRoot));
     }

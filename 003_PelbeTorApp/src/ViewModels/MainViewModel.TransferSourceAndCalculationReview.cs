@@ -76,9 +76,9 @@ namespace PelbeTor.App.ViewModels
             // The async input check is run synchronously because this method is static and
             // synchronous. Callers are expected to run it off the UI thread.
             AnalysisRunner.VerifyInputUnchangedAsync(job, manifest, ct).GetAwaiter().GetResult();
-            var transferAuthSha = TransferSampleIdentity(sourceProject, sourceProject.Sample);
+            var sourceIdentity = TransferSampleIdentity(sourceProject, sourceProject.Sample);
             var context = ReferenceFactorTransfer.CaptureContext(sourceProject.Sample,
-                sourceProject.Settings, transferAuthSha, ct);
+                sourceProject.Settings, sourceIdentity, ct);
             // This is a relative tolerance of 1e-12. For example, at 298.15 K the saved sample
             // temperature and the mean acquisition temperature may differ by only about 3e-10 K.
             if (Math.Abs(state.Temperature.SampleK / context.MeanTemperatureK - 1) > 1e-12)
