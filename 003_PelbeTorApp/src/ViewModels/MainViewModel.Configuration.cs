@@ -24,9 +24,8 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var resin = entry.Project.SampleName;
             var exp = entry.Project.Sample.ExperimentExpression;
-            string stamp;
             // Shown in local time with a fixed day-first pattern, independent of the UI language.
-            stamp = entry.Run.StartedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+            string stamp = entry.Run.StartedUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
             BatchResultRuns.Add(new BatchResultRunOption(
                 entry.Run,
                 $"{resin} · exp. {exp} · {stamp}"));

@@ -465,7 +465,6 @@ public sealed partial class MainViewModel : ObservableObject
         void Add(Guid? id, SampleConfiguration config, string name, string display)
         {
             string key = id?.ToString("N") ?? "current";
-            int count = config.References.Count(r => r.Enabled);
             string fingerprint = ScientificReliability.Hash(config);
             bindings[key] = (config, ScientificReliability.Hash(new { config.DataRoot, config.ProcessNumber }));
             choices.Add(new ResinNoReferenceTarget(id, display, fingerprint));

@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : ObservableObject
     private static string ResultScopeExclusions(int independent, int qualityBlocked, int responseUnknown = 0)
     {
         bool es = UiText.Language == "es";
-        string result = (independent > 0 ? es
+        return (independent > 0 ? es
             ? $" {independent} señales independientes/no incluidas quedan fuera de la media."
             : $" {independent} independent/excluded signals are outside the mean." : "")
             + (responseUnknown > 0 ? es
@@ -200,7 +200,6 @@ public sealed partial class MainViewModel : ObservableObject
             + (qualityBlocked > 0 ? es
             ? $" {qualityBlocked} señales bloqueadas por controles quedan fuera de la media descriptiva."
             : $" {qualityBlocked} control-blocked signals are outside the descriptive mean." : "");
-        return result;
     }
 
     private static string ResultScopeSigmaCriterion(string criterion)
