@@ -87,7 +87,7 @@ namespace PelbeTor.App.ViewModels
             {
                 Label = "TTMS", RadiusAngstrom = reference.RadiusAngstrom,
                 ExpectedD = NativeScience.DRadius(reference.RadiusAngstrom, state.Temperature.SampleK),
-                ReferenceFactor = state.ReferenceFactor, ReferenceCI95 = state.ReferenceCI, ViscosityPaS = 0.000584794653074285,
+                ReferenceFactor = state.ReferenceFactor, ReferenceCI95 = state.ReferenceCI, ViscosityPaS = NativeScience.ReferenceViscosityPaS,
                 IdentityEvidence = sourceRef.Review.ConfirmedIdentityAndConditions + " · " + sourceRef.Review.RadiusEvidence,
                 SourceRevisionId = run.RunId,
                 SourceArtifact = new ReferenceInputHash(nativePath, nativeSha),
