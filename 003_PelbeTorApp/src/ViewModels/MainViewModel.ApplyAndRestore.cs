@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : ObservableObject
             var batchSample = _selectedBatchSample; if (batchSample != null) batchSample.Configuration = project.Sample; SelectedExperiment = null; Experiments.Clear(); ClearSpectrum(); SyncCollectionsFromProject(); ClearResultViews(); RetainScientificConfigurationBaseline();
             // Saved indices are clamped to the valid ranges (scope 0–2, page 0–6) in case a
             // snapshot holds an out-of-range value.
-            _selectionScopeIndex = Math.Clamp(saved.Scope, 0, 2); _newPeakLabel = saved.NewPeakLabel; _newReferenceLabel = saved.NewReferenceLabel; _newReferenceRadius = saved.NewReferenceRadius; _newReferencePrimary = saved.NewReferencePrimary; _currentPageIndex = Math.Clamp(saved.Page, 0, 6);
+            _selectionScopeIndex = Math.Clamp(saved.Scope, ReferenceReviewScope.Ramp, ReferenceReviewScope.Study); _newPeakLabel = saved.NewPeakLabel; _newReferenceLabel = saved.NewReferenceLabel; _newReferenceRadius = saved.NewReferenceRadius; _newReferencePrimary = saved.NewReferencePrimary; _currentPageIndex = Math.Clamp(saved.Page, 0, 6);
             // Without a displayed run, no run stays selected.
             if (results != null) { _resultProject = displayedProject; _results = results; _resultRun = _activeRun = saved.DisplayRun; _selectedRun = saved.DisplayRun; LoadResultViews(); } else _selectedRun = null;
             // Batch detail fills the result views only when no single run's results were restored.

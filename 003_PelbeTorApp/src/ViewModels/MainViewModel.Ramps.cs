@@ -443,7 +443,7 @@ public sealed partial class MainViewModel : ObservableObject
         get => _selectionScopeIndex;
         // The index is clamped to the three scopes and ignored while busy, so a running operation
         // keeps the scope it started with.
-        set { var val = Math.Clamp(value, 0, 2); if (!IsBusy && SetProperty(ref _selectionScopeIndex, val)) NotifyRampContext(); }
+        set { var val = Math.Clamp(value, ReferenceReviewScope.Ramp, ReferenceReviewScope.Study); if (!IsBusy && SetProperty(ref _selectionScopeIndex, val)) NotifyRampContext(); }
     }
     public RelayCommand MarkRampsCommand { get; private set; } = null!;
     public AsyncRelayCommand NavigateRampCommand { get; private set; } = null!;
@@ -476,8 +476,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     private BatchSample[] SelectionTargets() =>
-        SelectionScopeIndex != 0 && BatchSamples.Count != 0
-            ? BatchSamples.Where(s => SelectionScopeIndex == 2 || SameResin(s.DataRoot, DataRoot)).ToArray()
+        SelectionScopeIndex != ReferenceReviewScope.Ramp && BatchSamples.Count != 0
+            ? BatchSamples.Where(s => SelectionScopeIndex == ReferenceReviewScope.Study || SameResin(s.DataRoot, DataRoot)).ToArray()
             : (SelectedBatchSample is null ? Array.Empty<BatchSample>() : new[] { SelectedBatchSample });
 
     private void InitializeRampCommands()

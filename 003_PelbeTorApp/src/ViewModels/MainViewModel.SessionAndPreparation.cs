@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : ObservableObject
         _project.Name = UiText.T("Nuevo proyecto de resinas"); _project.SampleName = UiText.T("Muestra 1");
         // Executable and folder paths survive a reset; every other setting returns to its default.
         Settings.MatlabExecutable = old.MatlabExecutable; Settings.ProjectRoot = old.ProjectRoot; Settings.OutputRoot = old.OutputRoot;
-        _selectedBatchSample = null; _selectedRun = null; _spectrum = null; SelectionScopeIndex = 0;
+        _selectedBatchSample = null; _selectedRun = null; _spectrum = null; SelectionScopeIndex = ReferenceReviewScope.Ramp;
         SelectedExperiment = null; SelectedPeak = null; SelectedReference = null;
         Experiments.Clear(); BatchSamples.Clear(); SyncCollectionsFromProject(); ClearResultViews();
         // The scientific baseline is taken after collections are synced, so it reflects the empty
