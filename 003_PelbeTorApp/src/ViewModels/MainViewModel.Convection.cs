@@ -62,7 +62,7 @@ current.Peaks=Peaks.Select(ScientificHelpEngine.Snapshot).ToList(); current.Refe
 // The sibling ramps must be enabled and share the resin, the process number and a different
 // experiment expression. The current sample therefore appears exactly once, even if it is also
 // listed in the batch.
-var otherChromatographicRamps = BatchSamples.Where(s => s.Enabled
+var siblingRamps = BatchSamples.Where(s => s.Enabled
     && SameResin(s.Configuration.DataRoot, current.DataRoot)
     && s.Configuration.ProcessNumber == current.ProcessNumber
     && s.Configuration.ExperimentExpression != current.ExperimentExpression)
@@ -70,7 +70,7 @@ var otherChromatographicRamps = BatchSamples.Where(s => s.Enabled
 // Samples are ordered by the smallest experiment number in each expression. The request key then
 // depends on the set of ramps and not on the batch order.
 return new(current.DataRoot, ScientificHelpEngine.Snapshot(Settings),
-    new[] { current }.Concat(otherChromatographicRamps)
+    new[] { current }.Concat(siblingRamps)
         .OrderBy(s => PelbeTor.Core.ExperimentExpression.Parse(s.ExperimentExpression).Min()).ToArray(),halfWidth,encoding); 
     }
 
