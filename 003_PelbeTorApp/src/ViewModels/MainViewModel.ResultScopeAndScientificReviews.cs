@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : ObservableObject
     private static string ResultScopeExclusions(int independent, int qualityBlocked, int responseUnknown = 0)
     {
         bool es = UiText.Language == "es";
-        string result = (independent > 0 ? es
+        return (independent > 0 ? es
             ? $" {independent} señales independientes/no incluidas quedan fuera de la media."
             : $" {independent} independent/excluded signals are outside the mean." : "")
             + (responseUnknown > 0 ? es
@@ -200,7 +200,6 @@ public sealed partial class MainViewModel : ObservableObject
             + (qualityBlocked > 0 ? es
             ? $" {qualityBlocked} señales bloqueadas por controles quedan fuera de la media descriptiva."
             : $" {qualityBlocked} control-blocked signals are outside the descriptive mean." : "");
-        return result;
     }
 
     private static string ResultScopeSigmaCriterion(string criterion)
@@ -352,7 +351,7 @@ public sealed partial class MainViewModel : ObservableObject
                 "Review saved in the project. Not attached to the previous calculation: its originals differ or cannot be verified. Previous results remain unchanged.");
     }
 
-#if MAINVIEWMODEL_18_APPLY_COPY // a second copy of a member that another file declares: kept out of the build (see README)
+#if MAINVIEWMODEL_SCIENTIFIC_REVIEWS_APPLY_COPY // a second copy of a member that another file declares: kept out of the build (see README)
     /// <summary>Create or refresh a clearly timestamped analytical correction for a reviewed peak/reference.</summary>
     public async Task ApplyScientificReviewAsync(ScientificReviewRecord review, string target, string note,
         CancellationToken ct = default)

@@ -83,7 +83,7 @@ public sealed partial class MainViewModel : ObservableObject
             var run = saved.DisplayRun;
             // A saved batch that does not contain the displayed run is dropped. A batch folder
             // found from the run's output directory is used instead, if there is one.
-            if (run != null) { var source = await _projectStore.LoadAsync(Path.Combine(run.OutputDirectory, "project_snapshot.resinatonce.json")); displayedProject = source; var origin = displayedProject.ControlMolecularOrigin; if (origin != null) await System.Threading.Tasks.Task.Run(() => ResultLoader.EnsureControlImages(displayedProject, run.OutputDirectory)); results = ResultLoader.Load(run.OutputDirectory); ValidateResultDisplay(displayedProject, run, results); if (batch is null || !batch.Entries.Any(e => e.Run.OutputDirectory == run.OutputDirectory)) { batch = null; var folder = FindResultBatch(run.OutputDirectory); if (folder != null) batch = await new BatchResultService().LoadAsync(folder, displayedProject.Name); } }
+            if (run != null) { displayedProject = await _projectStore.LoadAsync(Path.Combine(run.OutputDirectory, "project_snapshot.resinatonce.json")); if (displayedProject.ControlMolecularOrigin != null) await System.Threading.Tasks.Task.Run(() => ResultLoader.EnsureControlImages(displayedProject, run.OutputDirectory)); results = ResultLoader.Load(run.OutputDirectory); ValidateResultDisplay(displayedProject, run, results); if (batch is null || !batch.Entries.Any(e => e.Run.OutputDirectory == run.OutputDirectory)) { batch = null; var folder = FindResultBatch(run.OutputDirectory); if (folder != null) batch = await new BatchResultService().LoadAsync(folder, displayedProject.Name); } }
             // All loading and validation finish before any session field is replaced, so a failure
             // up to here keeps the current session.
             if (batch != null) ValidateBatchDisplay(batch);
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : ObservableObject
             var batchSample = _selectedBatchSample; if (batchSample != null) batchSample.Configuration = project.Sample; SelectedExperiment = null; Experiments.Clear(); ClearSpectrum(); SyncCollectionsFromProject(); ClearResultViews(); RetainScientificConfigurationBaseline();
             // Saved indices are clamped to the valid ranges (scope 0–2, page 0–6) in case a
             // snapshot holds an out-of-range value.
-            _selectionScopeIndex = Math.Clamp(saved.Scope, 0, 2); _newPeakLabel = saved.NewPeakLabel; _newReferenceLabel = saved.NewReferenceLabel; _newReferenceRadius = saved.NewReferenceRadius; _newReferencePrimary = saved.NewReferencePrimary; _currentPageIndex = Math.Clamp(saved.Page, 0, 6);
+            _selectionScopeIndex = Math.Clamp(saved.Scope, ReferenceReviewScope.Ramp, ReferenceReviewScope.Study); _newPeakLabel = saved.NewPeakLabel; _newReferenceLabel = saved.NewReferenceLabel; _newReferenceRadius = saved.NewReferenceRadius; _newReferencePrimary = saved.NewReferencePrimary; _currentPageIndex = Math.Clamp(saved.Page, 0, 6);
             // Without a displayed run, no run stays selected.
             if (results != null) { _resultProject = displayedProject; _results = results; _resultRun = _activeRun = saved.DisplayRun; _selectedRun = saved.DisplayRun; LoadResultViews(); } else _selectedRun = null;
             // Batch detail fills the result views only when no single run's results were restored.
