@@ -90,7 +90,7 @@ public sealed partial class DosyWindow : Window
     private string _mwosyReportCleanupWarning="";
 
     /// <summary>
-    /// The reference-attenuation and BIN-report popups (DosyWindow.3.xaml.cs) take their brushes
+    /// The reference-attenuation and BIN-report popups (DosyWindow.RampJobAndPopups.cs) take their brushes
     /// from these keys of this window's resources; each stands for the ResinTheme brush beside it.
     /// </summary>
     private static readonly (string Key, string Theme)[] PopupBrushes =
