@@ -19,7 +19,7 @@ using CoreSeries = System.Collections.Generic.IReadOnlyList<PelbeTor.Core.DataPo
 namespace PelbeTor.App.Views;
 public sealed partial class DosyWindow : Window
 {
-#if DOSYWINDOW_9_ATTENUATION_COPY // a second copy of a member that another file declares: kept out of the build (see README)
+#if DOSYWINDOW_ATTENUATION_COPY // a second copy of a member that another file declares: kept out of the build (see README)
     void ShowAttenuation()
     {
         if (Result is null || Result.Attenuation is null) return;
