@@ -4,7 +4,6 @@ using PelbeTor.Core;
 
 namespace PelbeTor.App.Views;
 
-// Members the first-commit ConvectionWindow files call but no file declared.
 public partial class ConvectionWindow
 {
     /// <summary>One item of the guide's requirement list: label, explanation, button text, the action code
