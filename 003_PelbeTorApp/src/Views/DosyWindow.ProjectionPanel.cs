@@ -195,7 +195,7 @@ public sealed partial class DosyWindow : Window
         // The reference list takes 43% of its panel height, kept between 70 and 185 px; at 300 px
         // that is 129.
         _referencePanel.SizeChanged+=(_,e)=>_referenceScroll.MaxHeight=Math.Max(70,Math.Min(185,e.NewSize.Height*.43));
-        bar.SizeChanged+=(_,_)=>ConstrainTopContols(center);
+        bar.SizeChanged+=(_,_)=>ConstrainTopControls(center);
         _fieldReviewNotice.SizeChanged+=(_,_)=>constrainNoticeHeight();
         DockPanel.SetDock(_bandInspector,Dock.Bottom);center.Children.Add(_bandInspector);center.Children.Add(Plot);
         Plot.ProjectionSelectionChanged+=ProjectionSelection;
