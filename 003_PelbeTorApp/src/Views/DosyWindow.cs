@@ -125,15 +125,15 @@ public sealed partial class DosyWindow : Window
         // Before the fields are built, or while the language is being refreshed, there is nothing
         // consistent to update.
         if (!_fields.ContainsKey("dMin") || _refreshingLanguage) return;
-        bool auto = _autoDosySupport.IsChecked == true, trainPerSpin = CanUseDosyAuto;
+        bool auto = _autoDosySupport.IsChecked == true, trainPerBin = CanUseDosyAuto;
         // The checkbox stays enabled while auto is checked even if the method no longer supports
         // it, so the user can still switch back to manual.
-        _autoDosySupport.IsEnabled = !_busy && (trainPerSpin || auto);
+        _autoDosySupport.IsEnabled = !_busy && (trainPerBin || auto);
         // D min/max are editable only in manual mode and never for DOME-S or RAI-S.
         foreach (var name in new[] { "dMin", "dMax" }) _fields[name].IsEnabled = !_busy && !auto && AlgorithmId is not "dome-s" and not "rai-s";
-        _previewDosySupport.IsEnabled = !_busy && !_vm.IsBusy && trainPerSpin && !_previewingSupport;
+        _previewDosySupport.IsEnabled = !_busy && !_vm.IsBusy && trainPerBin && !_previewingSupport;
         _adoptShownRecipe.IsEnabled = !_busy;
-        _dosySupportScope.Text = !trainPerSpin
+        _dosySupportScope.Text = !trainPerBin
             ? T("Automático requiere TRAIn por bin · C# nativo · rejilla logarítmica. Para otro método use Manual.", "Auto requires per-bin TRAIn · native C# · log grid. Use Manual for another method.")
             : auto ? T("Automático: en un cálculo nuevo se comprueban señales de muestra y extremos en cada rampa; no se copia el intervalo del TTMS. Para fijar D mín./máx., desmarque esta opción.", "Automatic: a new calculation checks sample signals and boundaries for each ramp; the TTMS range is not copied. Uncheck to enter fixed D limits.")
             : T("Manual: se conservan D mín./máx. del editor; no se amplían automáticamente.", "Manual: the editor’s D limits stay fixed and are not expanded automatically.");
