@@ -46,6 +46,6 @@ public partial class ConvectionWindow
     /// A D limit as typed, read like Number but without throwing: ReviewBlocks must list what is wrong,
     /// so an unreadable value becomes NaN and FlowReviewReadiness judges it.
     /// </summary>
-    private static double AbsolutePpm(TextBox box)
+    private static double NumberOrNaN(TextBox box)
         => double.TryParse(box.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : double.NaN;
 }

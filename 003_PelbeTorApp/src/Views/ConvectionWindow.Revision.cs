@@ -56,7 +56,7 @@ public partial class ConvectionWindow : Window
         // Returns silently when there is no audit, an inversion is already running (_cancel is
         // set) or no signal is selected; the _cancel check keeps a second click from starting a
         // parallel export.
-        if(_audit is null||_cancel is not null||SignalBox.SelectedItem is not FlowDiagnosis change) return;
+        if(_audit is null||_cancel is not null||SignalBox.SelectedItem is not FlowDiagnosis diagnosis) return;
         RefreshReadiness();
         // Any remaining requirement block stops the correction before _cancel is created, so the
         // finally block below never runs for this path.
@@ -81,7 +81,7 @@ public partial class ConvectionWindow : Window
             if(ConvectionDataService.Key(CurrentInput(Number(WidthBox),_encoding))
                 !=_audit.Study.ConfigurationKey)
                 throw new InvalidOperationException(L("El contexto cambió; vuelva a diagnosticar.","Context changed; diagnose again."));
-            var req=new FlowInversionRequest(change.Input.Label,choice.Fit.Model,
+            var req=new FlowInversionRequest(diagnosis.Input.Label,choice.Fit.Model,
                 Number(MinD),Number(MaxD),int.Parse(BinsBox.Text),ReviewBox.Text);
             var token=_cancel.Token;
             StatusText.Text=L("Comprobando inversión, malla, termFac y retirada de rampas…",

@@ -214,7 +214,7 @@ public string[] ReviewBlocks()
     bool matches=false;try{matches=ConvectionDataService.Key(CurrentInput(Number(WidthBox),_encoding))==_audit.Study.ConfigurationKey;}catch{}
     // An unparsable bin count becomes 0 and is left for the readiness check to judge.
     int.TryParse(BinsBox.Text,out var bins);
-    return FlowReviewReadiness.Check(_audit,d,(ModelBox.SelectedItem as ModelChoice)?.Fit,ReviewBox.Text,AbsolutePpm(MinD),AbsolutePpm(MaxD),bins,matches,UiText.Language);
+    return FlowReviewReadiness.Check(_audit,d,(ModelBox.SelectedItem as ModelChoice)?.Fit,ReviewBox.Text,NumberOrNaN(MinD),NumberOrNaN(MaxD),bins,matches,UiText.Language);
 }
 void RefreshReadiness()
 {

@@ -62,14 +62,14 @@ public partial class ConvectionWindow : Window
 		// keep their previous content otherwise.
 		if (_audit != null && ((Selector)SignalBox).SelectedItem is FlowDiagnosis selectedItem)
 		{
-			FlowFigure figure = FlowFigures.Trend(_audit, ((ToggleButton)IncludeStandards).IsChecked == true, UiText.Language);
-			FlowFigure figure2 = FlowFigures.Echoes(selectedItem, (((Selector)ModelBox).SelectedItem as ModelChoice)?.Fit, ((ToggleButton)TailDetail).IsChecked == true, UiText.Language);
-			ComparisonTrendTitle.Text = figure.Title;
-			ComparisonTrendNote.Text = figure.Note;
-			ComparisonEchoTitle.Text = figure2.Title;
-			ComparisonEchoNote.Text = figure2.Note;
-			Draw(ComparisonTrendPlot, ComparisonTrendLegend, figure);
-			Draw(ComparisonEchoPlot, ComparisonEchoLegend, figure2);
+			FlowFigure trend = FlowFigures.Trend(_audit, ((ToggleButton)IncludeStandards).IsChecked == true, UiText.Language);
+			FlowFigure echoes = FlowFigures.Echoes(selectedItem, (((Selector)ModelBox).SelectedItem as ModelChoice)?.Fit, ((ToggleButton)TailDetail).IsChecked == true, UiText.Language);
+			ComparisonTrendTitle.Text = trend.Title;
+			ComparisonTrendNote.Text = trend.Note;
+			ComparisonEchoTitle.Text = echoes.Title;
+			ComparisonEchoNote.Text = echoes.Note;
+			Draw(ComparisonTrendPlot, ComparisonTrendLegend, trend);
+			Draw(ComparisonEchoPlot, ComparisonEchoLegend, echoes);
 		}
 	}
 
@@ -152,9 +152,9 @@ public partial class ConvectionWindow : Window
 		{
 			StatusText.Text = L("Exportación cancelada; originales intactos.", "Export cancelled; originals unchanged.");
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			StatusText.Text = ex2.Message;
+			StatusText.Text = ex.Message;
 		}
 	}
 	public Func<Task> PreparePhysicalEngine { get; init; }

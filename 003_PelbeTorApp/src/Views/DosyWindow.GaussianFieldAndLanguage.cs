@@ -426,10 +426,10 @@ public sealed partial class DosyWindow : Window
                     // and restored after the loop.
                     int selected = combo.SelectedIndex;
                     for (int i = 0; i < combo.Items.Count; i++)
-                        if (combo.Items[i] is string required)
+                        if (combo.Items[i] is string caption)
                         {
-                            string translated = TranslateCaption(required);
-                            if (required != translated) combo.Items[i] = translated;
+                            string translated = TranslateCaption(caption);
+                            if (caption != translated) combo.Items[i] = translated;
                         }
                     combo.SelectedIndex = selected;
                 }

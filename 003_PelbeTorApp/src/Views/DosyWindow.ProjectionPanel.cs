@@ -107,8 +107,8 @@ public sealed partial class DosyWindow : Window
         bool mf=AlgorithmId=="train-mf-historical";
         // Single throws unless exactly one item has this tag; InitializeMfProtocols adds exactly
         // one.
-        var signedV2Item=_mfProtocol.Items.Cast<ComboBoxItem>().Single(i=>i.Tag?.ToString()=="signed-v2.2");
-        signedV2Item.Visibility=mf?Visibility.Visible:Visibility.Collapsed;signedV2Item.IsEnabled=mf;
+        var signedV22Item=_mfProtocol.Items.Cast<ComboBoxItem>().Single(i=>i.Tag?.ToString()=="signed-v2.2");
+        signedV22Item.Visibility=mf?Visibility.Visible:Visibility.Collapsed;signedV22Item.IsEnabled=mf;
         // signed-v2.2 cannot be kept under mf-nnls256, so the selection is cleared and
         // SelectedMfProtocol then throws until a protocol is chosen; this is skipped while options
         // are being restored.
