@@ -195,7 +195,7 @@ public sealed partial class DosyWindow : Window
         return Task.CompletedTask;
     }
 
-    async void AutoFieldToggled(object a,RoutedEventArgs b)=>await SetAutomaticGaussianAsync(_autoField.IsChecked==true);
+    async void AutoFieldToggled(object sender,RoutedEventArgs e)=>await SetAutomaticGaussianAsync(_autoField.IsChecked==true);
 
     async Task OpenGaussianFieldCommandAsync()
     {
@@ -203,7 +203,7 @@ public sealed partial class DosyWindow : Window
         if(dialog.ShowDialog(this)==true)await LoadGaussianFieldAsync(dialog.FileName);
     }
 
-    void FieldViewChanged(object a,SelectionChangedEventArgs b)
+    void FieldViewChanged(object sender,SelectionChangedEventArgs e)
     {
         if(_refreshingLanguage)return;
         if(GaussianField is not null)Plot.SetGaussianField(GaussianField,_fieldView.SelectedIndex switch{1=>"model",2=>"residual",_=>"original"});
@@ -213,17 +213,17 @@ public sealed partial class DosyWindow : Window
 
     void ShowCursor(string s)=>_cursor.Text=s;
 
-    void SourceChanged(object a,SelectionChangedEventArgs b)=>RefreshSource();
+    void SourceChanged(object sender,SelectionChangedEventArgs e)=>RefreshSource();
 
-    void AlgorithmChanged(object a,SelectionChangedEventArgs b)=>UpdateAlgorithm();
+    void AlgorithmChanged(object sender,SelectionChangedEventArgs e)=>UpdateAlgorithm();
 
-    void MfProtocolSelectionChanged(object a,SelectionChangedEventArgs b)=>MfProtocolChanged();
+    void MfProtocolSelectionChanged(object sender,SelectionChangedEventArgs e)=>MfProtocolChanged();
 
-    void AlgorithmOptionToggled(object a,RoutedEventArgs b)=>UpdateAlgorithm();
+    void AlgorithmOptionToggled(object sender,RoutedEventArgs e)=>UpdateAlgorithm();
 
-    void EngineChanged(object a,SelectionChangedEventArgs b)=>UpdateEngineNote();
+    void EngineChanged(object sender,SelectionChangedEventArgs e)=>UpdateEngineNote();
 
-    void QualityChanged(object a,SelectionChangedEventArgs b)
+    void QualityChanged(object sender,SelectionChangedEventArgs e)
     {
         // Index 3 is the custom entry and leaves the typed value untouched. A language refresh
         // re-sets selections and must not overwrite user input.
@@ -236,25 +236,25 @@ public sealed partial class DosyWindow : Window
         }
     }
 
-    void BinPpmTextChanged(object a,System.Windows.Controls.TextChangedEventArgs b)
+    void BinPpmTextChanged(object sender,System.Windows.Controls.TextChangedEventArgs e)
     { _noiseConfirmed.IsChecked=false;if(_quality.SelectedIndex<3&&_fields["binPpm"].Text!=_quality.SelectedIndex switch{0=>"16",1=>"8",_=>"1"})_quality.SelectedIndex=3; }
 
-    void RedrawTick(object a,EventArgs b)
+    void RedrawTick(object sender,EventArgs e)
     { _redraw.Stop(); Replot(); }
 
-    void MolecularScaleChanged(object a, SelectionChangedEventArgs b)
+    void MolecularScaleChanged(object sender, SelectionChangedEventArgs e)
     {
         if(!_restoringMolecular&&!_refreshingLanguage&&Result is not null)_status.Text=T("Escala molecular elegida explícitamente para esta vista. El mapa y las tablas guardadas no se recalculan ni cambian.","Molecular scale explicitly selected for this view. Saved map and tables are not recalculated or changed.");
         Replot();
     }
 
-    void ReplotToggled(object a,RoutedEventArgs b)=>Replot();
+    void ReplotToggled(object sender,RoutedEventArgs e)=>Replot();
 
-    void ViewSelectionChanged(object a,SelectionChangedEventArgs b)=>Replot();
+    void ViewSelectionChanged(object sender,SelectionChangedEventArgs e)=>Replot();
 
-    void ViewOptionSelectionChanged(object a,SelectionChangedEventArgs b)=>Replot();
+    void ViewOptionSelectionChanged(object sender,SelectionChangedEventArgs e)=>Replot();
 
-    void MolecularTextChanged(object a,System.Windows.Controls.TextChangedEventArgs b)
+    void MolecularTextChanged(object sender,System.Windows.Controls.TextChangedEventArgs e)
     {
         // Calibration changes only the represented concentration; the saved
         // result is redrawn, not recalculated.
@@ -264,33 +264,33 @@ public sealed partial class DosyWindow : Window
         _redraw.Stop();_redraw.Start();
     }
 
-    void SliderValueChanged(object a,RoutedPropertyChangedEventArgs<double> b)
+    void SliderValueChanged(object sender,RoutedPropertyChangedEventArgs<double> e)
     { _redraw.Stop(); _redraw.Start(); }
 
-    void StopRedraw(object a, EventArgs b) => _redraw.Stop();
+    void StopRedraw(object sender, EventArgs e) => _redraw.Stop();
 
-    void WindowClosing(object a,System.ComponentModel.CancelEventArgs e)
+    void WindowClosing(object sender,System.ComponentModel.CancelEventArgs e)
     { if(_busy){e.Cancel=true;_cts?.Cancel();_status.Text=T("Cancelando cálculo; podrá cerrar al finalizar.","Cancelling; close again after completion.");} }
 
-    void WindowClosed(object a,EventArgs e)
+    void WindowClosed(object sender,EventArgs e)
     { _closing=true;_mapPublicationGeneration++;_cts?.Cancel(); }
 
-    void TuningTextChanged(object a, TextChangedEventArgs b)=>RefreshTuningStatus();
+    void TuningTextChanged(object sender, TextChangedEventArgs e)=>RefreshTuningStatus();
 
-    void TuningToggled(object a,RoutedEventArgs b)=>RefreshTuningStatus();
+    void TuningToggled(object sender,RoutedEventArgs e)=>RefreshTuningStatus();
 
-    void DifferenceBasisChanged(object a,SelectionChangedEventArgs b)
+    void DifferenceBasisChanged(object sender,SelectionChangedEventArgs e)
     {
         // Never recompute or rewrite a completed map merely because this
         // selection changed; only the support preview is cleared.
         if(!_refreshingLanguage){ClearDosySupportPreview();RefreshDosySupport();RefreshTuningStatus();}
     }
 
-    void TuningSelectionChanged(object a,SelectionChangedEventArgs b)=>RefreshTuningStatus();
+    void TuningSelectionChanged(object sender,SelectionChangedEventArgs e)=>RefreshTuningStatus();
 
-    void TuningOptionSelectionChanged(object a,SelectionChangedEventArgs b)=>RefreshTuningStatus();
+    void TuningOptionSelectionChanged(object sender,SelectionChangedEventArgs e)=>RefreshTuningStatus();
 
-    void SupportTextChanged(object a,System.Windows.Controls.TextChangedEventArgs b)
+    void SupportTextChanged(object sender,System.Windows.Controls.TextChangedEventArgs e)
     {
         if(!_restoringOptions&&!_refreshingLanguage){ClearDosySupportPreview();}
     }
