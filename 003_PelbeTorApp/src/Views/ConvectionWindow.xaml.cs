@@ -32,8 +32,8 @@ public partial class ConvectionWindow : Window
 			NavigateToSource(2);
 			break;
 		case "encoding":
-			((FrameworkElement)EncodingText).BringIntoView();
-			((UIElement)EncodingButton).Focus();
+			EncodingText.BringIntoView();
+			EncodingButton.Focus();
 			StatusText.Text = L("Importe una revisión de momentos de gradiente de la secuencia real. No basta rellenar una plantilla. Tras importarla, vuelva a analizar.", "Import reviewed gradient moments for the actual sequence. Filling a template is not enough. Analyze again after import.");
 			break;
 		case "noise":
@@ -41,12 +41,12 @@ public partial class ConvectionWindow : Window
 			break;
 		// Index 2 is the tab holding the models grid.
 		case "checks":
-			((Selector)Tabs).SelectedIndex = 2;
-			((FrameworkElement)ModelsGrid).BringIntoView();
+			Tabs.SelectedIndex = 2;
+			ModelsGrid.BringIntoView();
 			break;
 		case "note":
-			((FrameworkElement)ReviewBox).BringIntoView();
-			((UIElement)ReviewBox).Focus();
+			ReviewBox.BringIntoView();
+			ReviewBox.Focus();
 			break;
 		}
 	}
@@ -60,10 +60,10 @@ public partial class ConvectionWindow : Window
 	{
 		// Draws nothing until an audit exists and the selected signal is a diagnosis; the plots
 		// keep their previous content otherwise.
-		if (_audit != null && ((Selector)SignalBox).SelectedItem is FlowDiagnosis selectedItem)
+		if (_audit != null && SignalBox.SelectedItem is FlowDiagnosis selectedItem)
 		{
-			FlowFigure trend = FlowFigures.Trend(_audit, ((ToggleButton)IncludeStandards).IsChecked == true, UiText.Language);
-			FlowFigure echoes = FlowFigures.Echoes(selectedItem, (((Selector)ModelBox).SelectedItem as ModelChoice)?.Fit, ((ToggleButton)TailDetail).IsChecked == true, UiText.Language);
+			FlowFigure trend = FlowFigures.Trend(_audit, IncludeStandards.IsChecked == true, UiText.Language);
+			FlowFigure echoes = FlowFigures.Echoes(selectedItem, (ModelBox.SelectedItem as ModelChoice)?.Fit, TailDetail.IsChecked == true, UiText.Language);
 			ComparisonTrendTitle.Text = trend.Title;
 			ComparisonTrendNote.Text = trend.Note;
 			ComparisonEchoTitle.Text = echoes.Title;
@@ -88,10 +88,10 @@ public partial class ConvectionWindow : Window
 		plot.OverlaySeries = figure.Series.Select((FlowFigureSeries s) => new PlotCurve(s.X, s.Y, new SolidColorBrush((Color)ColorConverter.ConvertFromString(s.Color)), s.Dashed, s.Points, !s.Line)).ToArray();
 		plot.EmptyMessage = ((!(UiText.Language == "es")) ? "No data for this selection" : "Sin datos para esta selección");
 		plot.ResetView();
-		((Panel)legend).Children.Clear();
+		legend.Children.Clear();
 		foreach (FlowFigureSeries item in figure.Series)
 		{
-			((Panel)legend).Children.Add(new TextBlock
+			legend.Children.Add(new TextBlock
 			{
 				Text = (item.Points ? "● " : "─ ") + item.Label,
 				Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(item.Color)),
@@ -107,7 +107,7 @@ public partial class ConvectionWindow : Window
 		FlowDiagnosis selected;
 		// Refuses to start while another operation holds _cancel, so two exports or an export and
 		// an analysis never share the token source.
-		if (_audit == null || ((Selector)SignalBox).SelectedItem is not FlowDiagnosis selected2 || _cancel != null)
+		if (_audit == null || SignalBox.SelectedItem is not FlowDiagnosis selected2 || _cancel != null)
 		{
 			throw new InvalidOperationException(L("Primero cargue un diagnóstico y espere a que termine el cálculo.", "Load a diagnosis first and wait for computation to finish."));
 		}
@@ -119,13 +119,13 @@ public partial class ConvectionWindow : Window
 		Busy(active: true);
 		try
 		{
-			FlowModelFit model = (((Selector)ModelBox).SelectedItem as ModelChoice)?.Fit;
+			FlowModelFit model = (ModelBox.SelectedItem as ModelChoice)?.Fit;
 			CancellationToken token = _cancel.Token;
 			// The export runs off the UI thread; the selection and model are captured beforehand
 			// because controls must not be read from the worker.
 			string result = await Task.Run(() => FlowFigures.ExportAsync(_audit, selected, model, OutputRoot, ReportLanguage, token), token);
 			_folder = Path.GetDirectoryName(result);
-			((UIElement)FolderButton).IsEnabled = true;
+			FolderButton.IsEnabled = true;
 			StatusText.Text = L("Informe diagnóstico + SVG exportados. Sin corrección aplicada: ", "Diagnostic report + SVG exported. No correction applied: ") + result;
 			return result;
 		}
@@ -240,7 +240,7 @@ public partial class ConvectionWindow : Window
 				firstControl is null ? L("Calcular D del control","Calculate control D") : L("Ir al siguiente dato pendiente","Go to the next missing input"));
 			GuideControlForm.Visibility = Visibility.Visible;
 			GuideControlRanges.Text = L("Experimentos: ","Experiments: ") + string.Join("; ", _audit!.Study.Request.Samples.Select(s => s.ExperimentExpression));
-			_guideSecondaryAction = "load_control"; ((ContentControl)GuideSecondary).Content = L("Ya tengo un resultado guardado","I have a saved result");
+			_guideSecondaryAction = "load_control"; GuideSecondary.Content = L("Ya tengo un resultado guardado","I have a saved result");
 		}
 		else if (controlAvailable && UseControlMolecular != null)
 		{
@@ -256,7 +256,7 @@ public partial class ConvectionWindow : Window
 				_guideApplied ? (NavigateSourcePage is null ? "done" : "view_results") : "apply_control", _guideApplied ? (NavigateSourcePage is null ? L("Guardado en Resultados","Saved in Results") : L("Ver D en Resultados","View D in Results")) : L("Usar D del control en Resultados","Use control D in Results"));
 			GuideProgress.Text = L("1 · Diagnóstico disponible   ✓   2 · D del control verificado   →   3 · Usarlo en Resultados", "1 · Diagnosis available   ✓   2 · Control D verified   →   3 · Use in Results");
 			GuideValue.Text = _controlLink!.Result.ValueText(UiText.Language); GuideOrigin.Text = L("Origen de D: ","Source of D: ") + _controlLink.Result.ControlRoot;
-			_guideSecondaryAction = "control_report"; ((ContentControl)GuideSecondary).Content = L("Ver método e informe","View method and report");
+			_guideSecondaryAction = "control_report"; GuideSecondary.Content = L("Ver método e informe","View method and report");
 			GuideCard.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EDF9F4"));
 		}
 		else if (_revisionFolder != null && ApplyResultButton.IsEnabled)
@@ -270,7 +270,7 @@ public partial class ConvectionWindow : Window
 		{
 			Advance(L("Siguiente: obtener valores finales sin el sesgo convectivo","Next: obtain final values without convective bias"), L("Si tienes una medida sin convección de la misma preparación, selecciónala: comprobaremos el control y recalcularemos allí la tabla final y su informe. Para corregir directamente esta adquisición, abre la alternativa de abajo; requiere un modelo de flujo verificable.","If you have a no-convection measurement of the same preparation, select it: we will check the control and recalculate its final table and report. To correct this acquisition directly, open the alternative below; it requires a verifiable flow model."),
 				"start_control", L("Elegir mi medida sin convección","Choose my no-convection measurement"));
-			_guideSecondaryAction = "physical"; ((ContentControl)GuideSecondary).Content = L("No tengo control · ver alternativas","No control · view alternatives");
+			_guideSecondaryAction = "physical"; GuideSecondary.Content = L("No tengo control · ver alternativas","No control · view alternatives");
 		}
 
 		GuideValue.Visibility = string.IsNullOrEmpty(GuideValue.Text) ? Visibility.Collapsed : Visibility.Visible;

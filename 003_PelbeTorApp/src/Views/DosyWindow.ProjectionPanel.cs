@@ -34,7 +34,7 @@ public sealed partial class DosyWindow : Window
         // The ppm window is ±0.08 ppm around the centre, clipped to the map limits; with a centre
         // of 1.25 it is 1.17 to 1.33, unless a limit is closer. "R" with the invariant culture
         // writes values that read back unchanged.
-        foreach(var value in new[]{("dMin",axis[0]),("dMax",axis[^1]),("bins",(double)s.GridSize),("iterations",(double)s.MaxIterations),("termFac",s.TrainTerminationFactor),
+        foreach(var value in new[]{("dMin",axis[0]),("dMax",axis[^1]),("bins",s.GridSize),("iterations",s.MaxIterations),("termFac",s.TrainTerminationFactor),
             ("binPpm",1),("ppmMin",Math.Max(map.Options.MinimumPpm,ppm-.08)),("ppmMax",Math.Min(map.Options.MaximumPpm,ppm+.08))})
             _fields[value.Item1].Text=value.Item2.ToString("R",System.Globalization.CultureInfo.InvariantCulture);
         _advanced.IsExpanded=true;_status.Text=T("Región preparada alrededor de δ ","Region prepared around δ ")+ppm.ToString("F4")+T(" ppm: misma rejilla y extracción por punto. Pulse Calcular mapa para crear una revisión. El mapa visible todavía es el anterior; se comprobarán de nuevo referencias y temperatura."," ppm: matched grid and point extraction. Press Calculate map for a new revision. The displayed map is still the previous one; reference and temperature are checked again.");
