@@ -127,8 +127,7 @@ public partial class ConvectionWindow : Window
   private void PlotChanged(object sender, SelectionChangedEventArgs e) => UpdatePlots();
   private void Columns(object sender, DataGridAutoGeneratingColumnEventArgs e)
   {
-    var column = e.Column;
-    column.Header = e.PropertyName switch
+    e.Column.Header = e.PropertyName switch
     {
       "ShapeRmse" => L("RMSE forma (escala reajustada)", "Shape RMSE (refitted scale)"),
       "AbsoluteRmse" => L("RMSE absoluto (control independiente)", "Absolute RMSE (independent control)"),

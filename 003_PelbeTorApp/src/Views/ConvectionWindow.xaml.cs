@@ -104,14 +104,12 @@ public partial class ConvectionWindow : Window
 
 	public async Task<string> ExportDiagnosticAsync()
 	{
-		FlowDiagnosis selected;
 		// Refuses to start while another operation holds _cancel, so two exports or an export and
 		// an analysis never share the token source.
-		if (_audit == null || SignalBox.SelectedItem is not FlowDiagnosis selected2 || _cancel != null)
+		if (_audit == null || SignalBox.SelectedItem is not FlowDiagnosis selected || _cancel != null)
 		{
 			throw new InvalidOperationException(L("Primero cargue un diagnóstico y espere a que termine el cálculo.", "Load a diagnosis first and wait for computation to finish."));
 		}
-		selected = selected2;
 		StatusText.Text = L("Exportando diagnóstico, figuras y trazabilidad…", "Exporting diagnosis, figures and provenance…");
 		// _cancel doubles as the busy flag read by RefreshGuide and the guard above; it is always
 		// disposed and cleared in finally, even on cancellation or failure.

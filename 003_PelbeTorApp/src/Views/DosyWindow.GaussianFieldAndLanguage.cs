@@ -223,8 +223,7 @@ public sealed partial class DosyWindow : Window
             var savedPeak = Plot.SelectedCrossPeak;
             if (savedProjection is not null)
             {
-                var projection = savedProjection;
-                await Task.Run(() => projection.ExportAsync(map, folder, molecular, savedBand, savedPeak, GaussianField, corrected));
+                await Task.Run(() => savedProjection.ExportAsync(map, folder, molecular, savedBand, savedPeak, GaussianField, corrected));
             }
             if (GaussianField is { } field)
             {

@@ -285,8 +285,7 @@ public sealed partial class DosyWindow : Window
             Plot.SetMap(map, AxisMode, UseConcentration, _corrected.IsChecked == true, _threshold.Value, viewSettings);
             _viewValid = true;
             RefreshReferenceControls();
-            var strictMap = _corrected.IsChecked == true;
-            RefreshCalibrationDescription(map, strictMap);
+            RefreshCalibrationDescription(map, _corrected.IsChecked == true);
             _comparisonNote.Text = map.Options.Algorithm == "train-mf-historical" && map.Options.MfProtocol == "legacy-v1"
                 ? T("Mapa histórico: la resta de mínimos puede sesgar D. Abra Modo avanzado, elija otro protocolo explícito y pulse Recalcular mapa · método elegido. Se guarda otra revisión, sin tocar el original.", "Legacy map: minimum subtraction may bias D. Open Advanced, choose another explicit protocol and Recalculate map · selected method. A separate revision is saved; original retained.")
                 : T("Recalcular mapa usa el método elegido sobre las mismas atenuaciones guardadas y conserva fRef y fT. Cambiar sólo el selector no cambia el mapa mostrado.", "Recalculate map uses the selected method on the same saved attenuations and retains fRef and fT. Changing the selector alone does not change the displayed map.");

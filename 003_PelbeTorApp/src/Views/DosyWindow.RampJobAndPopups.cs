@@ -315,8 +315,7 @@ public sealed partial class DosyWindow : Window
         // when the filter or checkbox changes.
         void update()
         {
-            var plot=Plot;
-            new BinReportView(report).Refresh(curve,table,filter,all.IsChecked==true,plot.Corrected,UiText.Language);
+            new BinReportView(report).Refresh(curve,table,filter,all.IsChecked==true,Plot.Corrected,UiText.Language);
         }
         all.Checked+=(_,_)=>update();all.Unchecked+=(_,_)=>update();        filter.SelectionChanged+=(_,_)=>update();
         panel.Children.Add(curve);Grid.SetRow(curve,0);panel.Children.Add(png);Grid.SetRow(png,1);panel.Children.Add(all);Grid.SetRow(all,2);
