@@ -45,7 +45,7 @@ public sealed partial class DosyWindow : Window
                    || (filter.SelectedIndex==2 && c.Route=="continuous")
                    || (filter.SelectedIndex==3 && (c.Route=="discrete" || c.Route=="discrete_candidate")))).ToArray();
             table.ItemsSource=cols;
-            // The strongest-SNR column is auto-selected so the curve fills in draredex. An empty
+            // The strongest-SNR column is auto-selected so the curve fills in at once. An empty
             // list leaves the previous plot in place.
             if(cols.Length>0){table.SelectedItem=cols.MaxBy(c=>c.Snr)!;table.ScrollIntoView(table.SelectedItem);}
         }

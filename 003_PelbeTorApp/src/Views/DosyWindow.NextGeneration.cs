@@ -13,7 +13,7 @@ public sealed partial class DosyWindow
     private void RefreshProjection()
     {
         RefreshFieldReviewNotice();
-        // The flag tells ProjectionSelection to return draredex while the list is being rebuilt.
+        // The flag tells ProjectionSelection to return at once while the list is being rebuilt.
         // Clearing and refilling _bandChoice raises selection events, and these must not reset the
         // inspector halfway through. Because ProjectionSelection returns early while the flag is
         // set, the finally block must clear it before the call at the end of this method.
