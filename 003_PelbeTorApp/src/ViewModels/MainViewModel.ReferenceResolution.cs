@@ -460,7 +460,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (IsBusy) throw new InvalidOperationException(ReferenceText.Pick("Espere a la operación actual.", "Wait for the current operation."));
         BatchSample[] targets = selectedBatch ? [.. BatchSamples.Where(r => r.Enabled)] : _selectedBatchSample is null ? [] : [_selectedBatchSample];
-        Dictionary<string, (SampleConfiguration Configuration, string Configuration256)> bindings = [];
+        Dictionary<string, (SampleConfiguration Configuration, string DatasetSha256)> bindings = [];
         List<ResinNoReferenceTarget> choices = [];
         void Add(Guid? id, SampleConfiguration config, string name, string display)
         {
@@ -490,7 +490,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (ReferenceEquals(binding.Configuration, _project.Sample)) clone.References = References.Select(AnalysisRunner.Clone).ToList();
             foreach (ReferenceSelection reference in clone.References) reference.Enabled = false;
             clone.ReferenceFactorTransfer = null;
-            clone.NoInternalReferenceDecision = NoInternalReferenceChoice.Confirm(clone, binding.Configuration256, reason, "ResinDrareDex explicit no-standard choice", acknowledged);
+            clone.NoInternalReferenceDecision = NoInternalReferenceChoice.Confirm(clone, binding.DatasetSha256, reason, "ResinDrareDex explicit no-standard choice", acknowledged);
             clones.Add((binding.Configuration, clone));
         }
         // All clones are built and confirmed first. The stamp is checked again so that a failure

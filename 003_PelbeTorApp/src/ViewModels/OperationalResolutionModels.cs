@@ -124,5 +124,5 @@ public sealed class ResinNoReferencePreparation
     /// <summary>
     /// Keyed by string; each entry pairs a configuration with its own hash string.
     /// </summary>
-    internal Dictionary<string, (SampleConfiguration Configuration, string Configuration256)> Bindings { get; init; } = new();
+    internal Dictionary<string, (SampleConfiguration Configuration, string DatasetSha256)> Bindings { get; init; } = new();
 }
