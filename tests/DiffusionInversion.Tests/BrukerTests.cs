@@ -35,6 +35,9 @@ public class BrukerTests
         File.WriteAllText(Path.Combine(e, "acqu2s"), "##$TD= 3\n##END=\n");
         Ints(Path.Combine(e, "ser"), new int[512]);
         Assert.Throws<InvalidDataException>(() => Bruker.ReadRaw(e)); // 2 records, 3 declared
+        // An interrupted acquisition may be read when the caller allows it; extra records may not.
+        Assert.Equal(["PARTIAL_ACQUISITION: 2/3"], Bruker.ReadRaw(e, allowPartial: true).Warnings);
+        Assert.Throws<InvalidDataException>(() => Bruker.ReadRaw(e, expectedRecords: 1, allowPartial: true));
         Ints(Path.Combine(e, "ser"), new int[300]);
         Assert.Throws<InvalidDataException>(() => Bruker.ReadRaw(e)); // not whole rows
         File.WriteAllText(Path.Combine(e, "fid"), "");
