@@ -296,7 +296,7 @@ public sealed partial class MainViewModel : ObservableObject
             originalHash = TraceabilityService.ContentFingerprint(manifest);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-            ArgumentException or FormatException) { originalHash = ""; }
+            ArgumentException or FormatException or InvalidDataException) { originalHash = ""; }
 
         EnsureContextUnchanged();
         _scientificVerifiedProject = editor;
